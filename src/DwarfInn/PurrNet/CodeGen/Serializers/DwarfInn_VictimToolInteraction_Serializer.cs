@@ -1,0 +1,19 @@
+using PurrNet;
+using PurrNet.Packing;
+using PurrNet.Utils;
+using UnityEngine.Scripting;
+namespace DwarfInn.PurrNet.CodeGen.Serializers
+{
+  [Preserve]
+  [GeneratedByIL]
+  public static class DwarfInn_VictimToolInteraction_Serializer
+  {
+    [RegisterPackers(-1)]
+    internal static void Register()
+    {
+      // Registers VictimToolInteraction as a network identity so references to it can be sent
+      // between players.
+      PackNetworkIdentity.RegisterIdentity<VictimToolInteraction>();
+    }
+  }
+}

@@ -1,0 +1,27 @@
+using Gameplay;
+using PurrNet;
+using PurrNet.Packing;
+using UnityEngine;
+
+namespace Pirateers
+{
+    /// <summary>
+    /// This enum has no byte base, so it packs as a 32-bit int; reordering members changes the
+    /// values already sent.
+    /// </summary>
+    public enum PirateersActionKind
+    {
+        Accept,
+        Depart,
+        Finish,
+        Return,
+        BuyRope,
+        Board
+    }
+
+    public enum PirateersHarpoonLineActionKind
+    {
+        Tie,
+        Release
+    }
+}

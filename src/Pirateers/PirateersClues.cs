@@ -1,0 +1,24 @@
+using PurrNet;
+using PurrNet.Packing;
+using UnityEngine;
+
+namespace Pirateers
+{
+    public enum PirateersVoyageContentKind
+    {
+        Delivery,
+        Treasure,
+        Cafe,
+        Landmark
+    }
+
+    public enum PirateersWeatherKind
+    {
+        Clear,
+        Rain,
+        Storm,
+        Snow,
+        Hurricane,
+        Mist
+    }
+}

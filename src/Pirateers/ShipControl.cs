@@ -1,0 +1,13 @@
+using Actors;
+using PurrNet;
+using UnityEngine;
+
+namespace Pirateers
+{
+    public enum ShipControl
+    {
+        Helm,
+        Sail,
+        Anchor
+    }
+}

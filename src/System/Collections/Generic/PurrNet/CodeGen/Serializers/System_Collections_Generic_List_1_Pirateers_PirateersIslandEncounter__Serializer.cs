@@ -1,0 +1,18 @@
+using PurrNet.Packing;
+
+namespace System.Collections.Generic.PurrNet.CodeGen.Serializers
+{
+    /// <summary>
+    /// List packer for PirateersIslandEncounter elements.
+    /// </summary>
+    [GeneratedByIL, UnityEngine.Scripting.Preserve]
+    public static class System_Collections_Generic_List_1_Pirateers_PirateersIslandEncounter__Serializer
+    {
+        [RegisterPackers(-1)]
+        internal static void Register()
+        {
+            // Relies on the PirateersIslandEncounter element packer being registered.
+            global::PurrNet.Packing.PackCollections.RegisterList<global::Pirateers.PirateersIslandEncounter>();
+        }
+    }
+}
