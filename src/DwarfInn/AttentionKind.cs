@@ -1,6 +1,5 @@
 using PurrNet;
 using PurrNet.Packing;
-using PurrNet.Pooling;
 using UnityEngine;
 
 namespace DwarfInn

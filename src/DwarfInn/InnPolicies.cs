@@ -5,7 +5,6 @@ using Perception;
 using Physical;
 using PurrNet;
 using PurrNet.Packing;
-using Targeting;
 using UnityEngine;
 
 namespace DwarfInn

@@ -1,6 +1,5 @@
 using Creator;
 using Physical;
-using Targeting;
 using UnityEngine;
 
 namespace Interaction

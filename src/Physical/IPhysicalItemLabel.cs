@@ -1,5 +1,4 @@
 using System;
-using Targeting;
 using UnityEngine;
 
 namespace Physical

@@ -4,14 +4,6 @@ using UnityEngine;
 
 namespace Pirateers
 {
-    public enum PirateersVoyageContentKind
-    {
-        Delivery,
-        Treasure,
-        Cafe,
-        Landmark
-    }
-
     public enum PirateersWeatherKind
     {
         Clear,

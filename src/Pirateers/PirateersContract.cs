@@ -24,6 +24,7 @@ namespace Pirateers
         Sailing,
         Delivering,
         Settled,
-        Returning
+        Returning,
+        Offline
     }
 }

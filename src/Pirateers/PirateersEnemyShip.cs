@@ -12,7 +12,8 @@ namespace Pirateers
         British,
         Spanish,
         Skeleton,
-        Merchant
+        Merchant,
+        Harbourguard
     }
 
     public enum PirateersStrikeDirection : byte

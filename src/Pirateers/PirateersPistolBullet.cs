@@ -4,10 +4,6 @@ using Player;
 using PurrNet;
 using PurrNet.Packing;
 using PurrNet.Modules;
-using PurrNet.Logging;
-using PurrNet.Pooling;
-using PurrNet.Utils;
-using PurrNet.StateMachine;
 using PurrNet.Transports;
 using UnityEngine;
 namespace Pirateers

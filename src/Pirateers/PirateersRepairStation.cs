@@ -4,7 +4,6 @@ using Interaction;
 using PurrNet;
 using PurrNet.Modules;
 using PurrNet.Packing;
-using Read;
 using Settings;
 using UnityEngine.InputSystem;
 using UnityEngine.Scripting;

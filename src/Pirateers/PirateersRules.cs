@@ -13,7 +13,7 @@ namespace Pirateers
                 && float.IsFinite(distance) && offset.sqrMagnitude >= Mathf.Pow(Mathf.Max(20,distance),2);
         }
         public static bool NeedsHubCrewRecovery(PirateersPhase phase,int connected,int alive)=>
-            connected>0 && alive==0 && phase is PirateersPhase.Lobby or PirateersPhase.Loading;
+            connected>0 && alive==0 && phase is PirateersPhase.AtNassau or PirateersPhase.Loading;
         /// <summary>
         /// Negative inputs count as zero and the total never drops below zero: 3 boxes and 2 deaths
         /// pay 30 - 10 = 20.

@@ -83,7 +83,7 @@ namespace Pirateers
         {
             var state = PirateersSessionState.Current;
             if (!isServer || !isSpawned || !pending.value || !arrived || !state || state.IsTransitioning
-                || state.phase.value != PirateersSessionPhase.ContractComplete)
+                || state.phase.value != PirateersPhase.AtNassau)
                 return;
             resolved.Clear();
             foreach (PirateersItem item in PirateersItem.Live)
@@ -145,7 +145,7 @@ namespace Pirateers
             // voyage is skipped.
             if (!state.physicsTest && state.Run)
                 state.Run.CompleteVoyage(voyageId, basePayment + lootPayment.value);
-            if (state.phase.value == PirateersSessionPhase.ContractComplete)
+            if (state.phase.value == PirateersPhase.AtNassau)
             {
                 state.RefreshOffers();
                 state.notice.value = $"Voyage paid {basePayment + lootPayment.value} coins, including {lootPayment.value} treasure. Choose the next contract.";

@@ -20,7 +20,7 @@ namespace Pirateers
         protected override bool CanInteractWith(InteractionController player, out string reason)
         {
             PirateersSessionState state = PirateersSessionState.Current;
-            bool valid = state && state.phase.value == PirateersSessionPhase.ContractComplete
+            bool valid = state && state.phase.value == PirateersPhase.AtNassau
                 && !state.IsTransitioning && state.GetComponent<PirateersTreasury>()?.pending.value == true;
             reason = valid ? "" : "No treasure cashout pending.";
             return valid;

@@ -102,7 +102,7 @@ namespace Pirateers
                 PopulateIslandContents(state);
                 PopulateEncounters(state);
             }
-            if (!isServer || !isSpawned || !state || state.phase.value != PirateersPhase.Destination || state.IsTransitioning || Time.time < nextStarterToolCheck) return;
+            if (!isServer || !isSpawned || !state || state.phase.value != PirateersPhase.AtNassau || state.IsTransitioning || Time.time < nextStarterToolCheck) return;
             nextStarterToolCheck = Time.time + 1f;
             if (navigationPrefabs == null) return;
             for (var i = 0; i < navigationPrefabs.Length; i++)
@@ -131,7 +131,7 @@ namespace Pirateers
                 foreach (var placement in Layout.Placements)
                 {
                     var content = placement.content;
-                    if (content.kind == PirateersVoyageContentKind.None || content.kind == PirateersVoyageContentKind.Landmark) continue;
+                    if (content.kind == PirateersVoyageContentKind.Delivery || content.kind == PirateersVoyageContentKind.Landmark) continue;
                     var o = UnityEngine.Object.Instantiate(content.prefab, placement.Position, placement.Rotation);
                     UnityEngine.SceneManagement.SceneManager.MoveGameObjectToScene(o, gameObject.scene);
                     networkManager.Spawn(o);

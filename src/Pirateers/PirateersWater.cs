@@ -173,7 +173,7 @@ namespace Pirateers
             presentationMaterial.SetFloat("_WeatherWaves", PirateersWeather.Current ? PirateersWeather.Current.State.waves : 1);
             presentationMaterial.SetFloat("_PhysicsTest", physicsTest ? 1 : 0);
             // Only active voyage phases count as a mission for the shader.
-            presentationMaterial.SetFloat("_MissionActive", session && session.phase.value != PirateersPhase.Anchored && session.phase.value != PirateersPhase.Offline && session.phase.value != PirateersPhase.Returning ? 1 : 0);
+            presentationMaterial.SetFloat("_MissionActive", session && session.phase.value != PirateersPhase.AtNassau && session.phase.value != PirateersPhase.Offline && session.phase.value != PirateersPhase.Returning ? 1 : 0);
             UpdateInteriorMasks();
         }
         void OnDestroy() { if (Current == this) Current = null; if (mesh) UnityProxy.Destroy(mesh); if (presentationMaterial) UnityProxy.Destroy(presentationMaterial); }

@@ -84,7 +84,7 @@ namespace Pirateers
             if (priorPhase != session.phase.value)
             {
                 priorPhase = session.phase.value;
-                if (priorPhase == PirateersPhase.Anchored) Change(PirateersWeatherKind.Clear);
+                if (priorPhase == PirateersPhase.AtNassau) Change(PirateersWeatherKind.Clear);
                 if (priorPhase == PirateersPhase.Sailing)
                 {
                     sequence = 0;
@@ -98,8 +98,8 @@ namespace Pirateers
             var selection = new System.Random((board ? board.seed.value : 731) + sequence++ * 157);
             Change(new[] {
                 PirateersWeatherKind.Clear, PirateersWeatherKind.Rain,
-                PirateersWeatherKind.Snow, PirateersWeatherKind.Fog,
-                PirateersWeatherKind.Thunderstorm
+                PirateersWeatherKind.Snow, PirateersWeatherKind.Mist,
+                PirateersWeatherKind.Storm
             }[selection.Next(5)]);
             // After the first change at 25 seconds, weather rerolls every 65 seconds and may keep
             // the same kind.
@@ -109,7 +109,7 @@ namespace Pirateers
         /// Outside a voyage, shelter is 0, so waves stay calm and wind is zero.
         /// </summary>
         public static float Shelter(Vector3 point) =>
-            !PirateersSessionState.Current || PirateersSessionState.Current.phase.value == PirateersPhase.Anchored || PirateersSessionState.Current.phase.value == PirateersPhase.Offline || PirateersSessionState.Current.phase.value == PirateersPhase.Returning
+            !PirateersSessionState.Current || PirateersSessionState.Current.phase.value == PirateersPhase.AtNassau || PirateersSessionState.Current.phase.value == PirateersPhase.Offline || PirateersSessionState.Current.phase.value == PirateersPhase.Returning
                 ? 0 : DockShelter(point);
         public static float DockShelter(Vector3 point) =>
             Mathf.Clamp01((point.z-ShelterBounds.x)/ShelterBounds.y)*Mathf.Clamp01((ShelterBounds.z-point.z)/ShelterBounds.w);

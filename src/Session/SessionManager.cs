@@ -1,6 +1,5 @@
 using PurrNet;
 using Actors;
-using PurrNet.Logging;
 using PurrNet.Modules;
 using UnityEngine;
 

@@ -1,0 +1,66 @@
+// Replacement for PurrNet's NetworkManager: the local player hosts, so this one manager is server, client and the local player at once.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using PurrNet.Modules;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+
+namespace PurrNet
+{
+    public class NetworkManager : MonoBehaviour
+    {
+        static NetworkManager current;
+        bool server;
+
+        /// <summary>The manager that started last.</summary>
+        public static NetworkManager main => current;
+        public bool isServer => server;
+        /// <summary>The host: default(PlayerID). Another player is another id.</summary>
+        public PlayerID localPlayer => default;
+        public TickManager tickModule { get; private set; }
+        public ScenesModule sceneModule { get; private set; }
+        public event Action<PlayerID, bool> onPlayerLeft;
+
+        void Awake() => current = this;
+
+        void OnDestroy()
+        {
+            if (ReferenceEquals(current, this)) current = null;
+        }
+
+        /// <summary>Starts as host: server and local client at once; spawns every identity already in the loaded scenes.</summary>
+        public void StartHost()
+        {
+            current = this;
+            if (server) return;
+            server = true;
+            tickModule = new TickManager(Time.timeAsDouble);
+            sceneModule = new ScenesModule(this);
+            foreach (Scene scene in FindObjectsByType<GameObject>().Select(g => g.scene).Distinct().ToArray())
+                SpawnScene(scene);
+        }
+
+        /// <summary>Tells the game that a player left, as the server and then as the host's client.</summary>
+        public void DisconnectPlayer(PlayerID player)
+        {
+            onPlayerLeft?.Invoke(player, true);
+            onPlayerLeft?.Invoke(player, false);
+        }
+
+        public void Spawn(GameObject gameObject)
+        {
+            if (!gameObject) return;
+            var fresh = new List<NetworkIdentity>();
+            foreach (NetworkIdentity identity in gameObject.GetComponentsInChildren<NetworkIdentity>(true))
+                if (!identity.isSpawned) { identity.SetSpawned(this); fresh.Add(identity); }
+            foreach (NetworkIdentity identity in fresh) if (identity) identity.RaiseSpawned();
+        }
+
+        internal void SpawnScene(Scene scene)
+        {
+            if (!scene.isLoaded) return;
+            foreach (GameObject root in scene.GetRootGameObjects()) Spawn(root);
+        }
+    }
+}

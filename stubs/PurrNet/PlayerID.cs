@@ -1,0 +1,35 @@
+// Replacement for PurrNet's PlayerID and RPCInfo: the host is default(PlayerID); another player is another id.
+using System;
+using UnityEngine;
+
+namespace PurrNet
+{
+    [Serializable]
+    public struct PlayerID : IEquatable<PlayerID>
+    {
+        [SerializeField] ushort playerId;
+        [SerializeField] bool bot;
+
+        public PlayerID(ushort id, bool isBot)
+        {
+            playerId = id;
+            bot = isBot;
+        }
+
+        public ushort id => playerId;
+        public bool isBot => bot;
+
+        public bool Equals(PlayerID other) => playerId == other.playerId;
+        public override bool Equals(object obj) => obj is PlayerID other && Equals(other);
+        public override int GetHashCode() => playerId;
+        public override string ToString() => "PlayerID:" + playerId;
+        public static bool operator ==(PlayerID a, PlayerID b) => a.playerId == b.playerId;
+        public static bool operator !=(PlayerID a, PlayerID b) => a.playerId != b.playerId;
+    }
+
+    /// <summary>What an RPC receives about its call; left at its default it names the host as sender.</summary>
+    public struct RPCInfo
+    {
+        public PlayerID sender;
+    }
+}
