@@ -357,7 +357,7 @@ namespace Interaction
         private bool IsOwnHeldItem(NetworkInteraction target)
         {
             Physical.PhysicalItem held = HeldItem;
-            if (!held || held.State is not (Physical.PhysicalItemState.Equipped or Physical.PhysicalItemState.Worn) ||
+            if (!held || held.State is not Physical.PhysicalItemState.Carried ||
                 !held.IsHeldBy(this))
             {
                 return false;

@@ -15,7 +15,9 @@ namespace Physical
         Light,
         Heavy,
         TwoPlayer,
-        DragOnly
+        DragOnly,
+        Registered,
+        Stored
     }
 
     public enum HandCarryPose : byte
@@ -54,6 +56,20 @@ namespace Physical
     public interface IPhysicalCarryPosePolicy
     {
         Quaternion CarryRotation(Quaternion requested);
+    }
+
+    /// <summary>Places a carried item from the carrier's root and look instead of the hand hold.</summary>
+    public interface IPhysicalRootCarryPosePolicy
+    {
+        Vector3 CarryPosition(Transform actor, Vector3 look);
+        Quaternion CarryRotation(Quaternion requested);
+    }
+
+    /// <summary>How a player shows a held item: in the hand when the rig drives it, else before the view.</summary>
+    public enum HeldItemStyle : byte
+    {
+        InHand,
+        InView
     }
 
     public interface IPhysicalDragPhysicsPolicy { bool UseSharedDragPhysics { get; } bool PersistentGrip { get; } }

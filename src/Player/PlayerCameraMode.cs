@@ -22,6 +22,9 @@ namespace Player
         bool TryMove( CharacterController controller, Vector2 input, bool sprint, bool jump, bool locked, float deltaTime, out Vector3 velocity );
     }
 
+    /// <summary>A station that takes the occupant's primary input itself.</summary>
+    public interface IStationPrimaryInput { }
+
     public interface IStationPointer
     {
         Vector3 PointerWorldPosition { get; }

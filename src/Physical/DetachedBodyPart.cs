@@ -1,0 +1,9 @@
+using UnityEngine;
+
+namespace Physical
+{
+    public class DetachedBodyPart : MonoBehaviour
+    {
+        public bool IsAvailable => false;
+    }
+}

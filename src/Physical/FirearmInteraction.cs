@@ -1,0 +1,10 @@
+using Interaction;
+
+namespace Physical
+{
+    public class FirearmInteraction : HeldItemInteraction
+    {
+        public bool IsReloading => false;
+        public void ServerReload() { }
+    }
+}

@@ -1,0 +1,9 @@
+using PurrNet;
+
+namespace Physical
+{
+    public class NetworkDismemberment : NetworkBehaviour
+    {
+        public int AvailableHands => 2;
+    }
+}
