@@ -1,0 +1,7 @@
+namespace Start
+{
+    static class Program
+    {
+        static void Main() { }
+    }
+}
