@@ -32,8 +32,9 @@ namespace Physical
         float strikeAt, readyAt = -1000f;
 
         public override InteractionMode Mode => InteractionMode.Instant;
-        /// <summary>True on the owner from the start of its own swing until the swing has recovered.</summary>
-        public bool IsLocallyRecovering => isOwner && Time.time < localReadyAt;
+        /// <summary>True for the local holder from the start of its own swing until the swing has recovered.</summary>
+        public bool IsLocallyRecovering => HeldLocally && Time.time < localReadyAt;
+        bool HeldLocally => Item && Item.PrimaryHolder is InteractionController holder && holder.IsLocalOwner;
         bool ServerRecovering => Time.time < readyAt - RecoveryGrace;
 
         protected override bool CanInteractWith(InteractionController player, out string reason)
@@ -92,10 +93,10 @@ namespace Physical
 
         void Update()
         {
-            if (isOwner && localActionId != 0 && Time.time < localStrikeAt && Time.time >= nextAimSendAt && Item && Item.PrimaryHolder is InteractionController holder && holder.IsLocalOwner)
+            if (localActionId != 0 && Time.time < localStrikeAt && Time.time >= nextAimSendAt && HeldLocally)
             {
                 nextAimSendAt = Time.time + AimSendInterval;
-                holder.StreamMeleeAim(this, localActionId);
+                Item.PrimaryHolder.StreamMeleeAim(this, localActionId);
             }
             if (isServer && swingHolder && Time.time >= strikeAt) Strike();
         }
