@@ -296,7 +296,7 @@ namespace Pirateers
             if (!isServer || fuse || !IsActionable || !other) return;
             var item = other.GetComponentInParent<PirateersItem>();
             if (!item || !item.definition || item.definition.kind != PirateersItemKind.Cannonball || !item.Physical ||
-                item.Physical.State != PhysicalState.Loose) return;
+                item.Physical.State != PhysicalItemState.Free) return;
             var body = item.GetComponent<Rigidbody>();
             if (!body) return;
             var aim = cannon.AimRotation * Vector3.forward;

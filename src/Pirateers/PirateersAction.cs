@@ -19,6 +19,11 @@ namespace Pirateers
         Board
     }
 
+    public sealed class PirateersAction : Interaction.NetworkInteraction
+    {
+        public PirateersActionKind action;
+    }
+
     public enum PirateersHarpoonLineActionKind
     {
         Tie,

@@ -162,7 +162,7 @@ namespace Pirateers
             }
             // Latching needs a gripped bar, a fully recovered length, the anchor within 0.55 m of
             // the berth and the anchor in the tether state.
-            if (gripped && length.value <= config.recoveredLength + .001f && berth && Vector3.Distance(anchor.position, berth.position) < .55f && held.State == PhysicalItemState.EquipmentTether) LockAtBerth(true);
+            if (gripped && length.value <= config.recoveredLength + .001f && berth && Vector3.Distance(anchor.position, berth.position) < .55f && held.State == PhysicalItemState.Free) LockAtBerth(true);
         }
 
         private bool TouchesBottom(Vector3 point)

@@ -139,7 +139,7 @@ namespace Pirateers
         /// is locked.
         /// </summary>
         protected override bool Available => equipment && workConfig && equipment.Physical &&
-            (equipment.Physical.State == Physical.PhysicalItemState.Equipped ||
+            (equipment.Physical.State == Physical.PhysicalItemState.Free ||
                 equipment.Physical.State == Physical.PhysicalItemState.Socketed) &&
             (!equipment.Physical.Socket || !equipment.Physical.Socket.IsLocked);
         protected override bool ClaimsVesselControl => false;
@@ -191,7 +191,7 @@ namespace Pirateers
             var delta = look.ReadValue<Vector2>();
             // Mouse deltas are already per frame, so they are scaled only by sensitivity. Stick
             // values are rates, so they are multiplied by deltaTime.
-            pending += look.activeControl?.device is Pointer
+            pending += look.activeControl?.device is UnityEngine.InputSystem.Pointer
                 ? delta.y * workConfig.mousePitchSensitivity
                 : delta.y * Time.deltaTime * workConfig.stickAimSpeed;
             // Sends at most every 0.05 s. The server drops anything closer than 0.035 s, so this
@@ -267,7 +267,7 @@ namespace Pirateers
         void FixedUpdate()
         {
             if (!isServer || !isSpawned || !body || body.isKinematic || !workConfig || !equipment ||
-                !equipment.Physical || equipment.Physical.State != Physical.PhysicalItemState.Equipped) return;
+                !equipment.Physical || equipment.Physical.State != Physical.PhysicalItemState.Free) return;
             // Counts as grounded for 0.2 s after the last qualifying contact in OnCollisionStay,
             // which bridges single frames without contact.
             var grounded = Time.time - groundedAt < 0.2f;
@@ -363,7 +363,7 @@ namespace Pirateers
                 if (normal.y > best) { best = normal.y; groundNormal = normal; groundedAt = Time.time; contactShip = collision.collider.GetComponentInParent<PirateersShip>(); }
             }
             if (best > 0.55f && body && !body.isKinematic && equipment && equipment.Physical &&
-                equipment.Physical.State == Physical.PhysicalItemState.Equipped && workConfig)
+                equipment.Physical.State == Physical.PhysicalItemState.Free && workConfig)
             {
                 // The vessel surface keeps its own frame while the carriage is
                 // still: project only relative rolling motion onto the gun axis.

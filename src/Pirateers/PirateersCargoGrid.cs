@@ -34,7 +34,7 @@ namespace Pirateers
         readonly Vector3[] linePoints = new Vector3[5]; InteractionController worker; double lastClick;
         public bool CanChoose(int node) => PirateersLashingRules.CanChoose(selected.value, last.value, node, occupied.value);
         public static System.Collections.Generic.IEnumerable<PirateersItem> RopeBundles(InteractionController player) => player
-            ? PirateersItem.Live.Where(i => i && i.definition && i.definition.kind == PirateersItemKind.Ropes && !i.Unpaid && !i.installed.value && i.Physical && player.CarriesItem(i.Physical)) : Enumerable.Empty<PirateersItem>();
+            ? PirateersItem.Live.Where(i => i && i.definition && i.definition.kind == PirateersItemKind.Rope && !i.Unpaid && !i.installed.value && i.Physical && player.CarriesItem(i.Physical)) : Enumerable.Empty<PirateersItem>();
         public static bool HasRope(InteractionController player) => RopeBundles(player).Any(i => i.AvailableUnits > 0);
         public bool CanUse(InteractionController p, int node, out string reason)
         {
@@ -137,7 +137,7 @@ namespace Pirateers
             {
                 // Only free, unheld, unoccupied items in this scene qualify; accepted cargo must
                 // be undelivered and not on a cleat.
-                if (!item || item.State != ItemState.Free || item.HolderCount != 0 || item.gameObject.scene != gameObject.scene
+                if (!item || item.State != PhysicalItemState.Free || item.HolderCount != 0 || item.gameObject.scene != gameObject.scene
                     || item.GetComponent<OccupiedStation>() is { IsOccupied: true }) continue;
                 var persistent = item.GetComponent<PirateersItem>();
                 if (persistent && persistent.Unpaid) continue;

@@ -29,7 +29,7 @@ namespace Pirateers
         {
             // The solo test can only be changed offline, or by the host in the lobby while no
             // operation runs.
-            bool unlocked = !session || session.State == SessionState.Disconnected
+            bool unlocked = !session || session.State == SessionState.Offline
                 || (session.IsHost && session.State == SessionState.Lobby && !session.IsOperationActive);
             if (soloEnemyTest) soloEnemyTest.interactable = unlocked;
         }

@@ -173,7 +173,7 @@ namespace Pirateers
             if(!receivingOutline)return;
             var s=State;
             bool show=s && s.economy && (s.phase.value==
-                PirateersPhase.Inspecting ||
+                PirateersPhase.Delivering ||
                 s.phase.value==PirateersPhase.Delivering);
             receivingOutline.enabled=show;
             if(!show)return;

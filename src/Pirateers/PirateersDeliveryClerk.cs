@@ -122,7 +122,7 @@ namespace Pirateers
         {
             var session = PirateersSessionState.Current;
             if (!session || !delivery) return;
-            bool shown = session.phase.value == PirateersPhase.Delivering || session.phase.value == PirateersPhase.Settling || session.phase.value == PirateersPhase.Returning;
+            bool shown = session.phase.value == PirateersPhase.Delivering || session.phase.value == PirateersPhase.Settled || session.phase.value == PirateersPhase.Returning;
             if (shown != visible)
             {
                 visible = shown;

@@ -8,10 +8,10 @@
 using System;
 using Mosaic.Audios.Runtime;
 using Mosaic.Audios.Runtime.Core.Requests.Abstractions;
-using Pirateers.Actors;
-using Pirateers.Interaction;
-using Pirateers.Physical;
-using Pirateers.Player;
+using Actors;
+using Interaction;
+using Physical;
+using Player;
 using PurrNet;
 using UnityEngine;
 using UnityEngine.Scripting;

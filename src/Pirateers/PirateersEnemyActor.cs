@@ -24,6 +24,8 @@ namespace Pirateers
         public SyncVar<NetworkIdentity> vessel = new SyncVar<NetworkIdentity>();
         public SyncVar<float> gait = new SyncVar<float>();
         public SyncVar<byte> attack = new SyncVar<byte>();
+        /// <summary>The attack codes that presentation reads: sword windup, pistol windup, pistol recovery.</summary>
+        public enum AttackState : byte { Windup = 1, Firing = 2, FiringCombo = 4 }
         public SyncVar<double> attackStarted = new SyncVar<double>();
         NetworkHealth health;
         PirateersDirectionalCombat directional;
@@ -243,8 +245,8 @@ namespace Pirateers
             }
             // Any incapacitation, a session transition, or (without an island config) a phase
             // other than Exploring or Combat clears every attack state and parks the agent.
-            if (health.IsDead || (ragdoll && (ragdoll.IsRagdolled || ragdoll.IsRecovering)) || (state && state.IsTransitioning) || (!islandConfig && state.phase.value != PirateersPhase.Exploring
-                && state.phase.value != PirateersPhase.Combat))
+            if (health.IsDead || (ragdoll && (ragdoll.IsRagdolled || ragdoll.IsRecovering)) || (state && state.IsTransitioning) || (!islandConfig && state.phase.value != PirateersPhase.Sailing
+                && state.phase.value != PirateersPhase.Delivering))
             {
                 attack.value = 0; attackTarget = null; comboActive = false; previewingCombo.value = false;
                 if (directional) directional.ServerCancel();
@@ -464,7 +466,7 @@ namespace Pirateers
             if (comboHit < 3 && now >= comboNextAt)
             {
 
-                byte plannedDirection = PirateersDirectionalRules.ComboDirection(comboPlan.value, comboHit);
+                PirateersStrikeDirection plannedDirection = PirateersDirectionalRules.ComboDirection(comboPlan.value, comboHit);
                 // When the combat component rejects the swing, the hit index stays put and the
                 // same swing is retried next tick.
                 if (!directional.ServerEnemyAttack(plannedDirection, attackTarget, comboId, comboHit)) return;

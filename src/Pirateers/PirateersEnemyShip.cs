@@ -23,6 +23,15 @@ namespace Pirateers
         Centre
     }
 
+    /// <summary>The strike directions an attack may come from, one bit each.</summary>
+    [System.Flags]
+    public enum PirateersStrikeMask : byte
+    {
+        Left = 1,
+        Centre = 2,
+        Right = 4
+    }
+
     public enum PirateersEnemyCombatPhase : byte
     {
         Ready,

@@ -134,7 +134,7 @@ namespace Pirateers
             // handler and recorded the patrol point.
             if (!isServer || !isSpawned || !initialized || !hull.Initialized || !state) return;
             if (state.IsTransitioning ||
-                state.phase.value is not (PirateersPhase.Sailing or PirateersPhase.Combat))
+                state.phase.value is not (PirateersPhase.Sailing or PirateersPhase.Delivering))
             {
                 // Outside active play the session owns the ship.
                 ship.Frozen = true; return;

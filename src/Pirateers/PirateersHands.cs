@@ -249,7 +249,7 @@ namespace Pirateers
             if (IsCharging(item))
                 actionPrompt += $" · {Charge(item) * 100f:0}%";
             NetworkInteraction shown = localTargets[1];
-            if (shown && shown.Mode != InteractionMode.None)
+            if (shown && shown.Mode != InteractionMode.Instant)
                 actionPrompt += $"\n{shown.Prompt} · {Mathf.Clamp01((Time.time - localStarted[1]) / Mathf.Max(.01f, shown.EffectiveDuration)) * 100f:0}%";
             if (actionPrompt.Length > 0)
                 actionPrompt = InteractionPromptView.BuildNamedInstruction(
@@ -509,7 +509,7 @@ namespace Pirateers
             localIds[hand] = id; localTargets[hand] = target; localStarted[hand] = Time.time;
             // Only one-handed items are predicted into the hand, for the same 0.75 s as Predict.
             if (!isServer && target is PhysicalItem item && item.Definition &&
-                item.Definition.CarryMode == CarryMode.OneHanded)
+                item.Definition.CarryMode == CarryMode.Light)
             { Predict(hand, item); item.PredictCarriedBy(controller, .75f, id); }
             if (target is MeleeInteraction localSword) localSword.BeginLocalSwing(id);
             BeginServerRpc((byte)hand, target, option.HitPoint, option.SubTargetId,

@@ -71,7 +71,7 @@ namespace Pirateers {
             // A sinking hull only drops, capped at 12 units, and skips all flooding work.
             if (sinking) { if (fluidShip && fluidConfig) fluidShip.SinkDepth = Mathf.Min(12f, fluidShip.SinkDepth + fluidConfig.terminalSinkSpeed * Time.deltaTime);
                 return; }
-            var finite = session && session.phase.value is PirateersPhase.Voyage or PirateersPhase.IslandEncounter;
+            var finite = session && session.phase.value is PirateersPhase.Sailing or PirateersPhase.Delivering;
             if (PrepareFluid()) TickFluid(Time.deltaTime, true);
             else flooding.value = FloodAfter(flooding.value, Leaks, Time.deltaTime);
             // With a grid, sinking needs the rim to stay under water long enough; without one, it
@@ -258,7 +258,7 @@ namespace Pirateers {
             var level = SurfaceLevel(smoothVolume, upLocal);
             Vector3 Surface(Vector3 r) { r.y = level - (upLocal.x*r.x+upLocal.z*r.z)/ny; return r; }
             var any = false;
-            var hx = waterBounds.size.x/6f*0.5f, hz = waterBounds.size.z/12f*0.5f;
+            float hx = waterBounds.size.x/6f*0.5f, hz = waterBounds.size.z/12f*0.5f;
             for (var i = 0; i < 72; i++) {
                 var c = grid.Centre(i); var v = i * 4;
                 // Dry or masked cells collapse to a point so they draw nothing.

@@ -8,7 +8,7 @@ public sealed class PirateersObjectives : MonoBehaviour {
     /// The presenter gets the prototype before it is hidden, so only its clones ever show.
     /// </summary>
     void Awake() { view = new ObjectiveMarkerPresenter(transform, markerPrototype); if (markerPrototype) markerPrototype.gameObject.SetActive(false); }
-    public static bool OfferVisible(PirateersPhase phase, bool failed) => phase == PirateersPhase.Harbor && !failed;
+    public static bool OfferVisible(PirateersPhase phase, bool failed) => phase == PirateersPhase.AtNassau && !failed;
     void LateUpdate() {
         var session = PirateersSessionState.Current; var camera = NetworkPlayer.LocalViewCamera; view.Begin();
         // Every exit after Begin calls End, so markers from the previous frame never linger.
@@ -27,7 +27,7 @@ public sealed class PirateersObjectives : MonoBehaviour {
                 string label = cargo.kind + " · " + cargo.integrity.value.ToString("0") + "%"; var colour = session.Board ? session.Board.OfferColor(cargo.offerIndex.value) : Blue;
                 // Cargo with a burning fuse is left to the red fuse loop below.
                 var explosive = cargo.GetComponent<PirateersExplosiveCargo>(); if (explosive && explosive.fuseEnds.value > 0) continue;
-                view.Place(camera, cargo.transform.position + Vector3.up * .8f, label, .06f, colour, explosive && explosive.fuseEnds.value > 0 ? "!" : cargo.kind is PirateersCargoKind.Beer or PirateersCargoKind.HeavyWine ? "W" : cargo.kind is PirateersCargoKind.Sugar or PirateersCargoKind.HeavySugar ? "S" : cargo.kind == PirateersCargoKind.Turkey ? "O" : cargo.kind == PirateersCargoKind.Cake ? "C" : "P");
+                view.Place(camera, cargo.transform.position + Vector3.up * .8f, label, .06f, colour, explosive && explosive.fuseEnds.value > 0 ? "!" : cargo.kind is PirateersCargoKind.Wine or PirateersCargoKind.HeavyWine ? "W" : cargo.kind is PirateersCargoKind.Sugar or PirateersCargoKind.HeavySugar ? "S" : cargo.kind == PirateersCargoKind.Turkey ? "O" : cargo.kind == PirateersCargoKind.Cake ? "C" : "P");
             } else if (marker.departure) {
                 // Before loading is complete, the label names the first unmet departure
                 // requirement instead of the hold prompt.
@@ -42,8 +42,8 @@ public sealed class PirateersObjectives : MonoBehaviour {
         if (Time.unscaledTime >= refresh) { actions = FindObjectsByType<PirateersAction>(FindObjectsSortMode.None); refresh = Time.unscaledTime + .5f; }
         // Return is labelled only once Settled, and rope resupply only in Harbor with zero ropes.
         // Any other action gets no marker.
-        foreach (var action in actions) if (action) { string label = action.action == PirateersActionKind.Return && session.phase.value == PirateersPhase.Settled ? session.CanDepart(true, out string reason) ? "RETURN · HOLD" : DepartureLabel(reason) : action.action == PirateersActionKind.BuyRope && session.phase.value == PirateersPhase.Harbor && session.ropes.value == 0 ? "RESUPPLY · ROPE" : null; if (label != null) view.Place(camera, action.transform.position + Vector3.up, label, .06f, Blue, "$"); }
-        var treasury = session.GetComponent<PirateersTreasury>(); if (session.phase.value == PirateersPhase.Harbor && treasury && treasury.pending.value) view.Place(camera, new Vector3(8, 2, 11), "UNLOAD TREASURE / CASH OUT", .06f, Blue, "$");
+        foreach (var action in actions) if (action) { string label = action.action == PirateersActionKind.Return && session.phase.value == PirateersPhase.Settled ? session.CanDepart(true, out string reason) ? "RETURN · HOLD" : DepartureLabel(reason) : action.action == PirateersActionKind.BuyRope && session.phase.value == PirateersPhase.AtNassau && session.ropes.value == 0 ? "RESUPPLY · ROPE" : null; if (label != null) view.Place(camera, action.transform.position + Vector3.up, label, .06f, Blue, "$"); }
+        var treasury = session.GetComponent<PirateersTreasury>(); if (session.phase.value == PirateersPhase.AtNassau && treasury && treasury.pending.value) view.Place(camera, new Vector3(8, 2, 11), "UNLOAD TREASURE / CASH OUT", .06f, Blue, "$");
         // The countdown is clamped at 0: fuseEnds 105.3 at 100 seconds shows "5.3".
         foreach (var targetCargo in PirateersMissionMarker.Live) if (targetCargo && targetCargo.TryGetComponent(out PirateersCargo live) && live.accepted.value && !live.Delivered && live.integrity.value > 0 && held != live.GetComponent<PhysicalItem>() && live.TryGetComponent(out PirateersExplosiveCargo explosive) && explosive.fuseEnds.value > 0) view.Place(camera, live.transform.position + Vector3.up * .8f, "! FUSE " + Mathf.Max(0, (float)(explosive.fuseEnds.value - PirateersWater.Seconds)).ToString("0.0"), .06f, Color.red, "!");
         foreach (var player in NetworkPlayer.LivePlayers) if (player && !player.IsDead && player.TryGetComponent(out PirateersSwimmer swimmer) && swimmer.Incapacitated) view.Place(camera, player.transform.position + Vector3.up * 1.7f, "RESCUE · " + swimmer.rescue.value.ToString("0") + "s", .06f, new Color(1, .4f, .3f), "!");

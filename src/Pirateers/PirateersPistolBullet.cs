@@ -174,7 +174,7 @@ namespace Pirateers
                 PirateersCargo componentInParent2 = ((Component)target).GetComponentInParent<PirateersCargo>();
                 if ((bool)componentInParent2)
                 {
-                    componentInParent2.Damage(damage, breach: false);
+                    componentInParent2.Damage(damage, fire: false);
                 }
                 PirateersLoot componentInParent3 = ((Component)target).GetComponentInParent<PirateersLoot>();
                 if ((bool)componentInParent3)

@@ -134,7 +134,7 @@ namespace Pirateers
             label.text = item.ItemLabel;
             // Shown only while nobody holds the item and it lies dropped or in a socket.
             bool afloat = item.Physical && item.Physical.HolderCount == 0 && item.Physical.State is
-                Physical.PhysicalItemState.Dropped or Physical.PhysicalItemState.Socketed;
+                Physical.PhysicalItemState.Free or Physical.PhysicalItemState.Socketed;
             label.enabled = afloat;
             Camera cam = Camera.main;
             if (cam) label.transform.rotation = cam.transform.rotation;
@@ -240,7 +240,7 @@ namespace Pirateers
             // leaves the impact to default handling.
             if (!isServer || !session || session.IsTransitioning || !item || item.Unpaid) return false;
             PirateersFire fire = session.GetComponent<PirateersFire>(); if (!fire) return false;
-            fire.Spill(collision.GetContact(0).point); item.DestroyItem(); return true;
+            fire.Spill(collision.GetContact(0).point, false); item.DestroyItem(); return true;
         }
 
         public void Shot()

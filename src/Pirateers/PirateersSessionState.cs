@@ -12,7 +12,7 @@ namespace Pirateers
         {
                 public static PirateersSessionState Current { get; private set; }
                 public PirateersDelivery Delivery => GetComponent<PirateersDelivery>();
-                public SyncVar<PirateersPhase> phase = new(PirateersPhase.Nassau);
+                public SyncVar<PirateersPhase> phase = new(PirateersPhase.AtNassau);
                 public SyncVar<int> wallet = new();
                 public SyncVar<int> ropes = new(6);
                 public SyncVar<int> delivered = new();
@@ -150,7 +150,7 @@ namespace Pirateers
                                         // A box counts as delivered only when it is free-standing,
                                         // unheld, untied (cleat -1), off the ship, still intact
                                         // and inside the delivery area.
-                                        if (item.State == Physical.PhysicalItemState.Independent && item.HolderCount == 0 && box.cleat.value < 0 && !ship.Contains(box.transform.position) && box.integrity.value > 0 && InDeliveryArea(box.transform.position)) Deliver(box);
+                                        if (item.State == Physical.PhysicalItemState.Free && item.HolderCount == 0 && box.cleat.value < 0 && !ship.Contains(box.transform.position) && box.integrity.value > 0 && InDeliveryArea(box.transform.position)) Deliver(box);
                                 }
                         }
                         var living = 0; var alive = 0;
@@ -193,7 +193,7 @@ namespace Pirateers
                 }
                 public void AcceptJob(int offerIndex = 0)
                 {
-                        if (!isServer || phase.value != PirateersPhase.Nassau || IsTransitioning || Run && Run.failed.value) return;
+                        if (!isServer || phase.value != PirateersPhase.AtNassau || IsTransitioning || Run && Run.failed.value) return;
                         var treasury = GetComponent<PirateersTreasury>();
                         if (treasury != null && treasury.pending.value) { notice.value = "Unload recovered treasure at Nassau, or finish cashout with the treasury clerk."; return; }
                         // Gives a free rope only when the crew has none and cannot afford one, so
@@ -259,7 +259,7 @@ namespace Pirateers
                                 }
                         cargo.Clear();
                 }
-                public void RefreshOffers() { if (isServer && phase.value == PirateersPhase.Nassau) CreateShipment(); }
+                public void RefreshOffers() { if (isServer && phase.value == PirateersPhase.AtNassau) CreateShipment(); }
                 public bool CanDepart(bool returning, out string reason)
                 {
                         reason = "";
@@ -374,7 +374,7 @@ namespace Pirateers
                 }
                 public void BuyRope()
                 {
-                        if (!isServer || phase.value is not (PirateersPhase.Nassau or PirateersPhase.Loading)) return;
+                        if (!isServer || phase.value is not (PirateersPhase.AtNassau or PirateersPhase.Loading)) return;
                         if (!PirateersRules.BuyRope(wallet.value, ropes.value, config.ropePrice, out var money, out var newRopes)) { notice.value = $"A rope costs {config.ropePrice} coins."; return; }
                         wallet.value = money; ropes.value = newRopes;
                 }
@@ -519,7 +519,7 @@ namespace Pirateers
                                         // made; the old cargo is discarded.
                                         if (recovering) DiscardMissionCargo(); else CreateShipment();
                                         if (Shop && (!Run || !Run.failed.value)) Shop.Restock(this);
-                                        harbourOrigin = ship.transform.position; harbourReady = false; nextHarbourCheck = 0; phase.value = PirateersPhase.Nassau; settled = false;
+                                        harbourOrigin = ship.transform.position; harbourReady = false; nextHarbourCheck = 0; phase.value = PirateersPhase.AtNassau; settled = false;
                                         notice.value = recovering ? "Nassau: unload recovered treasure in the marked treasury receiving area. Finish cashout there before taking a new job." : "Nassau: choose a contract and stage supplies at the dock.";
                                 }
                                 else

@@ -154,7 +154,7 @@ public sealed class PirateersShip : NetworkBehaviour, Player.IMovingSurface, Pla
           travel=Vector3.ProjectOnPlane(travel,hits[block].normal); }
         return Vector3.zero;
     }
-    public static bool CanNavigate(PirateersPhase phase)=>phase==PirateersPhase.PrePort||phase==PirateersPhase.Sailing||phase==PirateersPhase.Attract||phase==PirateersPhase.Extraction;
+    public static bool CanNavigate(PirateersPhase phase)=>phase==PirateersPhase.Loading||phase==PirateersPhase.Sailing||phase==PirateersPhase.Delivering||phase==PirateersPhase.Settled;
     /// <summary>
     /// Turn rate scales with speed as a fraction of maximum, so a stopped ship can't turn. The
     /// floor of 0.1 on maximum avoids dividing by zero.

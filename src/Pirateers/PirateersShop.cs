@@ -28,7 +28,7 @@ namespace Pirateers
         /// </summary>
         public static int Total(IEnumerable<int> prices) => PirateersEconomyConfig.ClampMoney(prices.Aggregate(0L, (long n, int p) => n + Math.Max(0, p)));
 
-        bool InHarbour(PirateersSessionState s) => s && s.phase.value <= PirateersPhase.Shopping;
+        bool InHarbour(PirateersSessionState s) => s && s.phase.value <= PirateersPhase.Loading;
 
         public void Restock(PirateersSessionState state)
         {
@@ -258,7 +258,7 @@ namespace Pirateers
         public override string Prompt => "Buy items in white area";
         public override Interaction.InteractionChannel Channel => Interaction.InteractionChannel.Main;
         public override Interaction.InteractionMode Mode => Interaction.InteractionMode.Instant;
-        public override bool IsActionable => PirateersSessionState.Current && PirateersSessionState.Current.phase.value <= PirateersPhase.Shopping;
+        public override bool IsActionable => PirateersSessionState.Current && PirateersSessionState.Current.phase.value <= PirateersPhase.Loading;
         protected override bool CanInteractWith(Interaction.InteractionController p, out string reason) { reason = IsActionable ? "" : "Shop closed."; return reason.Length == 0; }
         protected override void OnInteractionCompleted(Interaction.InteractionController p)
         {

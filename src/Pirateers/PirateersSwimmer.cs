@@ -97,7 +97,7 @@ namespace Pirateers
                 return port.fuse
                     ? held.GetComponent<PirateersTorch>() is { lit: true }
                     : equipment.definition.kind is
-                        PirateersItemKind.Gunpowder or PirateersItemKind.CannonBall;
+                        PirateersItemKind.PowderCharge or PirateersItemKind.Cannonball;
             }
             if (target is PirateersAnchorDrop removal)
             {
@@ -106,11 +106,11 @@ namespace Pirateers
                 return load != null && load.Bound && load.Rope == removal.rope;
             }
             if (target is PirateersCannon &&
-                equipment.definition.kind is PirateersItemKind.Gunpowder or PirateersItemKind.CannonBall ||
+                equipment.definition.kind is PirateersItemKind.PowderCharge or PirateersItemKind.Cannonball ||
                 target is PirateersHarpoon && equipment.definition.kind == PirateersItemKind.HarpoonBolt ||
                 (target is PirateersHullWork or PirateersRepairStation) &&
                     equipment.definition.kind == PirateersItemKind.Hammer ||
-                target is PirateersLashingNode && equipment.definition.kind == PirateersItemKind.Grapple ||
+                target is PirateersLashingNode && equipment.definition.kind == PirateersItemKind.Rope ||
                 target is PirateersLashingCut && equipment.definition.kind == PirateersItemKind.Cutlass)
                 return true;
             return false;

@@ -26,7 +26,7 @@ namespace Pirateers
             // A delivery is shown only when the layout is prepared, no transition is running, and
             // the phase is Underway or SafeShallows.
             var place = world && world.layoutPrepared.value && !session.IsTransitioning
-                && session.phase.value is PirateersPhase.Underway or PirateersPhase.SafeShallows
+                && session.phase.value is PirateersPhase.Sailing or PirateersPhase.Delivering
                 ? world.Layout?.Delivery : null;
             if (place == shown) return;
             shown = place;

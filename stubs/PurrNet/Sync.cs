@@ -44,7 +44,7 @@ namespace PurrNet
     }
 
     [Serializable]
-    public class SyncArray<T>
+    public class SyncArray<T> : IEnumerable<T>
     {
         [SerializeField] T[] array;
 
@@ -66,6 +66,8 @@ namespace PurrNet
                 onChanged?.Invoke(new SyncArrayChange<T>(index, old, value));
             }
         }
+        public IEnumerator<T> GetEnumerator() => ((IEnumerable<T>)array).GetEnumerator();
+        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => array.GetEnumerator();
     }
 
     public struct SyncArrayChange<T>

@@ -1,0 +1,10 @@
+using Cysharp.Threading.Tasks;
+using UnityEngine;
+
+namespace Creator
+{
+    public class SceneFlow : MonoBehaviour
+    {
+        public UniTask ReloadGameplayAsync(string sceneName) => default;
+    }
+}

@@ -1,0 +1,9 @@
+using UnityEngine;
+
+namespace Debugging
+{
+    public class PauseMenuView : MonoBehaviour
+    {
+        public static bool IsOpen => false;
+    }
+}

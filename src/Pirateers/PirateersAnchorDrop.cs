@@ -1,0 +1,9 @@
+using Interaction;
+
+namespace Pirateers
+{
+    public sealed class PirateersAnchorDrop : NetworkInteraction
+    {
+        public PirateersAnchorRope rope;
+    }
+}

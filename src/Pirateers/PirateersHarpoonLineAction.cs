@@ -1,0 +1,6 @@
+using Interaction;
+
+namespace Pirateers
+{
+    public sealed class PirateersHarpoonLineAction : NetworkInteraction { }
+}

@@ -1,0 +1,6 @@
+using UnityEngine;
+
+namespace Pirateers
+{
+    public sealed class PirateersRepairHammer : MonoBehaviour { }
+}

@@ -1,0 +1,7 @@
+namespace Pirateers
+{
+    public static class PirateersValidationClient
+    {
+        public static bool TracingSupport => false;
+    }
+}
