@@ -4,6 +4,10 @@ namespace Debugging
 {
     public class PauseMenuView : MonoBehaviour
     {
-        public static bool IsOpen => false;
+        /// <summary>True while the pause menu is open; gameplay input stays off meanwhile.</summary>
+        public static bool IsOpen { get; private set; }
+
+        void OnEnable() => IsOpen = true;
+        void OnDisable() => IsOpen = false;
     }
 }

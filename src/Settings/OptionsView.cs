@@ -4,6 +4,10 @@ namespace Settings
 {
     public class OptionsView : MonoBehaviour
     {
-        public static bool Active => false;
+        /// <summary>True while an options view is open; gameplay input stays off meanwhile.</summary>
+        public static bool Active { get; private set; }
+
+        void OnEnable() => Active = true;
+        void OnDisable() => Active = false;
     }
 }
