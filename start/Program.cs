@@ -1,7 +1,66 @@
+using System;
+using System.Globalization;
+using UnityEngine;
+using UnityEngine.InputSystem;
+
 namespace Start
 {
+    /// <summary>
+    /// Hosts the gameplay scene and runs the player loop, reading the host's input from standard
+    /// input a line at a time until it ends: wait SECONDS, press ACTION, release ACTION,
+    /// hold ACTION SECONDS, move X Y SECONDS, look DX DY.
+    /// </summary>
     static class Program
     {
-        static void Main() { }
+        static int Main()
+        {
+            Gameplay.Start();
+            string line;
+            while ((line = Console.ReadLine()) != null)
+            {
+                string[] words = line.Split((char[])null, StringSplitOptions.RemoveEmptyEntries);
+                if (words.Length == 0 || words[0].StartsWith("#")) continue;
+                try { Run(words); }
+                catch (Exception e) when (e is FormatException || e is IndexOutOfRangeException || e is ArgumentException)
+                {
+                    Console.Error.WriteLine($"Cannot read \"{line}\": {e.Message}");
+                }
+            }
+            return 0;
+        }
+
+        static float Number(string word) => float.Parse(word, CultureInfo.InvariantCulture);
+
+        static InputAction Action(string name) => Gameplay.Action(name) ?? throw new ArgumentException($"no action named {name}");
+
+        static void Run(string[] words)
+        {
+            switch (words[0])
+            {
+                case "wait": PlayerLoop.Run(Number(words[1])); break;
+                case "press": Action(words[1]).Press(); break;
+                case "release": Action(words[1]).Release(); break;
+                case "hold":
+                    InputAction held = Action(words[1]);
+                    held.Press();
+                    PlayerLoop.Run(Number(words[2]));
+                    held.Release();
+                    PlayerLoop.Step(Time.fixedDeltaTime);
+                    break;
+                case "move":
+                    InputAction move = Action("Move");
+                    move.Set(new Vector2(Number(words[1]), Number(words[2])));
+                    PlayerLoop.Run(Number(words[3]));
+                    move.Set(Vector2.zero);
+                    break;
+                case "look":
+                    InputAction look = Action("Look");
+                    look.Set(new Vector2(Number(words[1]), Number(words[2])));
+                    PlayerLoop.Step(Time.fixedDeltaTime);
+                    look.Set(Vector2.zero);
+                    break;
+                default: throw new ArgumentException($"unknown command {words[0]}");
+            }
+        }
     }
 }

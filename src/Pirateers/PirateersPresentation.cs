@@ -4,12 +4,14 @@ using Rendering = UnityEngine.Rendering;
 
 namespace Pirateers
 {
-    /// <summary>Shared look of the session: fonts, materials and the water impact splash.</summary>
+    /// <summary>Shared look of the session: fonts, materials, the water impact splash and the session's notice on screen.</summary>
     public sealed class PirateersPresentation : MonoBehaviour
     {
         public TMP_FontAsset fontAsset;
         public Material splashMaterial;
         public Material ropeMaterial;
+        [Tooltip("The HUD line that shows the session's notice; the session suppresses the shared run HUD for this one.")]
+        public TMP_Text noticeText;
 
         static PirateersPresentation current;
 
@@ -17,6 +19,12 @@ namespace Pirateers
         public static Material RopeMaterial => current ? current.ropeMaterial : null;
 
         void Awake() => current = this;
+
+        void Update()
+        {
+            PirateersSessionState session = PirateersSessionState.Current;
+            if (noticeText && session) noticeText.text = session.notice.value;
+        }
 
         /// <summary>
         /// A short burst of spray thrown up where something hit the water. Strength is clamped to

@@ -35,6 +35,7 @@ namespace UnityEngine.InputSystem
         static readonly InputControl keyboard = new InputControl("anyKey", new InputDevice("Keyboard"));
         static readonly InputControl mouse = new InputControl("delta", new Mouse());
 
+        static readonly Dictionary<string, InputAction> named = new();
         readonly InputActionType actionType;
         readonly List<string> bindings = new();
         bool down, valueSet;
@@ -45,11 +46,14 @@ namespace UnityEngine.InputSystem
         public InputAction(string name = null, InputActionType type = InputActionType.Value, string binding = null)
         {
             this.name = name;
+            if (name != null) named[name] = this;
             actionType = type;
             if (binding != null) bindings.Add(binding);
         }
 
         public string name { get; }
+        /// <summary>Host input: the action last made with that name, wherever the game keeps it.</summary>
+        public static InputAction Find(string name) => named.TryGetValue(name, out InputAction action) ? action : null;
         public bool enabled { get; private set; }
         public InputControl activeControl => control;
 

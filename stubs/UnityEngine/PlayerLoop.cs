@@ -137,8 +137,16 @@ namespace UnityEngine
         public static bool isFocused => true;
     }
 
+    /// <summary>Assets shipped in a Resources folder, copied beside the program: each loads as a blank asset of its name.</summary>
     public static class Resources
     {
-        public static T Load<T>(string path) where T : Object => null;
+        public static T Load<T>(string path) where T : Object
+        {
+            string folder = System.IO.Path.Combine(AppContext.BaseDirectory, "Resources", System.IO.Path.GetDirectoryName(path) ?? "");
+            if (!System.IO.Directory.Exists(folder) || System.IO.Directory.GetFiles(folder, System.IO.Path.GetFileName(path) + ".*").Length == 0) return null;
+            var asset = (T)Cloner.NewInstance(typeof(T));
+            asset.name = System.IO.Path.GetFileName(path);
+            return asset;
+        }
     }
 }
