@@ -41,13 +41,6 @@ namespace PurrNet
                 SpawnScene(scene);
         }
 
-        /// <summary>Tells the game that a player left, as the server and then as the host's client.</summary>
-        public void DisconnectPlayer(PlayerID player)
-        {
-            onPlayerLeft?.Invoke(player, true);
-            onPlayerLeft?.Invoke(player, false);
-        }
-
         public void Spawn(GameObject gameObject)
         {
             if (!gameObject) return;

@@ -36,7 +36,8 @@ namespace UnityEngine
             doomed.Clear();
             FixedStepped = null;
             Updated = null;
-            Time.Set(0, 0, 0);
+            Time.Set(0, 0);
+            Random.InitState(0);
             Time.frameCount = 0;
             fixedTime = 0;
             SceneManager.Reset(sceneName);
@@ -60,13 +61,13 @@ namespace UnityEngine
             while (fixedTime + Time.fixedDeltaTime <= frameTime + 1e-6)
             {
                 fixedTime += Time.fixedDeltaTime;
-                Time.Set(fixedTime, Time.fixedDeltaTime, fixedTime);
+                Time.Set(fixedTime, Time.fixedDeltaTime);
                 StartPending();
                 Call("FixedUpdate");
                 Physics.Simulate(Time.fixedDeltaTime);
                 FixedStepped?.Invoke();
             }
-            Time.Set(frameTime, deltaTime, fixedTime);
+            Time.Set(frameTime, deltaTime);
             StartPending();
             Call("Update");
             Updated?.Invoke();
@@ -103,17 +104,15 @@ namespace UnityEngine
 
     public static class Time
     {
-        static double now, fixedNow;
+        static double now;
         public static float time => (float)now;
         public static double timeAsDouble => now;
         public static float unscaledTime => (float)now;
         public static float realtimeSinceStartup => (float)now;
-        public static float fixedTime => (float)fixedNow;
         public static float deltaTime { get; private set; }
-        public static float unscaledDeltaTime => deltaTime;
         public static float fixedDeltaTime { get; set; } = .02f;
         public static int frameCount { get; internal set; }
-        internal static void Set(double time, float delta, double fixedTime) { now = time; deltaTime = delta; fixedNow = fixedTime; }
+        internal static void Set(double time, float delta) { now = time; deltaTime = delta; }
     }
 
     public static class Debug
@@ -126,7 +125,6 @@ namespace UnityEngine
             Logged?.Invoke(line);
         }
         public static void Log(object message) => Write(message?.ToString() ?? "Null");
-        public static void LogFormat(string format, params object[] args) => Write(string.Format(format, args));
         public static void LogError(object message) => Write("Error: " + message);
         public static void LogError(object message, Object context) => Write("Error: " + message);
         public static void LogException(Exception exception, Object context) => Write("Exception: " + exception);
