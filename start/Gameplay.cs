@@ -1,4 +1,8 @@
+using System.Linq;
+using Physical;
+using Pirateers;
 using Player;
+using TMPro;
 using UnityEngine;
 using UnityEngine.InputSystem;
 
@@ -10,17 +14,126 @@ namespace Start
         public const string SceneName = "PirateersGameplay";
         public static GameObject LocalPlayer { get; private set; }
 
+        /// <summary>
+        /// Hosts the scene, then spawns what it holds in order: the water, the ship with its
+        /// installed sail and anchor, the HUD, the session, the dock's and the delivery island's
+        /// fixed points, the scene flow, and last the local crew member on deck.
+        /// </summary>
         public static void Start()
         {
             Host.Start(SceneName);
-            Fixtures();
-            LocalPlayer = Host.Spawn(Prefabs.Body(), Vector3.zero, Quaternion.identity, true);
-        }
+            var config = ScriptableObject.CreateInstance<PirateersConfig>();
+            var economy = ScriptableObject.CreateInstance<PirateersEconomyConfig>();
+            var fluid = ScriptableObject.CreateInstance<PirateersFluidConfig>();
+            var capstan = ScriptableObject.CreateInstance<PirateersCapstanConfig>();
+            var combat = ScriptableObject.CreateInstance<PirateersDirectionalCombatConfig>();
 
-        static void Fixtures() => new GameObject("Ground").AddComponent<BoxCollider>().size = new Vector3(60, 1, 60);
+            Host.Spawn(Water(config), Vector3.zero, Quaternion.identity);
+            GameObject sail = Prefabs.Sail(), anchor = Prefabs.Anchor();
+            var ship = Host.Spawn(Prefabs.Ship(config, fluid, capstan, sail, anchor), config.harbourBerth, Quaternion.identity).GetComponent<PirateersShip>();
+            Install(ship, sail, PirateersItemKind.Sail);
+            Install(ship, anchor, PirateersItemKind.Anchor);
+            var notice = Host.Spawn(Hud(), Vector3.zero, Quaternion.identity).transform.GetComponentInChildren<TMP_Text>();
+            var session = Host.Spawn(Session(config, economy, ship, notice), Vector3.zero, Quaternion.identity).GetComponent<PirateersSessionState>();
+            Host.Spawn(Dock(), Vector3.zero, Quaternion.identity);
+            Host.Spawn(DeliveryDock(session.Delivery), PirateersNavigationRules.DeliveryTarget(config.destinationDistance, false), Quaternion.identity);
+            new GameObject("Scene flow", typeof(Creator.SceneFlow));
+            LocalPlayer = Host.Spawn(Prefabs.Crew(config, combat), ship.transform.TransformPoint(new Vector3(-.75f, 1.1f, -1f)), Quaternion.identity, true);
+        }
 
         /// <summary>An input action of the local player by name, or one the game made under that name.</summary>
         public static InputAction Action(string name) =>
             (LocalPlayer ? LocalPlayer.GetComponent<PlayerMotor>().GetAction(name) : null) ?? InputAction.Find(name);
+
+        static GameObject Water(PirateersConfig config)
+        {
+            GameObject root = PlayerLoop.Prefab("Water", typeof(MeshFilter), typeof(MeshRenderer));
+            root.AddComponent<PirateersWater>().config = config;
+            root.AddComponent<PirateersSeaEffects>();
+            return root;
+        }
+
+        /// <summary>Spawns a piece of equipment into the ship's rig socket of its kind.</summary>
+        static void Install(PirateersShip ship, GameObject prefab, PirateersItemKind kind)
+        {
+            ItemSocket socket = ship.GetComponent<PirateersEquipmentRig>().sockets.First(s => s.kind == kind).socket;
+            GameObject item = Host.Spawn(prefab, socket.SnapPoint.position, socket.SnapPoint.rotation);
+            socket.ServerPlace(item.GetComponent<PhysicalItem>());
+        }
+
+        static GameObject Hud()
+        {
+            GameObject root = PlayerLoop.Prefab("HUD", typeof(RectTransform), typeof(Canvas));
+            Prefabs.Ui(root, "Notice").AddComponent<TextMeshProUGUI>();
+            return root;
+        }
+
+        /// <summary>
+        /// The session and everything it keeps beside it: delivery, run calendar, shop, treasury,
+        /// voyage world, fire, explosions and presentation. Without a mission board it ships its
+        /// own wine and sugar.
+        /// </summary>
+        static GameObject Session(PirateersConfig config, PirateersEconomyConfig economy, PirateersShip ship, TMP_Text notice)
+        {
+            GameObject root = PlayerLoop.Prefab("Session");
+            PirateersSessionState session = root.AddComponent<PirateersSessionState>();
+            session.config = config;
+            session.economy = economy;
+            session.ship = ship;
+            session.winePrefab = Prefabs.Cargo("Wine", PirateersCargoKind.Wine, config);
+            session.sugarPrefab = Prefabs.Cargo("Sugar", PirateersCargoKind.Sugar, config);
+            root.AddComponent<PirateersDelivery>();
+            root.AddComponent<PirateersRunProgress>();
+            root.AddComponent<PirateersShop>().stock = System.Array.Empty<PirateersItemDefinition>();
+            root.AddComponent<PirateersTreasury>();
+            root.AddComponent<PirateersVoyageWorld>().navigationPrefabs = System.Array.Empty<GameObject>();
+            root.AddComponent<PirateersFire>();
+            root.AddComponent<PirateersHazards>();
+            root.AddComponent<PirateersPresentation>().noticeText = notice;
+            return root;
+        }
+
+        /// <summary>
+        /// The quay beside the berth, where the shipment is staged, with the contract board and the
+        /// rope supplies within reach of the starboard side. The PirateersNassau scene loads empty
+        /// here, so the quay stands in this scene.
+        /// </summary>
+        static GameObject Dock()
+        {
+            GameObject root = PlayerLoop.Prefab("Nassau dock");
+            BoxCollider quay = Prefabs.Child(root, "Quay", new Vector3(7.2f, .4f, 0)).AddComponent<BoxCollider>();
+            quay.size = new Vector3(10, 1, 14);
+            Prefabs.Action(root, "Contract board", PirateersActionKind.Accept, new Vector3(3.5f, 2.4f, -1), new Vector3(.1f, 1.2f, 2));
+            Prefabs.Action(root, "Rope supplies", PirateersActionKind.BuyRope, new Vector3(3.5f, 1.6f, 2), new Vector3(.6f, .6f, .6f));
+            return root;
+        }
+
+        /// <summary>
+        /// The dockmaster and the delivery clerk at the delivery target; the clerk moves to the
+        /// delivery island's dock itself and shows the receipt on its paper while delivering.
+        /// </summary>
+        static GameObject DeliveryDock(PirateersDelivery delivery)
+        {
+            GameObject root = PlayerLoop.Prefab("Delivery dock");
+            Prefabs.Action(root, "Dockmaster", PirateersActionKind.Finish, new Vector3(0, 1.5f, 3), new Vector3(.6f, 1.8f, .6f));
+            GameObject body = Prefabs.Child(root, "Delivery clerk", Vector3.zero);
+            BoxCollider desk = body.AddComponent<BoxCollider>();
+            desk.center = new Vector3(0, .6f, 0);
+            desk.size = new Vector3(1.2f, 1.2f, .6f);
+            PirateersDeliveryClerk clerk = body.AddComponent<PirateersDeliveryClerk>();
+            clerk.delivery = delivery;
+            clerk.seatAnchor = Prefabs.Child(body, "Reader", Vector3.zero).transform;
+            clerk.cameraAnchor = Prefabs.Child(body, "Reader view", Vector3.zero).transform;
+            GameObject paper = Prefabs.Ui(body, "Receipt");
+            paper.transform.localPosition = new Vector3(0, 1.3f, .2f);
+            paper.transform.localRotation = Quaternion.Euler(0, 180, 0);
+            paper.AddComponent<Canvas>().renderMode = RenderMode.WorldSpace;
+            clerk.paper = paper.transform;
+            clerk.rulesText = Prefabs.Ui(paper, "Terms").AddComponent<TextMeshProUGUI>();
+            clerk.rowsText = Prefabs.Ui(paper, "Rows").AddComponent<TextMeshProUGUI>();
+            clerk.totalText = Prefabs.Ui(paper, "Total").AddComponent<TextMeshProUGUI>();
+            clerk.signature = Prefabs.Child(paper, "Signature", Vector3.zero).AddComponent<LineRenderer>();
+            return root;
+        }
     }
 }

@@ -145,11 +145,12 @@ namespace Player
                 IsGrounded = false;
                 return;
             }
+            // The surface's own motion first, so a turn of the view is not undone by it.
+            RideSurface(dt);
             Look(active, station);
             Vector2 move = active ? GetAction("Move").ReadValue<Vector2>() : Vector2.zero;
             bool sprint = active && GetAction("Sprint").IsPressed();
             Crouch(active && !station && GetAction("Crouch").IsPressed(), dt);
-            RideSurface(dt);
             if (mode != null && mode.TryMove(body, move, sprint, active && GetAction("Jump").IsPressed(), !active || ExternalInputLocked, dt, out Vector3 velocity))
             {
                 // The mode moved the body itself; its velocity carries on when it hands back.

@@ -54,6 +54,8 @@ namespace Game.Tests
             Assert.Same(deck.transform, scene.motor.MovingSurface);
             Assert.True(Mathf.Abs(deck.transform.position.x - scene.player.transform.position.x) < .2f, $"deck {deck.transform.position} player {scene.player.transform.position}");
             Assert.True(scene.player.transform.position.x > 2.5f);
+            scene.Look(300, 0);
+            Assert.Equal(30f, scene.player.transform.eulerAngles.y, 1);
         }
 
         static DamageHit Hit(float amount) => new DamageHit(amount, Vector3.up, Vector3.forward, DismembermentRegion.Torso);
