@@ -171,7 +171,7 @@ namespace Interaction
                 if (option.Target is MeleeInteraction swing && swing.IsLocallyRecovering) swingBufferedUntil = Time.time + SwingBufferSeconds;
                 else BeginLocal(option, focus);
             }
-            else if (GetBestOptionData(channel) is InteractionOption best && best.Target) BeginLocal(best);
+            else if (GetBestOptionData(channel) is InteractionOption best && best.Target && AllowsWithHeldItem(best.Target)) BeginLocal(best);
             else if (channel == InteractionChannel.Main && !HeldItem && emptyHandInput.Tick(true, true, PunchInterval))
                 GetComponent<DwarfInn.InnUnarmedCombat>()?.PlayLocal(PlayerVisualAction.PunchLeft);
         }
@@ -212,6 +212,17 @@ namespace Interaction
             // The extra position past the last slot stands for holstering.
             int next = NextSlot(InventoryCursor < 0 ? SlotCount : InventoryCursor, scroll > 0f ? -1 : 1, SlotCount + 1);
             RequestSlotServerRpc(next == SlotCount ? -1 : next);
+        }
+
+        /// <summary>
+        /// With an item in hand, the player acts on the item's own use, a socket that takes it, or a
+        /// world target that the world-tool policy lets that item work.
+        /// </summary>
+        bool AllowsWithHeldItem(NetworkInteraction target)
+        {
+            PhysicalItem held = HeldItem;
+            return !held || target is HeldItemInteraction && target.transform.IsChildOf(held.transform) || target is ItemSocket socket && socket.Accepts(held)
+                || GetComponent<IPlayerWorldToolPolicy>()?.AllowsWorldTool(held, target) == true;
         }
 
         void ClearLocal()
@@ -275,7 +286,7 @@ namespace Interaction
             if (info.sender != owner) return;
             bool running = false;
             // One action at a time; the begin runs every check again on the server.
-            bool accepted = !activeTarget && target && ServerBeginHandAction(target, hitPoint, subTargetId, localHitPoint, focus,
+            bool accepted = !activeTarget && target && AllowsWithHeldItem(target) && ServerBeginHandAction(target, hitPoint, subTargetId, localHitPoint, focus,
                 new Ray(aimOrigin, aimDirection), inputTick, actionId, out running);
             InteractionLatencyTelemetry.Record(actionId, accepted ? "begin.server" : "begin.refused", target);
             if (accepted && running)

@@ -220,5 +220,34 @@ namespace Game.Tests
             Assert.Same(crate, scene.controller.HeldItem);
             Assert.Null(scene.controller.SlotItem(0));
         }
+    
+        sealed class Lever : NetworkInteraction
+        {
+            public int pulls;
+            protected override void OnInteractionCompleted(InteractionController player) => pulls++;
+        }
+
+        sealed class ToolsWork : MonoBehaviour, IPlayerWorldToolPolicy
+        {
+            public bool AllowsWorldTool(PhysicalItem held, NetworkInteraction target) => target is Lever;
+        }
+
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void WithAnItemInHandOnlyTheWorldToolPolicyLetsItWorkATarget(bool tools)
+        {
+            var scene = new Fixtures(body => { if (tools) body.AddComponent<ToolsWork>(); });
+            CrateOnShelf();
+            scene.Tap("MainInteract");
+            GameObject prefab = PlayerLoop.Prefab("Lever");
+            prefab.AddComponent<BoxCollider>();
+            prefab.AddComponent<Lever>();
+            Lever lever = Host.Spawn(prefab, new Vector3(0, 1.6f, 2.4f), Quaternion.identity).GetComponent<Lever>();
+            PlayerLoop.Run(.1f);
+            Assert.Same(lever, scene.controller.GetBestOption(InteractionChannel.Main));
+            scene.Tap("MainInteract");
+            Assert.Equal(tools ? 1 : 0, lever.pulls);
+        }
     }
 }
