@@ -69,9 +69,8 @@ namespace Start
         }
 
         /// <summary>
-        /// The session and everything it keeps beside it: delivery, run calendar, shop, treasury,
-        /// voyage world, fire, explosions and presentation. Without a mission board it ships its
-        /// own wine and sugar.
+        /// The session and everything it keeps beside it: delivery, run calendar, mission board,
+        /// shop, treasury, voyage world, fire, explosions and presentation.
         /// </summary>
         static GameObject Session(PirateersConfig config, PirateersEconomyConfig economy, PirateersShip ship, TMP_Text notice)
         {
@@ -84,6 +83,16 @@ namespace Start
             session.sugarPrefab = Prefabs.Cargo("Sugar", PirateersCargoKind.Sugar, config);
             root.AddComponent<PirateersDelivery>();
             root.AddComponent<PirateersRunProgress>();
+            PirateersMissionBoard board = root.AddComponent<PirateersMissionBoard>();
+            board.definitions = new[]
+            {
+                Contract("Wine run", new Color(.7f, .1f, .2f), new PirateersContractLoad { prefab = session.winePrefab, count = 3, value = 10 }),
+                Contract("Sugar run", Color.white, new PirateersContractLoad { prefab = session.sugarPrefab, count = 3, value = 10 }),
+                Contract("Mixed hold", Color.yellow, new PirateersContractLoad { prefab = session.winePrefab, count = 2, value = 12 },
+                    new PirateersContractLoad { prefab = session.sugarPrefab, count = 2, value = 12 })
+            };
+            board.heavyWine = Prefabs.Cargo("Heavy wine", PirateersCargoKind.HeavyWine, config);
+            board.heavySugar = Prefabs.Cargo("Heavy sugar", PirateersCargoKind.HeavySugar, config);
             root.AddComponent<PirateersShop>().stock = System.Array.Empty<PirateersItemDefinition>();
             root.AddComponent<PirateersTreasury>();
             root.AddComponent<PirateersVoyageWorld>().navigationPrefabs = System.Array.Empty<GameObject>();
@@ -93,17 +102,32 @@ namespace Start
             return root;
         }
 
+        /// <summary>One of the board's contracts: its loads, named and coloured.</summary>
+        static PirateersContractDefinition Contract(string name, Color color, params PirateersContractLoad[] loads)
+        {
+            var contract = ScriptableObject.CreateInstance<PirateersContractDefinition>();
+            contract.name = contract.contractKey = contract.displayName = name;
+            contract.color = color;
+            contract.loads = loads;
+            return contract;
+        }
+
         /// <summary>
-        /// The quay beside the berth, where the shipment is staged, with the contract board and the
-        /// rope supplies within reach of the starboard side. The PirateersNassau scene loads empty
-        /// here, so the quay stands in this scene.
+        /// The quay beside the berth, where the board's offers are staged 8 m apart, with a
+        /// contract board at each offer and the rope supplies within reach of the starboard side.
+        /// The PirateersNassau scene loads empty here, so the quay stands in this scene.
         /// </summary>
         static GameObject Dock()
         {
             GameObject root = PlayerLoop.Prefab("Nassau dock");
-            BoxCollider quay = Prefabs.Child(root, "Quay", new Vector3(7.2f, .4f, 0)).AddComponent<BoxCollider>();
-            quay.size = new Vector3(10, 1, 14);
-            Prefabs.Action(root, "Contract board", PirateersActionKind.Accept, new Vector3(3.5f, 2.4f, -1), new Vector3(.1f, 1.2f, 2));
+            BoxCollider quay = Prefabs.Child(root, "Quay", new Vector3(15.2f, .4f, 0)).AddComponent<BoxCollider>();
+            quay.size = new Vector3(26, 1, 14);
+            for (int offer = 0; offer < 3; offer++)
+            {
+                PirateersAction board = Prefabs.Action(root, $"Contract board {offer + 1}", PirateersActionKind.Accept, new Vector3(3.5f + offer * 8, 2.4f, -1), new Vector3(.1f, 1.2f, 2));
+                PirateersMissionMarker marker = board.gameObject.AddComponent<PirateersMissionMarker>();
+                marker.offerIndex = offer;
+            }
             Prefabs.Action(root, "Rope supplies", PirateersActionKind.BuyRope, new Vector3(3.5f, 1.6f, 2), new Vector3(.6f, .6f, .6f));
             return root;
         }

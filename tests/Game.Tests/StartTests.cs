@@ -41,7 +41,7 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void TheContractBoardTakesTheJobAndStagesTheShipment()
+        public void TheFirstContractBoardTakesItsOfferAndClearsTheOthers()
         {
             List<string> lines = Play(() =>
             {
@@ -58,13 +58,16 @@ namespace Game.Tests
             }, 2);
             PirateersSessionState session = PirateersSessionState.Current;
             Assert.Equal(PirateersPhase.Loading, session.phase.value);
-            Assert.Contains("[screen] Load all 6 loads. Tie-downs are optional. Gather aboard to depart.", lines);
-            Assert.Equal(6, session.Cargo.Count);
+            Assert.Contains("[screen] Load all 3 loads. Tie-downs are optional. Gather aboard to depart.", lines);
+            Assert.Equal(0, session.Board.selected.value);
+            Assert.Equal(3, session.Cargo.Count);
             foreach (PirateersCargo box in session.Cargo)
             {
                 Assert.True(box.accepted.value);
+                Assert.Equal(PirateersCargoKind.Wine, box.kind);
                 Assert.InRange(box.transform.position.y, .9f, 1.6f);
             }
+            Assert.Equal(3, Object.FindObjectsByType<PirateersCargo>().Length);
         }
     }
 }
