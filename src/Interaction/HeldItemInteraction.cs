@@ -12,8 +12,8 @@ namespace Interaction
         [SerializeField] bool requiresFocusedTarget;
         protected PhysicalItem Item { get; private set; }
         /// <summary>The target the server captured for the running use, with the point on it.</summary>
-        public NetworkInteraction FocusedTarget { get; private set; }
-        public Vector3 FocusedPoint { get; private set; }
+        protected NetworkInteraction FocusedTarget { get; private set; }
+        protected Vector3 FocusedPoint { get; private set; }
         public bool RequiresFocusedTarget => requiresFocusedTarget;
 
         protected virtual void Awake() => Item = GetComponent<PhysicalItem>();

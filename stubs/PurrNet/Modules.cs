@@ -7,7 +7,7 @@ namespace PurrNet.Modules
     public class TickManager
     {
         readonly double startTime;
-        public int tickRate = 50;
+        const int tickRate = 50;
 
         internal TickManager(double startTime) => this.startTime = startTime;
 

@@ -8,16 +8,9 @@ namespace PurrNet
     public struct PlayerID : IEquatable<PlayerID>
     {
         [SerializeField] ushort playerId;
-        [SerializeField] bool bot;
 
-        public PlayerID(ushort id, bool isBot)
-        {
-            playerId = id;
-            bot = isBot;
-        }
-
-        public ushort id => playerId;
-        public bool isBot => bot;
+        /// <summary>Host input: another player than the host.</summary>
+        public PlayerID(ushort id) => playerId = id;
 
         public bool Equals(PlayerID other) => playerId == other.playerId;
         public override bool Equals(object obj) => obj is PlayerID other && Equals(other);

@@ -34,9 +34,9 @@ namespace UnityEngine
             return lo.x <= otherHi.x && hi.x >= otherLo.x && lo.y <= otherHi.y && hi.y >= otherLo.y && lo.z <= otherHi.z && hi.z >= otherLo.z;
         }
 
-        public void Encapsulate(Vector3 point) => SetMinMax(Vector3.Min(min, point), Vector3.Max(max, point));
+        internal void Encapsulate(Vector3 point) => SetMinMax(Vector3.Min(min, point), Vector3.Max(max, point));
 
-        public void Encapsulate(Bounds bounds)
+        internal void Encapsulate(Bounds bounds)
         {
             Encapsulate(bounds.m_Center - bounds.m_Extents);
             Encapsulate(bounds.m_Center + bounds.m_Extents);

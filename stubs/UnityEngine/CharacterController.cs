@@ -35,11 +35,8 @@ namespace UnityEngine
         public Vector3 center { get => controllerCenter; set => controllerCenter = value; }
         public float radius { get => controllerRadius; set => controllerRadius = value; }
         public float height { get => controllerHeight; set => controllerHeight = value; }
-        public float stepOffset { get => step; set => step = Mathf.Max(0, value); }
-        public float slopeLimit { get => slope; set => slope = Mathf.Clamp(value, 0, 180); }
         public float skinWidth { get => skin; set => skin = Mathf.Max(0, value); }
         public Vector3 velocity => lastVelocity;
-        public CollisionFlags collisionFlags => flags;
         public bool isGrounded => (flags & CollisionFlags.Below) != 0;
 
         internal override bool TryShape(out Shape s)

@@ -9,7 +9,6 @@ namespace UnityEngine
         internal static readonly List<Collider> All = new();
         static int nextId;
         bool colliderEnabled = true;
-        bool trigger;
         [NonSerialized] internal int id;
         [NonSerialized] internal HashSet<Collider> ignored;
         // State of the current physics step.
@@ -18,7 +17,7 @@ namespace UnityEngine
         [NonSerialized] internal Bounds area;
 
         public bool enabled { get => colliderEnabled; set => colliderEnabled = value; }
-        public bool isTrigger { get => trigger; set => trigger = value; }
+        public bool isTrigger { get; set; }
         public Rigidbody attachedRigidbody
         {
             get

@@ -104,9 +104,6 @@ namespace UnityEngine
         ConfigurableJointMotion motionX = ConfigurableJointMotion.Free, motionY = ConfigurableJointMotion.Free, motionZ = ConfigurableJointMotion.Free;
         ConfigurableJointMotion turnX = ConfigurableJointMotion.Free, turnY = ConfigurableJointMotion.Free, turnZ = ConfigurableJointMotion.Free;
         SoftJointLimit limit;
-        SoftJointLimitSpring limitSpring;
-        JointProjectionMode projection;
-        float projectionLength = .1f;
         internal Vector3 axis = Vector3.right, secondaryAxis = Vector3.up;
 
         public ConfigurableJointMotion xMotion { get => motionX; set => motionX = value; }
@@ -116,9 +113,9 @@ namespace UnityEngine
         public ConfigurableJointMotion angularYMotion { get => turnY; set => turnY = value; }
         public ConfigurableJointMotion angularZMotion { get => turnZ; set => turnZ = value; }
         public SoftJointLimit linearLimit { get => limit; set => limit = value; }
-        public SoftJointLimitSpring linearLimitSpring { get => limitSpring; set => limitSpring = value; }
-        public JointProjectionMode projectionMode { get => projection; set => projection = value; }
-        public float projectionDistance { get => projectionLength; set => projectionLength = value; }
+        public SoftJointLimitSpring linearLimitSpring { get; set; }
+        public JointProjectionMode projectionMode { get; set; }
+        public float projectionDistance { get; set; } = .1f;
 
         /// <summary>Locked axes allow no offset; the limited ones together allow linearLimit.limit; angular motion is left free.</summary>
         internal override Vector3 Excess(Vector3 d, Quaternion frame)

@@ -28,25 +28,6 @@ namespace UnityEngine
             };
         }
 
-        public Vector3 MultiplyPoint(Vector3 point)
-        {
-            float w = m30 * point.x + m31 * point.y + m32 * point.z + m33;
-            return new Vector3(
-                (m00 * point.x + m01 * point.y + m02 * point.z + m03) / w,
-                (m10 * point.x + m11 * point.y + m12 * point.z + m13) / w,
-                (m20 * point.x + m21 * point.y + m22 * point.z + m23) / w);
-        }
-
-        public Vector3 MultiplyPoint3x4(Vector3 point) => new Vector3(
-            m00 * point.x + m01 * point.y + m02 * point.z + m03,
-            m10 * point.x + m11 * point.y + m12 * point.z + m13,
-            m20 * point.x + m21 * point.y + m22 * point.z + m23);
-
-        public Vector3 MultiplyVector(Vector3 vector) => new Vector3(
-            m00 * vector.x + m01 * vector.y + m02 * vector.z,
-            m10 * vector.x + m11 * vector.y + m12 * vector.z,
-            m20 * vector.x + m21 * vector.y + m22 * vector.z);
-
         float Get(int row, int column)
         {
             switch (row * 4 + column)

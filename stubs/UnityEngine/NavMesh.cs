@@ -19,14 +19,11 @@ namespace UnityEngine.AI
 
     public class NavMeshAgent : Behaviour
     {
-        bool stopped;
-        float stopping;
-        [System.NonSerialized] Vector3 agentVelocity;
 
         public bool isOnNavMesh => false;
-        public bool isStopped { get => stopped; set => stopped = value; }
-        public float stoppingDistance { get => stopping; set => stopping = value; }
-        public Vector3 velocity { get => agentVelocity; set => agentVelocity = value; }
+        public bool isStopped { get; set; }
+        public float stoppingDistance { get; set; }
+        public Vector3 velocity { get; set; }
         public bool SetDestination(Vector3 target) => false;
     }
 }

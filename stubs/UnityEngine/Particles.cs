@@ -136,11 +136,10 @@ namespace UnityEngine
         public struct EmitParams
         {
             Vector3 emitPosition, emitVelocity;
-            float emitSize;
 
             public Vector3 position { get => emitPosition; set => emitPosition = value; }
             public Vector3 velocity { get => emitVelocity; set => emitVelocity = value; }
-            public float startSize { get => emitSize; set => emitSize = value; }
+            public float startSize { get; set; }
         }
 
         public struct MainModule

@@ -14,8 +14,6 @@ namespace UnityEngine
         static readonly List<(Object target, float at)> doomed = new();
         static double fixedTime;
 
-        /// <summary>Raised after the fixed step's FixedUpdate calls and physics, before Update.</summary>
-        public static event Action FixedStepped;
         /// <summary>Raised after the Update calls, before LateUpdate: where awaited continuations resume.</summary>
         public static event Action Updated;
 
@@ -34,7 +32,6 @@ namespace UnityEngine
             GameObject.All.Clear();
             behaviours.Clear();
             doomed.Clear();
-            FixedStepped = null;
             Updated = null;
             Time.Set(0, 0);
             Random.InitState(0);
@@ -65,7 +62,6 @@ namespace UnityEngine
                 StartPending();
                 Call("FixedUpdate");
                 Physics.Simulate(Time.fixedDeltaTime);
-                FixedStepped?.Invoke();
             }
             Time.Set(frameTime, deltaTime);
             StartPending();

@@ -58,14 +58,11 @@ namespace UnityEngine
 
     public class Renderer : Component
     {
-        bool rendererEnabled = true;
         Material shared;
         [NonSerialized] Material instance;
         [NonSerialized] Dictionary<int, object> block;
-        ShadowCastingMode shadows = ShadowCastingMode.On;
-        bool receive = true;
 
-        public bool enabled { get => rendererEnabled; set => rendererEnabled = value; }
+        public bool enabled { get; set; } = true;
         public Material sharedMaterial { get => shared; set => shared = value; }
         /// <summary>The renderer's own copy of its shared material, made on first use.</summary>
         public Material material
@@ -81,8 +78,8 @@ namespace UnityEngine
             }
             set => shared = instance = value;
         }
-        public ShadowCastingMode shadowCastingMode { get => shadows; set => shadows = value; }
-        public bool receiveShadows { get => receive; set => receive = value; }
+        public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
+        public bool receiveShadows { get; set; } = true;
         public void SetPropertyBlock(MaterialPropertyBlock properties) => block = properties == null ? null : new Dictionary<int, object>(properties.values);
     }
 
@@ -90,8 +87,7 @@ namespace UnityEngine
 
     public class SpriteRenderer : Renderer
     {
-        Color spriteColor = Color.white;
-        public Color color { get => spriteColor; set => spriteColor = value; }
+        public Color color { get; set; } = Color.white;
     }
 
     public enum LineAlignment { View, TransformZ }
@@ -99,11 +95,9 @@ namespace UnityEngine
     public class LineRenderer : Renderer
     {
         List<Vector3> positions = new() { Vector3.zero, Vector3.forward };
-        bool worldSpace = true;
         float multiplier = 1, widthStart = 1, widthEnd = 1;
         Color colorStart = Color.white, colorEnd = Color.white;
         int capVertices;
-        LineAlignment lineAlignment;
 
         public int positionCount
         {
@@ -115,14 +109,14 @@ namespace UnityEngine
                 while (positions.Count < value) positions.Add(Vector3.zero);
             }
         }
-        public bool useWorldSpace { get => worldSpace; set => worldSpace = value; }
+        public bool useWorldSpace { get; set; } = true;
         public float widthMultiplier { get => multiplier; set => multiplier = value; }
         public float startWidth { get => widthStart; set => widthStart = value; }
         public float endWidth { get => widthEnd; set => widthEnd = value; }
         public Color startColor { get => colorStart; set => colorStart = value; }
         public Color endColor { get => colorEnd; set => colorEnd = value; }
         public int numCapVertices { get => capVertices; set => capVertices = Mathf.Max(0, value); }
-        public LineAlignment alignment { get => lineAlignment; set => lineAlignment = value; }
+        public LineAlignment alignment { get; set; }
 
         public void SetPosition(int index, Vector3 position)
         {
@@ -141,7 +135,6 @@ namespace UnityEngine
         int[] meshTriangles = new int[0];
         Vector2[] meshUv = new Vector2[0];
         Bounds meshBounds;
-        IndexFormat format = IndexFormat.UInt16;
         internal bool markedDynamic;
 
         public Vector3[] vertices { get => (Vector3[])meshVertices.Clone(); set => meshVertices = value == null ? new Vector3[0] : (Vector3[])value.Clone(); }
@@ -162,7 +155,7 @@ namespace UnityEngine
             }
         }
         public Bounds bounds { get => meshBounds; set => meshBounds = value; }
-        public IndexFormat indexFormat { get => format; set => format = value; }
+        public IndexFormat indexFormat { get; set; } = IndexFormat.UInt16;
 
         public void MarkDynamic() => markedDynamic = true;
         public void SetVertices(Vector3[] inVertices) => vertices = inVertices;
@@ -193,8 +186,7 @@ namespace UnityEngine
 
     public class MeshFilter : Component
     {
-        Mesh mesh;
-        public Mesh sharedMesh { get => mesh; set => mesh = value; }
+        public Mesh sharedMesh { get; set; }
     }
 
     public class Texture2D : Object { }
@@ -205,13 +197,10 @@ namespace UnityEngine
 
     public class Light : Behaviour
     {
-        LightType lightType = LightType.Point;
-        Color lightColor = Color.white;
-        float lightIntensity = 1;
 
-        public LightType type { get => lightType; set => lightType = value; }
-        public Color color { get => lightColor; set => lightColor = value; }
-        public float intensity { get => lightIntensity; set => lightIntensity = value; }
+        public LightType type { get; set; } = LightType.Point;
+        public Color color { get; set; } = Color.white;
+        public float intensity { get; set; } = 1;
     }
 
     public class Camera : Behaviour

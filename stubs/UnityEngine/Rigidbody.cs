@@ -19,8 +19,6 @@ namespace UnityEngine
         internal float angularDamping = .05f;
         float depenetration = 1e32f;
         int iterations = 6, velocityIterations = 1;
-        RigidbodyInterpolation interpolationMode;
-        CollisionDetectionMode detection;
         bool customCenter;
         Vector3 center;
 
@@ -83,8 +81,8 @@ namespace UnityEngine
         public float maxDepenetrationVelocity { get => depenetration; set => depenetration = Mathf.Max(0, value); }
         public int solverIterations { get => iterations; set => iterations = Mathf.Max(1, value); }
         public int solverVelocityIterations { get => velocityIterations; set => velocityIterations = Mathf.Max(1, value); }
-        public RigidbodyInterpolation interpolation { get => interpolationMode; set => interpolationMode = value; }
-        public CollisionDetectionMode collisionDetectionMode { get => detection; set => detection = value; }
+        public RigidbodyInterpolation interpolation { get; set; }
+        public CollisionDetectionMode collisionDetectionMode { get; set; }
 
         public void AddForce(Vector3 force, ForceMode mode = ForceMode.Force)
         {

@@ -34,7 +34,7 @@ namespace UnityEngine
         public Vector3 up { get => rotation * Vector3.up; set => rotation = Quaternion.FromToRotation(Vector3.up, value); }
         public Vector3 right { get => rotation * Vector3.right; set => rotation = Quaternion.FromToRotation(Vector3.right, value); }
 
-        public Matrix4x4 localToWorldMatrix => parentTransform
+        Matrix4x4 localToWorldMatrix => parentTransform
             ? parentTransform.localToWorldMatrix * Matrix4x4.TRS(localPositionValue, localRotationValue, localScaleValue)
             : Matrix4x4.TRS(localPositionValue, localRotationValue, localScaleValue);
         public Matrix4x4 worldToLocalMatrix => localToWorldMatrix.inverse;

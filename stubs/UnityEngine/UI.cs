@@ -11,10 +11,9 @@ namespace UnityEngine
     public class Canvas : Behaviour
     {
         RenderMode mode;
-        int order;
 
         public RenderMode renderMode { get => mode; set => mode = value; }
-        public int sortingOrder { get => order; set => order = value; }
+        public int sortingOrder { get; set; }
     }
 }
 
@@ -47,10 +46,9 @@ namespace UnityEngine.UI
     public abstract class Graphic : UIBehaviour
     {
         Color graphicColor = Color.white;
-        bool raycast = true;
 
         public virtual Color color { get => graphicColor; set => graphicColor = value; }
-        public bool raycastTarget { get => raycast; set => raycast = value; }
+        public bool raycastTarget { get; set; } = true;
     }
 
     public abstract class MaskableGraphic : Graphic { }
@@ -63,17 +61,14 @@ namespace UnityEngine.UI
 
     public class Selectable : UIBehaviour
     {
-        bool selectable = true;
-        public bool interactable { get => selectable; set => selectable = value; }
+        public bool interactable { get; set; } = true;
     }
 
     public class Toggle : Selectable
     {
         bool on = true;
-        [NonSerialized] UnityEvent<bool> changed = new();
 
-        public bool isOn => on;
-        public UnityEvent<bool> onValueChanged { get => changed; set => changed = value; }
+        public UnityEvent<bool> onValueChanged { get; set; } = new();
         public void SetIsOnWithoutNotify(bool value) => on = value;
     }
 
@@ -103,9 +98,6 @@ namespace TMPro
     public abstract class TMP_Text : UnityEngine.UI.MaskableGraphic
     {
         string shown = "";
-        TextAlignmentOptions textAlignment = TextAlignmentOptions.TopLeft;
-        TMP_FontAsset fontAsset;
-        float size = 36;
 
         /// <summary>A new value prints one line, "[screen] text", while the text is active and enabled.</summary>
         public string text
@@ -118,9 +110,9 @@ namespace TMPro
                 if (!string.IsNullOrEmpty(value) && gameObject && isActiveAndEnabled) UnityEngine.Debug.Log("[screen] " + value);
             }
         }
-        public TextAlignmentOptions alignment { get => textAlignment; set => textAlignment = value; }
-        public TMP_FontAsset font { get => fontAsset; set => fontAsset = value; }
-        public float fontSize { get => size; set => size = value; }
+        public TextAlignmentOptions alignment { get; set; } = TextAlignmentOptions.TopLeft;
+        public TMP_FontAsset font { get; set; }
+        public float fontSize { get; set; } = 36;
     }
 
     public class TextMeshProUGUI : TMP_Text { }
