@@ -8,7 +8,8 @@ namespace Start
     /// <summary>
     /// Hosts the gameplay scene and runs the player loop, reading the host's input from standard
     /// input a line at a time until it ends: wait SECONDS, press ACTION, release ACTION,
-    /// hold ACTION SECONDS, move X Y SECONDS, look DX DY.
+    /// hold ACTION SECONDS, move X Y SECONDS, look DX DY; ACTION may be a control path such as
+    /// &lt;Mouse&gt;/leftButton, which drives every action bound to it.
     /// </summary>
     static class Program
     {
@@ -33,18 +34,21 @@ namespace Start
 
         static InputAction Action(string name) => Gameplay.Action(name) ?? throw new ArgumentException($"no action named {name}");
 
+        static InputAction[] Actions(string word) => !word.StartsWith("<") ? new[] { Action(word) }
+            : InputAction.Bound(word) is { Length: > 0 } bound ? bound : throw new ArgumentException($"no action bound to {word}");
+
         static void Run(string[] words)
         {
             switch (words[0])
             {
                 case "wait": PlayerLoop.Run(Number(words[1])); break;
-                case "press": Action(words[1]).Press(); break;
-                case "release": Action(words[1]).Release(); break;
+                case "press": foreach (InputAction action in Actions(words[1])) action.Press(); break;
+                case "release": foreach (InputAction action in Actions(words[1])) action.Release(); break;
                 case "hold":
-                    InputAction held = Action(words[1]);
-                    held.Press();
+                    InputAction[] held = Actions(words[1]);
+                    foreach (InputAction action in held) action.Press();
                     PlayerLoop.Run(Number(words[2]));
-                    held.Release();
+                    foreach (InputAction action in held) action.Release();
                     PlayerLoop.Step(Time.fixedDeltaTime);
                     break;
                 case "move":

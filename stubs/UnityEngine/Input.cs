@@ -1,5 +1,6 @@
 // Stand-in for the Unity engine: the Input System's actions, controls and devices (UnityEngine.InputSystem, UnityEngine.InputSystem.UI); an action holds the state that the host sets with Press, Release and Set.
 using System.Collections.Generic;
+using System.Linq;
 using UnityEngine.EventSystems;
 
 namespace UnityEngine.InputSystem
@@ -36,6 +37,7 @@ namespace UnityEngine.InputSystem
         static readonly InputControl mouse = new InputControl("delta", new Mouse());
 
         static readonly Dictionary<string, InputAction> named = new();
+        static readonly List<InputAction> made = new();
         readonly InputActionType actionType;
         readonly List<string> bindings = new();
         bool down, valueSet;
@@ -49,17 +51,24 @@ namespace UnityEngine.InputSystem
             if (name != null) named[name] = this;
             actionType = type;
             if (binding != null) bindings.Add(binding);
+            made.Add(this);
         }
 
         public string name { get; }
         /// <summary>Host input: the action last made with that name, wherever the game keeps it.</summary>
         public static InputAction Find(string name) => named.TryGetValue(name, out InputAction action) ? action : null;
+        /// <summary>Host input: every action not disposed that is bound to a control path, such as "&lt;Mouse&gt;/leftButton".</summary>
+        public static InputAction[] Bound(string path) => made.Where(action => action.bindings.Contains(path)).ToArray();
         public bool enabled { get; private set; }
         public InputControl activeControl => control;
 
         public void Enable() => enabled = true;
         public void Disable() => enabled = false;
-        public void Dispose() => enabled = false;
+        public void Dispose()
+        {
+            enabled = false;
+            made.Remove(this);
+        }
         public void AddBinding(string path) => bindings.Add(path);
 
         /// <summary>Host input: a key goes down; it reads as pressed from the next frame on.</summary>
