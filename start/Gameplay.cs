@@ -1,4 +1,5 @@
 using System.Linq;
+using Interaction;
 using Physical;
 using Pirateers;
 using Player;
@@ -65,6 +66,7 @@ namespace Start
         {
             GameObject root = PlayerLoop.Prefab("HUD", typeof(RectTransform), typeof(Canvas));
             Prefabs.Ui(root, "Notice").AddComponent<TextMeshProUGUI>();
+            root.AddComponent<InteractionPromptView>().text = Prefabs.Ui(root, "Prompt").AddComponent<TextMeshProUGUI>();
             return root;
         }
 

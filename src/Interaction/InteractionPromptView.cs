@@ -1,8 +1,30 @@
+using Player;
+using TMPro;
+using UnityEngine;
+
 namespace Interaction
 {
-    /// <summary>Builds the text of the interaction prompt.</summary>
-    public static class InteractionPromptView
+    /// <summary>Shows the local player's current interaction prompt and builds its text.</summary>
+    public sealed class InteractionPromptView : MonoBehaviour
     {
+        public TMP_Text text;
+
+        /// <summary>
+        /// A station's control hint while its occupant works it; otherwise the independent hands'
+        /// prompt, or the best main target's instruction.
+        /// </summary>
+        void Update()
+        {
+            NetworkPlayer local = NetworkPlayer.Local;
+            InteractionController controller = local ? local.GetComponent<InteractionController>() : null;
+            string shown = !controller ? string.Empty
+                : controller.CurrentStation is IStationControlInput station ? station.ControlHint
+                : controller.IndependentHands != null ? controller.IndependentHands.Prompt(false)
+                : controller.GetBestOption(InteractionChannel.Main) is NetworkInteraction target && target ? BuildInstruction(target.Mode, "LMB", target.Prompt)
+                : string.Empty;
+            if (text && text.text != shown) text.text = shown;
+        }
+
         /// <summary>E.g. "[LMB] Open", "Hold [E] Repair", "Keep [LMB] held - Steer".</summary>
         public static string BuildInstruction(InteractionMode mode, string keys, string prompt) => mode switch
         {

@@ -1,0 +1,66 @@
+using System.Collections.Generic;
+using Interaction;
+using Pirateers;
+using UnityEngine;
+using UnityEngine.InputSystem;
+using Xunit;
+
+namespace Game.Tests
+{
+    /// <summary>The harbour from the start, driven as the host drives it.</summary>
+    public class HarbourTests : System.IDisposable
+    {
+        readonly List<string> lines = new();
+
+        /// <summary>Hosts the gameplay scene and plays a second, keeping what is printed.</summary>
+        public HarbourTests()
+        {
+            Debug.Logged += lines.Add;
+            Start.Gameplay.Start();
+            PlayerLoop.Run(1);
+        }
+
+        public void Dispose() => Debug.Logged -= lines.Add;
+
+        static InteractionController Controller => Start.Gameplay.LocalPlayer.GetComponent<InteractionController>();
+
+        static void Set(string action, float x, float y, float seconds)
+        {
+            Start.Gameplay.Action(action).Set(new Vector2(x, y));
+            PlayerLoop.Run(seconds);
+            Start.Gameplay.Action(action).Set(Vector2.zero);
+        }
+
+        /// <summary>Holds an action, or every action bound to a control path, for that long.</summary>
+        static void Hold(string input, float seconds)
+        {
+            InputAction[] held = input.StartsWith("<") ? InputAction.Bound(input) : new[] { Start.Gameplay.Action(input) };
+            foreach (InputAction action in held) action.Press();
+            PlayerLoop.Run(seconds);
+            foreach (InputAction action in held) action.Release();
+            PlayerLoop.Step(Time.fixedDeltaTime);
+        }
+
+        [Fact]
+        public void AimingAtTheSailRopeShowsItsPrompt()
+        {
+            Set("Move", -1, 0, .04f);
+            Set("Move", 0, 1, .45f);
+            PlayerLoop.Run(.5f);
+            Assert.Contains("[screen] Sail rope\n[LMB/RMB] Grip sail rope", lines);
+        }
+
+        [Fact]
+        public void ALeftClickByControlPathMansTheWheel()
+        {
+            Set("Look", 1800, 0, Time.fixedDeltaTime);
+            Set("Move", -1, 0, .19f);
+            Set("Move", 0, 1, .6f);
+            PlayerLoop.Run(.3f);
+            foreach (InputAction action in InputAction.Bound("<Mouse>/leftButton")) action.Press();
+            PlayerLoop.Run(.1f);
+            Assert.IsType<PirateersWheel>(Controller.CurrentStation);
+            Assert.Contains("[screen] Hold LMB - look around the wheel to turn - release to let go", lines);
+        }
+    }
+}
