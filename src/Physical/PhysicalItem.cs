@@ -26,7 +26,7 @@ namespace Physical
         const float DragSpring = 60f, DragDamping = 14f, DragMaximumAcceleration = 40f, DragBreakDistance = 2.5f, PredictionSeconds = .75f;
         Rigidbody body;
         Vector3 dragAnchor, dragGrip;
-        InteractionController thrownBy, predictedCarrier, predictedDragger;
+        InteractionController thrower, predictedCarrier, predictedDragger;
         float predictedUntil, releasedUntil;
         uint predictedAction;
         readonly List<Renderer> hiddenRenderers = new();
@@ -34,6 +34,17 @@ namespace Physical
         bool stowed;
 
         public static IReadOnlyCollection<PhysicalItem> LiveItems => live;
+        /// <summary>An item in flight passes through its thrower; collisions with it return when the throw ends.</summary>
+        InteractionController thrownBy
+        {
+            get => thrower;
+            set
+            {
+                if (thrower) IgnoreHolder(thrower, false);
+                thrower = value;
+                if (value) IgnoreHolder(value, true);
+            }
+        }
         public PhysicalItemDefinition Definition => definition;
         public PhysicalItemState State => state.value;
         public int HolderCount => holders.Count;

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using Interaction;
+using Physical;
 using Pirateers;
 using UnityEngine;
 using UnityEngine.InputSystem;
@@ -61,6 +62,29 @@ namespace Game.Tests
             PlayerLoop.Run(.1f);
             Assert.IsType<PirateersWheel>(Controller.CurrentStation);
             Assert.Contains("[screen] Hold LMB - look around the wheel to turn - release to let go", lines);
+        }
+    
+        [Fact]
+        public void AThrownCrateLeavesItsThrowerUnhurtAndIntactUntilItLands()
+        {
+            Set("Look", 900, 0, Time.fixedDeltaTime);
+            Set("Move", 0, 1, .6f);
+            Hold("<Mouse>/leftButton", .1f);
+            PlayerLoop.Run(2);
+            Set("Move", -1, 0, .4f);
+            Set("Move", 0, 1, 1);
+            Set("Move", 1, 0, .35f);
+            Set("Look", 0, -300, Time.fixedDeltaTime);
+            PlayerLoop.Run(.3f);
+            Hold("<Mouse>/leftButton", .1f);
+            PirateersCargo crate = Controller.HeldItem.GetComponent<PirateersCargo>();
+            Set("Look", 0, 450, Time.fixedDeltaTime);
+            Hold("PirateersDrop", 1);
+            PlayerLoop.Run(.3f);
+            Assert.Equal(100, crate.integrity.value);
+            Assert.Equal(PhysicalItemState.Free, crate.GetComponent<PhysicalItem>().State);
+            Assert.True(Vector3.Distance(crate.transform.position, Controller.transform.position) > 2);
+            Assert.Equal(100, Controller.GetComponent<NetworkHealth>().Health);
         }
     }
 }
