@@ -277,6 +277,9 @@ namespace Pirateers
                         ladder.SeatAnchor.position - transform.position,
                         dt * (ladder is PirateersSwingRope rope && rope.config ?
                             rope.config.maximumSpeed + 5f : 4f)));
+                    // A capstan bar's seat orbits the drum: the body faces along it, so a forward
+                    // push walks the bar round.
+                    if (ladder is PirateersCapstanHandle) transform.rotation = ladder.SeatAnchor.rotation;
                 }
                 else MoveExact(controller, ladder.SeatAnchor.position,
                     ladder.SeatAnchor.rotation);

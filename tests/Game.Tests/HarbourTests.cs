@@ -86,5 +86,28 @@ namespace Game.Tests
             Assert.True(Vector3.Distance(crate.transform.position, Controller.transform.position) > 2);
             Assert.Equal(100, Controller.GetComponent<NetworkHealth>().Health);
         }
+    
+        [Fact]
+        public void HoldingACapstanBarAndPushingStowsTheAnchorAndDepartureIsNoLongerRefusedForIt()
+        {
+            PirateersSessionState session = PirateersSessionState.Current;
+            PirateersAnchorRope capstan = session.ship.GetComponentInChildren<PirateersAnchorRope>();
+            Set("Look", 900, 0, Time.fixedDeltaTime);
+            Set("Move", 0, 1, .6f);
+            Hold("<Mouse>/leftButton", .1f);
+            Set("Look", -900, 0, Time.fixedDeltaTime);
+            PlayerLoop.Run(18);
+            Assert.False(session.CanDepart(false, out string reason));
+            Assert.Equal("Recover and stow the anchor before travelling.", reason);
+            Set("Move", -1, 0, .22f);
+            Set("Move", 0, 1, .64f);
+            Set("Look", -360, -320, Time.fixedDeltaTime);
+            PlayerLoop.Run(.2f);
+            foreach (InputAction action in InputAction.Bound("<Mouse>/leftButton")) action.Press();
+            Set("Move", 0, 1, 45);
+            Assert.True(capstan.Stowed);
+            session.CanDepart(false, out reason);
+            Assert.Equal("Load every surviving box aboard.", reason);
+        }
     }
 }
