@@ -104,10 +104,44 @@ namespace Game.Tests
             Set("Look", -360, -320, Time.fixedDeltaTime);
             PlayerLoop.Run(.2f);
             foreach (InputAction action in InputAction.Bound("<Mouse>/leftButton")) action.Press();
-            Set("Move", 0, 1, 45);
+            Set("Move", 0, 1, 50);
             Assert.True(capstan.Stowed);
             session.CanDepart(false, out reason);
             Assert.Equal("Load every surviving box aboard.", reason);
+        }
+    
+        [Fact]
+        public void TheStowedAnchorComesOffAtItsCleatGoesBackInItsSocketAndDropsFromTheCapstan()
+        {
+            PirateersAnchorRope capstan = PirateersSessionState.Current.ship.GetComponentInChildren<PirateersAnchorRope>();
+            capstan.RestoreToBerth();
+            PlayerLoop.Run(.5f);
+            Set("Move", 1, 0, .38f);
+            Set("Move", 0, 1, 1.3f);
+            Set("Move", -1, 0, .27f);
+            Set("Look", -610, -520, Time.fixedDeltaTime);
+            PlayerLoop.Run(.3f);
+            foreach (InputAction action in InputAction.Bound("<Keyboard>/f")) action.Press();
+            PlayerLoop.Run(.1f);
+            Hold("<Mouse>/leftButton", 1);
+            foreach (InputAction action in InputAction.Bound("<Keyboard>/f")) action.Release();
+            PhysicalItem anchor = Controller.HeldItem;
+            Assert.NotNull(anchor.GetComponent<PirateersAnchorLoad>());
+            Assert.Null(capstan.load.value);
+
+            Set("Look", 187, 113, Time.fixedDeltaTime);
+            PlayerLoop.Run(.3f);
+            Hold("<Mouse>/leftButton", .1f);
+            PlayerLoop.Run(.5f);
+            Assert.True(capstan.Stowed);
+            Assert.Same(anchor, capstan.load.value.GetComponent<PhysicalItem>());
+
+            Set("Look", -1609, -143, Time.fixedDeltaTime);
+            PlayerLoop.Run(.3f);
+            Hold("<Mouse>/leftButton", .1f);
+            PlayerLoop.Run(1);
+            Assert.False(capstan.Stowed);
+            Assert.True(capstan.length.value > 1);
         }
     }
 }
