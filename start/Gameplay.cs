@@ -67,6 +67,11 @@ namespace Start
             GameObject root = PlayerLoop.Prefab("HUD", typeof(RectTransform), typeof(Canvas));
             Prefabs.Ui(root, "Notice").AddComponent<TextMeshProUGUI>();
             root.AddComponent<InteractionPromptView>().text = Prefabs.Ui(root, "Prompt").AddComponent<TextMeshProUGUI>();
+            root.AddComponent<PirateersUiBootstrap>();
+            GameObject marker = Prefabs.Ui(root, "Objective marker");
+            Prefabs.Ui(marker, "Glyph").AddComponent<TextMeshProUGUI>();
+            Prefabs.Ui(marker, "Label").AddComponent<TextMeshProUGUI>();
+            root.AddComponent<PirateersObjectives>().markerPrototype = marker.GetComponent<RectTransform>();
             return root;
         }
 

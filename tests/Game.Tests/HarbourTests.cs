@@ -143,5 +143,14 @@ namespace Game.Tests
             Assert.False(capstan.Stowed);
             Assert.True(capstan.length.value > 1);
         }
+    
+        [Fact]
+        public void TheOffersMarkersShowOverTheQuay()
+        {
+            Set("Look", 900, 0, Time.fixedDeltaTime);
+            PlayerLoop.Run(1);
+            Assert.Contains("[screen] Wine run · 3 loads · 50 coins maximum (complete delivery)", lines);
+            Assert.Contains("[screen] Mixed hold · 4 loads · 68 coins maximum (complete delivery)", lines);
+        }
     }
 }
