@@ -1,0 +1,92 @@
+using Interaction;
+using Pirateers;
+using Player;
+using UnityEngine;
+using Xunit;
+
+namespace Game.Tests
+{
+    public class CrewTests
+    {
+        static GameObject Player => Start.Gameplay.LocalPlayer;
+        static InteractionController Controller => Player.GetComponent<InteractionController>();
+        static PlayerMotor Motor => Player.GetComponent<PlayerMotor>();
+
+        /// <summary>The start's scene, run until the session has opened Nassau; its ship.</summary>
+        static PirateersShip Begin()
+        {
+            Start.Gameplay.Start();
+            PlayerLoop.Run(3);
+            return PirateersSessionState.Current.ship;
+        }
+
+        static void Move(float x, float y, float seconds)
+        {
+            Start.Gameplay.Action("Move").Set(new Vector2(x, y));
+            PlayerLoop.Run(seconds);
+            Start.Gameplay.Action("Move").Set(Vector2.zero);
+        }
+
+        static void Hold(string action, float seconds)
+        {
+            Start.Gameplay.Action(action).Press();
+            PlayerLoop.Run(seconds);
+            Start.Gameplay.Action(action).Release();
+            PlayerLoop.Step(Time.fixedDeltaTime);
+        }
+
+        static void Look(Vector2 delta)
+        {
+            Start.Gameplay.Action("Look").Set(delta);
+            PlayerLoop.Step(Time.fixedDeltaTime);
+            Start.Gameplay.Action("Look").Set(Vector2.zero);
+        }
+
+        /// <summary>Turns the view onto a point with one look delta, as the mouse would.</summary>
+        static void AimAt(Vector3 point)
+        {
+            Ray aim = Controller.AimRay;
+            Vector3 from = Quaternion.LookRotation(aim.direction).eulerAngles, to = Quaternion.LookRotation(point - aim.origin).eulerAngles;
+            Look(new Vector2(Mathf.DeltaAngle(from.y, to.y), -Mathf.DeltaAngle(from.x, to.x)) / Motor.lookSensitivity);
+        }
+
+        [Fact]
+        public void APlayerClimbsTheLookoutLadderThroughTheHatchAndStandsAtTheLookout()
+        {
+            PirateersShip ship = Begin();
+            PirateersLookoutHatch hatch = ship.GetComponentInChildren<PirateersLookoutHatch>();
+            Assert.True(hatch.landingBoard.activeSelf);
+            Move(1, 0, .5f);
+            Move(0, 1, .3f);
+            Hold("PirateersLeftHand", .1f);
+            Assert.IsType<PirateersLookoutLadder>(Controller.CurrentStation);
+            Assert.False(hatch.landingBoard.activeSelf);
+            Move(0, 1, 4.5f);
+            PlayerLoop.Run(.5f);
+            Assert.Null(Controller.CurrentStation);
+            Assert.True(hatch.landingBoard.activeSelf);
+            Assert.True(ship.OnLookout(Player.transform.position));
+            Assert.True(Motor.IsGrounded);
+            Assert.Same(ship.transform, Motor.MovingSurface);
+        }
+
+        [Fact]
+        public void TheSwingRopeCarriesAPlayerFromTheDeckAcrossToTheQuay()
+        {
+            PirateersShip ship = Begin();
+            PirateersSwingRope rope = ship.GetComponentInChildren<PirateersSwingRope>();
+            Look(new Vector2(900, 0));
+            Move(1, 0, .55f);
+            AimAt(rope.grip.position + Vector3.up * .3f);
+            Hold("PirateersLeftHand", .04f);
+            Assert.Same(rope, Controller.CurrentStation);
+            Move(0, 1, 3);
+            Hold("Jump", .1f);
+            PlayerLoop.Run(2);
+            Assert.Null(Controller.CurrentStation);
+            Assert.True(Motor.IsGrounded);
+            Assert.False(ship.Contains(Player.transform.position));
+            Assert.True(Player.transform.position.x - ship.transform.position.x > 6);
+        }
+    }
+}
