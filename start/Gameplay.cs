@@ -2,6 +2,7 @@ using System.Linq;
 using Physical;
 using Pirateers;
 using Player;
+using PurrNet;
 using TMPro;
 using UnityEngine;
 using UnityEngine.InputSystem;
@@ -13,6 +14,8 @@ namespace Start
     {
         public const string SceneName = "PirateersGameplay";
         public static GameObject LocalPlayer { get; private set; }
+        static GameObject crew;
+        static ushort players;
 
         /// <summary>
         /// Hosts the scene, then spawns what it holds in order: the water, the ship with its
@@ -38,12 +41,36 @@ namespace Start
             Host.Spawn(Dock(), Vector3.zero, Quaternion.identity);
             Host.Spawn(DeliveryDock(session.Delivery), PirateersNavigationRules.DeliveryTarget(config.destinationDistance, false), Quaternion.identity);
             new GameObject("Scene flow", typeof(Creator.SceneFlow));
-            LocalPlayer = Host.Spawn(Prefabs.Crew(config, combat), ship.transform.TransformPoint(new Vector3(-.75f, 1.1f, -1f)), Quaternion.identity, true);
+            crew = Prefabs.Crew(config, combat);
+            players = 1;
+            LocalPlayer = Host.Spawn(crew, ship.transform.TransformPoint(new Vector3(-.75f, 1.1f, -1f)), Quaternion.identity, true);
+        }
+
+        /// <summary>
+        /// Another player joins: the network spawns the crew prefab for the new client on deck,
+        /// beside those before, and gives it to that player; the host plays on as before.
+        /// </summary>
+        public static GameObject Join()
+        {
+            Transform ship = PirateersSessionState.Current.ship.transform;
+            GameObject player = Host.Spawn(crew, ship.TransformPoint(new Vector3(-.75f + .8f * players, 1.1f, -1f)), ship.rotation);
+            player.GetComponent<NetworkIdentity>().GiveOwnership(new PlayerID(players++));
+            return player;
+        }
+
+        /// <summary>The host's input drives player number (1 the host, 2 the first to join): its client is now this process's.</summary>
+        public static bool Choose(int number)
+        {
+            NetworkPlayer chosen = NetworkPlayer.LivePlayers.FirstOrDefault(p => p && p.owner == new PlayerID((ushort)(number - 1)));
+            if (!chosen) return false;
+            NetworkManager.main.localPlayer = chosen.owner.Value;
+            LocalPlayer = chosen.gameObject;
+            return true;
         }
 
         /// <summary>An input action of the local player by name, or one the game made under that name.</summary>
         public static InputAction Action(string name) =>
-            (LocalPlayer ? LocalPlayer.GetComponent<PlayerMotor>().GetAction(name) : null) ?? InputAction.Find(name);
+            (LocalPlayer ? LocalPlayer.GetComponent<PlayerMotor>().GetAction(name) ?? InputAction.Find(name, LocalPlayer) : null) ?? InputAction.Find(name);
 
         static GameObject Water(PirateersConfig config)
         {

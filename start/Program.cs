@@ -8,7 +8,8 @@ namespace Start
     /// <summary>
     /// Hosts the gameplay scene and runs the player loop, reading the host's input from standard
     /// input a line at a time until it ends: wait SECONDS, press ACTION, release ACTION,
-    /// hold ACTION SECONDS, move X Y SECONDS, look DX DY.
+    /// hold ACTION SECONDS, move X Y SECONDS, look DX DY, join (another player), player N (whose
+    /// actions the next lines drive).
     /// </summary>
     static class Program
     {
@@ -59,6 +60,8 @@ namespace Start
                     PlayerLoop.Step(Time.fixedDeltaTime);
                     look.Set(Vector2.zero);
                     break;
+                case "join": Gameplay.Join(); break;
+                case "player": if (!Gameplay.Choose((int)Number(words[1]))) throw new ArgumentException($"no player {words[1]}"); break;
                 default: throw new ArgumentException($"unknown command {words[0]}");
             }
         }

@@ -16,8 +16,11 @@ namespace PurrNet
         /// <summary>The manager that started last.</summary>
         public static NetworkManager main => current;
         public bool isServer => server;
-        /// <summary>The host: default(PlayerID). Another player is another id.</summary>
-        public PlayerID localPlayer => default;
+        /// <summary>
+        /// The player whose client this process plays: the host, default(PlayerID), until the host's
+        /// input chooses another; that player's objects are then this client's own.
+        /// </summary>
+        public PlayerID localPlayer { get; set; }
         public TickManager tickModule { get; private set; }
         public ScenesModule sceneModule { get; private set; }
         public event Action<PlayerID, bool> onPlayerLeft;

@@ -1,4 +1,4 @@
-// Replacement for PurrNet's PlayerID and RPCInfo: the host is default(PlayerID); another player is another id.
+// Replacement for PurrNet's PlayerID and RPCInfo: the host is default(PlayerID); another player is another id; an RPC's sender is the local player unless set.
 using System;
 using UnityEngine;
 
@@ -20,9 +20,15 @@ namespace PurrNet
         public static bool operator !=(PlayerID a, PlayerID b) => a.playerId != b.playerId;
     }
 
-    /// <summary>What an RPC receives about its call; left at its default it names the host as sender.</summary>
+    /// <summary>What an RPC receives about its call; left at its default it names the local player, whose client made the call, as sender.</summary>
     public struct RPCInfo
     {
-        public PlayerID sender;
+        PlayerID? from;
+
+        public PlayerID sender
+        {
+            get => from ?? (NetworkManager.main ? NetworkManager.main.localPlayer : default);
+            set => from = value;
+        }
     }
 }

@@ -35,7 +35,9 @@ namespace UnityEngine.InputSystem
         static readonly InputControl keyboard = new InputControl("anyKey", new InputDevice("Keyboard"));
         static readonly InputControl mouse = new InputControl("delta", new Mouse());
 
-        static readonly Dictionary<string, InputAction> named = new();
+        static readonly List<InputAction> named = new();
+        // The object whose component made the action, in a message such as Awake.
+        readonly GameObject holder = MonoBehaviour.Running ? MonoBehaviour.Running.gameObject : null;
         readonly InputActionType actionType;
         readonly List<string> bindings = new();
         bool down, valueSet;
@@ -46,20 +48,24 @@ namespace UnityEngine.InputSystem
         public InputAction(string name = null, InputActionType type = InputActionType.Value, string binding = null)
         {
             this.name = name;
-            if (name != null) named[name] = this;
+            if (name != null) named.Add(this);
             actionType = type;
             if (binding != null) bindings.Add(binding);
         }
 
         public string name { get; }
-        /// <summary>Host input: the action last made with that name, wherever the game keeps it.</summary>
-        public static InputAction Find(string name) => named.TryGetValue(name, out InputAction action) ? action : null;
+        /// <summary>Host input: the action last made with that name, wherever the game keeps it; with a holder, the one a component of that object made.</summary>
+        public static InputAction Find(string name, GameObject holder = null) => named.FindLast(a => a.name == name && (!holder || a.holder == holder));
         public bool enabled { get; private set; }
         public InputControl activeControl => control;
 
         public void Enable() => enabled = true;
         public void Disable() => enabled = false;
-        public void Dispose() => enabled = false;
+        public void Dispose()
+        {
+            enabled = false;
+            named.Remove(this);
+        }
         public void AddBinding(string path) => bindings.Add(path);
 
         /// <summary>Host input: a key goes down; it reads as pressed from the next frame on.</summary>

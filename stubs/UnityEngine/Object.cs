@@ -254,12 +254,18 @@ namespace UnityEngine
             return messages[(type, name)] = found;
         }
 
+        /// <summary>The behaviour whose message runs now.</summary>
+        internal static MonoBehaviour Running { get; private set; }
+
         internal bool Send(string message, object argument = null)
         {
             MethodInfo method = Message(GetType(), message);
             if (method == null) return false;
+            MonoBehaviour outer = Running;
+            Running = this;
             try { method.Invoke(this, method.GetParameters().Length == 0 ? null : new[] { argument }); }
             catch (TargetInvocationException e) { Debug.LogException(e.InnerException, this); }
+            finally { Running = outer; }
             return true;
         }
 

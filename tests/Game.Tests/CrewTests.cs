@@ -1,4 +1,5 @@
 using Interaction;
+using Physical;
 using Pirateers;
 using Player;
 using UnityEngine;
@@ -61,7 +62,7 @@ namespace Game.Tests
             Hold("PirateersLeftHand", .1f);
             Assert.IsType<PirateersLookoutLadder>(Controller.CurrentStation);
             Assert.False(hatch.landingBoard.activeSelf);
-            Move(0, 1, 4.5f);
+            Move(0, 1, 4);
             PlayerLoop.Run(.5f);
             Assert.Null(Controller.CurrentStation);
             Assert.True(hatch.landingBoard.activeSelf);
@@ -87,6 +88,29 @@ namespace Game.Tests
             Assert.True(Motor.IsGrounded);
             Assert.False(ship.Contains(Player.transform.position));
             Assert.True(Player.transform.position.x - ship.transform.position.x > 6);
+        }
+
+        [Fact]
+        public void ASecondPlayerJoinsAndRevivesADownedCrewmateByHoldingTheRescue()
+        {
+            PirateersShip ship = Begin();
+            GameObject first = Player;
+            first.GetComponent<NetworkHealth>().ServerApplyDamage(new DamageHit(100, first.transform.position, Vector3.down, DismembermentRegion.Torso));
+            PirateersSwimmer downed = first.GetComponent<PirateersSwimmer>();
+            Assert.True(downed.Incapacitated);
+            PlayerLoop.Run(1);
+            GameObject second = Start.Gameplay.Join();
+            Assert.True(Start.Gameplay.Choose(2));
+            PlayerLoop.Run(.5f);
+            Assert.Same(second, Player);
+            Assert.Same(ship.transform, Motor.MovingSurface);
+            AimAt(first.GetComponent<NetworkRagdoll>().Pelvis.position);
+            Hold("PirateersLeftHand", 2);
+            Assert.True(downed.Incapacitated);
+            Hold("PirateersLeftHand", 5.5f);
+            Assert.False(downed.Incapacitated);
+            Assert.False(first.GetComponent<NetworkRagdoll>().IsRagdolled);
+            Assert.Equal(100, first.GetComponent<NetworkHealth>().Health);
         }
     }
 }
