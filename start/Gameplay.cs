@@ -97,7 +97,7 @@ namespace Start
 
         /// <summary>
         /// The session and everything it keeps beside it: delivery, run calendar, mission board,
-        /// shop, treasury, voyage world, fire, explosions and presentation.
+        /// shop, treasury, voyage world, fire, explosions, the mechanisms' sounds and presentation.
         /// </summary>
         static GameObject Session(PirateersConfig config, PirateersEconomyConfig economy, PirateersShip ship, TMP_Text notice)
         {
@@ -125,6 +125,10 @@ namespace Start
             root.AddComponent<PirateersVoyageWorld>().navigationPrefabs = System.Array.Empty<GameObject>();
             root.AddComponent<PirateersFire>();
             root.AddComponent<PirateersHazards>();
+            PirateersMechanismAudio mechanisms = root.AddComponent<PirateersMechanismAudio>();
+            mechanisms.rope = new AudioClip { name = "Rope" };
+            mechanisms.knot = new AudioClip { name = "Knot" };
+            mechanisms.anchor = new AudioClip { name = "Anchor" };
             root.AddComponent<PirateersPresentation>().noticeText = notice;
             return root;
         }
