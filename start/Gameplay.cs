@@ -6,6 +6,7 @@ using PurrNet;
 using TMPro;
 using UnityEngine;
 using UnityEngine.InputSystem;
+using UnityEngine.SceneManagement;
 
 namespace Start
 {
@@ -14,17 +15,26 @@ namespace Start
     {
         public const string SceneName = "PirateersGameplay";
         public static GameObject LocalPlayer { get; private set; }
+        public static Debugging.PauseMenuView PauseMenu { get; private set; }
         static GameObject crew;
         static ushort players;
 
-        /// <summary>
-        /// Hosts the scene, then spawns what it holds in order: the water, the ship with its
-        /// installed sail and anchor, the HUD, the session, the dock's and the delivery island's
-        /// fixed points, the scene flow, and last the local crew member on deck.
-        /// </summary>
+        /// <summary>Hosts the scene and builds what it holds, anew each time the scene loads again, as on a restart.</summary>
         public static void Start()
         {
             Host.Start(SceneName);
+            players = 1;
+            SceneManager.sceneLoaded += (scene, mode) => { if (scene.name == SceneName) Build(); };
+            Build();
+        }
+
+        /// <summary>
+        /// Spawns what the scene holds in order: the water, the ship with its installed sail and
+        /// anchor, the HUD, the session, the dock's and the delivery island's fixed points, the
+        /// scene flow, the pause menu (closed), and last a crew member on deck for each player.
+        /// </summary>
+        static void Build()
+        {
             var config = ScriptableObject.CreateInstance<PirateersConfig>();
             var economy = ScriptableObject.CreateInstance<PirateersEconomyConfig>();
             var fluid = ScriptableObject.CreateInstance<PirateersFluidConfig>();
@@ -41,20 +51,26 @@ namespace Start
             Host.Spawn(Dock(), Vector3.zero, Quaternion.identity);
             Host.Spawn(DeliveryDock(session.Delivery), PirateersNavigationRules.DeliveryTarget(config.destinationDistance, false), Quaternion.identity);
             new GameObject("Scene flow", typeof(Creator.SceneFlow));
+            var menu = new GameObject("Pause menu", typeof(Canvas));
+            menu.SetActive(false);
+            PauseMenu = menu.AddComponent<Debugging.PauseMenuView>();
             crew = Prefabs.Crew(config, combat);
-            players = 1;
-            LocalPlayer = Host.Spawn(crew, ship.transform.TransformPoint(new Vector3(-.75f, 1.1f, -1f)), Quaternion.identity, true);
+            for (ushort id = 0; id < players; id++) Board(id);
         }
 
         /// <summary>
         /// Another player joins: the network spawns the crew prefab for the new client on deck,
-        /// beside those before, and gives it to that player; the host plays on as before.
+        /// beside those before; the host plays on as before.
         /// </summary>
-        public static GameObject Join()
+        public static GameObject Join() => Board(players++);
+
+        /// <summary>The crew prefab spawned on deck for a player's client and given to that player.</summary>
+        static GameObject Board(ushort id)
         {
             Transform ship = PirateersSessionState.Current.ship.transform;
-            GameObject player = Host.Spawn(crew, ship.TransformPoint(new Vector3(-.75f + .8f * players, 1.1f, -1f)), ship.rotation);
-            player.GetComponent<NetworkIdentity>().GiveOwnership(new PlayerID(players++));
+            GameObject player = Host.Spawn(crew, ship.TransformPoint(new Vector3(-.75f + .8f * id, 1.1f, -1f)), Quaternion.identity);
+            player.GetComponent<NetworkIdentity>().GiveOwnership(new PlayerID(id));
+            if (new PlayerID(id) == NetworkManager.main.localPlayer) LocalPlayer = player;
             return player;
         }
 

@@ -1,3 +1,4 @@
+using System.Linq;
 using UnityEngine;
 
 namespace Debugging
@@ -9,5 +10,12 @@ namespace Debugging
 
         void OnEnable() => IsOpen = true;
         void OnDisable() => IsOpen = false;
+
+        /// <summary>The menu's restart: the run starts over where the scene's run restart policy allows it.</summary>
+        public void Restart()
+        {
+            foreach (Gameplay.IRunRestartPolicy policy in FindObjectsByType<MonoBehaviour>().OfType<Gameplay.IRunRestartPolicy>())
+                if (policy.CanRestart && policy.RequestRestart()) return;
+        }
     }
 }

@@ -25,7 +25,12 @@ namespace PurrNet
         public ScenesModule sceneModule { get; private set; }
         public event Action<PlayerID, bool> onPlayerLeft;
 
-        void Awake() => current = this;
+        /// <summary>The manager lives on through scene loads, as PurrNet's does by default.</summary>
+        void Awake()
+        {
+            current = this;
+            DontDestroyOnLoad(gameObject);
+        }
 
         void OnDestroy()
         {

@@ -37,6 +37,13 @@ namespace UnityEngine
 
         internal virtual void DestroyNow() => destroyed = true;
 
+        /// <summary>Moves the object's root into the scene that loading another scene alone never closes.</summary>
+        public static void DontDestroyOnLoad(Object target)
+        {
+            GameObject go = target as GameObject ?? (target as Component)?.gameObject;
+            if (go) go.transform.root.gameObject.MoveToScene(SceneManager.Kept());
+        }
+
         public static T Instantiate<T>(T original) where T : Object => (T)Clone(original, null, null, null);
         public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Clone(original, parent, null, null);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => (T)Clone(original, null, position, rotation);

@@ -1,5 +1,6 @@
 // Stand-in for the Unity engine: named scenes. A scene loaded by name starts empty (no engine
-// scene is written); loading and unloading complete at the end of the frame they are asked in.
+// scene is written); loading and unloading complete at the end of the frame they are asked in;
+// objects kept through loads live in the DontDestroyOnLoad scene.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -52,6 +53,7 @@ namespace UnityEngine.SceneManagement
         static Scene active;
 
         public static event Action<Scene> sceneUnloaded;
+        public static event Action<Scene, LoadSceneMode> sceneLoaded;
 
         internal static Entry Find(int handle) => handle == 0 ? null : scenes.FirstOrDefault(s => s.Handle == handle);
 
@@ -60,7 +62,15 @@ namespace UnityEngine.SceneManagement
             scenes.Clear();
             pending.Clear();
             sceneUnloaded = null;
+            sceneLoaded = null;
             active = Open(name);
+        }
+
+        /// <summary>The scene of the objects kept through loads (DontDestroyOnLoad), opened when first needed.</summary>
+        internal static Scene Kept()
+        {
+            Entry kept = scenes.FirstOrDefault(s => s.Loaded && s.Name == "DontDestroyOnLoad");
+            return kept != null ? new Scene { handle = kept.Handle } : Open("DontDestroyOnLoad");
         }
 
         static Scene Open(string name)
@@ -91,9 +101,10 @@ namespace UnityEngine.SceneManagement
             op.finish = () =>
             {
                 if (mode == LoadSceneMode.Single)
-                    foreach (Entry entry in scenes.Where(s => s.Loaded).ToArray()) Close(entry);
+                    foreach (Entry entry in scenes.Where(s => s.Loaded && s.Name != "DontDestroyOnLoad").ToArray()) Close(entry);
                 Scene scene = Open(sceneName);
                 if (mode == LoadSceneMode.Single) active = scene;
+                sceneLoaded?.Invoke(scene, mode);
             };
             pending.Add(op);
             return op;

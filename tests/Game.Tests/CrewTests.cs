@@ -3,6 +3,7 @@ using Physical;
 using Pirateers;
 using Player;
 using UnityEngine;
+using UnityEngine.SceneManagement;
 using Xunit;
 
 namespace Game.Tests
@@ -111,6 +112,25 @@ namespace Game.Tests
             Assert.False(downed.Incapacitated);
             Assert.False(first.GetComponent<NetworkRagdoll>().IsRagdolled);
             Assert.Equal(100, first.GetComponent<NetworkHealth>().Health);
+        }
+
+        [Fact]
+        public void RestartFromThePauseMenuReloadsTheGameplaySceneWithAFreshSession()
+        {
+            PirateersShip ship = Begin();
+            PirateersSessionState session = PirateersSessionState.Current;
+            GameObject body = Player;
+            Scene scene = SceneManager.GetSceneByName(Start.Gameplay.SceneName);
+            Start.Gameplay.PauseMenu.gameObject.SetActive(true);
+            Assert.True(Debugging.PauseMenuView.IsOpen);
+            Start.Gameplay.PauseMenu.Restart();
+            PlayerLoop.Run(3);
+            Assert.False(session || body || ship);
+            Assert.False(Debugging.PauseMenuView.IsOpen);
+            Assert.NotEqual(scene, SceneManager.GetSceneByName(Start.Gameplay.SceneName));
+            Assert.Equal(PirateersPhase.AtNassau, PirateersSessionState.Current.phase.value);
+            Assert.True(SceneManager.GetSceneByName("PirateersNassau").isLoaded);
+            Assert.Same(PirateersSessionState.Current.ship.transform, Motor.MovingSurface);
         }
     }
 }
