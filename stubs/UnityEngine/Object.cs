@@ -1,5 +1,5 @@
 // Stand-in for the Unity engine: objects, game objects, components and behaviours, with Unity's
-// destroyed-equals-null identity, the MonoBehaviour messages and Instantiate.
+// destroyed-equals-null identity, the MonoBehaviour messages, Instantiate and DontDestroyOnLoad.
 using System;
 using System.Collections.Generic;
 using System.Linq;
