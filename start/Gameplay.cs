@@ -3,9 +3,11 @@ using Interaction;
 using Physical;
 using Pirateers;
 using Player;
+using PurrNet;
 using TMPro;
 using UnityEngine;
 using UnityEngine.InputSystem;
+using UnityEngine.SceneManagement;
 
 namespace Start
 {
@@ -14,15 +16,26 @@ namespace Start
     {
         public const string SceneName = "PirateersGameplay";
         public static GameObject LocalPlayer { get; private set; }
+        public static Debugging.PauseMenuView PauseMenu { get; private set; }
+        static GameObject crew;
+        static ushort players;
 
-        /// <summary>
-        /// Hosts the scene, then spawns what it holds in order: the water, the ship with its
-        /// installed sail and anchor, the HUD, the session, the dock's and the delivery island's
-        /// fixed points, the scene flow, and last the local crew member on deck.
-        /// </summary>
+        /// <summary>Hosts the scene and builds what it holds, anew each time the scene loads again, as on a restart.</summary>
         public static void Start()
         {
             Host.Start(SceneName);
+            players = 1;
+            SceneManager.sceneLoaded += (scene, mode) => { if (scene.name == SceneName) Build(); };
+            Build();
+        }
+
+        /// <summary>
+        /// Spawns what the scene holds in order: the water, the ship with its installed sail and
+        /// anchor, the HUD, the session, the dock's and the delivery island's fixed points, the
+        /// scene flow, the pause menu (closed), and last a crew member on deck for each player.
+        /// </summary>
+        static void Build()
+        {
             var config = ScriptableObject.CreateInstance<PirateersConfig>();
             var economy = ScriptableObject.CreateInstance<PirateersEconomyConfig>();
             var fluid = ScriptableObject.CreateInstance<PirateersFluidConfig>();
@@ -39,12 +52,42 @@ namespace Start
             Host.Spawn(Dock(), Vector3.zero, Quaternion.identity);
             Host.Spawn(DeliveryDock(session.Delivery), PirateersNavigationRules.DeliveryTarget(config.destinationDistance, false), Quaternion.identity);
             new GameObject("Scene flow", typeof(Creator.SceneFlow));
-            LocalPlayer = Host.Spawn(Prefabs.Crew(config, combat), ship.transform.TransformPoint(new Vector3(-.75f, 1.1f, -1f)), Quaternion.identity, true);
+            var menu = new GameObject("Pause menu", typeof(Canvas));
+            menu.SetActive(false);
+            PauseMenu = menu.AddComponent<Debugging.PauseMenuView>();
+            crew = Prefabs.Crew(config, combat);
+            for (ushort id = 0; id < players; id++) Board(id);
+        }
+
+        /// <summary>
+        /// Another player joins: the network spawns the crew prefab for the new client on deck,
+        /// beside those before; the host plays on as before.
+        /// </summary>
+        public static GameObject Join() => Board(players++);
+
+        /// <summary>The crew prefab spawned on deck for a player's client and given to that player.</summary>
+        static GameObject Board(ushort id)
+        {
+            Transform ship = PirateersSessionState.Current.ship.transform;
+            GameObject player = Host.Spawn(crew, ship.TransformPoint(new Vector3(-.75f + .8f * id, 1.1f, -1f)), Quaternion.identity);
+            player.GetComponent<NetworkIdentity>().GiveOwnership(new PlayerID(id));
+            if (new PlayerID(id) == NetworkManager.main.localPlayer) LocalPlayer = player;
+            return player;
+        }
+
+        /// <summary>The host's input drives player number (1 the host, 2 the first to join): its client is now this process's.</summary>
+        public static bool Choose(int number)
+        {
+            NetworkPlayer chosen = NetworkPlayer.LivePlayers.FirstOrDefault(p => p && p.owner == new PlayerID((ushort)(number - 1)));
+            if (!chosen) return false;
+            NetworkManager.main.localPlayer = chosen.owner.Value;
+            LocalPlayer = chosen.gameObject;
+            return true;
         }
 
         /// <summary>An input action of the local player by name, or one the game made under that name.</summary>
         public static InputAction Action(string name) =>
-            (LocalPlayer ? LocalPlayer.GetComponent<PlayerMotor>().GetAction(name) : null) ?? InputAction.Find(name);
+            (LocalPlayer ? LocalPlayer.GetComponent<PlayerMotor>().GetAction(name) ?? InputAction.Find(name, LocalPlayer) : null) ?? InputAction.Find(name);
 
         static GameObject Water(PirateersConfig config)
         {
@@ -77,7 +120,7 @@ namespace Start
 
         /// <summary>
         /// The session and everything it keeps beside it: delivery, run calendar, mission board,
-        /// shop, treasury, voyage world, fire, explosions and presentation.
+        /// shop, treasury, voyage world, fire, explosions, the mechanisms' sounds and presentation.
         /// </summary>
         static GameObject Session(PirateersConfig config, PirateersEconomyConfig economy, PirateersShip ship, TMP_Text notice)
         {
@@ -105,6 +148,10 @@ namespace Start
             root.AddComponent<PirateersVoyageWorld>().navigationPrefabs = System.Array.Empty<GameObject>();
             root.AddComponent<PirateersFire>();
             root.AddComponent<PirateersHazards>();
+            PirateersMechanismAudio mechanisms = root.AddComponent<PirateersMechanismAudio>();
+            mechanisms.rope = new AudioClip { name = "Rope" };
+            mechanisms.knot = new AudioClip { name = "Knot" };
+            mechanisms.anchor = new AudioClip { name = "Anchor" };
             root.AddComponent<PirateersPresentation>().noticeText = notice;
             return root;
         }

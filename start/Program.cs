@@ -8,8 +8,9 @@ namespace Start
     /// <summary>
     /// Hosts the gameplay scene and runs the player loop, reading the host's input from standard
     /// input a line at a time until it ends: wait SECONDS, press ACTION, release ACTION,
-    /// hold ACTION SECONDS, move X Y SECONDS, look DX DY; ACTION may be a control path such as
-    /// &lt;Mouse&gt;/leftButton, which drives every action bound to it.
+    /// hold ACTION SECONDS, move X Y SECONDS, look DX DY, join (another player), player N (whose
+    /// actions the next lines drive), menu (opens or closes the pause menu), restart (its button);
+    /// ACTION may be a control path such as &lt;Mouse&gt;/leftButton, which drives every action bound to it.
     /// </summary>
     static class Program
     {
@@ -35,7 +36,7 @@ namespace Start
         static InputAction Action(string name) => Gameplay.Action(name) ?? throw new ArgumentException($"no action named {name}");
 
         static InputAction[] Actions(string word) => !word.StartsWith("<") ? new[] { Action(word) }
-            : InputAction.Bound(word) is { Length: > 0 } bound ? bound : throw new ArgumentException($"no action bound to {word}");
+            : InputAction.Bound(word, Gameplay.LocalPlayer) is { Length: > 0 } bound ? bound : throw new ArgumentException($"no action bound to {word}");
 
         static void Run(string[] words)
         {
@@ -62,6 +63,13 @@ namespace Start
                     look.Set(new Vector2(Number(words[1]), Number(words[2])));
                     PlayerLoop.Step(Time.fixedDeltaTime);
                     look.Set(Vector2.zero);
+                    break;
+                case "join": Gameplay.Join(); break;
+                case "player": if (!Gameplay.Choose((int)Number(words[1]))) throw new ArgumentException($"no player {words[1]}"); break;
+                case "menu": Gameplay.PauseMenu.gameObject.SetActive(!Gameplay.PauseMenu.isActiveAndEnabled); break;
+                case "restart":
+                    if (!Gameplay.PauseMenu.isActiveAndEnabled) throw new ArgumentException("the pause menu is closed");
+                    Gameplay.PauseMenu.Restart();
                     break;
                 default: throw new ArgumentException($"unknown command {words[0]}");
             }

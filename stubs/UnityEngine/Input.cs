@@ -36,8 +36,9 @@ namespace UnityEngine.InputSystem
         static readonly InputControl keyboard = new InputControl("anyKey", new InputDevice("Keyboard"));
         static readonly InputControl mouse = new InputControl("delta", new Mouse());
 
-        static readonly Dictionary<string, InputAction> named = new();
         static readonly List<InputAction> made = new();
+        // The object whose component made the action, in a message such as Awake.
+        readonly GameObject holder = MonoBehaviour.Running ? MonoBehaviour.Running.gameObject : null;
         readonly InputActionType actionType;
         readonly List<string> bindings = new();
         bool down, valueSet;
@@ -48,17 +49,16 @@ namespace UnityEngine.InputSystem
         public InputAction(string name = null, InputActionType type = InputActionType.Value, string binding = null)
         {
             this.name = name;
-            if (name != null) named[name] = this;
             actionType = type;
             if (binding != null) bindings.Add(binding);
             made.Add(this);
         }
 
         public string name { get; }
-        /// <summary>Host input: the action last made with that name, wherever the game keeps it.</summary>
-        public static InputAction Find(string name) => named.TryGetValue(name, out InputAction action) ? action : null;
-        /// <summary>Host input: every action not disposed that is bound to a control path, such as "&lt;Mouse&gt;/leftButton".</summary>
-        public static InputAction[] Bound(string path) => made.Where(action => action.bindings.Contains(path)).ToArray();
+        /// <summary>Host input: the action last made with that name, wherever the game keeps it; with a holder, the one a component of that object made.</summary>
+        public static InputAction Find(string name, GameObject holder = null) => name == null ? null : made.FindLast(a => a.name == name && (!holder || a.holder == holder));
+        /// <summary>Host input: every action not disposed that is bound to a control path, such as "&lt;Mouse&gt;/leftButton"; with a holder, those a component of that object made.</summary>
+        public static InputAction[] Bound(string path, GameObject holder = null) => made.Where(a => a.bindings.Contains(path) && (!holder || a.holder == holder)).ToArray();
         public bool enabled { get; private set; }
         public InputControl activeControl => control;
 

@@ -1,5 +1,5 @@
 // Stand-in for the Unity engine: objects, game objects, components and behaviours, with Unity's
-// destroyed-equals-null identity, the MonoBehaviour messages and Instantiate.
+// destroyed-equals-null identity, the MonoBehaviour messages, Instantiate and DontDestroyOnLoad.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -36,6 +36,13 @@ namespace UnityEngine
         }
 
         internal virtual void DestroyNow() => destroyed = true;
+
+        /// <summary>Moves the object's root into the scene that loading another scene alone never closes.</summary>
+        public static void DontDestroyOnLoad(Object target)
+        {
+            GameObject go = target as GameObject ?? (target as Component)?.gameObject;
+            if (go) go.transform.root.gameObject.MoveToScene(SceneManager.Kept());
+        }
 
         public static T Instantiate<T>(T original) where T : Object => (T)Clone(original, null, null, null);
         public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Clone(original, parent, null, null);
@@ -254,12 +261,18 @@ namespace UnityEngine
             return messages[(type, name)] = found;
         }
 
+        /// <summary>The behaviour whose message runs now.</summary>
+        internal static MonoBehaviour Running { get; private set; }
+
         internal bool Send(string message, object argument = null)
         {
             MethodInfo method = Message(GetType(), message);
             if (method == null) return false;
+            MonoBehaviour outer = Running;
+            Running = this;
             try { method.Invoke(this, method.GetParameters().Length == 0 ? null : new[] { argument }); }
             catch (TargetInvocationException e) { Debug.LogException(e.InnerException, this); }
+            finally { Running = outer; }
             return true;
         }
 
