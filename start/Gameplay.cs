@@ -93,7 +93,7 @@ namespace Start
             };
             board.heavyWine = Prefabs.Cargo("Heavy wine", PirateersCargoKind.HeavyWine, config);
             board.heavySugar = Prefabs.Cargo("Heavy sugar", PirateersCargoKind.HeavySugar, config);
-            root.AddComponent<PirateersShop>().stock = System.Array.Empty<PirateersItemDefinition>();
+            root.AddComponent<PirateersShop>().stock = Prefabs.Goods(ship.GetComponent<PirateersHull>().fluidConfig);
             root.AddComponent<PirateersTreasury>();
             root.AddComponent<PirateersVoyageWorld>().navigationPrefabs = System.Array.Empty<GameObject>();
             root.AddComponent<PirateersFire>();
@@ -114,14 +114,15 @@ namespace Start
 
         /// <summary>
         /// The quay beside the berth, where the board's offers are staged 8 m apart, with a
-        /// contract board at each offer and the rope supplies within reach of the starboard side.
+        /// contract board at each offer, the rope supplies within reach of the starboard side, and
+        /// behind them the shop's goods and its checkout.
         /// The PirateersNassau scene loads empty here, so the quay stands in this scene.
         /// </summary>
         static GameObject Dock()
         {
             GameObject root = PlayerLoop.Prefab("Nassau dock");
-            BoxCollider quay = Prefabs.Child(root, "Quay", new Vector3(15.2f, .4f, 0)).AddComponent<BoxCollider>();
-            quay.size = new Vector3(26, 1, 14);
+            BoxCollider quay = Prefabs.Child(root, "Quay", new Vector3(15.2f, .4f, 4)).AddComponent<BoxCollider>();
+            quay.size = new Vector3(26, 1, 22);
             for (int offer = 0; offer < 3; offer++)
             {
                 PirateersAction board = Prefabs.Action(root, $"Contract board {offer + 1}", PirateersActionKind.Accept, new Vector3(3.5f + offer * 8, 2.4f, -1), new Vector3(.1f, 1.2f, 2));
@@ -129,7 +130,16 @@ namespace Start
                 marker.offerIndex = offer;
             }
             Prefabs.Action(root, "Rope supplies", PirateersActionKind.BuyRope, new Vector3(3.5f, 1.6f, 2), new Vector3(.6f, .6f, .6f));
+            Shop(root);
             return root;
+        }
+
+        /// <summary>The shop's checkout beside the buy area, east of it on the quay.</summary>
+        static void Shop(GameObject dock)
+        {
+            GameObject checkout = Prefabs.Child(dock, "Shop checkout", new Vector3(8.5f, 1.4f, 5));
+            checkout.AddComponent<BoxCollider>().size = new Vector3(.6f, 1, .6f);
+            checkout.AddComponent<PirateersShopCheckout>();
         }
 
         /// <summary>
