@@ -1,5 +1,8 @@
 using System.Linq;
+using Interaction;
+using Physical;
 using Pirateers;
+using Player;
 using UnityEngine;
 using Xunit;
 
@@ -7,11 +10,48 @@ namespace Game.Tests
 {
     public class ShopTests
     {
+        static InteractionController Crew => Start.Gameplay.LocalPlayer.GetComponent<InteractionController>();
+
         static PirateersSessionState Harbour()
         {
             Start.Gameplay.Start();
             PlayerLoop.Run(3);
             return PirateersSessionState.Current;
+        }
+
+        static PirateersItem Good(PirateersItemKind kind) => PirateersItem.Live.First(i => i.definition.kind == kind);
+
+        static void Act(string action, float x, float y, float seconds)
+        {
+            Start.Gameplay.Action(action).Set(new Vector2(x, y));
+            PlayerLoop.Run(seconds);
+            Start.Gameplay.Action(action).Set(Vector2.zero);
+        }
+
+        /// <summary>Turns the view onto a point by look deltas, as the host's mouse would; a second one takes up the deck's roll.</summary>
+        static void Aim(Vector3 point)
+        {
+            for (int pass = 0; pass < 2; pass++)
+            {
+                Vector3 d = point - Crew.InteractionOrigin;
+                float yaw = Mathf.Atan2(d.x, d.z) * Mathf.Rad2Deg, pitch = -Mathf.Atan2(d.y, new Vector2(d.x, d.z).magnitude) * Mathf.Rad2Deg;
+                Act("Look", Mathf.DeltaAngle(Crew.transform.eulerAngles.y, yaw) * 10, (Crew.GetComponent<PlayerMotor>().pitch.value - pitch) * 10, Time.fixedDeltaTime);
+            }
+            PlayerLoop.Run(.1f);
+        }
+
+        static void Tap(string action)
+        {
+            Start.Gameplay.Action(action).Press();
+            PlayerLoop.Run(.1f);
+            Start.Gameplay.Action(action).Release();
+            PlayerLoop.Run(.6f);
+        }
+
+        static void Click(Vector3 point)
+        {
+            Aim(point);
+            Tap("PirateersLeftHand");
         }
 
         [Fact]
@@ -24,6 +64,61 @@ namespace Game.Tests
             Assert.Equal(session.Shop.stock.Select(d => d.kind).OrderBy(k => k), goods.Select(i => i.definition.kind).Distinct().OrderBy(k => k));
             Assert.Equal(4, goods.Count(i => i.definition.kind == PirateersItemKind.Cannon));
             Assert.All(goods, i => Assert.InRange(i.transform.position.y, .85f, 1.5f));
+        }
+
+        [Fact]
+        public void CheckoutPaysForWhatLiesInTheBuyAreaOrRefusesWithoutTheCoins()
+        {
+            PirateersSessionState session = Harbour();
+            PirateersItem rope = Good(PirateersItemKind.Rope);
+            rope.Physical.ServerTeleport(new Vector3(6, 1.1f, 5), Quaternion.identity);
+            Crew.ServerPlaceAt(new Vector3(7.1f, 1, 3.8f), Quaternion.identity, false);
+            PlayerLoop.Run(.5f);
+            GameObject checkout = Object.FindObjectsByType<PirateersShopCheckout>()[0].gameObject;
+            Click(checkout.transform.position);
+            Assert.Equal("Not enough coins. Basket 3, purse 0.", session.notice.value);
+            Assert.True(rope.Unpaid);
+
+            session.wallet.value = 10;
+            Click(checkout.transform.position);
+            Assert.StartsWith("Purchased 1 items for 3 coins.", session.notice.value);
+            Assert.Equal(7, session.wallet.value);
+            Assert.True(PirateersSupplies.Valid(rope, PirateersItemKind.Rope));
+        }
+
+        [Fact]
+        public void BoughtRopeLashesALoadToTheGridAndABoughtCutlassCutsItFree()
+        {
+            PirateersSessionState session = Harbour();
+            session.AcceptJob(0);
+            PirateersItem rope = Good(PirateersItemKind.Rope), cutlass = Good(PirateersItemKind.Cutlass);
+            rope.Physical.ServerTeleport(new Vector3(6, 1.1f, 5), Quaternion.identity);
+            cutlass.Physical.ServerTeleport(new Vector3(6.5f, 1.1f, 5), Quaternion.identity);
+            session.wallet.value = 20;
+            PlayerLoop.Run(.5f);
+            Assert.True(session.Shop.Checkout(session, out _));
+            PirateersCargoGrid grid = session.ship.GetComponentInChildren<PirateersCargoGrid>();
+            Crew.ServerPlaceAt(grid.transform.TransformPoint(new Vector3(.775f, 0, -1.55f)), Quaternion.identity, false);
+            rope.Physical.ServerPickup(Crew);
+            PlayerLoop.Run(.5f);
+
+            // The far hooks first, while no load stands between them and the sailor.
+            Click(grid.nodes[4].transform.position);
+            Click(grid.nodes[5].transform.position);
+            PhysicalItem load = session.Cargo[0].GetComponent<PhysicalItem>();
+            load.ServerTeleport(grid.transform.TransformPoint(new Vector3(.775f, .45f, -.775f)), grid.transform.rotation);
+            Click(grid.nodes[2].transform.position);
+            Click(grid.nodes[1].transform.position);
+            Assert.Equal(1 << 1, grid.occupied.value);
+            Assert.Equal(PhysicalItemState.Socketed, load.State);
+            Assert.Equal(4, rope.units.value);
+
+            Tap("Slot1");
+            cutlass.Physical.ServerPickup(Crew);
+            PlayerLoop.Run(.3f);
+            Click(grid.GetComponentsInChildren<PirateersLashingCut>().First(c => c.square == 1).transform.position);
+            Assert.Equal(0, grid.occupied.value);
+            Assert.Equal(PhysicalItemState.Free, load.State);
         }
     }
 }
