@@ -89,7 +89,9 @@ namespace Start
                 Contract("Wine run", new Color(.7f, .1f, .2f), new PirateersContractLoad { prefab = session.winePrefab, count = 3, value = 10 }),
                 Contract("Sugar run", Color.white, new PirateersContractLoad { prefab = session.sugarPrefab, count = 3, value = 10 }),
                 Contract("Mixed hold", Color.yellow, new PirateersContractLoad { prefab = session.winePrefab, count = 2, value = 12 },
-                    new PirateersContractLoad { prefab = session.sugarPrefab, count = 2, value = 12 })
+                    new PirateersContractLoad { prefab = session.sugarPrefab, count = 2, value = 12 },
+                    new PirateersContractLoad { prefab = Prefabs.Turkey(config), count = 1, value = 12 },
+                    new PirateersContractLoad { prefab = Prefabs.Gunpowder(config), count = 1, value = 12 })
             };
             board.heavyWine = Prefabs.Cargo("Heavy wine", PirateersCargoKind.HeavyWine, config);
             board.heavySugar = Prefabs.Cargo("Heavy sugar", PirateersCargoKind.HeavySugar, config);

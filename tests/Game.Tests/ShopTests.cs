@@ -120,5 +120,62 @@ namespace Game.Tests
             Assert.Equal(0, grid.occupied.value);
             Assert.Equal(PhysicalItemState.Free, load.State);
         }
+
+        [Fact]
+        public void ATurkeyLedAboardAndMooredAtACleatStaysOnItsLeash()
+        {
+            PirateersSessionState session = Harbour();
+            session.AcceptJob(2);
+            PlayerLoop.Run(1);
+            PirateersTurkey turkey = session.Cargo.Select(c => c.GetComponent<PirateersTurkey>()).First(t => t);
+            Crew.ServerPlaceAt(turkey.transform.position + new Vector3(-1, -.2f, 0), Quaternion.Euler(0, 90, 0), false);
+            PlayerLoop.Run(.5f);
+            Aim(turkey.transform.position);
+            Start.Gameplay.Action("PirateersLeftHand").Press();
+            PlayerLoop.Run(.5f);
+            Start.Gameplay.Action("PirateersLeftHand").Release();
+            PlayerLoop.Run(.3f);
+            Assert.Same(turkey.gameObject, Crew.DraggedItem.gameObject);
+
+            // Backs aboard with the bird on its rope, then steps up to the starboard nail.
+            Act("Look", 0, 300, Time.fixedDeltaTime);
+            for (int step = 0; step < 100 && !turkey.OnShip(session.ship); step++) Act("Move", 0, -1, .1f);
+            Act("Move", -1, 0, .2f);
+            Act("Move", 0, 1, .5f);
+            PlayerLoop.Run(.3f);
+            Transform nail = session.ship.cleats[5];
+            Click(nail.position);
+            PirateersCargo cargo = turkey.GetComponent<PirateersCargo>();
+            Assert.Equal(5, cargo.cleat.value);
+            Assert.Null(Crew.DraggedItem);
+
+            Act("Look", 1800, 0, Time.fixedDeltaTime);
+            Act("Move", 0, 1, .5f);
+            for (int second = 0; second < 5; second++)
+            {
+                PlayerLoop.Run(1);
+                Assert.InRange(Vector3.Distance(turkey.RopeAttachment, nail.GetComponent<PirateersTurkeyMooring>().RopePosition), 0, turkey.leashLength);
+            }
+        }
+
+        [Fact]
+        public void ABurningGunpowderLoadBlowsUpAndHolesTheHullSectionUnderIt()
+        {
+            PirateersSessionState session = Harbour();
+            session.AcceptJob(2);
+            PlayerLoop.Run(1);
+            PirateersCargo keg = session.Cargo.First(c => c.GetComponent<PirateersExplosiveCargo>());
+            PirateersHull hull = session.ship.GetComponent<PirateersHull>();
+            Vector3 bow = session.ship.transform.TransformPoint(new Vector3(1.2f, 1.5f, 3.5f));
+            keg.GetComponent<PhysicalItem>().ServerTeleport(bow, session.ship.transform.rotation);
+            PlayerLoop.Run(.5f);
+            session.GetComponent<PirateersFire>().Spill(keg.transform.position, true);
+            PlayerLoop.Run(1);
+            Assert.True(keg.GetComponent<PirateersExplosiveCargo>().fuseEnds.value > 0);
+            PlayerLoop.Run(6);
+            Assert.False(keg);
+            Assert.InRange(hull.sections[3], 0, 79);
+            Assert.Equal(new[] { 100f, 100f, 100f }, new[] { hull.sections[0], hull.sections[1], hull.sections[2] });
+        }
     }
 }
