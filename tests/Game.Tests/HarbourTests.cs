@@ -150,7 +150,7 @@ namespace Game.Tests
             Set("Look", 900, 0, Time.fixedDeltaTime);
             PlayerLoop.Run(1);
             Assert.Contains("[screen] Wine run · 3 loads · 50 coins maximum (complete delivery)", lines);
-            Assert.Contains("[screen] Mixed hold · 4 loads · 68 coins maximum (complete delivery)", lines);
+            Assert.Contains("[screen] Mixed hold · 6 loads · 92 coins maximum (complete delivery)", lines);
         }
     }
 }
