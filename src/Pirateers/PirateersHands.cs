@@ -704,7 +704,8 @@ namespace Pirateers
                 serverCharging[hand] = null;
                 // Items that can't be thrown now, and short presses, are dropped without an aim
                 // check.
-                if (!item.CanThrowNow || seconds <= TapDuration(item)) { item.ServerDrop(controller); accepted = true; }
+                if (item.GetComponent<PirateersPlankStow>() is PirateersPlankStow plank && plank.TryStore(controller)) accepted = true;
+                else if (!item.CanThrowNow || seconds <= TapDuration(item)) { item.ServerDrop(controller); accepted = true; }
                 else if (controller.ValidHandInputTick(tick) &&
                     controller.TryValidateActionAim(origin, direction, out Vector3 point, out Vector3 validatedDirection))
                 {

@@ -1,3 +1,4 @@
+using System.Linq;
 using Interaction;
 using Physical;
 using Pirateers;
@@ -89,6 +90,21 @@ namespace Game.Tests
             Assert.True(Motor.IsGrounded);
             Assert.False(ship.Contains(Player.transform.position));
             Assert.True(Player.transform.position.x - ship.transform.position.x > 6);
+        }
+
+        [Fact]
+        public void APlankLetGoOverItsBoxIsStoredInTheSlot()
+        {
+            PirateersShip ship = Begin();
+            PirateersPlankBox box = ship.GetComponentInChildren<PirateersPlankBox>();
+            PhysicalItem plank = PirateersItem.Live.First(i => i.definition.kind == PirateersItemKind.BoardingPlank).Physical;
+            Controller.ServerPlaceAt(ship.transform.TransformPoint(new Vector3(-.7f, 1, 1.8f)), Quaternion.identity, false);
+            plank.ServerPickup(Controller);
+            PlayerLoop.Run(.3f);
+            AimAt(box.transform.position);
+            Hold("PirateersDrop", .05f);
+            Assert.Equal(PhysicalItemState.Socketed, plank.State);
+            Assert.Contains(plank.Socket, box.slots);
         }
 
         [Fact]
