@@ -75,7 +75,7 @@ namespace Start
             return player;
         }
 
-        /// <summary>The host's input drives player number (1 the host, 2 the first to join): its client is now this process's.</summary>
+        /// <summary>The host's input drives player number (1 the host, 2 the first to join) from now on; the other players' clients run on idle.</summary>
         public static bool Choose(int number)
         {
             NetworkPlayer chosen = NetworkPlayer.LivePlayers.FirstOrDefault(p => p && p.owner == new PlayerID((ushort)(number - 1)));

@@ -12,15 +12,21 @@ namespace PurrNet
     {
         static NetworkManager current;
         bool server;
+        PlayerID played;
 
         /// <summary>The manager that started last.</summary>
         public static NetworkManager main => current;
         public bool isServer => server;
         /// <summary>
-        /// The player whose client this process plays: the host, default(PlayerID), until the host's
-        /// input chooses another; that player's objects are then this client's own.
+        /// The player whose client runs now. Every joined player's client runs its own objects each
+        /// frame: while a message of an object that a player owns runs, it is that player's; else it
+        /// is the one the host's input plays, the host, default(PlayerID), until the input chooses another.
         /// </summary>
-        public PlayerID localPlayer { get; set; }
+        public PlayerID localPlayer
+        {
+            get => Running && Running.GetComponentInParent<NetworkIdentity>() is { owner: PlayerID running } ? running : played;
+            set => played = value;
+        }
         public TickManager tickModule { get; private set; }
         public ScenesModule sceneModule { get; private set; }
         public event Action<PlayerID, bool> onPlayerLeft;

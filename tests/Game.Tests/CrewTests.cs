@@ -131,6 +131,25 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void EveryJoinedPlayersClientRunsSoACrewmateTowsADrowningPlayerAlong()
+        {
+            PirateersShip ship = Begin();
+            GameObject first = Player, second = Start.Gameplay.Join();
+            Controller.ServerPlaceAt(ship.transform.TransformPoint(new Vector3(-5, -1, 0)), Quaternion.identity, false);
+            first.GetComponent<NetworkHealth>().ServerApplyDamage(new DamageHit(100, first.transform.position, Vector3.down, DismembermentRegion.Torso));
+            PlayerLoop.Run(1);
+            Vector3 drowning = first.transform.position;
+            Assert.True(Start.Gameplay.Choose(2));
+            Controller.ServerPlaceAt(drowning + new Vector3(-1.5f, 0, 0), Quaternion.Euler(0, 90, 0), false);
+            PlayerLoop.Run(1);
+            Start.Gameplay.Action("PirateersLeftHand").Press();
+            Move(0, -1, 3);
+            Assert.Same(Controller, first.GetComponent<PirateersSwimmer>().rescuer.value);
+            Assert.InRange(Vector3.Distance(first.transform.position, drowning), 6, 10);
+            Assert.InRange(Vector3.Distance(first.transform.position, second.transform.position), 0, 1.5f);
+        }
+
+        [Fact]
         public void RestartFromThePauseMenuReloadsTheGameplaySceneWithAFreshSession()
         {
             PirateersShip ship = Begin();
