@@ -50,7 +50,7 @@ namespace UnityEngine
             for (int i = 0; i < frames; i++) Step(Time.fixedDeltaTime);
         }
 
-        /// <summary>One frame: Start, FixedUpdate and physics for each fixed step due, Update, LateUpdate, then destruction.</summary>
+        /// <summary>One frame: Start, FixedUpdate and physics for each fixed step due, Update, LateUpdate, OnGUI, then destruction.</summary>
         public static void Step(float deltaTime)
         {
             double frameTime = Time.timeAsDouble + deltaTime;
@@ -68,6 +68,7 @@ namespace UnityEngine
             Call("Update");
             Updated?.Invoke();
             Call("LateUpdate");
+            Call("OnGUI");
             DestroyDue();
             SceneManager.Advance();
         }

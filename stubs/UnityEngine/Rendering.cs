@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine: renderers, materials, shaders, meshes, textures, lights, cameras, render settings, gizmos, GUI and audio clips; they hold their values and draw nothing.
+// Stand-in for the Unity engine: renderers, materials, shaders, meshes, textures, lights, cameras, render settings, gizmos, GUI and audio clips; they hold their values and draw nothing; a GUI box's text that changes is printed as what the screen shows.
 using System;
 using System.Collections.Generic;
 using System.Collections.Immutable;
@@ -268,7 +268,15 @@ namespace UnityEngine
 
     public static class GUI
     {
-        public static void Box(Rect position, string text) { }
+        static string shown;
+
+        /// <summary>A new text prints one line, "[screen] text".</summary>
+        public static void Box(Rect position, string text)
+        {
+            if (text == shown) return;
+            shown = text;
+            if (!string.IsNullOrEmpty(text)) Debug.Log("[screen] " + text);
+        }
     }
 }
 

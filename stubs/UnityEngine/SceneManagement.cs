@@ -1,5 +1,6 @@
 // Stand-in for the Unity engine: named scenes. A scene loaded by name starts empty (no engine
-// scene is written); loading and unloading complete at the end of the frame they are asked in.
+// scene is written); loading and unloading complete at the end of the frame they are asked in,
+// and sceneLoaded is raised once a scene has loaded.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -51,6 +52,7 @@ namespace UnityEngine.SceneManagement
         static int nextHandle = 1;
         static Scene active;
 
+        public static event Action<Scene, LoadSceneMode> sceneLoaded;
         public static event Action<Scene> sceneUnloaded;
 
         internal static Entry Find(int handle) => handle == 0 ? null : scenes.FirstOrDefault(s => s.Handle == handle);
@@ -59,6 +61,7 @@ namespace UnityEngine.SceneManagement
         {
             scenes.Clear();
             pending.Clear();
+            sceneLoaded = null;
             sceneUnloaded = null;
             active = Open(name);
         }
@@ -94,6 +97,7 @@ namespace UnityEngine.SceneManagement
                     foreach (Entry entry in scenes.Where(s => s.Loaded).ToArray()) Close(entry);
                 Scene scene = Open(sceneName);
                 if (mode == LoadSceneMode.Single) active = scene;
+                sceneLoaded?.Invoke(scene, mode);
             };
             pending.Add(op);
             return op;
