@@ -97,9 +97,13 @@ namespace TMPro
 
     public abstract class TMP_Text : UnityEngine.UI.MaskableGraphic
     {
-        string shown = "";
+        string shown = "", printed;
+        int cleared = -1;
 
-        /// <summary>A new value prints one line, "[screen] text", while the text is active and enabled.</summary>
+        /// <summary>
+        /// A new value prints one line, "[screen] text", while the text is active and enabled; a
+        /// text cleared and set again to what it showed within one frame never left the screen.
+        /// </summary>
         public string text
         {
             get => shown;
@@ -107,7 +111,9 @@ namespace TMPro
             {
                 if (value == shown) return;
                 shown = value;
-                if (!string.IsNullOrEmpty(value) && gameObject && isActiveAndEnabled) UnityEngine.Debug.Log("[screen] " + value);
+                if (string.IsNullOrEmpty(value)) { cleared = UnityEngine.Time.frameCount; return; }
+                if (value == printed && cleared == UnityEngine.Time.frameCount) return;
+                if (gameObject && isActiveAndEnabled) { printed = value; UnityEngine.Debug.Log("[screen] " + value); }
             }
         }
         public TextAlignmentOptions alignment { get; set; } = TextAlignmentOptions.TopLeft;
