@@ -95,7 +95,9 @@ namespace Start
             board.heavySugar = Prefabs.Cargo("Heavy sugar", PirateersCargoKind.HeavySugar, config);
             root.AddComponent<PirateersShop>().stock = System.Array.Empty<PirateersItemDefinition>();
             root.AddComponent<PirateersTreasury>();
-            root.AddComponent<PirateersVoyageWorld>().navigationPrefabs = System.Array.Empty<GameObject>();
+            PirateersVoyageWorld world = root.AddComponent<PirateersVoyageWorld>();
+            world.navigationPrefabs = new[] { Prefabs.NavigationTool("Compass", PirateersItemKind.Compass), Prefabs.NavigationTool("Map", PirateersItemKind.Map), Prefabs.NavigationTool("Spyglass", PirateersItemKind.Spyglass) };
+            world.treasurePrefab = Prefabs.Treasure();
             root.AddComponent<PirateersFire>();
             root.AddComponent<PirateersHazards>();
             root.AddComponent<PirateersPresentation>().noticeText = notice;
