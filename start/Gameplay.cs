@@ -16,8 +16,8 @@ namespace Start
 
         /// <summary>
         /// Hosts the scene, then spawns what it holds in order: the water, the ship with its
-        /// installed sail and anchor, the HUD, the session, the dock's and the delivery island's
-        /// fixed points, the scene flow, and last the local crew member on deck.
+        /// installed sail and anchor, the HUD, the session, the dock's fixed points, the scene flow,
+        /// and last the local crew member on deck; the voyage scene is filled when it loads.
         /// </summary>
         public static void Start()
         {
@@ -36,7 +36,7 @@ namespace Start
             var notice = Host.Spawn(Hud(), Vector3.zero, Quaternion.identity).transform.GetComponentInChildren<TMP_Text>();
             var session = Host.Spawn(Session(config, economy, ship, notice), Vector3.zero, Quaternion.identity).GetComponent<PirateersSessionState>();
             Host.Spawn(Dock(), Vector3.zero, Quaternion.identity);
-            Host.Spawn(DeliveryDock(session.Delivery), PirateersNavigationRules.DeliveryTarget(config.destinationDistance, false), Quaternion.identity);
+            UnityEngine.SceneManagement.SceneManager.sceneLoaded += Voyage.Loaded;
             new GameObject("Scene flow", typeof(Creator.SceneFlow));
             LocalPlayer = Host.Spawn(Prefabs.Crew(config, combat), ship.transform.TransformPoint(new Vector3(-.75f, 1.1f, -1f)), Quaternion.identity, true);
         }
@@ -131,34 +131,6 @@ namespace Start
                 marker.offerIndex = offer;
             }
             Prefabs.Action(root, "Rope supplies", PirateersActionKind.BuyRope, new Vector3(3.5f, 1.6f, 2), new Vector3(.6f, .6f, .6f));
-            return root;
-        }
-
-        /// <summary>
-        /// The dockmaster and the delivery clerk at the delivery target; the clerk moves to the
-        /// delivery island's dock itself and shows the receipt on its paper while delivering.
-        /// </summary>
-        static GameObject DeliveryDock(PirateersDelivery delivery)
-        {
-            GameObject root = PlayerLoop.Prefab("Delivery dock");
-            Prefabs.Action(root, "Dockmaster", PirateersActionKind.Finish, new Vector3(0, 1.5f, 3), new Vector3(.6f, 1.8f, .6f));
-            GameObject body = Prefabs.Child(root, "Delivery clerk", Vector3.zero);
-            BoxCollider desk = body.AddComponent<BoxCollider>();
-            desk.center = new Vector3(0, .6f, 0);
-            desk.size = new Vector3(1.2f, 1.2f, .6f);
-            PirateersDeliveryClerk clerk = body.AddComponent<PirateersDeliveryClerk>();
-            clerk.delivery = delivery;
-            clerk.seatAnchor = Prefabs.Child(body, "Reader", Vector3.zero).transform;
-            clerk.cameraAnchor = Prefabs.Child(body, "Reader view", Vector3.zero).transform;
-            GameObject paper = Prefabs.Ui(body, "Receipt");
-            paper.transform.localPosition = new Vector3(0, 1.3f, .2f);
-            paper.transform.localRotation = Quaternion.Euler(0, 180, 0);
-            paper.AddComponent<Canvas>().renderMode = RenderMode.WorldSpace;
-            clerk.paper = paper.transform;
-            clerk.rulesText = Prefabs.Ui(paper, "Terms").AddComponent<TextMeshProUGUI>();
-            clerk.rowsText = Prefabs.Ui(paper, "Rows").AddComponent<TextMeshProUGUI>();
-            clerk.totalText = Prefabs.Ui(paper, "Total").AddComponent<TextMeshProUGUI>();
-            clerk.signature = Prefabs.Child(paper, "Signature", Vector3.zero).AddComponent<LineRenderer>();
             return root;
         }
     }

@@ -36,6 +36,91 @@ namespace Game.Tests
             PlayerLoop.Run(3);
         }
 
+        /// <summary>
+        /// The first contract taken at its board, its loads set on deck, the anchor wound home as
+        /// the capstan stows it, and the voyage begun.
+        /// </summary>
+        PirateersSessionState Depart()
+        {
+            Play();
+            PirateersSessionState session = PirateersSessionState.Current;
+            Transform ship = session.ship.transform;
+            session.AcceptJob(0);
+            for (int i = 0; i < session.Cargo.Count; i++)
+                session.Cargo[i].GetComponent<PhysicalItem>().ServerTeleport(ship.TransformPoint(new Vector3(i - 1, 1.5f, 1)), ship.rotation);
+            ship.GetComponentInChildren<PirateersAnchorRope>().RestoreToBerth();
+            PlayerLoop.Run(.5f);
+            session.Depart();
+            PlayerLoop.Run(2);
+            return session;
+        }
+
+        [Fact]
+        public void TheVoyageSceneHoldsTheLayoutWithTheDeliveryDockAfterDeparture()
+        {
+            PirateersSessionState session = Depart();
+            Assert.Equal(PirateersPhase.Sailing, session.phase.value);
+            PirateersVoyageWorld world = session.GetComponent<PirateersVoyageWorld>();
+            Assert.Equal("PirateersVoyage", world.Layout.gameObject.scene.name);
+            Assert.True(world.layoutPrepared.value);
+            Assert.Equal(world.Layout.Delivery.Position, world.Layout.deliveryDock.position);
+            Assert.Equal(.9f, session.Delivery.FloorHeight, 3);
+            Assert.Contains("[screen] DELIVERY\nSalt Cay", lines);
+            Assert.Single(Object.FindObjectsByType<PirateersLoot>());
+            Assert.Single(Object.FindObjectsByType<PirateersIslandEncounter>());
+        }
+
+        /// <summary>Departs, comes to the delivery island's berth and sets the loads down in the dock's receiving area.</summary>
+        PirateersSessionState Arrive()
+        {
+            PirateersSessionState session = Depart();
+            PirateersVoyageWorld world = session.GetComponent<PirateersVoyageWorld>();
+            session.ship.Place(world.DeliveryTarget(true), Quaternion.identity);
+            for (int i = 0; i < session.Cargo.Count; i++)
+                session.Cargo[i].GetComponent<PhysicalItem>().ServerTeleport(world.DeliveryTarget(false) + new Vector3(i - 1, 1.4f, 0), Quaternion.identity);
+            PlayerLoop.Run(.5f);
+            return session;
+        }
+
+        static void PlaceCrew(Vector3 position, Quaternion rotation, float pitch)
+        {
+            Start.Gameplay.LocalPlayer.GetComponent<Interaction.InteractionController>().ServerPlaceAt(position, rotation, false);
+            Set("Look", 0, -pitch * 10, .02f);
+            PlayerLoop.Run(.5f);
+        }
+
+        [Fact]
+        public void LoadsBroughtToTheClerkAreInspectedTheReceiptSignedAndTheCrewPaid()
+        {
+            PirateersSessionState session = Arrive();
+            Assert.Equal(PirateersPhase.Delivering, session.phase.value);
+            PlaceCrew(new Vector3(5.5f, 1, 795.5f), Quaternion.identity, 30);
+            Hold("PirateersLeftHand", .1f);
+            PlayerLoop.Run(.3f);
+            Assert.Contains("[screen] LOAD                 DUE GOT CONDITION COINS\nWine                 3   3 Sound      30", lines);
+            Set("Look", -200, -287, .02f);
+            Action("PirateersLeftHand").Press();
+            Set("Look", 20, 0, .4f);
+            Action("PirateersLeftHand").Release();
+            PlayerLoop.Run(.5f);
+            Assert.Contains("[screen] Shipment settled: 3 delivered, 0 destroyed, 0 missing. Deaths 0. Paid 50 coins.", lines);
+            Assert.Equal(50, session.wallet.value);
+        }
+
+        [Fact]
+        public void TheCrewReturnsToNassauByTheChartsReturn()
+        {
+            PirateersSessionState session = Arrive();
+            session.Delivery.Prepare();
+            session.Delivery.Sign();
+            Transform ship = session.ship.transform;
+            PlaceCrew(ship.TransformPoint(new Vector3(1.8f, 1.1f, -3.3f)), ship.rotation * Quaternion.Euler(0, 180, 0), 34);
+            Hold("PirateersLeftHand", 2.5f);
+            PlayerLoop.Run(2);
+            Assert.Equal(PirateersPhase.AtNassau, session.phase.value);
+            Assert.Equal("PirateersNassau", session.environment.value);
+        }
+
         [Fact]
         public void TheNassauDockOffersTheStarterInstrumentsAndEachWorksAsItsCodeSays()
         {
