@@ -116,8 +116,9 @@ namespace Start
 
         /// <summary>
         /// The quay beside the berth, where the board's offers are staged 8 m apart, with a
-        /// contract board at each offer and the rope supplies within reach of the starboard side.
-        /// The PirateersNassau scene loads empty here, so the quay stands in this scene.
+        /// contract board at each offer and the rope supplies within reach of the starboard side,
+        /// and the treasury beyond its end. The PirateersNassau scene loads empty here, so the quay
+        /// stands in this scene.
         /// </summary>
         static GameObject Dock()
         {
@@ -131,7 +132,20 @@ namespace Start
                 marker.offerIndex = offer;
             }
             Prefabs.Action(root, "Rope supplies", PirateersActionKind.BuyRope, new Vector3(3.5f, 1.6f, 2), new Vector3(.6f, .6f, .6f));
+            Treasury(root);
             return root;
+        }
+
+        /// <summary>
+        /// The treasury's wharf beyond the quay's end, over the receiving area where recovered
+        /// treasure is set down, and the treasury clerk at its far end who finishes the cashout.
+        /// </summary>
+        static void Treasury(GameObject dock)
+        {
+            Prefabs.Child(dock, "Treasury wharf", new Vector3(8, .4f, 11)).AddComponent<BoxCollider>().size = new Vector3(8, 1, 8);
+            GameObject clerk = Prefabs.Child(dock, "Treasury clerk", new Vector3(8, 1.8f, 14.6f));
+            clerk.AddComponent<BoxCollider>().size = new Vector3(1.2f, 1.8f, .6f);
+            clerk.AddComponent<PirateersTreasuryInteraction>();
         }
     }
 }

@@ -122,6 +122,34 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void TreasureBroughtBackIsCashedOutAtTheTreasuryAndTheRestAbandonedThere()
+        {
+            PirateersSessionState session = Arrive();
+            session.Delivery.Prepare();
+            session.Delivery.Sign();
+            PirateersIslandEncounter raid = Object.FindObjectsByType<PirateersIslandEncounter>()[0];
+            foreach (PirateersTowerSupport support in raid.GetComponentsInChildren<PirateersTowerSupport>().Take(2)) support.GetComponent<NetworkHealth>().ServerKill();
+            PlayerLoop.Run(3);
+            Assert.True(raid.collapsed.value);
+            PirateersLoot[] loot = Object.FindObjectsByType<PirateersLoot>();
+            Assert.Equal(2, loot.Length);
+            foreach (PirateersLoot chest in loot) chest.GetComponent<PhysicalItem>().ServerTeleport(session.ship.transform.TransformPoint(new Vector3(1, 1.5f, chest == loot[0] ? -2 : 0)), session.ship.transform.rotation);
+            PlayerLoop.Run(.5f);
+            session.Return();
+            PlayerLoop.Run(3);
+            Assert.Contains("[screen] Nassau: unload recovered treasure in the marked treasury receiving area. Finish cashout there before taking a new job.", lines);
+            int value = loot[0].value.value;
+            loot[0].GetComponent<PhysicalItem>().ServerTeleport(new Vector3(8, 1.5f, 11), Quaternion.identity);
+            PlayerLoop.Run(1);
+            Assert.Equal(50 + value, session.wallet.value);
+            PlaceCrew(new Vector3(8, 1, 13), Quaternion.identity, 0);
+            Hold("PirateersRightHand", 2.5f);
+            PlayerLoop.Run(.5f);
+            Assert.Contains($"[screen] Voyage paid {50 + value} coins, including {value} treasure. Choose the next contract.", lines);
+            Assert.False(loot[1]);
+        }
+
+        [Fact]
         public void TheNassauDockOffersTheStarterInstrumentsAndEachWorksAsItsCodeSays()
         {
             Play();
