@@ -16,8 +16,9 @@ namespace Start
 
         /// <summary>
         /// Hosts the scene, then spawns what it holds in order: the water, the ship with its
-        /// installed sail and anchor, the HUD, the session, the dock's fixed points, the scene flow,
-        /// and last the local crew member on deck; the voyage scene is filled when it loads.
+        /// installed sail and anchor, the HUD, the session, the dock's fixed points, the weather,
+        /// the scene flow, and last the local crew member on deck; the voyage scene is filled when
+        /// it loads.
         /// </summary>
         public static void Start()
         {
@@ -36,6 +37,7 @@ namespace Start
             var notice = Host.Spawn(Hud(), Vector3.zero, Quaternion.identity).transform.GetComponentInChildren<TMP_Text>();
             var session = Host.Spawn(Session(config, economy, ship, notice), Vector3.zero, Quaternion.identity).GetComponent<PirateersSessionState>();
             Host.Spawn(Dock(), Vector3.zero, Quaternion.identity);
+            Host.Spawn(Weather(), Vector3.zero, Quaternion.identity);
             UnityEngine.SceneManagement.SceneManager.sceneLoaded += Voyage.Loaded;
             new GameObject("Scene flow", typeof(Creator.SceneFlow));
             LocalPlayer = Host.Spawn(Prefabs.Crew(config, combat), ship.transform.TransformPoint(new Vector3(-.75f, 1.1f, -1f)), Quaternion.identity, true);
@@ -51,6 +53,37 @@ namespace Start
             root.AddComponent<PirateersWater>().config = config;
             root.AddComponent<PirateersSeaEffects>();
             return root;
+        }
+
+        /// <summary>
+        /// The weather over the sea, with a profile for each kind, its presentation around the
+        /// viewer, and the sun it dims.
+        /// </summary>
+        static GameObject Weather()
+        {
+            GameObject root = PlayerLoop.Prefab("Weather");
+            PirateersWeather weather = root.AddComponent<PirateersWeather>();
+            weather.profiles = new[]
+            {
+                Profile(PirateersWeatherKind.Clear, .6f, 2, 0, 0, 0, 225, 0, new Color(.55f, .75f, .9f)),
+                Profile(PirateersWeatherKind.Rain, 1, 5, .7f, 0, .1f, 150, .2f, new Color(.45f, .5f, .55f)),
+                Profile(PirateersWeatherKind.Storm, 1.6f, 9, 1, 0, .2f, 90, .3f, new Color(.25f, .28f, .32f)),
+                Profile(PirateersWeatherKind.Snow, .8f, 4, 0, .8f, .2f, 120, 1, new Color(.8f, .83f, .88f)),
+                Profile(PirateersWeatherKind.Hurricane, 2, 12, 1, 0, .4f, 70, .4f, new Color(.2f, .22f, .25f)),
+                Profile(PirateersWeatherKind.Mist, .4f, 1, 0, 0, 1, 60, .1f, new Color(.7f, .75f, .78f))
+            };
+            root.AddComponent<PirateersWeatherPresentation>();
+            Prefabs.Child(root, "Sun", Vector3.zero).AddComponent<Light>().type = LightType.Directional;
+            return root;
+        }
+
+        static PirateersWeatherProfile Profile(PirateersWeatherKind kind, float waves, float wind, float rain, float snow, float mist, float visibility, float cold, Color sky)
+        {
+            var profile = ScriptableObject.CreateInstance<PirateersWeatherProfile>();
+            profile.name = kind.ToString();
+            profile.kind = kind;
+            profile.state = new PirateersWeatherState { waves = waves, wind = wind, rain = rain, snow = snow, mist = mist, visibility = visibility, cold = cold, sky = sky };
+            return profile;
         }
 
         /// <summary>Spawns a piece of equipment into the ship's rig socket of its kind.</summary>

@@ -150,6 +150,22 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void TheWeatherPassesFromOneKindToAnotherByItsOwnRule()
+        {
+            PirateersSessionState session = Depart();
+            session.Board.seed.value = 4;
+            PirateersWeather weather = PirateersWeather.Current;
+            PlayerLoop.Run(23);
+            Assert.Equal(PirateersWeatherKind.Clear, weather.kind.value);
+            PlayerLoop.Run(2);
+            Assert.Equal(PirateersWeatherKind.Storm, weather.kind.value);
+            Assert.Equal(.6f, weather.from.value.waves, 2);
+            Assert.Equal(1.6f, weather.to.value.waves);
+            PlayerLoop.Run(12);
+            Assert.Equal(1f, weather.State.rain);
+        }
+
+        [Fact]
         public void TheNassauDockOffersTheStarterInstrumentsAndEachWorksAsItsCodeSays()
         {
             Play();
