@@ -57,7 +57,8 @@ namespace Start
 
         /// <summary>
         /// The weather over the sea, with a profile for each kind, its presentation around the
-        /// viewer, and the sun it dims.
+        /// viewer, and the sun it dims. The kinds the weather rolls keep their waves under 0.85,
+        /// so no crest lifts a hull over a shore 0.9 m above the sea.
         /// </summary>
         static GameObject Weather()
         {
@@ -66,9 +67,9 @@ namespace Start
             weather.profiles = new[]
             {
                 Profile(PirateersWeatherKind.Clear, .6f, 2, 0, 0, 0, 225, 0, new Color(.55f, .75f, .9f)),
-                Profile(PirateersWeatherKind.Rain, 1, 5, .7f, 0, .1f, 150, .2f, new Color(.45f, .5f, .55f)),
-                Profile(PirateersWeatherKind.Storm, 1.6f, 9, 1, 0, .2f, 90, .3f, new Color(.25f, .28f, .32f)),
-                Profile(PirateersWeatherKind.Snow, .8f, 4, 0, .8f, .2f, 120, 1, new Color(.8f, .83f, .88f)),
+                Profile(PirateersWeatherKind.Rain, .75f, 4, .7f, 0, .1f, 150, .2f, new Color(.45f, .5f, .55f)),
+                Profile(PirateersWeatherKind.Storm, .84f, 6, 1, 0, .2f, 90, .3f, new Color(.25f, .28f, .32f)),
+                Profile(PirateersWeatherKind.Snow, .7f, 3, 0, .8f, .2f, 120, 1, new Color(.8f, .83f, .88f)),
                 Profile(PirateersWeatherKind.Hurricane, 2, 12, 1, 0, .4f, 70, .4f, new Color(.2f, .22f, .25f)),
                 Profile(PirateersWeatherKind.Mist, .4f, 1, 0, 0, 1, 60, .1f, new Color(.7f, .75f, .78f))
             };

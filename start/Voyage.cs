@@ -13,8 +13,9 @@ namespace Start
 
         /// <summary>
         /// Fills the voyage scene when it loads: the layout with its three islands, one site each
-        /// for the delivery, the treasure and the island raid, and the delivery dock that the
-        /// layout moves to the delivery site.
+        /// for the treasure on Gull Rock off the harbour mouth, the island raid on Palm Key and
+        /// the delivery on Salt Cay, whose long west shore and breakwater lead a ship into the
+        /// slip beside the dock; and the delivery dock that the layout moves to its site.
         /// </summary>
         public static void Loaded(Scene scene, LoadSceneMode mode)
         {
@@ -28,9 +29,10 @@ namespace Start
             PirateersVoyageContent cafe = Content("Cafe", PirateersVoyageContentKind.Cafe, Cafe(treasure));
             layout.contents = new[] { delivery, chest, cafe };
 
-            PirateersVoyageIsland.Site dock = Island(root, "salt-cay", "Salt Cay", new Vector3(28, 0, 800), new Vector3(30, 4, 40), delivery, new Vector3(-20, 0, 0));
-            dock.berth = Prefabs.Child(dock.point.gameObject, "Berth", new Vector3(-8, 0, -10)).transform;
-            Island(root, "gull-rock", "Gull Rock", new Vector3(-25, 0, 560), new Vector3(36, 4, 40), chest, new Vector3(15, 1.5f, 0));
+            PirateersVoyageIsland.Site dock = Island(root, "salt-cay", "Salt Cay", new Vector3(65, 0, 610), new Vector3(30, 4, 420), delivery, new Vector3(-10, 0, 190));
+            dock.berth = Prefabs.Child(dock.point.gameObject, "Berth", new Vector3(-7.2f, 0, 2.2f)).transform;
+            Prefabs.Child(dock.point.parent.gameObject, "Breakwater", new Vector3(-55, -1.1f, 199.5f)).AddComponent<BoxCollider>().size = new Vector3(80, 4, 5);
+            Island(root, "gull-rock", "Gull Rock", new Vector3(-6, 0, 115), new Vector3(28, 4, 30), chest, new Vector3(10.5f, 1.5f, -12.5f));
             Island(root, "palm-key", "Palm Key", new Vector3(-105, 0, 245), new Vector3(40, 4, 40), cafe, new Vector3(0, 1, 0));
             layout.deliveryDock = DeliveryDock(root, session.Delivery).transform;
             SceneManager.MoveGameObjectToScene(root, scene);

@@ -94,7 +94,7 @@ namespace Game.Tests
         {
             PirateersSessionState session = Arrive();
             Assert.Equal(PirateersPhase.Delivering, session.phase.value);
-            PlaceCrew(new Vector3(5.5f, 1, 795.5f), Quaternion.identity, 30);
+            PlaceCrew(session.DeliveryTarget(false) + new Vector3(-2.5f, 1, -4.5f), Quaternion.identity, 30);
             Hold("PirateersLeftHand", .1f);
             PlayerLoop.Run(.3f);
             Assert.Contains("[screen] LOAD                 DUE GOT CONDITION COINS\nWine                 3   3 Sound      30", lines);
@@ -160,7 +160,7 @@ namespace Game.Tests
             PlayerLoop.Run(2);
             Assert.Equal(PirateersWeatherKind.Storm, weather.kind.value);
             Assert.Equal(.6f, weather.from.value.waves, 2);
-            Assert.Equal(1.6f, weather.to.value.waves);
+            Assert.Equal(.84f, weather.to.value.waves);
             PlayerLoop.Run(12);
             Assert.Equal(1f, weather.State.rain);
         }
