@@ -153,6 +153,7 @@ namespace Game.Tests
         public void TheWeatherPassesFromOneKindToAnotherByItsOwnRule()
         {
             PirateersSessionState session = Depart();
+            // The rule rolls from the board's seed: seed 4 draws a storm 25 s into the voyage.
             session.Board.seed.value = 4;
             PirateersWeather weather = PirateersWeather.Current;
             PlayerLoop.Run(23);
