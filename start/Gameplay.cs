@@ -20,12 +20,13 @@ namespace Start
         static GameObject crew;
         static ushort players;
 
-        /// <summary>Hosts the scene and builds what it holds, anew each time the scene loads again, as on a restart.</summary>
+        /// <summary>Hosts the scene and builds what it holds, anew each time the scene loads again, as on a restart; the voyage scene is filled when it loads.</summary>
         public static void Start()
         {
             Host.Start(SceneName);
             players = 1;
             SceneManager.sceneLoaded += (scene, mode) => { if (scene.name == SceneName) Build(); };
+            SceneManager.sceneLoaded += Voyage.Loaded;
             Build();
         }
 
@@ -50,7 +51,7 @@ namespace Start
             var notice = Host.Spawn(Hud(), Vector3.zero, Quaternion.identity).transform.GetComponentInChildren<TMP_Text>();
             var session = Host.Spawn(Session(config, economy, ship, notice), Vector3.zero, Quaternion.identity).GetComponent<PirateersSessionState>();
             Host.Spawn(Dock(), Vector3.zero, Quaternion.identity);
-            Host.Spawn(DeliveryDock(session.Delivery), PirateersNavigationRules.DeliveryTarget(config.destinationDistance, false), Quaternion.identity);
+            Host.Spawn(Weather(), Vector3.zero, Quaternion.identity);
             new GameObject("Scene flow", typeof(Creator.SceneFlow));
             var menu = new GameObject("Pause menu", typeof(Canvas));
             menu.SetActive(false);
@@ -95,6 +96,38 @@ namespace Start
             root.AddComponent<PirateersWater>().config = config;
             root.AddComponent<PirateersSeaEffects>();
             return root;
+        }
+
+        /// <summary>
+        /// The weather over the sea, with a profile for each kind, its presentation around the
+        /// viewer, and the sun it dims. The kinds the weather rolls keep their waves under 0.85,
+        /// so no crest lifts a hull over a shore 0.9 m above the sea.
+        /// </summary>
+        static GameObject Weather()
+        {
+            GameObject root = PlayerLoop.Prefab("Weather");
+            PirateersWeather weather = root.AddComponent<PirateersWeather>();
+            weather.profiles = new[]
+            {
+                Profile(PirateersWeatherKind.Clear, .6f, 2, 0, 0, 0, 225, 0, new Color(.55f, .75f, .9f)),
+                Profile(PirateersWeatherKind.Rain, .75f, 4, .7f, 0, .1f, 150, .2f, new Color(.45f, .5f, .55f)),
+                Profile(PirateersWeatherKind.Storm, .84f, 6, 1, 0, .2f, 90, .3f, new Color(.25f, .28f, .32f)),
+                Profile(PirateersWeatherKind.Snow, .7f, 3, 0, .8f, .2f, 120, 1, new Color(.8f, .83f, .88f)),
+                Profile(PirateersWeatherKind.Hurricane, 2, 12, 1, 0, .4f, 70, .4f, new Color(.2f, .22f, .25f)),
+                Profile(PirateersWeatherKind.Mist, .4f, 1, 0, 0, 1, 60, .1f, new Color(.7f, .75f, .78f))
+            };
+            root.AddComponent<PirateersWeatherPresentation>();
+            Prefabs.Child(root, "Sun", Vector3.zero).AddComponent<Light>().type = LightType.Directional;
+            return root;
+        }
+
+        static PirateersWeatherProfile Profile(PirateersWeatherKind kind, float waves, float wind, float rain, float snow, float mist, float visibility, float cold, Color sky)
+        {
+            var profile = ScriptableObject.CreateInstance<PirateersWeatherProfile>();
+            profile.name = kind.ToString();
+            profile.kind = kind;
+            profile.state = new PirateersWeatherState { waves = waves, wind = wind, rain = rain, snow = snow, mist = mist, visibility = visibility, cold = cold, sky = sky };
+            return profile;
         }
 
         /// <summary>Spawns a piece of equipment into the ship's rig socket of its kind.</summary>
@@ -147,7 +180,9 @@ namespace Start
             board.heavySugar = Prefabs.Cargo("Heavy sugar", PirateersCargoKind.HeavySugar, config);
             root.AddComponent<PirateersShop>().stock = Prefabs.Goods(ship.GetComponent<PirateersHull>().fluidConfig);
             root.AddComponent<PirateersTreasury>();
-            root.AddComponent<PirateersVoyageWorld>().navigationPrefabs = System.Array.Empty<GameObject>();
+            PirateersVoyageWorld world = root.AddComponent<PirateersVoyageWorld>();
+            world.navigationPrefabs = new[] { Prefabs.NavigationTool("Compass", PirateersItemKind.Compass), Prefabs.NavigationTool("Map", PirateersItemKind.Map), Prefabs.NavigationTool("Spyglass", PirateersItemKind.Spyglass) };
+            world.treasurePrefab = Prefabs.Treasure();
             root.AddComponent<PirateersFire>();
             root.AddComponent<PirateersHazards>();
             PirateersMechanismAudio mechanisms = root.AddComponent<PirateersMechanismAudio>();
@@ -170,8 +205,8 @@ namespace Start
 
         /// <summary>
         /// The quay beside the berth, where the board's offers are staged 8 m apart, with a
-        /// contract board at each offer, the rope supplies within reach of the starboard side, and
-        /// behind them the shop's goods and its checkout.
+        /// contract board at each offer, the rope supplies within reach of the starboard side,
+        /// behind them the shop's goods and its checkout, and the treasury at the quay's far end.
         /// The PirateersNassau scene loads empty here, so the quay stands in this scene.
         /// </summary>
         static GameObject Dock()
@@ -187,6 +222,7 @@ namespace Start
             }
             Prefabs.Action(root, "Rope supplies", PirateersActionKind.BuyRope, new Vector3(3.5f, 1.6f, 2), new Vector3(.6f, .6f, .6f));
             Shop(root);
+            Treasury(root);
             return root;
         }
 
@@ -199,31 +235,14 @@ namespace Start
         }
 
         /// <summary>
-        /// The dockmaster and the delivery clerk at the delivery target; the clerk moves to the
-        /// delivery island's dock itself and shows the receipt on its paper while delivering.
+        /// The treasury clerk at the quay's far end, beyond the receiving area where recovered
+        /// treasure is set down, who finishes the cashout.
         /// </summary>
-        static GameObject DeliveryDock(PirateersDelivery delivery)
+        static void Treasury(GameObject dock)
         {
-            GameObject root = PlayerLoop.Prefab("Delivery dock");
-            Prefabs.Action(root, "Dockmaster", PirateersActionKind.Finish, new Vector3(0, 1.5f, 3), new Vector3(.6f, 1.8f, .6f));
-            GameObject body = Prefabs.Child(root, "Delivery clerk", Vector3.zero);
-            BoxCollider desk = body.AddComponent<BoxCollider>();
-            desk.center = new Vector3(0, .6f, 0);
-            desk.size = new Vector3(1.2f, 1.2f, .6f);
-            PirateersDeliveryClerk clerk = body.AddComponent<PirateersDeliveryClerk>();
-            clerk.delivery = delivery;
-            clerk.seatAnchor = Prefabs.Child(body, "Reader", Vector3.zero).transform;
-            clerk.cameraAnchor = Prefabs.Child(body, "Reader view", Vector3.zero).transform;
-            GameObject paper = Prefabs.Ui(body, "Receipt");
-            paper.transform.localPosition = new Vector3(0, 1.3f, .2f);
-            paper.transform.localRotation = Quaternion.Euler(0, 180, 0);
-            paper.AddComponent<Canvas>().renderMode = RenderMode.WorldSpace;
-            clerk.paper = paper.transform;
-            clerk.rulesText = Prefabs.Ui(paper, "Terms").AddComponent<TextMeshProUGUI>();
-            clerk.rowsText = Prefabs.Ui(paper, "Rows").AddComponent<TextMeshProUGUI>();
-            clerk.totalText = Prefabs.Ui(paper, "Total").AddComponent<TextMeshProUGUI>();
-            clerk.signature = Prefabs.Child(paper, "Signature", Vector3.zero).AddComponent<LineRenderer>();
-            return root;
+            GameObject clerk = Prefabs.Child(dock, "Treasury clerk", new Vector3(8, 1.8f, 14.6f));
+            clerk.AddComponent<BoxCollider>().size = new Vector3(1.2f, 1.8f, .6f);
+            clerk.AddComponent<PirateersTreasuryInteraction>();
         }
     }
 }

@@ -1,6 +1,7 @@
 // Stand-in for the Unity engine: named scenes. A scene loaded by name starts empty (no engine
-// scene is written); loading and unloading complete at the end of the frame they are asked in;
-// objects kept through loads live in the DontDestroyOnLoad scene.
+// scene is written); loading and unloading complete at the end of the frame they are asked in,
+// and sceneLoaded is raised once a scene has loaded; objects kept through loads live in the
+// DontDestroyOnLoad scene.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -52,8 +53,8 @@ namespace UnityEngine.SceneManagement
         static int nextHandle = 1;
         static Scene active;
 
-        public static event Action<Scene> sceneUnloaded;
         public static event Action<Scene, LoadSceneMode> sceneLoaded;
+        public static event Action<Scene> sceneUnloaded;
 
         internal static Entry Find(int handle) => handle == 0 ? null : scenes.FirstOrDefault(s => s.Handle == handle);
 
@@ -61,8 +62,8 @@ namespace UnityEngine.SceneManagement
         {
             scenes.Clear();
             pending.Clear();
-            sceneUnloaded = null;
             sceneLoaded = null;
+            sceneUnloaded = null;
             active = Open(name);
         }
 

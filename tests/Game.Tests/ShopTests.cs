@@ -140,10 +140,13 @@ namespace Game.Tests
             // Backs aboard with the bird on its rope, then steps up to the starboard nail.
             Act("Look", 0, 300, Time.fixedDeltaTime);
             for (int step = 0; step < 100 && !turkey.OnShip(session.ship); step++) Act("Move", 0, -1, .1f);
-            Act("Move", -1, 0, .2f);
-            Act("Move", 0, 1, .5f);
-            PlayerLoop.Run(.3f);
             Transform nail = session.ship.cleats[5];
+            for (int step = 0; step < 20 && Vector3.Distance(Crew.transform.position, nail.position) > 1.3f; step++)
+            {
+                Aim(nail.position);
+                Act("Move", 0, 1, .1f);
+            }
+            PlayerLoop.Run(.3f);
             Click(nail.position);
             PirateersCargo cargo = turkey.GetComponent<PirateersCargo>();
             Assert.Equal(5, cargo.cleat.value);
