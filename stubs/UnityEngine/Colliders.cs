@@ -22,7 +22,8 @@ namespace UnityEngine
         {
             get
             {
-                if (!this) return null;
+                // A character controller is never part of a Rigidbody, not even its parent's.
+                if (!this || this is CharacterController) return null;
                 for (Transform t = transform; t; t = t.parent)
                 {
                     Rigidbody r = t.gameObject.GetComponent<Rigidbody>();
