@@ -1,0 +1,112 @@
+using System.Linq;
+using Interaction;
+using Physical;
+using Pirateers;
+using Player;
+using UnityEngine;
+using Xunit;
+
+namespace Game.Tests
+{
+    public class WeaponTests
+    {
+        static InteractionController Crew => Start.Gameplay.LocalPlayer.GetComponent<InteractionController>();
+
+        static PirateersSessionState Harbour()
+        {
+            Start.Gameplay.Start();
+            PlayerLoop.Run(3);
+            return PirateersSessionState.Current;
+        }
+
+        /// <summary>Goods of these kinds taken from the quay into the buy area and paid at the checkout.</summary>
+        static PirateersItem[] Buy(PirateersSessionState session, params PirateersItemKind[] kinds)
+        {
+            PirateersItem[] goods = kinds.Select(kind => PirateersItem.Live.First(i => i.definition.kind == kind && i.Unpaid)).ToArray();
+            for (int i = 0; i < goods.Length; i++) goods[i].Physical.ServerTeleport(new Vector3(5.5f + i * .6f, 1.3f, 4.5f), Quaternion.identity);
+            session.wallet.value = 100;
+            PlayerLoop.Run(.5f);
+            Assert.True(session.Shop.Checkout(session, out string reason), reason);
+            return goods;
+        }
+
+        static void Stand(Transform ship, float x, float z, float yaw = 0)
+        {
+            Crew.ServerPlaceAt(ship.TransformPoint(new Vector3(x, 1, z)), ship.rotation * Quaternion.Euler(0, yaw, 0), false);
+            PlayerLoop.Run(.5f);
+        }
+
+        static void Act(string action, float x, float y, float seconds)
+        {
+            Start.Gameplay.Action(action).Set(new Vector2(x, y));
+            PlayerLoop.Run(seconds);
+            Start.Gameplay.Action(action).Set(Vector2.zero);
+        }
+
+        /// <summary>Turns the view onto a point by look deltas, as the host's mouse would; a second one takes up the deck's roll.</summary>
+        static void Aim(Vector3 point)
+        {
+            for (int pass = 0; pass < 2; pass++)
+            {
+                Vector3 d = point - Crew.InteractionOrigin;
+                float yaw = Mathf.Atan2(d.x, d.z) * Mathf.Rad2Deg, pitch = -Mathf.Atan2(d.y, new Vector2(d.x, d.z).magnitude) * Mathf.Rad2Deg;
+                Act("Look", Mathf.DeltaAngle(Crew.transform.eulerAngles.y, yaw) * 10, (Crew.GetComponent<PlayerMotor>().pitch.value - pitch) * 10, Time.fixedDeltaTime);
+            }
+            PlayerLoop.Run(.1f);
+        }
+
+        static void Hold(string action, float seconds)
+        {
+            Start.Gameplay.Action(action).Press();
+            PlayerLoop.Run(seconds);
+            Start.Gameplay.Action(action).Release();
+            PlayerLoop.Run(.6f);
+        }
+
+        static void Click(Vector3 point)
+        {
+            Aim(point);
+            Hold("PirateersLeftHand", .1f);
+        }
+
+        [Fact]
+        public void ACannonInItsSocketLoadedFromTheRacksAndLitWithATorchFiresABallThatFliesAndLands()
+        {
+            PirateersSessionState session = Harbour();
+            PirateersItem[] bought = Buy(session, PirateersItemKind.Cannon, PirateersItemKind.Torch);
+            Transform ship = session.ship.transform;
+            Assert.True(ship.GetComponent<PirateersEquipmentRig>().sockets[2].socket.ServerPlace(bought[0].Physical));
+            PirateersCannon cannon = bought[0].GetComponent<PirateersCannon>();
+            PirateersCannonPort[] ports = cannon.GetComponentsInChildren<PirateersCannonPort>();
+            ItemSocket[] racks = ship.GetComponent<PirateersCannonSupplies>().racks;
+            PlayerLoop.Run(.5f);
+            Assert.True(bought[0].IsInstalled);
+
+            for (int rack = 0; rack < 2; rack++)
+            {
+                Stand(ship, -1.9f, -4.15f);
+                Click(racks[rack].transform.position);
+                Stand(ship, -2.3f, -3.2f);
+                Click(ports.First(p => !p.fuse).transform.position);
+            }
+            Assert.Equal(3, cannon.loadStage.value);
+            Assert.Null(racks[0].Occupant);
+            bought[1].Physical.ServerPickup(Crew);
+            Stand(ship, -1.5f, -3.2f);
+            Aim(ports.First(p => p.fuse).transform.position);
+            Start.Gameplay.Action("PirateersLeftHand").Press();
+            PirateersCannonball ball = null;
+            for (int step = 0; step < 100 && !ball; step++)
+            {
+                PlayerLoop.Step(Time.fixedDeltaTime);
+                ball = Object.FindObjectsByType<PirateersCannonball>(FindObjectsSortMode.None).FirstOrDefault();
+            }
+            Vector3 spawn = ball.transform.position;
+            PlayerLoop.Run(.2f);
+            Assert.InRange(Vector3.Dot(ball.transform.position - spawn, -ship.right), 5, 10);
+            PlayerLoop.Run(2);
+            Assert.False(ball);
+            Assert.Equal(0, cannon.loadStage.value);
+        }
+    }
+}
