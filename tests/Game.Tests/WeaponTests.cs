@@ -108,5 +108,35 @@ namespace Game.Tests
             Assert.False(ball);
             Assert.Equal(0, cannon.loadStage.value);
         }
+
+        [Fact]
+        public void APistolHitsACrateInFrontThenReloadsInItsThreeStepsFromAStowedCartridge()
+        {
+            PirateersSessionState session = Harbour();
+            session.AcceptJob(0);
+            PirateersItem[] bought = Buy(session, PirateersItemKind.Pistol, PirateersItemKind.Cartridge);
+            PirateersPistol pistol = bought[0].GetComponent<PirateersPistol>();
+            PirateersCargo crate = session.Cargo[0];
+            Crew.ServerPlaceAt(crate.transform.position + new Vector3(-3, -.3f, 0), Quaternion.identity, false);
+            bought[1].Physical.ServerPickup(Crew);
+            PlayerLoop.Run(.3f);
+            Hold("Slot1", .1f);
+            bought[0].Physical.ServerPickup(Crew);
+            PlayerLoop.Run(.3f);
+
+            Click(crate.transform.position + Vector3.up * .3f);
+            Assert.Equal(60, crate.integrity.value);
+            Assert.False(pistol.loaded.value);
+            Hold("PirateersLeftHand", 1.4f);
+            Assert.Equal(1, pistol.reloadStage.value);
+            Assert.Equal(5, bought[1].units.value);
+            Hold("PirateersLeftHand", 1.4f);
+            Assert.False(pistol.loaded.value);
+            Hold("PirateersLeftHand", 1.4f);
+            Assert.True(pistol.loaded.value);
+            Assert.Equal(5, bought[1].units.value);
+            Click(crate.transform.position + Vector3.up * .3f);
+            Assert.Equal(20, crate.integrity.value);
+        }
     }
 }
