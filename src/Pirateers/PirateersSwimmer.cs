@@ -107,7 +107,7 @@ namespace Pirateers
             }
             if (target is PirateersCannon &&
                 equipment.definition.kind is PirateersItemKind.PowderCharge or PirateersItemKind.Cannonball ||
-                target is PirateersHarpoon && equipment.definition.kind == PirateersItemKind.HarpoonBolt ||
+                target is PirateersHarpoonLoading && equipment.definition.kind == PirateersItemKind.HarpoonBolt ||
                 (target is PirateersHullWork or PirateersRepairStation) &&
                     equipment.definition.kind == PirateersItemKind.Hammer ||
                 target is PirateersLashingNode && equipment.definition.kind == PirateersItemKind.Rope ||

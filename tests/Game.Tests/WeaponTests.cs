@@ -138,5 +138,49 @@ namespace Game.Tests
             Click(crate.transform.position + Vector3.up * .3f);
             Assert.Equal(20, crate.integrity.value);
         }
+
+        [Fact]
+        public void TheHarpoonIsLoadedTiedAndFiredIntoTheQuayItsLineIsTraversedAndReeledHome()
+        {
+            PirateersSessionState session = Harbour();
+            PirateersItem[] bought = Buy(session, PirateersItemKind.Harpoon, PirateersItemKind.HarpoonBolt);
+            Transform ship = session.ship.transform;
+            PirateersHarpoon gun = bought[0].GetComponent<PirateersHarpoon>();
+            bought[0].Physical.ServerTeleport(ship.TransformPoint(new Vector3(1.2f, 1.05f, 2.5f)), ship.rotation * Quaternion.Euler(0, 90, 0));
+            bought[1].Physical.ServerPickup(Crew);
+            Stand(ship, 1.1f, 3.4f);
+            Click(gun.GetComponentInChildren<PirateersHarpoonLoading>().transform.position);
+            Aim(gun.GetComponentsInChildren<PirateersHarpoonLineAction>().First(a => a.action == PirateersHarpoonLineActionKind.Tie).transform.position);
+            Hold("PirateersLeftHand", 1);
+            Assert.True(gun.loaded.value && gun.lineFitted.value);
+            Assert.Equal(5, session.ropes.value);
+
+            Stand(ship, .3f, 2.5f, 90);
+            Click(gun.transform.position + Vector3.up * .5f);
+            Aim(new Vector3(9, .9f, ship.position.z + 3));
+            Hold("MainInteract", .1f);
+            PlayerLoop.Run(.5f);
+            PirateersHarpoonBolt bolt = gun.activeBolt.value;
+            Assert.True(bolt.embedded.value);
+            Assert.InRange(bolt.transform.position.x, 4, 10);
+            Hold("PirateersReleaseGrip", .1f);
+
+            Stand(ship, 1.5f, 3.4f);
+            Click((gun.LineOrigin * 2 + bolt.transform.position) / 3);
+            PirateersHarpoonTraverse rope = gun.GetComponentInChildren<PirateersHarpoonTraverse>();
+            Assert.Same(rope, Crew.CurrentStation);
+            Act("Move", 0, 1, 1);
+            Assert.InRange(rope.progress.value, .4f, 1);
+            Assert.InRange(Crew.transform.position.x, 3, 5);
+            Hold("Jump", .1f);
+            Assert.Null(Crew.CurrentStation);
+
+            Stand(ship, .9f, 1.3f);
+            Click(gun.GetComponentInChildren<PirateersHarpoonReel>().transform.position);
+            Hold("MainInteract", 3);
+            Assert.True(gun.caught.value);
+            Assert.Equal(gun.ReturnContact, bolt.transform.position);
+            Assert.Null(Crew.CurrentStation);
+        }
     }
 }
