@@ -40,7 +40,6 @@ namespace Start
             var economy = ScriptableObject.CreateInstance<PirateersEconomyConfig>();
             var fluid = ScriptableObject.CreateInstance<PirateersFluidConfig>();
             var capstan = ScriptableObject.CreateInstance<PirateersCapstanConfig>();
-            var combat = ScriptableObject.CreateInstance<PirateersDirectionalCombatConfig>();
 
             Host.Spawn(Water(config), Vector3.zero, Quaternion.identity);
             GameObject sail = Prefabs.Sail(), anchor = Prefabs.Anchor();
@@ -55,7 +54,7 @@ namespace Start
             var menu = new GameObject("Pause menu", typeof(Canvas));
             menu.SetActive(false);
             PauseMenu = menu.AddComponent<Debugging.PauseMenuView>();
-            crew = Prefabs.Crew(config, combat);
+            crew = Prefabs.Crew(config, session.GetComponent<PirateersCombatMode>().config);
             for (ushort id = 0; id < players; id++) Board(id);
         }
 
@@ -120,7 +119,7 @@ namespace Start
 
         /// <summary>
         /// The session and everything it keeps beside it: delivery, run calendar, mission board,
-        /// shop, treasury, voyage world, fire, explosions, the mechanisms' sounds and presentation.
+        /// shop, treasury, voyage world, combat mode, fire, explosions, the mechanisms' sounds and presentation.
         /// </summary>
         static GameObject Session(PirateersConfig config, PirateersEconomyConfig economy, PirateersShip ship, TMP_Text notice)
         {
@@ -148,6 +147,7 @@ namespace Start
             root.AddComponent<PirateersShop>().stock = Prefabs.Goods(ship.GetComponent<PirateersHull>().fluidConfig);
             root.AddComponent<PirateersTreasury>();
             root.AddComponent<PirateersVoyageWorld>().navigationPrefabs = System.Array.Empty<GameObject>();
+            root.AddComponent<PirateersCombatMode>().config = ScriptableObject.CreateInstance<PirateersDirectionalCombatConfig>();
             root.AddComponent<PirateersFire>();
             root.AddComponent<PirateersHazards>();
             PirateersMechanismAudio mechanisms = root.AddComponent<PirateersMechanismAudio>();

@@ -182,5 +182,64 @@ namespace Game.Tests
             Assert.Equal(gun.ReturnContact, bolt.transform.position);
             Assert.Null(Crew.CurrentStation);
         }
+
+        /// <summary>Two crew members face to face on deck, each with a cutlass bought from the shop, restocked for the second.</summary>
+        static GameObject Duel(PirateersSessionState session)
+        {
+            PirateersItem cutlass = Buy(session, PirateersItemKind.Cutlass)[0];
+            session.Shop.Restock(session);
+            PirateersItem second = Buy(session, PirateersItemKind.Cutlass)[0];
+            GameObject other = Start.Gameplay.Join();
+            Transform ship = session.ship.transform;
+            other.GetComponent<InteractionController>().ServerPlaceAt(ship.TransformPoint(new Vector3(0, 1, 1.2f)), ship.rotation * Quaternion.Euler(0, 180, 0), false);
+            second.Physical.ServerPickup(other.GetComponent<InteractionController>());
+            cutlass.Physical.ServerPickup(Crew);
+            Stand(ship, 0, 0);
+            Aim(other.transform.position + Vector3.up * 1.2f);
+            return other;
+        }
+
+        [Fact]
+        public void ASwordStrikeInEachDirectionCutsTheCrewmateInFrontAndNeverTheStriker()
+        {
+            PirateersSessionState session = Harbour();
+            NetworkHealth other = Duel(session).GetComponent<NetworkHealth>();
+            PirateersDirectionalCombat combat = Crew.GetComponent<PirateersDirectionalCombat>();
+            foreach (string[] hands in new[] { new[] { "PirateersLeftHand" }, new[] { "PirateersRightHand" }, new[] { "PirateersLeftHand", "PirateersRightHand" } })
+            {
+                foreach (string hand in hands) Start.Gameplay.Action(hand).Press();
+                PlayerLoop.Run(.1f);
+                foreach (string hand in hands) Start.Gameplay.Action(hand).Release();
+                PlayerLoop.Run(1);
+                Assert.Equal(hands.Length == 2 ? PirateersStrikeDirection.Centre : hands[0] == "PirateersLeftHand" ? PirateersStrikeDirection.Left : PirateersStrikeDirection.Right,
+                    (PirateersStrikeDirection)combat.direction.value);
+            }
+            Assert.Equal(40, other.Health);
+            Assert.Equal(100, Crew.GetComponent<NetworkHealth>().Health);
+        }
+
+        [Fact]
+        public void CrewmatesParryMatchingStrikesAndAHeavyHitShovesACrewMemberInsteadOfFellingHim()
+        {
+            PirateersSessionState session = Harbour();
+            GameObject other = Duel(session);
+            Start.Gameplay.Action("PirateersLeftHand").Press();
+            PlayerLoop.Run(.1f);
+            Start.Gameplay.Action("PirateersLeftHand").Release();
+            Assert.True(Start.Gameplay.Choose(2));
+            Hold("PirateersLeftHand", .1f);
+            PlayerLoop.Run(1);
+            Assert.True(other.GetComponent<PirateersDirectionalCombat>().clashUntil.value > 0);
+            Assert.Equal(100, other.GetComponent<NetworkHealth>().Health);
+
+            Assert.True(Start.Gameplay.Choose(1));
+            Assert.Equal(100, Crew.GetComponent<NetworkHealth>().Health);
+            Vector3 before = Crew.transform.position;
+            Crew.GetComponent<NetworkHealth>().ServerApplyDamage(new DamageHit(60, before + Vector3.up, session.ship.transform.forward, DismembermentRegion.Torso));
+            PlayerLoop.Run(.5f);
+            Assert.False(Crew.GetComponent<NetworkRagdoll>().IsRagdolled);
+            Assert.Equal(40, Crew.GetComponent<NetworkHealth>().Health);
+            Assert.InRange(Vector3.Dot(Crew.transform.position - before, session.ship.transform.forward), .2f, 2);
+        }
     }
 }
