@@ -41,7 +41,6 @@ namespace Start
             var economy = ScriptableObject.CreateInstance<PirateersEconomyConfig>();
             var fluid = ScriptableObject.CreateInstance<PirateersFluidConfig>();
             var capstan = ScriptableObject.CreateInstance<PirateersCapstanConfig>();
-            var combat = ScriptableObject.CreateInstance<PirateersDirectionalCombatConfig>();
 
             Host.Spawn(Water(config), Vector3.zero, Quaternion.identity);
             GameObject sail = Prefabs.Sail(), anchor = Prefabs.Anchor();
@@ -56,7 +55,7 @@ namespace Start
             var menu = new GameObject("Pause menu", typeof(Canvas));
             menu.SetActive(false);
             PauseMenu = menu.AddComponent<Debugging.PauseMenuView>();
-            crew = Prefabs.Crew(config, combat);
+            crew = Prefabs.Crew(config, session.GetComponent<PirateersCombatMode>().config);
             for (ushort id = 0; id < players; id++) Board(id);
         }
 
@@ -153,7 +152,7 @@ namespace Start
 
         /// <summary>
         /// The session and everything it keeps beside it: delivery, run calendar, mission board,
-        /// shop, treasury, voyage world, fire, explosions, the mechanisms' sounds and presentation.
+        /// shop, treasury, voyage world, combat mode, fire, explosions, the mechanisms' sounds and presentation.
         /// </summary>
         static GameObject Session(PirateersConfig config, PirateersEconomyConfig economy, PirateersShip ship, TMP_Text notice)
         {
@@ -183,6 +182,7 @@ namespace Start
             PirateersVoyageWorld world = root.AddComponent<PirateersVoyageWorld>();
             world.navigationPrefabs = new[] { Prefabs.NavigationTool("Compass", PirateersItemKind.Compass), Prefabs.NavigationTool("Map", PirateersItemKind.Map), Prefabs.NavigationTool("Spyglass", PirateersItemKind.Spyglass) };
             world.treasurePrefab = Prefabs.Treasure();
+            root.AddComponent<PirateersCombatMode>().config = ScriptableObject.CreateInstance<PirateersDirectionalCombatConfig>();
             root.AddComponent<PirateersFire>();
             root.AddComponent<PirateersHazards>();
             PirateersMechanismAudio mechanisms = root.AddComponent<PirateersMechanismAudio>();
