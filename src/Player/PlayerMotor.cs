@@ -55,8 +55,8 @@ namespace Player
         float lastYaw;
 
         public bool InputActive => isSpawned && isOwner && (!player || !player.IsDead && !player.gameplayLocked.value);
-        /// <summary>A gameplay lock, or a station that takes the controls for itself.</summary>
-        public bool ExternalInputLocked => player && player.gameplayLocked.value || interactions && interactions.CurrentStation is IStationControlInput;
+        /// <summary>A gameplay lock that holds the player's controls from outside.</summary>
+        public bool ExternalInputLocked => player && player.gameplayLocked.value;
         public bool IsEmoteWheelOpen => false;
         public Vector3 PlanarVelocity { get; private set; }
         public float YawDegreesPerSecond { get; private set; }
