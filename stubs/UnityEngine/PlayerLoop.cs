@@ -68,6 +68,7 @@ namespace UnityEngine
             Call("Update");
             Updated?.Invoke();
             Call("LateUpdate");
+            TMPro.TMP_Text.Draw();
             Call("OnGUI");
             DestroyDue();
             SceneManager.Advance();

@@ -97,13 +97,10 @@ namespace TMPro
 
     public abstract class TMP_Text : UnityEngine.UI.MaskableGraphic
     {
+        static readonly List<TMP_Text> changed = new();
         string shown = "", printed;
-        int cleared = -1;
 
-        /// <summary>
-        /// A new value prints one line, "[screen] text", while the text is active and enabled; a
-        /// text cleared and set again to what it showed within one frame never left the screen.
-        /// </summary>
+        /// <summary>A new value shows when the frame is drawn: then it prints one line, "[screen] text", if the text is active and enabled.</summary>
         public string text
         {
             get => shown;
@@ -111,10 +108,17 @@ namespace TMPro
             {
                 if (value == shown) return;
                 shown = value;
-                if (string.IsNullOrEmpty(value)) { cleared = UnityEngine.Time.frameCount; return; }
-                if (value == printed && cleared == UnityEngine.Time.frameCount) return;
-                if (gameObject && isActiveAndEnabled) { printed = value; UnityEngine.Debug.Log("[screen] " + value); }
+                if (!changed.Contains(this)) changed.Add(this);
             }
+        }
+
+        /// <summary>The frame is drawn: each text that changed and is on screen prints what it shows now.</summary>
+        internal static void Draw()
+        {
+            foreach (TMP_Text t in changed)
+                if (string.IsNullOrEmpty(t.shown)) t.printed = null;
+                else if (t && t.isActiveAndEnabled && t.shown != t.printed) { t.printed = t.shown; UnityEngine.Debug.Log("[screen] " + t.shown); }
+            changed.Clear();
         }
         public TextAlignmentOptions alignment { get; set; } = TextAlignmentOptions.TopLeft;
         public TMP_FontAsset font { get; set; }
