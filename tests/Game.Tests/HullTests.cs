@@ -1,0 +1,149 @@
+using System.Linq;
+using Interaction;
+using Physical;
+using Pirateers;
+using Player;
+using UnityEngine;
+using Xunit;
+
+namespace Game.Tests
+{
+    public class HullTests
+    {
+        static InteractionController Crew => Start.Gameplay.LocalPlayer.GetComponent<InteractionController>();
+
+        static PirateersSessionState Harbour()
+        {
+            Start.Gameplay.Start();
+            PlayerLoop.Run(3);
+            return PirateersSessionState.Current;
+        }
+
+        static void Act(string action, float x, float y, float seconds)
+        {
+            Start.Gameplay.Action(action).Set(new Vector2(x, y));
+            PlayerLoop.Run(seconds);
+            Start.Gameplay.Action(action).Set(Vector2.zero);
+        }
+
+        /// <summary>Turns the view onto a point by look deltas, as the host's mouse would.</summary>
+        static void Aim(Vector3 point)
+        {
+            for (int pass = 0; pass < 2; pass++)
+            {
+                Vector3 d = point - Crew.InteractionOrigin;
+                float yaw = Mathf.Atan2(d.x, d.z) * Mathf.Rad2Deg, pitch = -Mathf.Atan2(d.y, new Vector2(d.x, d.z).magnitude) * Mathf.Rad2Deg;
+                Act("Look", Mathf.DeltaAngle(Crew.transform.eulerAngles.y, yaw) * 10, (Crew.GetComponent<PlayerMotor>().pitch.value - pitch) * 10, Time.fixedDeltaTime);
+            }
+            PlayerLoop.Run(.1f);
+        }
+
+        static void Hold(string action, float seconds)
+        {
+            Start.Gameplay.Action(action).Press();
+            PlayerLoop.Run(seconds);
+            Start.Gameplay.Action(action).Release();
+            PlayerLoop.Run(.5f);
+        }
+
+        /// <summary>Pays at the checkout for one of each kind, put down in the buy area; the goods come in hand or slot after.</summary>
+        static PirateersItem[] Buy(PirateersSessionState session, params PirateersItemKind[] kinds)
+        {
+            PirateersItem[] goods = kinds.Select(kind => PirateersItem.Live.First(i => i.definition.kind == kind && i.Unpaid)).ToArray();
+            for (int i = 0; i < goods.Length; i++) goods[i].Physical.ServerTeleport(new Vector3(6 + i * .5f, 1.1f, 5), Quaternion.identity);
+            session.wallet.value = 20;
+            PlayerLoop.Run(.5f);
+            Assert.True(session.Shop.Checkout(session, out _));
+            return goods;
+        }
+
+        /// <summary>Takes an item in hand, and stows it in a slot if asked.</summary>
+        static void Take(PirateersItem item, int stowIn = 0)
+        {
+            item.Physical.ServerPickup(Crew);
+            PlayerLoop.Run(.3f);
+            if (stowIn > 0) Hold("Slot" + stowIn, .1f);
+        }
+
+        [Fact]
+        public void ADamagedSectionLeaksAndTheHoldFloodsByTheGridUntilTheShipSinks()
+        {
+            PirateersSessionState session = Harbour();
+            PirateersHull hull = session.ship.GetComponent<PirateersHull>();
+            hull.Damage(session.ship.transform.TransformPoint(new Vector3(2, 1.3f, 2)), 30);
+            Assert.Equal(new[] { 100f, 100f, 100f, 70f }, Enumerable.Range(0, 4).Select(i => hull.sections[i]));
+            Assert.Equal(1, hull.Leaks);
+            PlayerLoop.Run(10);
+            Assert.InRange(hull.FluidLitres, 39, 40);
+            Assert.Equal(hull.FluidLitres / hull.fluidConfig.hullCriticalVolume * 100, hull.flooding.value, 3);
+            PirateersRepairStation station = session.ship.GetComponentsInChildren<PirateersRepairStation>().Single(s => s.section == 3);
+            Assert.InRange(Vector3.Distance(hull.transform.TransformPoint(hull.leakPoints[3]), station.transform.position), 0, .01f);
+
+            for (int second = 0; second < 60 && !hull.sinking.value; second++) PlayerLoop.Run(1);
+            Assert.True(hull.sinking.value);
+            Assert.True(session.ship.SinkDepth > 0);
+        }
+
+        [Fact]
+        public void ABucketScoopedInTheHoldAndEmptiedOverboardLowersTheWater()
+        {
+            PirateersSessionState session = Harbour();
+            PirateersHull hull = session.ship.GetComponent<PirateersHull>();
+            PirateersItem bucket = Buy(session, PirateersItemKind.Bucket)[0];
+            hull.SetFloodingPercentage(40);
+            Crew.ServerPlaceAt(session.ship.transform.TransformPoint(new Vector3(1, 1, 0)), Quaternion.identity, false);
+            Take(bucket);
+            Aim(session.ship.transform.TransformPoint(new Vector3(1, 1.1f, 1.2f)));
+            Hold("PirateersLeftHand", .1f);
+            Assert.Equal(15, bucket.GetComponent<PirateersBucket>().water.value);
+            Assert.Equal(45, hull.FluidLitres, 3);
+
+            Aim(session.ship.transform.TransformPoint(new Vector3(6, 1.5f, 0)));
+            Hold("PirateersRightHand", .1f);
+            PlayerLoop.Run(2);
+            Assert.Equal(0, bucket.GetComponent<PirateersBucket>().water.value);
+            Assert.Equal(15, bucket.GetComponent<PirateersBucket>().EscapedLitres);
+            Assert.Equal(45, hull.FluidLitres, 3);
+        }
+
+        [Fact]
+        public void HullWorkMendsALightDamageWithOneWoodAndAStationsNailsPatchALeak()
+        {
+            PirateersSessionState session = Harbour();
+            PirateersHull hull = session.ship.GetComponent<PirateersHull>();
+            Transform ship = session.ship.transform;
+            PirateersItem[] tools = Buy(session, PirateersItemKind.Wood, PirateersItemKind.Hammer);
+            Crew.ServerPlaceAt(ship.TransformPoint(new Vector3(1.9f, 1, 1.5f)), Quaternion.identity, false);
+            Take(tools[0], 1);
+            Take(tools[1]);
+
+            hull.Damage(ship.TransformPoint(new Vector3(2.5f, 1.3f, 2.5f)), 20);
+            Aim(ship.TransformPoint(new Vector3(2.55f, .98f, 1.5f)));
+            Hold("PirateersLeftHand", 4);
+            Assert.Equal(80, hull.sections[3]);
+            Hold("PirateersLeftHand", 5.2f);
+            Assert.Equal(100, hull.sections[3]);
+            Assert.Equal(2, tools[0].units.value);
+
+            hull.Damage(ship.TransformPoint(new Vector3(2.5f, 1.3f, 2.5f)), 30);
+            PirateersRepairStation station = session.ship.GetComponentsInChildren<PirateersRepairStation>().Single(s => s.section == 3);
+            Aim(station.transform.position);
+            Hold("PirateersLeftHand", .1f);
+            Assert.Same(station, Crew.CurrentStation);
+            // The pointer to each corner nail in turn; a click between them strikes nothing.
+            foreach (var (x, y, mask) in new[] { (-220f, -43.3f, 1), (220f, 0f, 1), (220f, 0f, 3), (0f, 86.7f, 11), (-440f, 0f, 15) })
+            {
+                Act("Look", x, y, Time.fixedDeltaTime);
+                Hold("PirateersLeftHand", .1f);
+                Assert.Equal(mask, station.hammered.value);
+            }
+            Assert.Equal(100, hull.sections[3]);
+            Assert.Equal(0, hull.Leaks);
+            Assert.Null(Crew.CurrentStation);
+            Assert.Equal(1, tools[0].units.value);
+            float litres = hull.FluidLitres;
+            PlayerLoop.Run(2);
+            Assert.Equal(litres, hull.FluidLitres);
+        }
+    }
+}
