@@ -144,7 +144,7 @@ namespace Pirateers
     // Drinkable rum bottle: a timed drink heals and stains the drinker; a thrown
     // or shot bottle spills fire.
     [Preserve]
-    public sealed class PirateersRum : NetworkBehaviour, Player.IPhysicalThrownImpactPolicy, Physical.IPhysicalCarryPosePolicy
+    public sealed class PirateersRum : Interaction.HeldItemInteraction, Player.IPhysicalThrownImpactPolicy, Physical.IPhysicalCarryPosePolicy
     {
         public AudioClip gulp;
 
@@ -188,6 +188,12 @@ namespace Pirateers
             if (!isServer || Drinking || !player || !item || !item.IsHeldBy(player) ||
                 !owned || owned.Unpaid || owned.units.value < 1) return;
             drinker = player; drinkStarted.value = PirateersWater.Seconds;
+        }
+
+        protected override void OnInteractionCompleted(Interaction.InteractionController player)
+        {
+            base.OnInteractionCompleted(player);
+            ServerDrink(player);
         }
 
         void Update()

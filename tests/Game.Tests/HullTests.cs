@@ -145,5 +145,42 @@ namespace Game.Tests
             PlayerLoop.Run(2);
             Assert.Equal(litres, hull.FluidLitres);
         }
+
+        [Fact]
+        public void AThrownRumSpillOnceLitBurnsCratesAndCrewAndGoesOutWhileADrinkHeals()
+        {
+            PirateersSessionState session = Harbour();
+            session.AcceptJob(0);
+            PlayerLoop.Run(1);
+            Transform ship = session.ship.transform;
+            PirateersItem[] rum = Buy(session, PirateersItemKind.Rum, PirateersItemKind.RumCarrier);
+            PirateersCargo crate = session.Cargo[0];
+            crate.GetComponent<PhysicalItem>().ServerTeleport(ship.TransformPoint(new Vector3(0, 1.45f, 2.5f)), ship.rotation);
+            Crew.ServerPlaceAt(ship.TransformPoint(new Vector3(-.5f, 1, .5f)), ship.rotation, false);
+            Take(rum[0]);
+            Aim(ship.TransformPoint(new Vector3(0, 1, 2)));
+            Hold("PirateersDrop", .5f);
+            PlayerLoop.Run(1);
+            PirateersFire fire = session.GetComponent<PirateersFire>();
+            Assert.False(rum[0]);
+            Assert.Equal(1, fire.areas.Count);
+            Assert.False(fire.areas[0].burning);
+
+            Assert.True(fire.IgniteRay(fire.World(fire.areas[0]) + Vector3.up, Vector3.down, 2));
+            PlayerLoop.Run(3);
+            NetworkHealth health = Crew.GetComponent<NetworkHealth>();
+            Assert.InRange(health.Health, 1, 99);
+            Assert.InRange(crate.integrity.value, 1, 99);
+            PlayerLoop.Run(10);
+            Assert.False(crate);
+            Assert.Equal(0, fire.areas.Count);
+            float burnt = health.Health;
+
+            Take(rum[1].GetComponent<PirateersRumCarrier>().Contents.First());
+            Hold("PirateersLeftHand", .1f);
+            PlayerLoop.Run(1.5f);
+            Assert.Equal(burnt + 25, health.Health);
+            Assert.Null(Crew.HeldItem);
+        }
     }
 }
