@@ -177,11 +177,13 @@ namespace Start
             };
             board.heavyWine = Prefabs.Cargo("Heavy wine", PirateersCargoKind.HeavyWine, config);
             board.heavySugar = Prefabs.Cargo("Heavy sugar", PirateersCargoKind.HeavySugar, config);
-            root.AddComponent<PirateersShop>().stock = Prefabs.Goods(ship.GetComponent<PirateersHull>().fluidConfig);
+            PirateersItemDefinition[] goods = root.AddComponent<PirateersShop>().stock = Prefabs.Goods(ship.GetComponent<PirateersHull>().fluidConfig);
             root.AddComponent<PirateersTreasury>();
             PirateersVoyageWorld world = root.AddComponent<PirateersVoyageWorld>();
             world.navigationPrefabs = new[] { Prefabs.NavigationTool("Compass", PirateersItemKind.Compass), Prefabs.NavigationTool("Map", PirateersItemKind.Map), Prefabs.NavigationTool("Spyglass", PirateersItemKind.Spyglass) };
             world.treasurePrefab = Prefabs.Treasure();
+            world.powderSupply = goods.First(d => d.kind == PirateersItemKind.PowderCharge);
+            world.ballSupply = goods.First(d => d.kind == PirateersItemKind.Cannonball);
             root.AddComponent<PirateersCombatMode>().config = ScriptableObject.CreateInstance<PirateersDirectionalCombatConfig>();
             root.AddComponent<PirateersFire>();
             root.AddComponent<PirateersHazards>();
