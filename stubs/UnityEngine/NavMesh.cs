@@ -1,4 +1,8 @@
-// Stand-in for the Unity engine: navigation (UnityEngine.AI). No navigation mesh is baked here, so no point lies on one and agents hold their settings only.
+// Stand-in for the Unity engine: navigation (UnityEngine.AI). Nothing is baked: the walkable surface
+// is the top of every solid collider that stands still (no trigger, no body's, character's or
+// agent's own), and an agent walks straight toward its destination over it.
+using System.Collections.Generic;
+
 namespace UnityEngine.AI
 {
     public struct NavMeshHit
@@ -10,20 +14,73 @@ namespace UnityEngine.AI
     {
         public const int AllAreas = -1;
 
+        /// <summary>The nearest point on the top of a standing collider within maxDistance.</summary>
         public static bool SamplePosition(Vector3 sourcePosition, out NavMeshHit hit, float maxDistance, int areaMask)
         {
             hit = default;
-            return false;
+            bool found = false;
+            foreach (Collider c in Collider.All)
+            {
+                if (!c.Live || c.isTrigger || c is CharacterController || c.attachedRigidbody || c.GetComponentInParent<NavMeshAgent>()) continue;
+                Bounds box = c.bounds;
+                // Over the nearest point of the collider, a hair inside its edge, the ray down meets its top.
+                Vector3 near = c.ClosestPoint(sourcePosition);
+                Vector3 over = Vector3.MoveTowards(new Vector3(near.x, 0, near.z), new Vector3(box.center.x, 0, box.center.z), .001f);
+                over.y = box.max.y + .01f;
+                if (!c.Raycast(new Ray(over, Vector3.down), out RaycastHit top, box.size.y + .02f)) continue;
+                float distance = Vector3.Distance(top.point, sourcePosition);
+                if (distance > maxDistance) continue;
+                maxDistance = distance;
+                hit = new NavMeshHit { position = top.point };
+                found = true;
+            }
+            return found;
         }
     }
 
     public class NavMeshAgent : Behaviour
     {
+        internal static readonly List<NavMeshAgent> All = new();
+        /// <summary>How far over or under the surface the agent's feet may be, and the height it steps.</summary>
+        const float Reach = .5f;
+        Vector3 destination;
+        bool hasPath;
 
-        public bool isOnNavMesh => false;
-        public bool isStopped { get; set; }
+        public float speed { get; set; } = 3.5f;
         public float stoppingDistance { get; set; }
+        public bool isStopped { get; set; }
         public Vector3 velocity { get; set; }
-        public bool SetDestination(Vector3 target) => false;
+        public bool isOnNavMesh => isActiveAndEnabled && NavMesh.SamplePosition(transform.position, out _, Reach, NavMesh.AllAreas);
+
+        public bool SetDestination(Vector3 target)
+        {
+            if (!isOnNavMesh) return false;
+            destination = target;
+            hasPath = true;
+            return true;
+        }
+
+        internal override void Attached() => All.Add(this);
+        internal override void Detached() => All.Remove(this);
+
+        /// <summary>After the Update messages, each enabled agent takes its step.</summary>
+        internal static void Advance(float deltaTime)
+        {
+            foreach (NavMeshAgent agent in All.ToArray())
+                if (agent.isActiveAndEnabled) agent.Step(deltaTime);
+        }
+
+        /// <summary>Straight toward the destination at its speed until the stopping distance, onto the surface under the step; where none is, it stays.</summary>
+        void Step(float deltaTime)
+        {
+            Vector3 position = transform.position, way = destination - position;
+            way.y = 0;
+            float remaining = way.magnitude - stoppingDistance;
+            velocity = Vector3.zero;
+            if (!hasPath || isStopped || remaining <= 0 || deltaTime <= 0) return;
+            if (!NavMesh.SamplePosition(position + way.normalized * Mathf.Min(speed * deltaTime, remaining), out NavMeshHit ground, Reach, NavMesh.AllAreas)) return;
+            velocity = (ground.position - position) / deltaTime;
+            transform.position = ground.position;
+        }
     }
 }

@@ -50,7 +50,7 @@ namespace UnityEngine
             for (int i = 0; i < frames; i++) Step(Time.fixedDeltaTime);
         }
 
-        /// <summary>One frame: Start, FixedUpdate and physics for each fixed step due, Update, LateUpdate, OnGUI, then destruction.</summary>
+        /// <summary>One frame: Start, FixedUpdate and physics for each fixed step due, Update, the navigation agents' steps, LateUpdate, OnGUI, then destruction.</summary>
         public static void Step(float deltaTime)
         {
             double frameTime = Time.timeAsDouble + deltaTime;
@@ -67,6 +67,7 @@ namespace UnityEngine
             StartPending();
             Call("Update");
             Updated?.Invoke();
+            AI.NavMeshAgent.Advance(deltaTime);
             Call("LateUpdate");
             TMPro.TMP_Text.Draw();
             Call("OnGUI");
