@@ -1,6 +1,6 @@
 // Stand-in for the Unity engine: navigation (UnityEngine.AI). Nothing is baked: the walkable surface
 // is the top of every solid collider that stands still (no trigger, no body's, character's or
-// agent's own), and an agent walks straight toward its destination over it.
+// agent's own), and an agent walks toward its destination over it, stepping aside from the others.
 using System.Collections.Generic;
 
 namespace UnityEngine.AI
@@ -21,8 +21,9 @@ namespace UnityEngine.AI
             bool found = false;
             foreach (Collider c in Collider.All)
             {
-                if (!c.Live || c.isTrigger || c is CharacterController || c.attachedRigidbody || c.GetComponentInParent<NavMeshAgent>()) continue;
+                if (!c.Live || c.isTrigger || c is CharacterController) continue;
                 Bounds box = c.bounds;
+                if (!box.Intersects(new Bounds(sourcePosition, Vector3.one * 2 * maxDistance)) || c.attachedRigidbody || c.GetComponentInParent<NavMeshAgent>()) continue;
                 // Over the nearest point of the collider, a hair inside its edge, the ray down meets its top.
                 Vector3 near = c.ClosestPoint(sourcePosition);
                 Vector3 over = Vector3.MoveTowards(new Vector3(near.x, 0, near.z), new Vector3(box.center.x, 0, box.center.z), .001f);
@@ -43,14 +44,26 @@ namespace UnityEngine.AI
         internal static readonly List<NavMeshAgent> All = new();
         /// <summary>How far over or under the surface the agent's feet may be, and the height it steps.</summary>
         const float Reach = .5f;
-        Vector3 destination;
-        bool hasPath;
+        /// <summary>The room an agent keeps around it from the others.</summary>
+        const float Radius = .5f;
+        Vector3 destination, sampledAt;
+        bool hasPath, sampled, onMesh;
 
         public float speed { get; set; } = 3.5f;
         public float stoppingDistance { get; set; }
         public bool isStopped { get; set; }
         public Vector3 velocity { get; set; }
-        public bool isOnNavMesh => isActiveAndEnabled && NavMesh.SamplePosition(transform.position, out _, Reach, NavMesh.AllAreas);
+        /// <summary>Its position samples; sampled again only once it has moved.</summary>
+        public bool isOnNavMesh
+        {
+            get
+            {
+                if (!isActiveAndEnabled) return false;
+                if (!sampled || sampledAt != transform.position) onMesh = NavMesh.SamplePosition(sampledAt = transform.position, out _, Reach, NavMesh.AllAreas);
+                sampled = true;
+                return onMesh;
+            }
+        }
 
         public bool SetDestination(Vector3 target)
         {
@@ -70,7 +83,11 @@ namespace UnityEngine.AI
                 if (agent.isActiveAndEnabled) agent.Step(deltaTime);
         }
 
-        /// <summary>Straight toward the destination at its speed until the stopping distance, onto the surface under the step; where none is, it stays.</summary>
+        /// <summary>
+        /// Toward the destination at its speed until the stopping distance, onto the surface under
+        /// the step; where another agent stands in the way it steps aside by 60°, and where no way
+        /// is clear or no surface is under it, it stays.
+        /// </summary>
         void Step(float deltaTime)
         {
             Vector3 position = transform.position, way = destination - position;
@@ -78,9 +95,27 @@ namespace UnityEngine.AI
             float remaining = way.magnitude - stoppingDistance;
             velocity = Vector3.zero;
             if (!hasPath || isStopped || remaining <= 0 || deltaTime <= 0) return;
-            if (!NavMesh.SamplePosition(position + way.normalized * Mathf.Min(speed * deltaTime, remaining), out NavMeshHit ground, Reach, NavMesh.AllAreas)) return;
-            velocity = (ground.position - position) / deltaTime;
-            transform.position = ground.position;
+            foreach (float turn in new[] { 0f, 60f, -60f })
+            {
+                Vector3 next = position + Quaternion.Euler(0, turn, 0) * way.normalized * Mathf.Min(speed * deltaTime, remaining);
+                if (Crowded(position, next) || !NavMesh.SamplePosition(next, out NavMeshHit ground, Reach, NavMesh.AllAreas)) continue;
+                velocity = (ground.position - position) / deltaTime;
+                transform.position = sampledAt = ground.position;
+                sampled = onMesh = true;
+                return;
+            }
+        }
+
+        /// <summary>The step comes closer to another enabled agent that stands within two radii of where it leads.</summary>
+        bool Crowded(Vector3 from, Vector3 to)
+        {
+            foreach (NavMeshAgent other in All)
+            {
+                if (other == this || !other.isActiveAndEnabled) continue;
+                Vector3 at = other.transform.position;
+                if ((to - at).sqrMagnitude < 4 * Radius * Radius && (to - at).sqrMagnitude < (from - at).sqrMagnitude) return true;
+            }
+            return false;
         }
     }
 }
