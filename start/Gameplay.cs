@@ -185,6 +185,7 @@ namespace Start
             world.powderSupply = goods.First(d => d.kind == PirateersItemKind.PowderCharge);
             world.ballSupply = goods.First(d => d.kind == PirateersItemKind.Cannonball);
             root.AddComponent<PirateersCombatMode>().config = ScriptableObject.CreateInstance<PirateersDirectionalCombatConfig>();
+            world.enemyActorPrefab = Prefabs.Pirate(root.GetComponent<PirateersCombatMode>().config);
             root.AddComponent<PirateersFire>();
             root.AddComponent<PirateersHazards>();
             PirateersMechanismAudio mechanisms = root.AddComponent<PirateersMechanismAudio>();

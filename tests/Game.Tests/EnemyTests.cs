@@ -1,0 +1,84 @@
+using System.Collections.Generic;
+using System.Linq;
+using Interaction;
+using Physical;
+using Pirateers;
+using Player;
+using UnityEngine;
+using Xunit;
+
+namespace Game.Tests
+{
+    public class EnemyTests : System.IDisposable
+    {
+        readonly List<string> lines = new();
+
+        public void Dispose() => Debug.Logged -= lines.Add;
+
+        static InteractionController Crew => Start.Gameplay.LocalPlayer.GetComponent<InteractionController>();
+
+        /// <summary>
+        /// A cutlass bought at the shop, the first contract's loads set on deck, the anchor wound
+        /// home and the voyage begun.
+        /// </summary>
+        PirateersItem Depart()
+        {
+            Debug.Logged += lines.Add;
+            Start.Gameplay.Start();
+            PlayerLoop.Run(3);
+            PirateersSessionState session = PirateersSessionState.Current;
+            Transform ship = session.ship.transform;
+            PirateersItem cutlass = PirateersItem.Live.First(i => i.definition.kind == PirateersItemKind.Cutlass);
+            cutlass.Physical.ServerTeleport(new Vector3(5.5f, 1.3f, 4.5f), Quaternion.identity);
+            session.wallet.value = 10;
+            PlayerLoop.Run(.5f);
+            Assert.True(session.Shop.Checkout(session, out _));
+            session.AcceptJob(0);
+            for (int i = 0; i < session.Cargo.Count; i++)
+                session.Cargo[i].GetComponent<PhysicalItem>().ServerTeleport(ship.TransformPoint(new Vector3(i - 1, 1.5f, 1)), ship.rotation);
+            ship.GetComponentInChildren<PirateersAnchorRope>().RestoreToBerth();
+            PlayerLoop.Run(.5f);
+            session.Depart();
+            PlayerLoop.Run(2);
+            return cutlass;
+        }
+
+        /// <summary>Turns the view onto a point by look deltas, as the host's mouse would.</summary>
+        static void Aim(Vector3 point)
+        {
+            Vector3 d = point - Crew.InteractionOrigin;
+            float yaw = Mathf.Atan2(d.x, d.z) * Mathf.Rad2Deg, pitch = -Mathf.Atan2(d.y, new Vector2(d.x, d.z).magnitude) * Mathf.Rad2Deg;
+            Start.Gameplay.Action("Look").Set(new Vector2(Mathf.DeltaAngle(Crew.transform.eulerAngles.y, yaw) * 10, (Crew.GetComponent<PlayerMotor>().pitch.value - pitch) * 10));
+            PlayerLoop.Step(Time.fixedDeltaTime);
+            Start.Gameplay.Action("Look").Set(Vector2.zero);
+        }
+
+        [Fact]
+        public void PiratesOnAnIslandWalkToACrewMemberShootAndStrikeHimAndFallToHisCutlass()
+        {
+            PirateersItem cutlass = Depart();
+            PirateersEnemyActor[] guards = Object.FindObjectsByType<PirateersEnemyActor>().Where(a => Vector3.Distance(a.transform.position, new Vector3(-6, 1, 115)) < 20).ToArray();
+            Assert.Equal(2, guards.Length);
+            Crew.ServerPlaceAt(new Vector3(-6, 1, 105), Quaternion.Euler(0, 90, 0), false);
+            cutlass.Physical.ServerPickup(Crew);
+            Vector3 before = guards[0].transform.position;
+            PlayerLoop.Run(2.5f);
+            Assert.InRange(before.x - guards[0].transform.position.x, 5, 8);
+            Assert.Equal(.9f, guards[0].transform.position.y, 3);
+            Assert.Contains("PIRATEERS AI resolve=2 elapsed=1.120 target=Player", lines);
+            Assert.Contains("[screen] HEALTH  88 / 100", lines);
+
+            for (int swing = 0; swing < 40 && guards.Any(g => !g.GetComponent<NetworkHealth>().IsDead); swing++)
+            {
+                Aim(guards.First(g => !g.GetComponent<NetworkHealth>().IsDead).transform.position + Vector3.up * 1.2f);
+                Start.Gameplay.Action("PirateersLeftHand").Press();
+                PlayerLoop.Run(.1f);
+                Start.Gameplay.Action("PirateersLeftHand").Release();
+                PlayerLoop.Run(.4f);
+            }
+            Assert.All(guards, g => Assert.True(g.GetComponent<NetworkHealth>().IsDead));
+            Assert.Contains("[screen] HEALTH  68 / 100", lines);
+            Assert.False(Crew.GetComponent<NetworkHealth>().IsDead);
+        }
+    }
+}
