@@ -186,6 +186,7 @@ namespace Start
             world.ballSupply = goods.First(d => d.kind == PirateersItemKind.Cannonball);
             root.AddComponent<PirateersCombatMode>().config = ScriptableObject.CreateInstance<PirateersDirectionalCombatConfig>();
             world.enemyActorPrefab = Prefabs.Pirate(root.GetComponent<PirateersCombatMode>().config);
+            world.enemyShipPrefab = Prefabs.EnemyShip(config, ship.GetComponent<PirateersHull>().fluidConfig, ship.GetComponentInChildren<PirateersAnchorRope>().config);
             root.AddComponent<PirateersFire>();
             root.AddComponent<PirateersHazards>();
             PirateersMechanismAudio mechanisms = root.AddComponent<PirateersMechanismAudio>();

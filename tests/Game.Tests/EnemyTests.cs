@@ -80,5 +80,37 @@ namespace Game.Tests
             Assert.Contains("[screen] HEALTH  68 / 100", lines);
             Assert.False(Crew.GetComponent<NetworkHealth>().IsDead);
         }
+
+        [Fact]
+        public void AnEnemyShipApproachesUnderSailFiresItsGunAtTheCrewsShipAndFloodsAndSinksWhenItsHullBreaks()
+        {
+            Depart();
+            PirateersShip ship = PirateersSessionState.Current.ship;
+            PirateersEnemyShip enemy = Object.FindObjectsByType<PirateersEnemyShip>().Single();
+            Transform hull = enemy.transform;
+            Assert.Contains("PIRATEERS ENEMY HULL SPAWN server=True sections=100,100,100,100", lines);
+            PirateersCannon gun = enemy.GetComponentsInChildren<PirateersCannon>()[1];
+            Assert.True(gun.transform.IsChildOf(hull) && gun.GetComponent<PirateersItem>().IsInstalled);
+            ship.Place(hull.position + hull.forward * 100, hull.rotation);
+            for (int second = 0; second < 20 && gun.loadStage.value < 3; second++) PlayerLoop.Run(1);
+            Assert.Equal(3, gun.loadStage.value);
+            Assert.InRange(Vector3.Distance(hull.position, ship.transform.position), 50, 75);
+
+            Vector3 aim = gun.AimRotation * Vector3.forward;
+            aim.y = 0;
+            ship.Place(gun.MuzzlePosition + aim.normalized * 18, hull.rotation);
+            PlayerLoop.Run(1);
+            Assert.Contains(lines, line => line.StartsWith("PIRATEERS BALL collision=Hull planking"));
+            Assert.Equal(1, ship.GetComponent<PirateersHull>().Leaks);
+
+            PirateersHull broken = enemy.GetComponent<PirateersHull>();
+            for (int section = 0; section < 4; section++) broken.Damage(hull.TransformPoint(new Vector3(section % 2 == 0 ? -2 : 2, 1.3f, section < 2 ? -2 : 2)), 60);
+            PlayerLoop.Run(2);
+            Assert.InRange(broken.flooding.value, 15, 30);
+            broken.SetFloodingPercentage(100);
+            for (int second = 0; second < 20 && !enemy.sunk.value; second++) PlayerLoop.Run(1);
+            Assert.True(enemy.sunk.value);
+            Assert.All(enemy.crew, pirate => Assert.True(pirate.GetComponent<NetworkHealth>().IsDead));
+        }
     }
 }

@@ -66,7 +66,7 @@ namespace Game.Tests
             Assert.Equal(world.Layout.Delivery.Position, world.Layout.deliveryDock.position);
             Assert.Equal(.9f, session.Delivery.FloorHeight, 3);
             Assert.Contains("[screen] DELIVERY\nSalt Cay", lines);
-            Assert.Single(Object.FindObjectsByType<PirateersLoot>());
+            Assert.Single(Object.FindObjectsByType<PirateersLoot>(), chest => !chest.enemyMerchandise.value);
             Assert.Single(Object.FindObjectsByType<PirateersIslandEncounter>());
         }
 
@@ -131,7 +131,7 @@ namespace Game.Tests
             foreach (PirateersTowerSupport support in raid.GetComponentsInChildren<PirateersTowerSupport>().Take(2)) support.GetComponent<NetworkHealth>().ServerKill();
             PlayerLoop.Run(3);
             Assert.True(raid.collapsed.value);
-            PirateersLoot[] loot = Object.FindObjectsByType<PirateersLoot>();
+            PirateersLoot[] loot = Object.FindObjectsByType<PirateersLoot>().Where(chest => !chest.enemyMerchandise.value).ToArray();
             Assert.Equal(2, loot.Length);
             foreach (PirateersLoot chest in loot) chest.GetComponent<PhysicalItem>().ServerTeleport(session.ship.transform.TransformPoint(new Vector3(1, 1.5f, chest == loot[0] ? -2 : 0)), session.ship.transform.rotation);
             PlayerLoop.Run(.5f);
