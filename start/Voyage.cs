@@ -21,12 +21,13 @@ namespace Start
         {
             if (scene.name != SceneName) return;
             PirateersSessionState session = PirateersSessionState.Current;
-            GameObject treasure = session.GetComponent<PirateersVoyageWorld>().treasurePrefab;
+            PirateersVoyageWorld world = session.GetComponent<PirateersVoyageWorld>();
+            GameObject treasure = world.treasurePrefab;
             var root = new GameObject("Voyage layout");
             PirateersVoyageLayout layout = root.AddComponent<PirateersVoyageLayout>();
             PirateersVoyageContent delivery = Content("Delivery", PirateersVoyageContentKind.Delivery, null);
             PirateersVoyageContent chest = Content("Treasure", PirateersVoyageContentKind.Treasure, treasure);
-            PirateersVoyageContent cafe = Content("Cafe", PirateersVoyageContentKind.Cafe, Cafe(treasure));
+            PirateersVoyageContent cafe = Content("Cafe", PirateersVoyageContentKind.Cafe, Cafe(treasure, world.enemyActorPrefab));
             layout.contents = new[] { delivery, chest, cafe };
 
             PirateersVoyageIsland.Site dock = Island(root, "salt-cay", "Salt Cay", new Vector3(65, 0, 610), new Vector3(30, 4, 420), delivery, new Vector3(-10, 0, 190));
@@ -95,24 +96,26 @@ namespace Start
         }
 
         /// <summary>
-        /// The island raid: a tower on four supports, laid out so that support i neighbours
-        /// support i + 1, with landing points around it; the treasure drops when it falls.
+        /// The island raid: a tower standing on four supports, laid out so that support i
+        /// neighbours support i + 1, with landing points around it where its pirates land; the
+        /// treasure drops when it falls.
         /// </summary>
-        static GameObject Cafe(GameObject treasure)
+        static GameObject Cafe(GameObject treasure, GameObject pirate)
         {
             GameObject root = PlayerLoop.Prefab("Island raid");
             PirateersIslandEncounter encounter = root.AddComponent<PirateersIslandEncounter>();
             encounter.standalone = false;
             encounter.config = ScriptableObject.CreateInstance<PirateersIslandConfig>();
             encounter.treasurePrefab = treasure;
+            encounter.enemyPrefab = pirate;
             encounter.towerVisual = Prefabs.Child(root, "Tower", Vector3.zero).transform;
-            Prefabs.Child(encounter.towerVisual.gameObject, "Tower body", new Vector3(0, 4, 0)).AddComponent<BoxCollider>().size = new Vector3(2, 6, 2);
+            Prefabs.Child(encounter.towerVisual.gameObject, "Tower body", new Vector3(0, 5.3f, 0)).AddComponent<BoxCollider>().size = new Vector3(3.5f, 6, 3.5f);
             encounter.landingPoints = new Transform[4];
             for (int i = 0; i < 4; i++)
             {
-                var corner = new Vector3(i == 0 || i == 3 ? -1.5f : 1.5f, .6f, i < 2 ? -1.5f : 1.5f);
+                var corner = new Vector3(i == 0 || i == 3 ? -1.5f : 1.5f, 1.1f, i < 2 ? -1.5f : 1.5f);
                 GameObject support = Prefabs.Child(root, "Support", corner);
-                support.AddComponent<BoxCollider>().size = new Vector3(.5f, 1.2f, .5f);
+                support.AddComponent<BoxCollider>().size = new Vector3(.5f, 2.4f, .5f);
                 support.AddComponent<NetworkHealth>();
                 PirateersTowerSupport tower = support.AddComponent<PirateersTowerSupport>();
                 tower.encounter = encounter;

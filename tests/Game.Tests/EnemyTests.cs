@@ -112,5 +112,34 @@ namespace Game.Tests
             Assert.True(enemy.sunk.value);
             Assert.All(enemy.crew, pirate => Assert.True(pirate.GetComponent<NetworkHealth>().IsDead));
         }
+
+        [Fact]
+        public void InTheIslandRaidAPirateLandsFromTheTowerAndTwoNeighbouringSupportsCutDownBringItDownWithItsTreasure()
+        {
+            PirateersItem cutlass = Depart();
+            PirateersIslandEncounter raid = Object.FindObjectsByType<PirateersIslandEncounter>().Single();
+            Transform tower = raid.transform;
+            foreach (PirateersEnemyActor guard in Object.FindObjectsByType<PirateersEnemyActor>()) if (!guard.vessel.value) guard.GetComponent<NetworkHealth>().ServerKill();
+            Crew.ServerPlaceAt(tower.TransformPoint(new Vector3(0, 0, -3.2f)), tower.rotation, false);
+            cutlass.Physical.ServerPickup(Crew);
+            foreach (PirateersTowerSupport support in raid.GetComponentsInChildren<PirateersTowerSupport>().Take(2))
+                for (int swing = 0; swing < 6; swing++)
+                {
+                    Aim(support.transform.position + Vector3.up * .3f);
+                    Start.Gameplay.Action("PirateersLeftHand").Press();
+                    PlayerLoop.Run(.1f);
+                    Start.Gameplay.Action("PirateersLeftHand").Release();
+                    PlayerLoop.Run(.9f);
+                }
+            Assert.Equal(3, raid.brokenSupports.value);
+            Assert.True(raid.collapsing.value);
+            PlayerLoop.Run(2.5f);
+            Assert.True(raid.collapsed.value);
+            Assert.False(raid.towerVisual.gameObject.activeSelf);
+            Assert.Contains(Object.FindObjectsByType<PirateersLoot>(), chest => Vector3.Distance(chest.transform.position, tower.position) < 1);
+            PirateersEnemyActor landed = Object.FindObjectsByType<PirateersEnemyActor>().Single(pirate => pirate.islandConfig && !pirate.GetComponent<NetworkHealth>().IsDead);
+            Assert.False(landed.fallingFromTower);
+            Assert.Equal(.9f, landed.transform.position.y, 3);
+        }
     }
 }
