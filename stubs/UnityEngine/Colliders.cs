@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine: colliders (box, sphere, capsule, mesh as the box of its bounds) and the shape geometry that physics queries and contacts use.
+// Stand-in for the Unity engine: colliders (box, sphere, capsule, mesh as the box of its bounds), their physics materials, and the shape geometry that physics queries and contacts use.
 using System;
 using System.Collections.Generic;
 
@@ -18,6 +18,7 @@ namespace UnityEngine
 
         public bool enabled { get => colliderEnabled; set => colliderEnabled = value; }
         public bool isTrigger { get; set; }
+        public PhysicsMaterial sharedMaterial { get; set; }
         public Rigidbody attachedRigidbody
         {
             get
@@ -88,6 +89,15 @@ namespace UnityEngine
             return Shape.Capsule(c - axis * half, c + axis * half, r);
         }
     }
+
+    /// <summary>How a collider's surface grips what it slides on; without one a collider has the default friction.</summary>
+    public class PhysicsMaterial : Object
+    {
+        public float dynamicFriction { get; set; } = .6f;
+        public PhysicsMaterialCombine frictionCombine { get; set; }
+    }
+
+    public enum PhysicsMaterialCombine { Average, Multiply, Minimum, Maximum }
 
     public class BoxCollider : Collider
     {
