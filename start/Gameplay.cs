@@ -178,6 +178,7 @@ namespace Start
             board.heavyWine = Prefabs.Cargo("Heavy wine", PirateersCargoKind.HeavyWine, config);
             board.heavySugar = Prefabs.Cargo("Heavy sugar", PirateersCargoKind.HeavySugar, config);
             PirateersItemDefinition[] goods = root.AddComponent<PirateersShop>().stock = Prefabs.Goods(ship.GetComponent<PirateersHull>().fluidConfig);
+            root.GetComponent<PirateersShop>().stagingZone = new Bounds(new Vector3(9, 1.5f, 5), new Vector3(9, 3, 3));
             root.AddComponent<PirateersTreasury>();
             PirateersVoyageWorld world = root.AddComponent<PirateersVoyageWorld>();
             world.navigationPrefabs = new[] { Prefabs.NavigationTool("Compass", PirateersItemKind.Compass), Prefabs.NavigationTool("Map", PirateersItemKind.Map), Prefabs.NavigationTool("Spyglass", PirateersItemKind.Spyglass) };
@@ -228,7 +229,7 @@ namespace Start
             return root;
         }
 
-        /// <summary>The shop's checkout beside the buy area, east of it on the quay.</summary>
+        /// <summary>The shop's checkout in the buy area, which reaches east from beside the offers into the lane of the first cannon on display.</summary>
         static void Shop(GameObject dock)
         {
             GameObject checkout = Prefabs.Child(dock, "Shop checkout", new Vector3(8.5f, 1.4f, 5));
