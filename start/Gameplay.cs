@@ -166,6 +166,7 @@ namespace Start
             root.AddComponent<PirateersDelivery>();
             root.AddComponent<PirateersRunProgress>();
             PirateersMissionBoard board = root.AddComponent<PirateersMissionBoard>();
+            board.runSeed.value = 1;
             board.definitions = new[]
             {
                 Contract("Wine run", new Color(.7f, .1f, .2f), new PirateersContractLoad { prefab = session.winePrefab, count = 3, value = 10 }),
