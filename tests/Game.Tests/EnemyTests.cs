@@ -1,11 +1,10 @@
 using System.Collections.Generic;
 using System.Linq;
-using Interaction;
 using Physical;
 using Pirateers;
-using Player;
 using UnityEngine;
 using Xunit;
+using static Game.Tests.FromTheStart;
 
 namespace Game.Tests
 {
@@ -15,8 +14,6 @@ namespace Game.Tests
 
         public void Dispose() => Debug.Logged -= lines.Add;
 
-        static InteractionController Crew => Start.Gameplay.LocalPlayer.GetComponent<InteractionController>();
-
         /// <summary>
         /// A cutlass bought at the shop, the first contract's loads set on deck, the anchor wound
         /// home and the voyage begun.
@@ -24,33 +21,10 @@ namespace Game.Tests
         PirateersItem Depart()
         {
             Debug.Logged += lines.Add;
-            Start.Gameplay.Start();
-            PlayerLoop.Run(3);
-            PirateersSessionState session = PirateersSessionState.Current;
-            Transform ship = session.ship.transform;
-            PirateersItem cutlass = PirateersItem.Live.First(i => i.definition.kind == PirateersItemKind.Cutlass);
-            cutlass.Physical.ServerTeleport(new Vector3(5.5f, 1.3f, 4.5f), Quaternion.identity);
-            session.wallet.value = 10;
-            PlayerLoop.Run(.5f);
-            Assert.True(session.Shop.Checkout(session, out _));
-            session.AcceptJob(0);
-            for (int i = 0; i < session.Cargo.Count; i++)
-                session.Cargo[i].GetComponent<PhysicalItem>().ServerTeleport(ship.TransformPoint(new Vector3(i - 1, 1.5f, 1)), ship.rotation);
-            ship.GetComponentInChildren<PirateersAnchorRope>().RestoreToBerth();
-            PlayerLoop.Run(.5f);
-            session.Depart();
-            PlayerLoop.Run(2);
+            PirateersSessionState session = Harbour();
+            PirateersItem cutlass = Buy(session, PirateersItemKind.Cutlass)[0];
+            FromTheStart.Depart(session);
             return cutlass;
-        }
-
-        /// <summary>Turns the view onto a point by look deltas, as the host's mouse would.</summary>
-        static void Aim(Vector3 point)
-        {
-            Vector3 d = point - Crew.InteractionOrigin;
-            float yaw = Mathf.Atan2(d.x, d.z) * Mathf.Rad2Deg, pitch = -Mathf.Atan2(d.y, new Vector2(d.x, d.z).magnitude) * Mathf.Rad2Deg;
-            Start.Gameplay.Action("Look").Set(new Vector2(Mathf.DeltaAngle(Crew.transform.eulerAngles.y, yaw) * 10, (Crew.GetComponent<PlayerMotor>().pitch.value - pitch) * 10));
-            PlayerLoop.Step(Time.fixedDeltaTime);
-            Start.Gameplay.Action("Look").Set(Vector2.zero);
         }
 
         [Fact]
@@ -70,11 +44,8 @@ namespace Game.Tests
 
             for (int swing = 0; swing < 40 && guards.Any(g => !g.GetComponent<NetworkHealth>().IsDead); swing++)
             {
-                Aim(guards.First(g => !g.GetComponent<NetworkHealth>().IsDead).transform.position + Vector3.up * 1.2f);
-                Start.Gameplay.Action("PirateersLeftHand").Press();
-                PlayerLoop.Run(.1f);
-                Start.Gameplay.Action("PirateersLeftHand").Release();
-                PlayerLoop.Run(.4f);
+                Flick(guards.First(g => !g.GetComponent<NetworkHealth>().IsDead).transform.position + Vector3.up * 1.2f);
+                Hold("PirateersLeftHand", .1f, .4f);
             }
             Assert.All(guards, g => Assert.True(g.GetComponent<NetworkHealth>().IsDead));
             Assert.Contains("[screen] HEALTH  68 / 100", lines);
@@ -125,11 +96,8 @@ namespace Game.Tests
             foreach (PirateersTowerSupport support in raid.GetComponentsInChildren<PirateersTowerSupport>().Take(2))
                 for (int swing = 0; swing < 6; swing++)
                 {
-                    Aim(support.transform.position + Vector3.up * .3f);
-                    Start.Gameplay.Action("PirateersLeftHand").Press();
-                    PlayerLoop.Run(.1f);
-                    Start.Gameplay.Action("PirateersLeftHand").Release();
-                    PlayerLoop.Run(.9f);
+                    Flick(support.transform.position + Vector3.up * .3f);
+                    Hold("PirateersLeftHand", .1f, .9f);
                 }
             Assert.Equal(3, raid.brokenSupports.value);
             Assert.True(raid.collapsing.value);

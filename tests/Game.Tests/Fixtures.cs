@@ -1,10 +1,13 @@
+using System.Linq;
 using Interaction;
 using Physical;
+using Pirateers;
 using Player;
 using PurrNet;
 using Start;
 using UnityEngine.InputSystem;
 using UnityEngine;
+using Xunit;
 
 namespace Game.Tests
 {
@@ -67,6 +70,93 @@ namespace Game.Tests
             look.Set(new Vector2(x, y));
             PlayerLoop.Step(Time.fixedDeltaTime);
             look.Set(Vector2.zero);
+        }
+    }
+
+    /// <summary>The start's scene, played by the host's input to its local player.</summary>
+    public static class FromTheStart
+    {
+        public static InteractionController Crew => Start.Gameplay.LocalPlayer.GetComponent<InteractionController>();
+
+        /// <summary>The start's scene, run until the session has opened Nassau.</summary>
+        public static PirateersSessionState Harbour()
+        {
+            Start.Gameplay.Start();
+            PlayerLoop.Run(3);
+            return PirateersSessionState.Current;
+        }
+
+        /// <summary>
+        /// The first contract taken at its board, its loads set on deck, the anchor wound home as
+        /// the capstan stows it, and the voyage begun.
+        /// </summary>
+        public static void Depart(PirateersSessionState session)
+        {
+            Transform ship = session.ship.transform;
+            session.AcceptJob(0);
+            for (int i = 0; i < session.Cargo.Count; i++)
+                session.Cargo[i].GetComponent<PhysicalItem>().ServerTeleport(ship.TransformPoint(new Vector3(i - 1, 1.5f, 1)), ship.rotation);
+            ship.GetComponentInChildren<PirateersAnchorRope>().RestoreToBerth();
+            PlayerLoop.Run(.5f);
+            session.Depart();
+            PlayerLoop.Run(2);
+        }
+
+        /// <summary>Goods of these kinds taken from the quay into the buy area and paid at the checkout.</summary>
+        public static PirateersItem[] Buy(PirateersSessionState session, params PirateersItemKind[] kinds)
+        {
+            PirateersItem[] goods = kinds.Select(kind => PirateersItem.Live.First(i => i.definition.kind == kind && i.Unpaid)).ToArray();
+            for (int i = 0; i < goods.Length; i++) goods[i].Physical.ServerTeleport(new Vector3(5.5f + i * .6f, 1.3f, 4.5f), Quaternion.identity);
+            session.wallet.value = 100;
+            PlayerLoop.Run(.5f);
+            Assert.True(session.Shop.Checkout(session, out string reason), reason);
+            return goods;
+        }
+
+        public static void Set(string action, float x, float y, float seconds)
+        {
+            Start.Gameplay.Action(action).Set(new Vector2(x, y));
+            PlayerLoop.Run(seconds);
+            Start.Gameplay.Action(action).Set(Vector2.zero);
+        }
+
+        /// <summary>Holds an action, or every action bound to a control path, for that long; then plays on for a frame, or for the seconds after.</summary>
+        public static void Hold(string input, float seconds, float after = 0)
+        {
+            InputAction[] held = input.StartsWith("<") ? InputAction.Bound(input) : new[] { Start.Gameplay.Action(input) };
+            foreach (InputAction action in held) action.Press();
+            PlayerLoop.Run(seconds);
+            foreach (InputAction action in held) action.Release();
+            if (after > 0) PlayerLoop.Run(after);
+            else PlayerLoop.Step(Time.fixedDeltaTime);
+        }
+
+        /// <summary>Turns the view onto a point by look deltas, as the host's mouse would; a second one takes up the deck's roll.</summary>
+        public static void Aim(Vector3 point)
+        {
+            for (int pass = 0; pass < 2; pass++)
+            {
+                Vector3 d = point - Crew.InteractionOrigin;
+                float yaw = Mathf.Atan2(d.x, d.z) * Mathf.Rad2Deg, pitch = -Mathf.Atan2(d.y, new Vector2(d.x, d.z).magnitude) * Mathf.Rad2Deg;
+                Set("Look", Mathf.DeltaAngle(Crew.transform.eulerAngles.y, yaw) * 10, (Crew.GetComponent<PlayerMotor>().pitch.value - pitch) * 10, Time.fixedDeltaTime);
+            }
+            PlayerLoop.Run(.1f);
+        }
+
+        /// <summary>Turns the view onto a point by one frame's look delta, as a flick of the host's mouse would.</summary>
+        public static void Flick(Vector3 point)
+        {
+            Ray aim = Crew.AimRay;
+            Vector3 from = Quaternion.LookRotation(aim.direction).eulerAngles, to = Quaternion.LookRotation(point - aim.origin).eulerAngles;
+            float sensitivity = Crew.GetComponent<PlayerMotor>().lookSensitivity;
+            Set("Look", Mathf.DeltaAngle(from.y, to.y) / sensitivity, -Mathf.DeltaAngle(from.x, to.x) / sensitivity, Time.fixedDeltaTime);
+        }
+
+        /// <summary>Aims at a point and clicks the left hand on it.</summary>
+        public static void Click(Vector3 point)
+        {
+            Aim(point);
+            Hold("PirateersLeftHand", .1f, .6f);
         }
     }
 }

@@ -1,10 +1,10 @@
 using System.Collections.Generic;
-using Interaction;
 using Physical;
 using Pirateers;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using Xunit;
+using static Game.Tests.FromTheStart;
 
 namespace Game.Tests
 {
@@ -22,25 +22,6 @@ namespace Game.Tests
         }
 
         public void Dispose() => Debug.Logged -= lines.Add;
-
-        static InteractionController Controller => Start.Gameplay.LocalPlayer.GetComponent<InteractionController>();
-
-        static void Set(string action, float x, float y, float seconds)
-        {
-            Start.Gameplay.Action(action).Set(new Vector2(x, y));
-            PlayerLoop.Run(seconds);
-            Start.Gameplay.Action(action).Set(Vector2.zero);
-        }
-
-        /// <summary>Holds an action, or every action bound to a control path, for that long.</summary>
-        static void Hold(string input, float seconds)
-        {
-            InputAction[] held = input.StartsWith("<") ? InputAction.Bound(input) : new[] { Start.Gameplay.Action(input) };
-            foreach (InputAction action in held) action.Press();
-            PlayerLoop.Run(seconds);
-            foreach (InputAction action in held) action.Release();
-            PlayerLoop.Step(Time.fixedDeltaTime);
-        }
 
         [Fact]
         public void AimingAtTheSailRopeShowsItsPrompt()
@@ -60,7 +41,7 @@ namespace Game.Tests
             PlayerLoop.Run(.3f);
             foreach (InputAction action in InputAction.Bound("<Mouse>/leftButton")) action.Press();
             PlayerLoop.Run(.1f);
-            Assert.IsType<PirateersWheel>(Controller.CurrentStation);
+            Assert.IsType<PirateersWheel>(Crew.CurrentStation);
             Assert.Contains("[screen] Hold LMB - look around the wheel to turn - release to let go", lines);
         }
     
@@ -77,14 +58,14 @@ namespace Game.Tests
             Set("Look", 0, -300, Time.fixedDeltaTime);
             PlayerLoop.Run(.3f);
             Hold("<Mouse>/leftButton", .1f);
-            PirateersCargo crate = Controller.HeldItem.GetComponent<PirateersCargo>();
+            PirateersCargo crate = Crew.HeldItem.GetComponent<PirateersCargo>();
             Set("Look", 0, 450, Time.fixedDeltaTime);
             Hold("PirateersDrop", 1);
             PlayerLoop.Run(.3f);
             Assert.Equal(100, crate.integrity.value);
             Assert.Equal(PhysicalItemState.Free, crate.GetComponent<PhysicalItem>().State);
-            Assert.True(Vector3.Distance(crate.transform.position, Controller.transform.position) > 2);
-            Assert.Equal(100, Controller.GetComponent<NetworkHealth>().Health);
+            Assert.True(Vector3.Distance(crate.transform.position, Crew.transform.position) > 2);
+            Assert.Equal(100, Crew.GetComponent<NetworkHealth>().Health);
         }
     
         [Fact]
@@ -125,7 +106,7 @@ namespace Game.Tests
             PlayerLoop.Run(.1f);
             Hold("<Mouse>/leftButton", 1);
             foreach (InputAction action in InputAction.Bound("<Keyboard>/f")) action.Release();
-            PhysicalItem anchor = Controller.HeldItem;
+            PhysicalItem anchor = Crew.HeldItem;
             Assert.NotNull(anchor.GetComponent<PirateersAnchorLoad>());
             Assert.Null(capstan.load.value);
 

@@ -1,68 +1,20 @@
 using System.Linq;
-using Interaction;
 using Physical;
 using Pirateers;
-using Player;
 using UnityEngine;
 using Xunit;
+using static Game.Tests.FromTheStart;
 
 namespace Game.Tests
 {
     public class HullTests
     {
-        static InteractionController Crew => Start.Gameplay.LocalPlayer.GetComponent<InteractionController>();
-
-        static PirateersSessionState Harbour()
-        {
-            Start.Gameplay.Start();
-            PlayerLoop.Run(3);
-            return PirateersSessionState.Current;
-        }
-
-        static void Act(string action, float x, float y, float seconds)
-        {
-            Start.Gameplay.Action(action).Set(new Vector2(x, y));
-            PlayerLoop.Run(seconds);
-            Start.Gameplay.Action(action).Set(Vector2.zero);
-        }
-
-        /// <summary>Turns the view onto a point by look deltas, as the host's mouse would.</summary>
-        static void Aim(Vector3 point)
-        {
-            for (int pass = 0; pass < 2; pass++)
-            {
-                Vector3 d = point - Crew.InteractionOrigin;
-                float yaw = Mathf.Atan2(d.x, d.z) * Mathf.Rad2Deg, pitch = -Mathf.Atan2(d.y, new Vector2(d.x, d.z).magnitude) * Mathf.Rad2Deg;
-                Act("Look", Mathf.DeltaAngle(Crew.transform.eulerAngles.y, yaw) * 10, (Crew.GetComponent<PlayerMotor>().pitch.value - pitch) * 10, Time.fixedDeltaTime);
-            }
-            PlayerLoop.Run(.1f);
-        }
-
-        static void Hold(string action, float seconds)
-        {
-            Start.Gameplay.Action(action).Press();
-            PlayerLoop.Run(seconds);
-            Start.Gameplay.Action(action).Release();
-            PlayerLoop.Run(.5f);
-        }
-
-        /// <summary>Pays at the checkout for one of each kind, put down in the buy area; the goods come in hand or slot after.</summary>
-        static PirateersItem[] Buy(PirateersSessionState session, params PirateersItemKind[] kinds)
-        {
-            PirateersItem[] goods = kinds.Select(kind => PirateersItem.Live.First(i => i.definition.kind == kind && i.Unpaid)).ToArray();
-            for (int i = 0; i < goods.Length; i++) goods[i].Physical.ServerTeleport(new Vector3(6 + i * .5f, 1.1f, 5), Quaternion.identity);
-            session.wallet.value = 20;
-            PlayerLoop.Run(.5f);
-            Assert.True(session.Shop.Checkout(session, out _));
-            return goods;
-        }
-
         /// <summary>Takes an item in hand, and stows it in a slot if asked.</summary>
         static void Take(PirateersItem item, int stowIn = 0)
         {
             item.Physical.ServerPickup(Crew);
             PlayerLoop.Run(.3f);
-            if (stowIn > 0) Hold("Slot" + stowIn, .1f);
+            if (stowIn > 0) Hold("Slot" + stowIn, .1f, .5f);
         }
 
         [Fact]
@@ -94,12 +46,12 @@ namespace Game.Tests
             Crew.ServerPlaceAt(session.ship.transform.TransformPoint(new Vector3(1, 1, 0)), Quaternion.identity, false);
             Take(bucket);
             Aim(session.ship.transform.TransformPoint(new Vector3(1, 1.1f, 1.2f)));
-            Hold("PirateersLeftHand", .1f);
+            Hold("PirateersLeftHand", .1f, .5f);
             Assert.Equal(15, bucket.GetComponent<PirateersBucket>().water.value);
             Assert.Equal(45, hull.FluidLitres, 3);
 
             Aim(session.ship.transform.TransformPoint(new Vector3(6, 1.5f, 0)));
-            Hold("PirateersRightHand", .1f);
+            Hold("PirateersRightHand", .1f, .5f);
             PlayerLoop.Run(2);
             Assert.Equal(0, bucket.GetComponent<PirateersBucket>().water.value);
             Assert.Equal(15, bucket.GetComponent<PirateersBucket>().EscapedLitres);
@@ -119,22 +71,22 @@ namespace Game.Tests
 
             hull.Damage(ship.TransformPoint(new Vector3(2.5f, 1.3f, 2.5f)), 20);
             Aim(ship.TransformPoint(new Vector3(2.55f, .98f, 1.5f)));
-            Hold("PirateersLeftHand", 4);
+            Hold("PirateersLeftHand", 4, .5f);
             Assert.Equal(80, hull.sections[3]);
-            Hold("PirateersLeftHand", 5.2f);
+            Hold("PirateersLeftHand", 5.2f, .5f);
             Assert.Equal(100, hull.sections[3]);
             Assert.Equal(2, tools[0].units.value);
 
             hull.Damage(ship.TransformPoint(new Vector3(2.5f, 1.3f, 2.5f)), 30);
             PirateersRepairStation station = session.ship.GetComponentsInChildren<PirateersRepairStation>().Single(s => s.section == 3);
             Aim(station.transform.position);
-            Hold("PirateersLeftHand", .1f);
+            Hold("PirateersLeftHand", .1f, .5f);
             Assert.Same(station, Crew.CurrentStation);
             // The pointer to each corner nail in turn; a click between them strikes nothing.
             foreach (var (x, y, mask) in new[] { (-220f, -43.3f, 1), (220f, 0f, 1), (220f, 0f, 3), (0f, 86.7f, 11), (-440f, 0f, 15) })
             {
-                Act("Look", x, y, Time.fixedDeltaTime);
-                Hold("PirateersLeftHand", .1f);
+                Set("Look", x, y, Time.fixedDeltaTime);
+                Hold("PirateersLeftHand", .1f, .5f);
                 Assert.Equal(mask, station.hammered.value);
             }
             Assert.Equal(100, hull.sections[3]);
@@ -159,7 +111,7 @@ namespace Game.Tests
             Crew.ServerPlaceAt(ship.TransformPoint(new Vector3(-.5f, 1, .5f)), ship.rotation, false);
             Take(rum[0]);
             Aim(ship.TransformPoint(new Vector3(0, 1, 2)));
-            Hold("PirateersDrop", .5f);
+            Hold("PirateersDrop", .5f, .5f);
             PlayerLoop.Run(1);
             PirateersFire fire = session.GetComponent<PirateersFire>();
             Assert.False(rum[0]);
@@ -177,7 +129,7 @@ namespace Game.Tests
             float burnt = health.Health;
 
             Take(rum[1].GetComponent<PirateersRumCarrier>().Contents.First());
-            Hold("PirateersLeftHand", .1f);
+            Hold("PirateersLeftHand", .1f, .5f);
             PlayerLoop.Run(1.5f);
             Assert.Equal(burnt + 25, health.Health);
             Assert.Null(Crew.HeldItem);

@@ -1,58 +1,15 @@
 using System.Linq;
-using Interaction;
 using Physical;
 using Pirateers;
-using Player;
 using UnityEngine;
 using Xunit;
+using static Game.Tests.FromTheStart;
 
 namespace Game.Tests
 {
     public class ShopTests
     {
-        static InteractionController Crew => Start.Gameplay.LocalPlayer.GetComponent<InteractionController>();
-
-        static PirateersSessionState Harbour()
-        {
-            Start.Gameplay.Start();
-            PlayerLoop.Run(3);
-            return PirateersSessionState.Current;
-        }
-
         static PirateersItem Good(PirateersItemKind kind) => PirateersItem.Live.First(i => i.definition.kind == kind);
-
-        static void Act(string action, float x, float y, float seconds)
-        {
-            Start.Gameplay.Action(action).Set(new Vector2(x, y));
-            PlayerLoop.Run(seconds);
-            Start.Gameplay.Action(action).Set(Vector2.zero);
-        }
-
-        /// <summary>Turns the view onto a point by look deltas, as the host's mouse would; a second one takes up the deck's roll.</summary>
-        static void Aim(Vector3 point)
-        {
-            for (int pass = 0; pass < 2; pass++)
-            {
-                Vector3 d = point - Crew.InteractionOrigin;
-                float yaw = Mathf.Atan2(d.x, d.z) * Mathf.Rad2Deg, pitch = -Mathf.Atan2(d.y, new Vector2(d.x, d.z).magnitude) * Mathf.Rad2Deg;
-                Act("Look", Mathf.DeltaAngle(Crew.transform.eulerAngles.y, yaw) * 10, (Crew.GetComponent<PlayerMotor>().pitch.value - pitch) * 10, Time.fixedDeltaTime);
-            }
-            PlayerLoop.Run(.1f);
-        }
-
-        static void Tap(string action)
-        {
-            Start.Gameplay.Action(action).Press();
-            PlayerLoop.Run(.1f);
-            Start.Gameplay.Action(action).Release();
-            PlayerLoop.Run(.6f);
-        }
-
-        static void Click(Vector3 point)
-        {
-            Aim(point);
-            Tap("PirateersLeftHand");
-        }
 
         [Fact]
         public void EveryKindOnSaleStandsOnTheQuayAfterRestock()
@@ -134,7 +91,7 @@ namespace Game.Tests
             Assert.Equal(PhysicalItemState.Socketed, load.State);
             Assert.Equal(4, rope.units.value);
 
-            Tap("Slot1");
+            Hold("Slot1", .1f, .6f);
             cutlass.Physical.ServerPickup(Crew);
             PlayerLoop.Run(.3f);
             Click(grid.GetComponentsInChildren<PirateersLashingCut>().First(c => c.square == 1).transform.position);
@@ -159,13 +116,13 @@ namespace Game.Tests
             Assert.Same(turkey.gameObject, Crew.DraggedItem.gameObject);
 
             // Backs aboard with the bird on its rope, then steps up to the starboard nail.
-            Act("Look", 0, 300, Time.fixedDeltaTime);
-            for (int step = 0; step < 100 && !turkey.OnShip(session.ship); step++) Act("Move", 0, -1, .1f);
+            Set("Look", 0, 300, Time.fixedDeltaTime);
+            for (int step = 0; step < 100 && !turkey.OnShip(session.ship); step++) Set("Move", 0, -1, .1f);
             Transform nail = session.ship.cleats[5];
             for (int step = 0; step < 20 && Vector3.Distance(Crew.transform.position, nail.position) > 1.3f; step++)
             {
                 Aim(nail.position);
-                Act("Move", 0, 1, .1f);
+                Set("Move", 0, 1, .1f);
             }
             PlayerLoop.Run(.3f);
             Click(nail.position);
@@ -173,8 +130,8 @@ namespace Game.Tests
             Assert.Equal(5, cargo.cleat.value);
             Assert.Null(Crew.DraggedItem);
 
-            Act("Look", 1800, 0, Time.fixedDeltaTime);
-            Act("Move", 0, 1, .5f);
+            Set("Look", 1800, 0, Time.fixedDeltaTime);
+            Set("Move", 0, 1, .5f);
             for (int second = 0; second < 5; second++)
             {
                 PlayerLoop.Run(1);

@@ -3,8 +3,8 @@ using System.Linq;
 using Physical;
 using Pirateers;
 using UnityEngine;
-using UnityEngine.InputSystem;
 using Xunit;
+using static Game.Tests.FromTheStart;
 
 namespace Game.Tests
 {
@@ -14,45 +14,17 @@ namespace Game.Tests
 
         public void Dispose() => Debug.Logged -= lines.Add;
 
-        static InputAction Action(string name) => Start.Gameplay.Action(name);
-        static void Hold(string action, float seconds)
-        {
-            Action(action).Press();
-            PlayerLoop.Run(seconds);
-            Action(action).Release();
-            PlayerLoop.Step(Time.fixedDeltaTime);
-        }
-        static void Set(string action, float x, float y, float seconds)
-        {
-            Action(action).Set(new Vector2(x, y));
-            PlayerLoop.Run(seconds);
-            Action(action).Set(Vector2.zero);
-        }
-
         void Play()
         {
             Debug.Logged += lines.Add;
-            Start.Gameplay.Start();
-            PlayerLoop.Run(3);
+            Harbour();
         }
 
-        /// <summary>
-        /// The first contract taken at its board, its loads set on deck, the anchor wound home as
-        /// the capstan stows it, and the voyage begun.
-        /// </summary>
         PirateersSessionState Depart()
         {
             Play();
-            PirateersSessionState session = PirateersSessionState.Current;
-            Transform ship = session.ship.transform;
-            session.AcceptJob(0);
-            for (int i = 0; i < session.Cargo.Count; i++)
-                session.Cargo[i].GetComponent<PhysicalItem>().ServerTeleport(ship.TransformPoint(new Vector3(i - 1, 1.5f, 1)), ship.rotation);
-            ship.GetComponentInChildren<PirateersAnchorRope>().RestoreToBerth();
-            PlayerLoop.Run(.5f);
-            session.Depart();
-            PlayerLoop.Run(2);
-            return session;
+            FromTheStart.Depart(PirateersSessionState.Current);
+            return PirateersSessionState.Current;
         }
 
         [Fact]
@@ -99,9 +71,9 @@ namespace Game.Tests
             PlayerLoop.Run(.3f);
             Assert.Contains("[screen] LOAD                 DUE GOT CONDITION COINS\nWine                 3   3 Sound      30", lines);
             Set("Look", -200, -287, .02f);
-            Action("PirateersLeftHand").Press();
+            Start.Gameplay.Action("PirateersLeftHand").Press();
             Set("Look", 20, 0, .4f);
-            Action("PirateersLeftHand").Release();
+            Start.Gameplay.Action("PirateersLeftHand").Release();
             PlayerLoop.Run(.5f);
             Assert.Contains("[screen] Shipment settled: 3 delivered, 0 destroyed, 0 missing. Deaths 0. Paid 50 coins.", lines);
             Assert.Equal(50, session.wallet.value);

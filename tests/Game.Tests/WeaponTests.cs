@@ -2,71 +2,18 @@ using System.Linq;
 using Interaction;
 using Physical;
 using Pirateers;
-using Player;
 using UnityEngine;
 using Xunit;
+using static Game.Tests.FromTheStart;
 
 namespace Game.Tests
 {
     public class WeaponTests
     {
-        static InteractionController Crew => Start.Gameplay.LocalPlayer.GetComponent<InteractionController>();
-
-        static PirateersSessionState Harbour()
-        {
-            Start.Gameplay.Start();
-            PlayerLoop.Run(3);
-            return PirateersSessionState.Current;
-        }
-
-        /// <summary>Goods of these kinds taken from the quay into the buy area and paid at the checkout.</summary>
-        static PirateersItem[] Buy(PirateersSessionState session, params PirateersItemKind[] kinds)
-        {
-            PirateersItem[] goods = kinds.Select(kind => PirateersItem.Live.First(i => i.definition.kind == kind && i.Unpaid)).ToArray();
-            for (int i = 0; i < goods.Length; i++) goods[i].Physical.ServerTeleport(new Vector3(5.5f + i * .6f, 1.3f, 4.5f), Quaternion.identity);
-            session.wallet.value = 100;
-            PlayerLoop.Run(.5f);
-            Assert.True(session.Shop.Checkout(session, out string reason), reason);
-            return goods;
-        }
-
         static void Stand(Transform ship, float x, float z, float yaw = 0)
         {
             Crew.ServerPlaceAt(ship.TransformPoint(new Vector3(x, 1, z)), ship.rotation * Quaternion.Euler(0, yaw, 0), false);
             PlayerLoop.Run(.5f);
-        }
-
-        static void Act(string action, float x, float y, float seconds)
-        {
-            Start.Gameplay.Action(action).Set(new Vector2(x, y));
-            PlayerLoop.Run(seconds);
-            Start.Gameplay.Action(action).Set(Vector2.zero);
-        }
-
-        /// <summary>Turns the view onto a point by look deltas, as the host's mouse would; a second one takes up the deck's roll.</summary>
-        static void Aim(Vector3 point)
-        {
-            for (int pass = 0; pass < 2; pass++)
-            {
-                Vector3 d = point - Crew.InteractionOrigin;
-                float yaw = Mathf.Atan2(d.x, d.z) * Mathf.Rad2Deg, pitch = -Mathf.Atan2(d.y, new Vector2(d.x, d.z).magnitude) * Mathf.Rad2Deg;
-                Act("Look", Mathf.DeltaAngle(Crew.transform.eulerAngles.y, yaw) * 10, (Crew.GetComponent<PlayerMotor>().pitch.value - pitch) * 10, Time.fixedDeltaTime);
-            }
-            PlayerLoop.Run(.1f);
-        }
-
-        static void Hold(string action, float seconds)
-        {
-            Start.Gameplay.Action(action).Press();
-            PlayerLoop.Run(seconds);
-            Start.Gameplay.Action(action).Release();
-            PlayerLoop.Run(.6f);
-        }
-
-        static void Click(Vector3 point)
-        {
-            Aim(point);
-            Hold("PirateersLeftHand", .1f);
         }
 
         [Fact]
@@ -120,19 +67,19 @@ namespace Game.Tests
             Crew.ServerPlaceAt(crate.transform.position + new Vector3(-3, -.3f, 0), Quaternion.identity, false);
             bought[1].Physical.ServerPickup(Crew);
             PlayerLoop.Run(.3f);
-            Hold("Slot1", .1f);
+            Hold("Slot1", .1f, .6f);
             bought[0].Physical.ServerPickup(Crew);
             PlayerLoop.Run(.3f);
 
             Click(crate.transform.position + Vector3.up * .3f);
             Assert.Equal(60, crate.integrity.value);
             Assert.False(pistol.loaded.value);
-            Hold("PirateersLeftHand", 1.4f);
+            Hold("PirateersLeftHand", 1.4f, .6f);
             Assert.Equal(1, pistol.reloadStage.value);
             Assert.Equal(5, bought[1].units.value);
-            Hold("PirateersLeftHand", 1.4f);
+            Hold("PirateersLeftHand", 1.4f, .6f);
             Assert.False(pistol.loaded.value);
-            Hold("PirateersLeftHand", 1.4f);
+            Hold("PirateersLeftHand", 1.4f, .6f);
             Assert.True(pistol.loaded.value);
             Assert.Equal(5, bought[1].units.value);
             Click(crate.transform.position + Vector3.up * .3f);
@@ -151,33 +98,33 @@ namespace Game.Tests
             Stand(ship, 1.1f, 3.4f);
             Click(gun.GetComponentInChildren<PirateersHarpoonLoading>().transform.position);
             Aim(gun.GetComponentsInChildren<PirateersHarpoonLineAction>().First(a => a.action == PirateersHarpoonLineActionKind.Tie).transform.position);
-            Hold("PirateersLeftHand", 1);
+            Hold("PirateersLeftHand", 1, .6f);
             Assert.True(gun.loaded.value && gun.lineFitted.value);
             Assert.Equal(5, session.ropes.value);
 
             Stand(ship, .3f, 2.5f, 90);
             Click(gun.transform.position + Vector3.up * .5f);
             Aim(new Vector3(9, .9f, ship.position.z + 3));
-            Hold("MainInteract", .1f);
+            Hold("MainInteract", .1f, .6f);
             PlayerLoop.Run(.5f);
             PirateersHarpoonBolt bolt = gun.activeBolt.value;
             Assert.True(bolt.embedded.value);
             Assert.InRange(bolt.transform.position.x, 4, 10);
-            Hold("PirateersReleaseGrip", .1f);
+            Hold("PirateersReleaseGrip", .1f, .6f);
 
             Stand(ship, 1.5f, 3.4f);
             Click((gun.LineOrigin * 2 + bolt.transform.position) / 3);
             PirateersHarpoonTraverse rope = gun.GetComponentInChildren<PirateersHarpoonTraverse>();
             Assert.Same(rope, Crew.CurrentStation);
-            Act("Move", 0, 1, 1);
+            Set("Move", 0, 1, 1);
             Assert.InRange(rope.progress.value, .4f, 1);
             Assert.InRange(Crew.transform.position.x, 3, 5);
-            Hold("Jump", .1f);
+            Hold("Jump", .1f, .6f);
             Assert.Null(Crew.CurrentStation);
 
             Stand(ship, .9f, 1.3f);
             Click(gun.GetComponentInChildren<PirateersHarpoonReel>().transform.position);
-            Hold("MainInteract", 3);
+            Hold("MainInteract", 3, .6f);
             Assert.True(gun.caught.value);
             Assert.Equal(gun.ReturnContact, bolt.transform.position);
             Assert.Null(Crew.CurrentStation);
@@ -227,7 +174,7 @@ namespace Game.Tests
             PlayerLoop.Run(.1f);
             Start.Gameplay.Action("PirateersLeftHand").Release();
             Assert.True(Start.Gameplay.Choose(2));
-            Hold("PirateersLeftHand", .1f);
+            Hold("PirateersLeftHand", .1f, .6f);
             PlayerLoop.Run(1);
             Assert.True(other.GetComponent<PirateersDirectionalCombat>().clashUntil.value > 0);
             Assert.Equal(100, other.GetComponent<NetworkHealth>().Health);
