@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using Physical;
 using Pirateers;
 using UnityEngine;
@@ -132,6 +133,20 @@ namespace Game.Tests
             PlayerLoop.Run(1);
             Assert.Contains("[screen] Wine run · 3 loads · 50 coins maximum (complete delivery)", lines);
             Assert.Contains("[screen] Mixed hold · 6 loads · 92 coins maximum (complete delivery)", lines);
+        }
+
+        [Fact]
+        public void TheAcceptedLoadsShowTheirMarkersAndALitKegItsFuse()
+        {
+            PlayerLoop.Run(2);
+            PirateersSessionState.Current.AcceptJob(2);
+            Set("Look", 900, 0, Time.fixedDeltaTime);
+            PlayerLoop.Run(1);
+            Assert.Contains("[screen] Wine · 100%", lines);
+            Assert.Contains("[screen] Gunpowder · 100%", lines);
+            PirateersSessionState.Current.Cargo.Select(c => c.GetComponent<PirateersExplosiveCargo>()).First(keg => keg).Arm();
+            PlayerLoop.Run(.5f);
+            Assert.Contains(lines, line => line.StartsWith("[screen] ! FUSE 4."));
         }
     }
 }
