@@ -80,6 +80,25 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void TheVoyageChartsMarkerNamesWhatIsMissingAndHoldingTheChartDepartsOnceLoaded()
+        {
+            Play();
+            PirateersSessionState session = PirateersSessionState.Current;
+            Transform ship = session.ship.transform;
+            session.AcceptJob(0);
+            PlaceCrew(ship.TransformPoint(new Vector3(1.8f, 1.1f, -3.3f)), ship.rotation * Quaternion.Euler(0, 180, 0), 34);
+            Assert.Contains("[screen] STOW ANCHOR", lines);
+            for (int i = 0; i < session.Cargo.Count; i++)
+                session.Cargo[i].GetComponent<PhysicalItem>().ServerTeleport(ship.TransformPoint(new Vector3(i - 1, 1.5f, 1)), ship.rotation);
+            ship.GetComponentInChildren<PirateersAnchorRope>().RestoreToBerth();
+            PlayerLoop.Run(.5f);
+            Assert.Contains("[screen] DEPART · HOLD", lines);
+            Hold("PirateersLeftHand", 1.5f);
+            PlayerLoop.Run(2);
+            Assert.Equal(PirateersPhase.Sailing, session.phase.value);
+        }
+
+        [Fact]
         public void TheCrewReturnsToNassauByTheChartsReturn()
         {
             PirateersSessionState session = Arrive();
