@@ -112,14 +112,14 @@ namespace TMPro
             }
         }
 
-        /// <summary>The frame is drawn: each text that changed and is on screen prints what it shows now.</summary>
-        internal static void Draw()
+        /// <summary>The frame is drawn: each text that changed and is on screen prints what it shows now; one that changed while hidden prints once it shows.</summary>
+        internal static void Draw() => changed.RemoveAll(t =>
         {
-            foreach (TMP_Text t in changed)
-                if (string.IsNullOrEmpty(t.shown)) t.printed = null;
-                else if (t && t.isActiveAndEnabled && t.shown != t.printed) { t.printed = t.shown; UnityEngine.Debug.Log("[screen] " + t.shown); }
-            changed.Clear();
-        }
+            if (string.IsNullOrEmpty(t.shown)) t.printed = null;
+            else if (t && !t.isActiveAndEnabled) return false;
+            else if (t && t.shown != t.printed) { t.printed = t.shown; UnityEngine.Debug.Log("[screen] " + t.shown); }
+            return true;
+        });
         public TextAlignmentOptions alignment { get; set; } = TextAlignmentOptions.TopLeft;
         public TMP_FontAsset font { get; set; }
         public float fontSize { get; set; } = 36;
