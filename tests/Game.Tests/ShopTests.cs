@@ -65,7 +65,7 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void BoughtRopeLashesALoadToTheGridAndABoughtCutlassCutsItFree()
+        public void BoughtRopeLashesALoadToTheGridItsLabelCountingDownTheMetresAndABoughtCutlassCutsItFree()
         {
             PirateersSessionState session = Harbour();
             session.AcceptJob(0);
@@ -90,6 +90,7 @@ namespace Game.Tests
             Assert.Equal(1 << 1, grid.occupied.value);
             Assert.Equal(PhysicalItemState.Socketed, load.State);
             Assert.Equal(4, rope.units.value);
+            Assert.Equal("Rope\n4 m", rope.GetComponent<PirateersRopeLabel>().label.text);
 
             Hold("Slot1", .1f, .6f);
             cutlass.Physical.ServerPickup(Crew);
