@@ -111,6 +111,21 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void ACrewMemberInTheSeaByTheSternClimbsAboardByTheRecoveryLadder()
+        {
+            PirateersShip ship = Harbour().ship;
+            PirateersSwimmer swimmer = Player.GetComponent<PirateersSwimmer>();
+            Crew.ServerPlaceAt(ship.transform.TransformPoint(new Vector3(0, -1, -5.7f)), Quaternion.identity, false);
+            PlayerLoop.Run(1);
+            Assert.True(swimmer.swimming.value);
+            Click(ship.GetComponentsInChildren<PirateersAction>().First(a => a.action == PirateersActionKind.Board).transform.position);
+            PlayerLoop.Run(2);
+            Assert.False(swimmer.swimming.value);
+            Assert.True(ship.Contains(Player.transform.position));
+            Assert.True(Motor.IsGrounded);
+        }
+
+        [Fact]
         public void RestartFromThePauseMenuReloadsTheGameplaySceneWithAFreshSession()
         {
             PirateersShip ship = Harbour().ship;
