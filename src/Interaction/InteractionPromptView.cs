@@ -11,7 +11,8 @@ namespace Interaction
 
         /// <summary>
         /// A station's control hint while its occupant works it; otherwise the independent hands'
-        /// prompt, or the best main target's instruction.
+        /// prompt, or the best main target's instruction; where none is shown, the nearest
+        /// refusing target's name over its reason.
         /// </summary>
         void Update()
         {
@@ -22,6 +23,8 @@ namespace Interaction
                 : controller.IndependentHands != null ? controller.IndependentHands.Prompt(false)
                 : controller.GetBestOption(InteractionChannel.Main) is NetworkInteraction target && target ? BuildInstruction(target.Mode, "LMB", target.Prompt)
                 : string.Empty;
+            if (shown.Length == 0 && controller && controller.BlockedTarget)
+                shown = BuildNamedInstruction(Pirateers.PirateersHands.InteractionName(controller.BlockedTarget), controller.BlockedReason);
             if (text && text.text != shown) text.text = shown;
         }
 

@@ -33,6 +33,18 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void AContractBoardRefusesASecondContractWithItsReasonOnScreen()
+        {
+            PlayerLoop.Run(2);
+            Set("Move", 1, -.06f, .98f);
+            Set("Look", 900, 0, Time.fixedDeltaTime);
+            Hold("<Mouse>/leftButton", .1f);
+            PlayerLoop.Run(1);
+            Assert.Equal(PirateersPhase.Loading, PirateersSessionState.Current.phase.value);
+            Assert.Contains("[screen] Contract board\nA contract is already under way.", lines);
+        }
+
+        [Fact]
         public void ALeftClickByControlPathMansTheWheel()
         {
             Set("Look", 1800, 0, Time.fixedDeltaTime);
