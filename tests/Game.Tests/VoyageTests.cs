@@ -46,12 +46,17 @@ namespace Game.Tests
         PirateersSessionState Arrive()
         {
             PirateersSessionState session = Depart();
+            Dock(session);
+            return session;
+        }
+
+        static void Dock(PirateersSessionState session)
+        {
             PirateersVoyageWorld world = session.GetComponent<PirateersVoyageWorld>();
             session.ship.Place(world.DeliveryTarget(true), Quaternion.identity);
             for (int i = 0; i < session.Cargo.Count; i++)
                 session.Cargo[i].GetComponent<PhysicalItem>().ServerTeleport(world.DeliveryTarget(false) + new Vector3(i - 1, 1.4f, 0), Quaternion.identity);
             PlayerLoop.Run(.5f);
-            return session;
         }
 
         static void PlaceCrew(Vector3 position, Quaternion rotation, float pitch)
@@ -91,6 +96,29 @@ namespace Game.Tests
             PlayerLoop.Run(2);
             Assert.Equal(PirateersPhase.AtNassau, session.phase.value);
             Assert.Equal("PirateersNassau", session.environment.value);
+        }
+
+        [Fact]
+        public void ThreeVoyagesThatPayTheTributeBeginTheNextPeriodAndThreeThatFallShortFailTheRun()
+        {
+            PirateersSessionState session = Depart();
+            for (int voyage = 1; voyage <= 6; voyage++)
+            {
+                if (voyage > 1) FromTheStart.Depart(session);
+                if (voyage < 6)
+                {
+                    Dock(session);
+                    session.Delivery.Prepare();
+                    session.Delivery.Sign();
+                    session.Return();
+                }
+                else Start.Gameplay.LocalPlayer.GetComponent<NetworkHealth>().ServerKill();
+                PlayerLoop.Run(6);
+                Assert.Equal(voyage < 3 ? 0 : 1, session.Run.period.value);
+            }
+            Assert.True(session.Run.failed.value);
+            Assert.False(session.CanDepart(false, out string reason));
+            Assert.Equal("Blackbeard's Tribute was missed. Restart the run.", reason);
         }
 
         [Fact]
