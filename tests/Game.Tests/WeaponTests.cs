@@ -87,7 +87,7 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void TheHarpoonIsLoadedTiedAndFiredIntoTheQuayItsLineIsTraversedAndReeledHome()
+        public void TheHarpoonIsLoadedTiedAndFiredIntoTheQuayItsLineIsTraversedAndReeledHomeWhereItsBrokenBoltIsPickedUp()
         {
             PirateersSessionState session = Harbour();
             PirateersItem[] bought = Buy(session, PirateersItemKind.Harpoon, PirateersItemKind.HarpoonBolt);
@@ -128,6 +128,28 @@ namespace Game.Tests
             Assert.True(gun.caught.value);
             Assert.Equal(gun.ReturnContact, bolt.transform.position);
             Assert.Null(Crew.CurrentStation);
+
+            Stand(ship, 2f, 3.6f);
+            Click(bolt.transform.TransformPoint(new Vector3(0, 0, -.7f)));
+            Assert.Same(bolt.GetComponent<PhysicalItem>(), Crew.HeldItem);
+            Assert.False(gun.caught.value || gun.activeBolt.value);
+        }
+
+        [Fact]
+        public void ALoadedHarpoonBoltIsTakenBackOutOfTheGunIntoTheHand()
+        {
+            PirateersSessionState session = Harbour();
+            PirateersItem[] bought = Buy(session, PirateersItemKind.Harpoon, PirateersItemKind.HarpoonBolt);
+            Transform ship = session.ship.transform;
+            PirateersHarpoon gun = bought[0].GetComponent<PirateersHarpoon>();
+            bought[0].Physical.ServerTeleport(ship.TransformPoint(new Vector3(1.2f, 1.05f, 2.5f)), ship.rotation * Quaternion.Euler(0, 90, 0));
+            bought[1].Physical.ServerPickup(Crew);
+            Stand(ship, 1.1f, 3.4f);
+            Click(gun.GetComponentInChildren<PirateersHarpoonLoading>().transform.position);
+            Assert.True(gun.loaded.value);
+            Click(bought[1].transform.TransformPoint(new Vector3(0, 0, -.7f)));
+            Assert.Same(bought[1].Physical, Crew.HeldItem);
+            Assert.False(gun.loaded.value);
         }
 
         /// <summary>Two crew members face to face on deck, each with a cutlass bought from the shop, restocked for the second.</summary>
