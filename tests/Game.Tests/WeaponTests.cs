@@ -152,6 +152,63 @@ namespace Game.Tests
             Assert.False(gun.loaded.value);
         }
 
+        /// <summary>A bought harpoon gun set on deck aft, facing the bow, loaded and its recovery line tied by the crew.</summary>
+        static PirateersHarpoon LinedHarpoon(PirateersSessionState session)
+        {
+            PirateersItem[] bought = Buy(session, PirateersItemKind.Harpoon, PirateersItemKind.HarpoonBolt);
+            Transform ship = session.ship.transform;
+            PirateersHarpoon gun = bought[0].GetComponent<PirateersHarpoon>();
+            bought[0].Physical.ServerTeleport(ship.TransformPoint(new Vector3(0, 1.05f, -2.5f)), ship.rotation);
+            bought[1].Physical.ServerPickup(Crew);
+            Stand(ship, -.5f, -1);
+            Click(gun.GetComponentInChildren<PirateersHarpoonLoading>().transform.position);
+            Aim(gun.GetComponentsInChildren<PirateersHarpoonLineAction>().First(a => a.action == PirateersHarpoonLineActionKind.Tie).transform.position);
+            Hold("PirateersLeftHand", 1, .6f);
+            return gun;
+        }
+
+        /// <summary>The gun manned and fired so that the bolt flies from its muzzle at a point, then left.</summary>
+        static void Fire(PirateersHarpoon gun, Transform ship, System.Func<Vector3> point)
+        {
+            Stand(ship, -.8f, -3.3f);
+            Click(gun.transform.position + Vector3.up * .5f);
+            for (int pass = 0; pass < 2; pass++) Aim(Crew.InteractionOrigin + point() - gun.LineOrigin);
+            Hold("MainInteract", .1f, .6f);
+            Hold("PirateersReleaseGrip", .1f, .6f);
+        }
+
+        /// <summary>The reel gripped and wound for four seconds.</summary>
+        static void Reel(PirateersHarpoon gun, Transform ship)
+        {
+            Stand(ship, 1, -2.6f);
+            Click(gun.GetComponentInChildren<PirateersHarpoonReel>().transform.position);
+            Hold("MainInteract", 4, .6f);
+        }
+
+        [Fact]
+        public void AFloatingLoadStruckByTheLinedHarpoonIsReeledToTheGunAndTakenThere()
+        {
+            PirateersSessionState session = Harbour();
+            Transform ship = session.ship.transform;
+            PirateersHarpoon gun = LinedHarpoon(session);
+            session.AcceptJob(0);
+            PhysicalItem load = session.Cargo[0].GetComponent<PhysicalItem>();
+            load.ServerTeleport(ship.TransformPoint(new Vector3(-5, -1, 2)), ship.rotation);
+            PlayerLoop.Run(1);
+            Fire(gun, ship, () => load.transform.position + Vector3.up * .3f);
+            Assert.Same(load, gun.target.value);
+            Reel(gun, ship);
+            Assert.True(gun.caught.value && load.GetComponent<PirateersHarpoonCatch>().IsAttached);
+
+            PirateersHarpoonBolt bolt = gun.activeBolt.value;
+            Stand(ship, .8f, -1.6f);
+            Click(bolt.transform.TransformPoint(new Vector3(0, 0, -.4f)));
+            Assert.Same(bolt.GetComponent<PhysicalItem>(), Crew.HeldItem);
+            Hold("PirateersDrop", .1f, 1);
+            Click(load.transform.position);
+            Assert.Same(load, Crew.HeldItem);
+        }
+
         /// <summary>Two crew members face to face on deck, each with a cutlass bought from the shop, restocked for the second.</summary>
         static GameObject Duel(PirateersSessionState session)
         {
