@@ -209,6 +209,23 @@ namespace Game.Tests
             Assert.Same(load, Crew.HeldItem);
         }
 
+        [Fact]
+        public void ACrewmateSwimmingStruckByTheLinedHarpoonIsHookedAndReeledAlongside()
+        {
+            PirateersSessionState session = Harbour();
+            Transform ship = session.ship.transform;
+            PirateersHarpoon gun = LinedHarpoon(session);
+            PirateersSwimmer swimmer = Start.Gameplay.Join().GetComponent<PirateersSwimmer>();
+            swimmer.GetComponent<InteractionController>().ServerPlaceAt(ship.TransformPoint(new Vector3(-5, -1, 2)), ship.rotation, false);
+            PlayerLoop.Run(1);
+            Fire(gun, ship, () => swimmer.transform.position + Vector3.up * 1.45f);
+            Assert.Same(gun, swimmer.harpoon.value);
+            Reel(gun, ship);
+            Assert.Null(swimmer.harpoon.value);
+            Assert.True(swimmer.swimming.value && gun.loaded.value);
+            Assert.InRange(Vector3.ProjectOnPlane(swimmer.transform.position - gun.LineOrigin, Vector3.up).magnitude, 0, 3);
+        }
+
         /// <summary>Two crew members face to face on deck, each with a cutlass bought from the shop, restocked for the second.</summary>
         static GameObject Duel(PirateersSessionState session)
         {
