@@ -85,6 +85,16 @@ namespace Start
             return true;
         }
 
+        /// <summary>Player number (2 the first to join, ...) leaves the session: the network tells the game so; the host's input plays the host again if it played him.</summary>
+        public static bool Leave(int number)
+        {
+            var id = new PlayerID((ushort)(number - 1));
+            if (number < 2 || !NetworkPlayer.LivePlayers.Any(p => p && p.owner == id)) return false;
+            NetworkManager.main.Leave(id);
+            if (NetworkManager.main.localPlayer == id) Choose(1);
+            return true;
+        }
+
         /// <summary>An input action of the local player by name, or one the game made under that name.</summary>
         public static InputAction Action(string name) =>
             (LocalPlayer ? LocalPlayer.GetComponent<PlayerMotor>().GetAction(name) ?? InputAction.Find(name, LocalPlayer) : null) ?? InputAction.Find(name);

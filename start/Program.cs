@@ -9,8 +9,9 @@ namespace Start
     /// Hosts the gameplay scene and runs the player loop, reading the host's input from standard
     /// input a line at a time until it ends: wait SECONDS, press ACTION, release ACTION,
     /// hold ACTION SECONDS, move X Y SECONDS, look DX DY, join (another player), player N (whose
-    /// actions the next lines drive), menu (opens or closes the pause menu), restart (its button);
-    /// ACTION may be a control path such as &lt;Mouse&gt;/leftButton, which drives every action bound to it.
+    /// actions the next lines drive), leave N (that joined player leaves), menu (opens or closes
+    /// the pause menu), restart (its button); ACTION may be a control path such as
+    /// &lt;Mouse&gt;/leftButton, which drives every action bound to it.
     /// </summary>
     static class Program
     {
@@ -66,6 +67,7 @@ namespace Start
                     break;
                 case "join": Gameplay.Join(); break;
                 case "player": if (!Gameplay.Choose((int)Number(words[1]))) throw new ArgumentException($"no player {words[1]}"); break;
+                case "leave": if (!Gameplay.Leave((int)Number(words[1]))) throw new ArgumentException($"no joined player {words[1]}"); break;
                 case "menu": Gameplay.PauseMenu.gameObject.SetActive(!Gameplay.PauseMenu.isActiveAndEnabled); break;
                 case "restart":
                     if (!Gameplay.PauseMenu.isActiveAndEnabled) throw new ArgumentException("the pause menu is closed");

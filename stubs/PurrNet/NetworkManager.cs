@@ -64,6 +64,13 @@ namespace PurrNet
             foreach (NetworkIdentity identity in fresh) if (identity) identity.RaiseSpawned();
         }
 
+        /// <summary>A player's connection ends: the server and the host's own client hear that the player left, as on a disconnect.</summary>
+        public void Leave(PlayerID player)
+        {
+            onPlayerLeft?.Invoke(player, true);
+            onPlayerLeft?.Invoke(player, false);
+        }
+
         internal void SpawnScene(Scene scene)
         {
             if (!scene.isLoaded) return;

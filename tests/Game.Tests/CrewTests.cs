@@ -111,6 +111,22 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void ACrewmateWhoLeavesDropsWhatHeHoldsAndTheCrewDepartsWithoutWaitingForHim()
+        {
+            PirateersSessionState session = Harbour();
+            GameObject second = Start.Gameplay.Join();
+            PhysicalItem compass = PirateersItem.Live.First(i => i.definition.kind == PirateersItemKind.Compass).Physical;
+            compass.ServerPickup(second.GetComponent<Interaction.InteractionController>());
+            PlayerLoop.Run(.5f);
+            Assert.True(Start.Gameplay.Leave(2));
+            PlayerLoop.Run(.5f);
+            Assert.False(second);
+            Assert.Equal(PhysicalItemState.Free, compass.State);
+            Depart(session);
+            Assert.Equal(PirateersPhase.Sailing, session.phase.value);
+        }
+
+        [Fact]
         public void ACrewMemberInTheSeaByTheSternClimbsAboardByTheRecoveryLadder()
         {
             PirateersShip ship = Harbour().ship;
