@@ -43,12 +43,12 @@ namespace Start
             var capstan = ScriptableObject.CreateInstance<PirateersCapstanConfig>();
 
             Host.Spawn(Water(config), Vector3.zero, Quaternion.identity);
-            GameObject sail = Prefabs.Sail(), anchor = Prefabs.Anchor();
-            var ship = Host.Spawn(Prefabs.Ship(config, fluid, capstan, sail, anchor), config.harbourBerth, Quaternion.identity).GetComponent<PirateersShip>();
+            GameObject sail = Prefabs.Sail(), anchor = Prefabs.Anchor(), expansion = Prefabs.CargoExpansion();
+            var ship = Host.Spawn(Prefabs.Ship(config, fluid, capstan, sail, anchor, expansion), config.harbourBerth, Quaternion.identity).GetComponent<PirateersShip>();
             Install(ship, sail, PirateersItemKind.Sail);
             Install(ship, anchor, PirateersItemKind.Anchor);
             var notice = Host.Spawn(Hud(), Vector3.zero, Quaternion.identity).transform.GetComponentInChildren<TMP_Text>();
-            var session = Host.Spawn(Session(config, economy, ship, notice), Vector3.zero, Quaternion.identity).GetComponent<PirateersSessionState>();
+            var session = Host.Spawn(Session(config, economy, ship, notice, expansion), Vector3.zero, Quaternion.identity).GetComponent<PirateersSessionState>();
             Host.Spawn(Dock(), Vector3.zero, Quaternion.identity);
             Host.Spawn(Weather(), Vector3.zero, Quaternion.identity);
             new GameObject("Scene flow", typeof(Creator.SceneFlow));
@@ -164,7 +164,7 @@ namespace Start
         /// The session and everything it keeps beside it: delivery, run calendar, mission board,
         /// shop, treasury, voyage world, combat mode, fire, explosions, the mechanisms' sounds and presentation.
         /// </summary>
-        static GameObject Session(PirateersConfig config, PirateersEconomyConfig economy, PirateersShip ship, TMP_Text notice)
+        static GameObject Session(PirateersConfig config, PirateersEconomyConfig economy, PirateersShip ship, TMP_Text notice, GameObject expansion)
         {
             GameObject root = PlayerLoop.Prefab("Session");
             PirateersSessionState session = root.AddComponent<PirateersSessionState>();
@@ -188,7 +188,7 @@ namespace Start
             };
             board.heavyWine = Prefabs.Cargo("Heavy wine", PirateersCargoKind.HeavyWine, config);
             board.heavySugar = Prefabs.Cargo("Heavy sugar", PirateersCargoKind.HeavySugar, config);
-            PirateersItemDefinition[] goods = root.AddComponent<PirateersShop>().stock = Prefabs.Goods(ship.GetComponent<PirateersHull>().fluidConfig);
+            PirateersItemDefinition[] goods = root.AddComponent<PirateersShop>().stock = Prefabs.Goods(ship.GetComponent<PirateersHull>().fluidConfig, expansion);
             root.GetComponent<PirateersShop>().stagingZone = new Bounds(new Vector3(9, 1.5f, 5), new Vector3(9, 3, 3));
             root.AddComponent<PirateersTreasury>();
             PirateersVoyageWorld world = root.AddComponent<PirateersVoyageWorld>();

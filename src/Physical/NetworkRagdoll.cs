@@ -43,7 +43,7 @@ namespace Physical
             bodies = (pelvis ? pelvis : transform).GetComponentsInChildren<Rigidbody>(true);
             restPositions = new Vector3[bodies.Length];
             restRotations = new Quaternion[bodies.Length];
-            CharacterController capsule = GetComponent<CharacterController>();
+            Collider capsule = GetComponent<Collider>();
             for (int i = 0; i < bodies.Length; i++)
             {
                 bodies[i].isKinematic = !ragdolled.value;

@@ -53,6 +53,28 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void AHardHitKnocksAPirateDownAndHeRisesAgainWhileADeadOneStaysDown()
+        {
+            Depart();
+            PirateersEnemyActor[] guards = Object.FindObjectsByType<PirateersEnemyActor>().Where(a => Vector3.Distance(a.transform.position, new Vector3(-6, 1, 115)) < 20).ToArray();
+            Crew.ServerPlaceAt(new Vector3(-6, 1, 105), Quaternion.Euler(0, 90, 0), false);
+            PlayerLoop.Run(1.5f);
+            NetworkRagdoll ragdoll = guards[0].GetComponent<NetworkRagdoll>();
+            guards[0].GetComponent<NetworkHealth>().ServerApplyDamage(new DamageHit(60, guards[0].transform.position, Vector3.right, DismembermentRegion.Torso));
+            guards[1].GetComponent<NetworkHealth>().ServerApplyDamage(new DamageHit(100, guards[1].transform.position, Vector3.right, DismembermentRegion.Torso));
+            PlayerLoop.Run(.5f);
+            Assert.True(ragdoll.IsRagdolled);
+            Assert.Equal(0, guards[0].attack.value);
+            Assert.False(guards[0].GetComponent<UnityEngine.AI.NavMeshAgent>().enabled);
+            Assert.True(Vector3.Distance(ragdoll.Pelvis.position, guards[0].transform.position) > 1);
+            PlayerLoop.Run(5);
+            Assert.False(ragdoll.IsRagdolled || ragdoll.IsRecovering);
+            Assert.Equal(.9f, guards[0].transform.position.y, 2);
+            Assert.True(guards[0].GetComponent<UnityEngine.AI.NavMeshAgent>().enabled);
+            Assert.True(guards[1].GetComponent<NetworkHealth>().IsDead && guards[1].GetComponent<NetworkRagdoll>().IsRagdolled);
+        }
+
+        [Fact]
         public void AnEnemyShipApproachesUnderSailFiresItsGunAtTheCrewsShipAndFloodsAndSinksWhenItsHullBreaks()
         {
             Depart();

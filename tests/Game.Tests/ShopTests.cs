@@ -44,6 +44,32 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void ABoughtCargoExpansionInstalledInItsSocketServesItsCleatAndStaysWhileALoadIsTiedThere()
+        {
+            PirateersSessionState session = Harbour();
+            Transform ship = session.ship.transform;
+            PirateersEquipmentRig rig = ship.GetComponent<PirateersEquipmentRig>();
+            PirateersEquipmentSocket mount = rig.sockets.Single(s => s.kind == PirateersItemKind.CargoExpansion);
+            PirateersItem expansion = Buy(session, PirateersItemKind.CargoExpansion)[0];
+            session.AcceptJob(0);
+            PirateersCargo load = session.Cargo[0];
+            load.GetComponent<PhysicalItem>().ServerTeleport(ship.TransformPoint(new Vector3(1.6f, 1.5f, 2.2f)), ship.rotation);
+            PlayerLoop.Run(1);
+            Assert.False(rig.MountActive(mount.cargoMount));
+            Assert.False(load.CanTieToCleat(mount.cargoMount));
+
+            Crew.ServerPlaceAt(ship.TransformPoint(new Vector3(.6f, 1, 4.6f)), ship.rotation, false);
+            expansion.Physical.ServerPickup(Crew);
+            PlayerLoop.Run(.5f);
+            Click(mount.socket.transform.position);
+            Assert.True(expansion.IsInstalled);
+            Assert.True(rig.MountActive(mount.cargoMount));
+            Assert.True(load.ServerTieToCleat(mount.cargoMount));
+            Assert.False(expansion.CanPickup(out string reason));
+            Assert.Equal("Untie cargo from this mounting position first.", reason);
+        }
+
+        [Fact]
         public void BoughtGoodsArriveOnDeckAtDepartureAndStayAboard()
         {
             PirateersSessionState session = Harbour();
