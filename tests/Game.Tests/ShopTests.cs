@@ -74,18 +74,9 @@ namespace Game.Tests
         {
             PirateersSessionState session = Harbour();
             Transform ship = session.ship.transform;
-            session.AcceptJob(0);
-            PirateersItem cutlass = Good(PirateersItemKind.Cutlass);
-            cutlass.Physical.ServerTeleport(new Vector3(6.5f, 1.1f, 5), Quaternion.identity);
-            session.wallet.value = 20;
-            PlayerLoop.Run(.5f);
-            Assert.True(session.Shop.Checkout(session, out _));
-            for (int i = 0; i < session.Cargo.Count; i++)
-                session.Cargo[i].GetComponent<PhysicalItem>().ServerTeleport(ship.TransformPoint(new Vector3(i - 1, 1.5f, 1)), ship.rotation);
-            ship.GetComponentInChildren<PirateersAnchorRope>().RestoreToBerth();
-            PlayerLoop.Run(.5f);
-            session.Depart();
-            PlayerLoop.Run(5);
+            PirateersItem cutlass = Buy(session, PirateersItemKind.Cutlass)[0];
+            Depart(session);
+            PlayerLoop.Run(3);
             Assert.Equal(PirateersPhase.Sailing, session.phase.value);
             Assert.True(session.ship.Contains(cutlass.transform.position), $"the cutlass lies at {ship.InverseTransformPoint(cutlass.transform.position)}");
         }

@@ -138,17 +138,11 @@ namespace Game.Tests
         [Fact]
         public void ALoadedHarpoonBoltIsTakenBackOutOfTheGunIntoTheHand()
         {
-            PirateersSessionState session = Harbour();
-            PirateersItem[] bought = Buy(session, PirateersItemKind.Harpoon, PirateersItemKind.HarpoonBolt);
-            Transform ship = session.ship.transform;
-            PirateersHarpoon gun = bought[0].GetComponent<PirateersHarpoon>();
-            bought[0].Physical.ServerTeleport(ship.TransformPoint(new Vector3(1.2f, 1.05f, 2.5f)), ship.rotation * Quaternion.Euler(0, 90, 0));
-            bought[1].Physical.ServerPickup(Crew);
-            Stand(ship, 1.1f, 3.4f);
-            Click(gun.GetComponentInChildren<PirateersHarpoonLoading>().transform.position);
+            PirateersHarpoon gun = LinedHarpoon(Harbour());
             Assert.True(gun.loaded.value);
-            Click(bought[1].transform.TransformPoint(new Vector3(0, 0, -.7f)));
-            Assert.Same(bought[1].Physical, Crew.HeldItem);
+            PhysicalItem bolt = Object.FindObjectsByType<PirateersHarpoonBolt>().Single(b => b.ProtectedLoaded).GetComponent<PhysicalItem>();
+            Click(bolt.transform.TransformPoint(new Vector3(0, 0, -.7f)));
+            Assert.Same(bolt, Crew.HeldItem);
             Assert.False(gun.loaded.value);
         }
 
