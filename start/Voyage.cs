@@ -30,11 +30,11 @@ namespace Start
             PirateersVoyageContent cafe = Content("Cafe", PirateersVoyageContentKind.Cafe, Cafe(treasure, world.enemyActorPrefab));
             layout.contents = new[] { delivery, chest, cafe };
 
-            PirateersVoyageIsland.Site dock = Island(root, "salt-cay", "Salt Cay", new Vector3(65, 0, 610), new Vector3(30, 4, 420), delivery, new Vector3(-10, 0, 190));
+            PirateersVoyageIsland.Site dock = Island(root, "salt-cay", "Salt Cay", new Vector3(65, 0, 610), new Vector3(30, 4, 420), delivery, new Vector3(-10, 0, 190), new Vector3(-6, 2.5f, 186));
             dock.berth = Prefabs.Child(dock.point.gameObject, "Berth", new Vector3(-7.2f, 0, 2.2f)).transform;
             Prefabs.Child(dock.point.parent.gameObject, "Breakwater", new Vector3(-55, -1.1f, 199.5f)).AddComponent<BoxCollider>().size = new Vector3(80, 4, 5);
-            Island(root, "gull-rock", "Gull Rock", new Vector3(-6, 0, 115), new Vector3(28, 4, 30), chest, new Vector3(10.5f, 1.5f, -12.5f));
-            Island(root, "palm-key", "Palm Key", new Vector3(-105, 0, 245), new Vector3(40, 4, 40), cafe, new Vector3(0, 1, 0));
+            Island(root, "gull-rock", "Gull Rock", new Vector3(-6, 0, 115), new Vector3(28, 4, 30), chest, new Vector3(10.5f, 1.5f, -12.5f), new Vector3(8, 2.5f, -14.5f));
+            Island(root, "palm-key", "Palm Key", new Vector3(-105, 0, 245), new Vector3(40, 4, 40), cafe, new Vector3(0, 1, 0), new Vector3(0, 2.5f, -19));
             layout.deliveryDock = DeliveryDock(root, session.Delivery).transform;
             SceneManager.MoveGameObjectToScene(root, scene);
         }
@@ -48,8 +48,8 @@ namespace Start
             return content;
         }
 
-        /// <summary>An island of land 0.9 m above the sea, with one site for a content at a point on it.</summary>
-        static PirateersVoyageIsland.Site Island(GameObject layout, string id, string name, Vector3 position, Vector3 size, PirateersVoyageContent content, Vector3 site)
+        /// <summary>An island of land 0.9 m above the sea, with one site for a content at a point on it and the island's sign on the shore by it.</summary>
+        static PirateersVoyageIsland.Site Island(GameObject layout, string id, string name, Vector3 position, Vector3 size, PirateersVoyageContent content, Vector3 site, Vector3 sign)
         {
             GameObject root = Prefabs.Child(layout, name, position);
             root.AddComponent<PirateersLand>();
@@ -60,6 +60,11 @@ namespace Start
             island.displayName = name;
             var point = new PirateersVoyageIsland.Site { content = content, point = Prefabs.Child(root, content.id, site).transform };
             island.sites = new[] { point };
+            GameObject label = Prefabs.Ui(root, "Sign");
+            label.transform.localPosition = sign;
+            label.AddComponent<Canvas>().renderMode = RenderMode.WorldSpace;
+            label.AddComponent<TextMeshProUGUI>().text = name;
+            label.AddComponent<PirateersWorldSign>();
             return point;
         }
 

@@ -28,7 +28,7 @@ namespace UnityEngine
     {
         ImmutableDictionary<int, object> properties = ImmutableDictionary<int, object>.Empty;
 
-        internal Material() { }
+        public Material() { }
         public Material(Material source)
         {
             if (source is null) return;
