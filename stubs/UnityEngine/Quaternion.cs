@@ -22,7 +22,7 @@ namespace UnityEngine
         public static float Angle(Quaternion a, Quaternion b)
         {
             float dot = MathF.Min(MathF.Abs(Dot(a, b)), 1);
-            return dot > 1 - kEpsilon ? 0 : MathF.Acos(dot) * 2 * Mathf.Rad2Deg;
+            return dot > 1 - kEpsilon ? 0 : Mathf.Acos(dot) * 2 * Mathf.Rad2Deg;
         }
 
         public Quaternion normalized
@@ -46,15 +46,15 @@ namespace UnityEngine
             float mag = axis.magnitude;
             if (mag <= kEpsilon) return identity;
             float half = angle * Mathf.Deg2Rad * 0.5f;
-            float s = MathF.Sin(half) / mag;
-            return new Quaternion(axis.x * s, axis.y * s, axis.z * s, MathF.Cos(half));
+            float s = Mathf.Sin(half) / mag;
+            return new Quaternion(axis.x * s, axis.y * s, axis.z * s, Mathf.Cos(half));
         }
 
         public void ToAngleAxis(out float angle, out Vector3 axis)
         {
             Quaternion q = normalized;
             float cw = Mathf.Clamp(q.w, -1, 1);
-            angle = 2 * MathF.Acos(cw) * Mathf.Rad2Deg;
+            angle = 2 * Mathf.Acos(cw) * Mathf.Rad2Deg;
             float s = MathF.Sqrt(1 - cw * cw);
             if (Mathf.Approximately(angle, 0) || s < kEpsilon) { axis = Vector3.right; return; }
             axis = new Vector3(q.x / s, q.y / s, q.z / s);
@@ -63,9 +63,9 @@ namespace UnityEngine
         public static Quaternion Euler(float x, float y, float z)
         {
             float hx = x * Mathf.Deg2Rad * 0.5f, hy = y * Mathf.Deg2Rad * 0.5f, hz = z * Mathf.Deg2Rad * 0.5f;
-            float sx = MathF.Sin(hx), cx = MathF.Cos(hx);
-            float sy = MathF.Sin(hy), cy = MathF.Cos(hy);
-            float sz = MathF.Sin(hz), cz = MathF.Cos(hz);
+            float sx = Mathf.Sin(hx), cx = Mathf.Cos(hx);
+            float sy = Mathf.Sin(hy), cy = Mathf.Cos(hy);
+            float sz = Mathf.Sin(hz), cz = Mathf.Cos(hz);
             // qY * qX * qZ
             return new Quaternion(
                 cy * sx * cz + sy * cx * sz,
@@ -82,17 +82,17 @@ namespace UnityEngine
                 float sinX = 2 * (q.w * q.x - q.y * q.z);
                 float m02 = 2 * (q.x * q.z + q.w * q.y), m22 = 1 - 2 * (q.x * q.x + q.y * q.y);
                 float cosX = MathF.Sqrt(m02 * m02 + m22 * m22);
-                float ex = MathF.Atan2(sinX, cosX), ey, ez;
+                float ex = Mathf.Atan2(sinX, cosX), ey, ez;
                 if (cosX < 0.001f)
                 {
                     // Gimbal lock: only the sum or difference of y and z is defined; z is taken as 0.
-                    ey = MathF.Atan2(-2 * (q.x * q.z - q.w * q.y), 1 - 2 * (q.y * q.y + q.z * q.z));
+                    ey = Mathf.Atan2(-2 * (q.x * q.z - q.w * q.y), 1 - 2 * (q.y * q.y + q.z * q.z));
                     ez = 0;
                 }
                 else
                 {
-                    ey = MathF.Atan2(m02, m22);
-                    ez = MathF.Atan2(2 * (q.w * q.z + q.x * q.y), 1 - 2 * (q.x * q.x + q.z * q.z));
+                    ey = Mathf.Atan2(m02, m22);
+                    ez = Mathf.Atan2(2 * (q.w * q.z + q.x * q.y), 1 - 2 * (q.x * q.x + q.z * q.z));
                 }
                 return new Vector3(Positive(ex * Mathf.Rad2Deg), Positive(ey * Mathf.Rad2Deg), Positive(ez * Mathf.Rad2Deg));
             }
@@ -176,9 +176,9 @@ namespace UnityEngine
             if (dot < 0) { dot = -dot; b = new Quaternion(-b.x, -b.y, -b.z, -b.w); }
             if (dot < 0.95f)
             {
-                float angle = MathF.Acos(dot);
-                float inv = 1 / MathF.Sin(angle);
-                float wa = MathF.Sin(angle * (1 - t)) * inv, wb = MathF.Sin(angle * t) * inv;
+                float angle = Mathf.Acos(dot);
+                float inv = 1 / Mathf.Sin(angle);
+                float wa = Mathf.Sin(angle * (1 - t)) * inv, wb = Mathf.Sin(angle * t) * inv;
                 return new Quaternion(a.x * wa + b.x * wb, a.y * wa + b.y * wb, a.z * wa + b.z * wb, a.w * wa + b.w * wb);
             }
             return new Quaternion(a.x + (b.x - a.x) * t, a.y + (b.y - a.y) * t, a.z + (b.z - a.z) * t, a.w + (b.w - a.w) * t).normalized;

@@ -25,7 +25,7 @@ namespace UnityEngine
             get
             {
                 float angle = value * 2 * MathF.PI, radius = MathF.Sqrt(value);
-                return new Vector2(MathF.Cos(angle) * radius, MathF.Sin(angle) * radius);
+                return new Vector2(Mathf.Cos(angle) * radius, Mathf.Sin(angle) * radius);
             }
         }
     }

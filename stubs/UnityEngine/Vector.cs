@@ -120,7 +120,7 @@ namespace UnityEngine
             float denominator = MathF.Sqrt(from.sqrMagnitude * to.sqrMagnitude);
             if (denominator < kEpsilonNormalSqrt) return 0;
             float dot = Mathf.Clamp(Dot(from, to) / denominator, -1, 1);
-            return MathF.Acos(dot) * Mathf.Rad2Deg;
+            return Mathf.Acos(dot) * Mathf.Rad2Deg;
         }
 
         public static float SignedAngle(Vector3 from, Vector3 to, Vector3 axis) =>
@@ -143,7 +143,7 @@ namespace UnityEngine
             else
             {
                 axis = Cross(from, to).normalized;
-                angle = MathF.Min(maxRadiansDelta, MathF.Acos(dot));
+                angle = MathF.Min(maxRadiansDelta, Mathf.Acos(dot));
             }
             Vector3 rotated = Quaternion.AngleAxis(angle * Mathf.Rad2Deg, axis) * from;
             float delta = targetMag - currentMag;

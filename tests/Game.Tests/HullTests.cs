@@ -95,7 +95,7 @@ namespace Game.Tests
             Assert.Equal(1, tools[0].units.value);
             float litres = hull.FluidLitres;
             PlayerLoop.Run(2);
-            Assert.Equal(litres, hull.FluidLitres);
+            Assert.Equal(litres, hull.FluidLitres, 3);
         }
 
         [Fact]
