@@ -43,14 +43,16 @@ namespace Interaction
             // client's 50 ms send interval, so normal jitter does not drop updates.
             nextContinuousAimAcceptAt = Time.unscaledTime + 0.045f;
             inputTick = ServerInputTick(inputTick);
-            if (!TryValidateActionAim(requestedOrigin, requestedDirection, out serverActiveAimOrigin,
-                    out serverActiveAimDirection, inputTick))
+            if (!TryValidateActionAim(requestedOrigin, requestedDirection, out Vector3 origin,
+                    out Vector3 direction, inputTick))
             {
                 return;
             }
 
             // This is set only after the aim passes validation. A failed update keeps the last aim
             // that was validated.
+            serverActiveAimOrigin = origin;
+            serverActiveAimDirection = direction;
             serverActiveAimValid = true;
         }
 

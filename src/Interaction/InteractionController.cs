@@ -113,8 +113,9 @@ namespace Interaction
             bool oldValid = serverActionAimValid; Vector3 oldOrigin = serverActionOrigin, oldDirection = serverActionDirection;
             // The input tick used for rewind is capped at the current tick, so a claim from the
             // future cannot pass the present. Non-owners see other players interpolated, so their
-            // view tick is moved back by viewInterpolationTicks.
-            serverActionAimValid = true; serverActionOrigin = origin; serverActionDirection = direction; double inputRewind = ServerInputTick(inputTick); serverActionInputTick = System.Math.Min(inputRewind, CurrentInputTick); serverActionViewTick = inputRewind - (isOwner ? 0f : viewInterpolationTicks); serverActionViewAt = Time.time;
+            // view tick is moved back by viewInterpolationTicks, and then clamped between the
+            // deepest allowed rewind and now.
+            serverActionAimValid = true; serverActionOrigin = origin; serverActionDirection = direction; double inputRewind = ServerInputTick(inputTick); serverActionInputTick = System.Math.Min(inputRewind, CurrentInputTick); serverActionViewTick = ClampViewTick(inputRewind - (isOwner ? 0f : viewInterpolationTicks), CurrentInputTick - maximumRewindSeconds / Mathf.Max(.0001f, networkManager?.tickModule?.tickDelta ?? .0333f), CurrentInputTick); serverActionViewAt = Time.time;
             try
             {
                 Rigidbody body = null;

@@ -1,6 +1,8 @@
 using Interaction;
 using Physical;
 using Player;
+using PurrNet;
+using System.Reflection;
 using Start;
 using UnityEngine;
 using Xunit;
@@ -170,6 +172,30 @@ namespace Game.Tests
             Assert.True(scene.controller.TryValidateActionAim(scene.controller.InteractionOrigin, Vector3.forward, out _, out _));
             Assert.False(scene.controller.TryValidateActionAim(scene.controller.InteractionOrigin, Vector3.zero, out _, out _));
             Assert.False(scene.controller.TryValidateActionAim(new Vector3(float.NaN, 0, 0), Vector3.forward, out _, out _));
+        }
+
+        [Fact]
+        public void AnAimUpdateThatFailsValidationKeepsTheDragsLastValidatedAim()
+        {
+            var scene = new Fixtures();
+            Fixtures.Box("Shelf", new Vector3(0, 1.2f, 1.3f), new Vector3(1, .2f, .6f));
+            PhysicalItem crate = Fixtures.Item(new Vector3(0, 1.5f, 1.2f), CarryMode.DragOnly);
+            PlayerLoop.Run(.3f);
+            scene.Press("MainInteract");
+            PlayerLoop.Run(.3f);
+            Assert.True(scene.controller.HasAuthoritativeInteraction);
+
+            // The owner's client stops sending; the server reads the drag's aim as another player's client runs.
+            scene.controller.enabled = false;
+            PlayerLoop.Run(.1f);
+            NetworkManager.main.localPlayer = new PlayerID(1);
+            Ray validated = scene.controller.AimRay;
+            const BindingFlags members = BindingFlags.NonPublic | BindingFlags.Instance;
+            object action = typeof(InteractionController).GetField("serverActiveActionId", members).GetValue(scene.controller);
+            typeof(InteractionController).GetMethod("UpdateContinuousAimServerRpc", members).Invoke(scene.controller, new[] { action,
+                validated.origin + Vector3.up * 3, validated.direction, scene.controller.networkManager.tickModule.syncedPreciseTick, new RPCInfo { sender = default } });
+            Assert.Equal(validated.origin, scene.controller.AimRay.origin);
+            Assert.Equal(validated.direction, scene.controller.AimRay.direction);
         }
 
         [Fact]
