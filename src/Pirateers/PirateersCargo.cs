@@ -183,7 +183,7 @@ namespace Pirateers
         {
             // damageCooldown also holds the deadline set by SuppressImpacts, so both suppress
             // impact damage here.
-            var s = PirateersSessionState.Current; if (!isServer || !s || s.IsTransitioning || !accepted.value || Time.time < damageCooldown) return;
+            var s = PirateersSessionState.Current; if (!isServer || !s || s.IsTransitioning || !accepted.value || Delivered || Time.time < damageCooldown) return;
             if (!PirateersImpactContact.TryNormalSpeed(c, item, preSimulationVelocity, out float normalSpeed)) return;
             // The explosive receives every qualifying impact speed, even one below the integrity
             // damage threshold.

@@ -179,7 +179,7 @@ namespace Pirateers
             reservedMetres.Clear();
             selected.value = 0; last.value = -1; pathCount.value = 0; tyingUser.value = null; worker = null;
         }
-        [ServerRpc] void CancelServerRpc(RPCInfo info = default)
+        [ServerRpc(requireOwnership: false)] void CancelServerRpc(RPCInfo info = default)
         {
             // Only the sailor who owns the path can cancel it.
             if (isServer && tyingUser.value.HasValue && info.sender == tyingUser.value.Value) ResetPath();

@@ -272,8 +272,8 @@ namespace Pirateers
                 }
                 attack.resolved = true;
                 // Enemies are told about every strike that reaches resolution, including ones that
-                // missed.
-                if (enemy) enemy.DirectionalStrikeResolved(attack.combo, attack.comboHit, attack.parried);
+                // missed; a strike that clashed above was told of in TryClash.
+                if (enemy && !attack.parried) enemy.DirectionalStrikeResolved(attack.combo, attack.comboHit, attack.parried);
             }
         }
 

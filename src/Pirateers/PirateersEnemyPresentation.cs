@@ -83,10 +83,10 @@ namespace Pirateers
             swordUpperArm.localRotation = Quaternion.FromToRotation(elbow - shoulder, elbowPosition - shoulder);
             swordForearm.localPosition = elbowPosition;
             swordForearm.localRotation = Quaternion.FromToRotation(wrist - elbow, handPosition - elbowPosition);
-            // The blade rotation is relative to the arm parent, which is the same space as the
-            // grip.
+            // The blade rotation turns the captured rest orientation in the arm parent's space,
+            // which is the same space as the grip, so an identity blade matches the rigid arm.
             cutlass.transform.SetPositionAndRotation(
-                swordArm.parent.TransformPoint(handPosition), swordArm.parent.rotation * blade);
+                swordArm.parent.TransformPoint(handPosition), swordArm.parent.rotation * blade * swordArm.localRotation * restSwordRotation);
         }
 
         void LateUpdate()

@@ -604,9 +604,10 @@ namespace Pirateers
         }
 
         /// <summary>
-        /// Arguments arrive in the order (accepted, running) while the sender passes (running,
-        /// accepted), so "accepted" here holds whether the action is still running and "running"
-        /// holds whether the server accepted it. Every caller must keep that positional order.
+        /// The sender passes its locals (running, accepted) in that order: its "running" holds
+        /// whether the server accepted the action and its "accepted" whether the action still
+        /// runs, so they arrive here as accepted and running. Every caller must keep that
+        /// positional order.
         /// </summary>
         [TargetRpc]
         void ResultTargetRpc(PlayerID player, byte hand, uint id, bool accepted, bool running,

@@ -137,8 +137,7 @@ namespace Pirateers
         [ObserversRpc(global::PurrNet.Transports.Channel.ReliableOrdered, runLocally: true)]
 		public void ShotObserversRpc(Vector3 origin, Vector3 direction)
         {
-            // The alpha value passed in is HoldDurationMultiplier, taken from the base class.
-            PirateersProjectileEffects.Burst(origin, direction, 0.4f, new Color(0.85f, 0.8f, 0.65f, HoldDurationMultiplier));
+            PirateersProjectileEffects.Burst(origin, direction, 0.4f, new Color(0.85f, 0.8f, 0.65f, 1f));
             if (shotClips != null && 0 < shotClips.Length && AudioSystem.Service != null)
             {
                 AudioSystem.Service.Play(new AudioRequest

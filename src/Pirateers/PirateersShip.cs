@@ -145,6 +145,9 @@ public sealed class PirateersShip : NetworkBehaviour, Player.IMovingSurface, Pla
           for(int i=0;i<n;i++)
           { var collider=hits[i].collider; if(!collider||collider.transform.IsChildOf(transform))continue;
             if(!collider.GetComponentInParent<PirateersLand>()&&!collider.GetComponentInParent<PirateersShip>())continue;
+            // A collider the box already overlaps at the start reports the normal against the
+            // motion; the side of it that the box's centre stands off from counts instead.
+            if(hits[i].distance<=0&&hits[i].point==Vector3.zero){var away=origin+Vector3.up*.5f-collider.ClosestPoint(origin+Vector3.up*.5f);hits[i].normal=away.sqrMagnitude>1e-8f?away.normalized:Vector3.zero;}
             // Only surfaces facing against the motion count, so a ship already leaving a wall is
             // never held by it.
             if(Vector3.Dot(dir,hits[i].normal)<-.0001f&&hits[i].distance<nearest){nearest=hits[i].distance;block=i;} }

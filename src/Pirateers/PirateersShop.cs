@@ -132,7 +132,7 @@ namespace Pirateers
             basketSummary.value = unpaid.Count == 0 ? "Buy area: empty" :
                 string.Join(" · ", all.Select(i => i.definition.displayName)) + "\n" + unpaid.Count + " items · " + basketCost.value + " coins · use checkout";
         }
-        List<PirateersItem> AwaitingTransfer(PirateersSessionState s) => SceneStock.Where(i => i.purchased.value)
+        List<PirateersItem> AwaitingTransfer(PirateersSessionState s) => SceneStock.Where(i => i.purchased.value || !i.merchandise.value)
             .Where(i => {
                 // A carrier that is not itself merchandise is still moved when it holds a bought
                 // shop bottle.

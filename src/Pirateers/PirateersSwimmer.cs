@@ -188,8 +188,8 @@ namespace Pirateers
                 !target.IsActionable)
                 return false;
 
-            // Cargo that is not on a cleat (cleat below 0) is offered freely. Cleated cargo needs
-            // SecureCargo held.
+            // Cargo on a cleat is offered freely, to untie it. Cargo that is not on a cleat (cleat
+            // below 0) needs SecureCargo held, so securing it does not clash with picking it up.
             if (!(target is PirateersCargo cargo) || cargo.cleat.value >= 0) return true;
             if (motor == null) motor = GetComponent<PlayerMotor>();
             return motor && motor.GetAction("SecureCargo").IsPressed();

@@ -98,7 +98,7 @@ namespace Pirateers
         {
             lastInput = PirateersWater.Seconds;
             pump = Vector3.zero;
-            lastClimbHand = 0;
+            lastClimbHand = -1;
             lastClimbStroke = -10;
             descending = false;
             Interaction.InteractionController actor = Controller;

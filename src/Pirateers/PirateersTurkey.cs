@@ -459,7 +459,7 @@ namespace Pirateers
                 var state = PirateersSessionState.Current;
                 if (!state || state.ship != ship) return null;
                 foreach (var cargo in state.Cargo)
-                    if (cargo && cargo.cleat.value == index) { var turkey = cargo.GetComponent<PirateersTurkey>(); if (turkey is not null) return turkey; }
+                    if (cargo && cargo.cleat.value == index) { var turkey = cargo.GetComponent<PirateersTurkey>(); if (turkey) return turkey; }
                 return null;
             }
         }

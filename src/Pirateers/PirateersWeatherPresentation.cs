@@ -34,6 +34,7 @@ namespace Pirateers
         {
             weather = GetComponent<PirateersWeather>();
             previousSky = RenderSettings.skybox;
+            clearAmbient = RenderSettings.ambientLight;
             // The sky material is copied so per-frame SetColor/SetFloat calls never write into the
             // shared asset.
             if (skyMaterial) runtimeSky = new Material(skyMaterial);
@@ -115,7 +116,7 @@ namespace Pirateers
 
             // Directional lights are searched only when the session environment changes, not every
             // frame.
-            if (lightingEnvironment != PirateersSessionState.Current.environment.value)
+            if (PirateersSessionState.Current && lightingEnvironment != PirateersSessionState.Current.environment.value)
             {
                 lightingEnvironment = PirateersSessionState.Current.environment.value;
                 // A light in this object's own scene wins; otherwise the one in the scene named
@@ -138,8 +139,8 @@ namespace Pirateers
                 sun.intensity = clearIntensity * Mathf.Lerp(1f, .4f, storm);
                 sun.color = Color.Lerp(clearColor, new Color(.65f, .72f, .8f), storm);
             }
-            // Ambient light is blended even with no sun, so clearAmbient keeps its default until a
-            // sun has been found.
+            // Ambient light is blended even with no sun, so clearAmbient keeps the ambient captured
+            // at Start until a sun has been found.
             RenderSettings.ambientLight = Color.Lerp(clearAmbient, new Color(.28f, .36f, .42f), storm);
             viewer.backgroundColor = RenderSettings.fogColor;
 

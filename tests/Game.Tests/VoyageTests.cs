@@ -42,6 +42,17 @@ namespace Game.Tests
             Assert.Single(Object.FindObjectsByType<PirateersIslandEncounter>());
         }
 
+        [Fact]
+        public void AShipAlreadyOverlappingLandSailsOffItButNotIntoIt()
+        {
+            PirateersShip ship = Depart().ship;
+            Quaternion heading = Quaternion.Euler(0, ship.transform.eulerAngles.y, 0);
+            Fixtures.Box("Reef", ship.transform.position + heading * new Vector3(4, .5f, 0), new Vector3(4, 2, 20)).AddComponent<PirateersLand>();
+            Vector3 off = heading * new Vector3(-.3f, 0, 0);
+            Assert.Equal(off, ship.ConstrainTravel(ship.transform.position, heading, off));
+            Assert.Equal(Vector3.zero, ship.ConstrainTravel(ship.transform.position, heading, -off));
+        }
+
         /// <summary>Departs, comes to the delivery island's berth and sets the loads down in the dock's receiving area.</summary>
         PirateersSessionState Arrive()
         {
