@@ -179,7 +179,7 @@ namespace Game.Tests
         {
             var scene = new Fixtures();
             Fixtures.Box("Shelf", new Vector3(0, 1.2f, 1.3f), new Vector3(1, .2f, .6f));
-            PhysicalItem crate = Fixtures.Item(new Vector3(0, 1.5f, 1.2f), CarryMode.DragOnly);
+            Fixtures.Item(new Vector3(0, 1.5f, 1.2f), CarryMode.DragOnly);
             PlayerLoop.Run(.3f);
             scene.Press("MainInteract");
             PlayerLoop.Run(.3f);
