@@ -115,7 +115,7 @@ namespace Interaction
             // future cannot pass the present. Non-owners see other players interpolated, so their
             // view tick is moved back by viewInterpolationTicks, and then clamped between the
             // deepest allowed rewind and now.
-            serverActionAimValid = true; serverActionOrigin = origin; serverActionDirection = direction; double inputRewind = ServerInputTick(inputTick); serverActionInputTick = System.Math.Min(inputRewind, CurrentInputTick); serverActionViewTick = ClampViewTick(inputRewind - (isOwner ? 0f : viewInterpolationTicks), CurrentInputTick - maximumRewindSeconds / Mathf.Max(.0001f, networkManager?.tickModule?.tickDelta ?? .0333f), CurrentInputTick); serverActionViewAt = Time.time;
+            serverActionAimValid = true; serverActionOrigin = origin; serverActionDirection = direction; double serverTick = ServerInputTick(inputTick); serverActionInputTick = System.Math.Min(serverTick, CurrentInputTick); serverActionViewTick = ClampViewTick(serverTick - (isOwner ? 0f : viewInterpolationTicks), CurrentInputTick - maximumRewindSeconds / Mathf.Max(.0001f, networkManager?.tickModule?.tickDelta ?? .0333f), CurrentInputTick); serverActionViewAt = Time.time;
             try
             {
                 Rigidbody body = null;
@@ -144,10 +144,10 @@ namespace Interaction
             // Converts the rewind allowance from seconds to ticks. For example, 0.5 s of rewind
             // with a 0.0333 s tick gives about 15 ticks either side of the current tick. The Max
             // guards against a zero tick delta.
-            double nowTick = ServerInputTick(tick); float limit = maximumRewindSeconds / Mathf.Max(0.0001f, networkManager?.tickModule?.tickDelta ?? 0.0333f);
+            double serverTick = ServerInputTick(tick); float limit = maximumRewindSeconds / Mathf.Max(0.0001f, networkManager?.tickModule?.tickDelta ?? 0.0333f);
             // NaN or infinite ticks fail the IsFinite check, so they are rejected before the range
             // test.
-            return System.Double.IsFinite(nowTick) && nowTick >= CurrentInputTick - limit && nowTick <= CurrentInputTick + limit;
+            return System.Double.IsFinite(serverTick) && serverTick >= CurrentInputTick - limit && serverTick <= CurrentInputTick + limit;
         }
 
         internal bool TryValidateTimedAction(Ray requested, double inputTick, float maximumAge, out Ray aim, out double secondsAgo, out double viewTick)
@@ -303,12 +303,10 @@ namespace Interaction
         private void RequestDragAnchorServerRpc(uint actionId, Vector3 position, float yaw, Vector3 velocity, float yawRate,
             RPCInfo info = default(RPCInfo))
         {
-            var sender = info.sender;
-            var owner = this.owner;
             // Only the owner can update the anchor, and only for the current drag action. Values
             // must be finite and within 1.5 m of the server position, so a stale or far-off anchor
             // cannot teleport the dragged body.
-            if ((!owner.HasValue || sender != owner.GetValueOrDefault()) || actionId != serverActiveActionId || !activeTarget || !IsDragTarget(activeTarget) || !IsFinite(position) || !IsFinite(velocity) || !System.Single.IsFinite(yaw) || !System.Single.IsFinite(yawRate) || (position - transform.position).sqrMagnitude > 1.5f * 1.5f) return;
+            if (info.sender != owner || actionId != serverActiveActionId || !activeTarget || !IsDragTarget(activeTarget) || !IsFinite(position) || !IsFinite(velocity) || !float.IsFinite(yaw) || !float.IsFinite(yawRate) || (position - transform.position).sqrMagnitude > 1.5f * 1.5f) return;
             remoteDragPosition = position;
             remoteDragYaw = yaw;
             // Clamps the extrapolation inputs to 10 m/s and 720 deg/s.
@@ -396,9 +394,7 @@ namespace Interaction
         [ServerRpc]
         private void RequestActionViewServerRpc(double viewTick, RPCInfo info = default(RPCInfo))
         {
-            var sender = info.sender;
-            var owner = this.owner;
-            if ((!owner.HasValue || sender != owner.GetValueOrDefault()) || networkManager == null || networkManager.tickModule == null) return;
+            if (info.sender != owner || networkManager == null || networkManager.tickModule == null) return;
             // A claimed view tick is clamped between the deepest allowed rewind and now, so a
             // client cannot request rewind beyond maximumRewindSeconds.
             double now=networkManager.tickModule.syncedPreciseTick, deepest=now-maximumRewindSeconds/Mathf.Max(.0001f,networkManager.tickModule.tickDelta);

@@ -28,11 +28,10 @@ namespace Interaction
             uint actionId, Vector3 requestedOrigin, Vector3 requestedDirection,
             double inputTick, RPCInfo info = default)
         {
-            PlayerID sender = info.sender;
             // Only the owner's aim for the continuous action that is active right now is accepted.
             // actionId must match serverActiveActionId, so updates that arrive late from an
             // earlier action are ignored.
-            if (sender != owner || !activeTarget ||
+            if (info.sender != owner || !activeTarget ||
                 activeTarget.Mode != InteractionMode.Continuous || actionId != serverActiveActionId ||
                 !double.IsFinite(inputTick) || Time.unscaledTime < nextContinuousAimAcceptAt)
             {
@@ -72,8 +71,7 @@ namespace Interaction
             Physical.MeleeInteraction weapon, uint actionId, Vector3 requestedOrigin,
             Vector3 requestedDirection, double inputTick, RPCInfo info = default)
         {
-            PlayerID sender = info.sender;
-            if (sender != owner || !weapon || !IsActiveSlotItem(weapon.GetComponent<Physical.PhysicalItem>()) ||
+            if (info.sender != owner || !weapon || !IsActiveSlotItem(weapon.GetComponent<Physical.PhysicalItem>()) ||
                 !CanStartInteraction || !double.IsFinite(inputTick))
             {
                 return;
@@ -116,7 +114,7 @@ namespace Interaction
             // server clock. Both checks run on the converted tick, so a remote client's clock skew
             // cannot push it outside the window.
             if (inputTick < earliest || inputTick > present + 2d ||
-                !TryValidateActionAim(requestedOrigin, requestedDirection, out Vector3 ray, out Vector3 direction,
+                !TryValidateActionAim(requestedOrigin, requestedDirection, out Vector3 origin, out Vector3 direction,
                     inputTick))
             {
                 return;
@@ -126,14 +124,13 @@ namespace Interaction
             // that much further. The result is clamped so it stays inside [earliest, present].
             double viewTick = ClampViewTick(
                 inputTick - (isOwner ? 0f : viewInterpolationTicks), earliest, present);
-            weapon.ServerSteerAim(this, actionId, ray, direction, viewTick);
+            weapon.ServerSteerAim(this, actionId, origin, direction, viewTick);
         }
 
         [ServerRpc(requireOwnership: false)]
         private void RequestClockSampleServerRpc(double inputTick, RPCInfo info = default)
         {
-            PlayerID sender = info.sender;
-            if (sender != owner || !double.IsFinite(inputTick) || networkManager?.tickModule == null)
+            if (info.sender != owner || !double.IsFinite(inputTick) || networkManager?.tickModule == null)
             {
                 return;
             }
@@ -439,7 +436,7 @@ namespace Interaction
                     {
                         continue;
                     }
-                    if (direct is Physical.ItemSocket socketFocusPolicy && !socketFocusPolicy.OffersFocus(this))
+                    if (direct is Physical.ItemSocket socket && !socket.OffersFocus(this))
                     {
                         continue;
                     }
@@ -482,7 +479,7 @@ namespace Interaction
                     }
                 }
             }
-            int hitCount = Physics.SphereCastNonAlloc(
+            int sphereHitCount = Physics.SphereCastNonAlloc(
                 aim.origin, aimPolicy != null ? aimPolicy.InteractionAimAssistRadius : sphereRadius,
                 aim.direction, targetHits, reach,
                 interactionMask, QueryTriggerInteraction.Collide);
@@ -490,7 +487,7 @@ namespace Interaction
             int firstSphereHit = directFirst ? directHitCount : 0;
             // When direct hits are preferred, the ray hits are checked first, followed by the
             // sphere hits, all in a single loop.
-            int totalHitCount = hitCount + firstSphereHit;
+            int totalHitCount = sphereHitCount + firstSphereHit;
             for (int i = 0; i < totalHitCount; i++)
             {
                 RaycastHit hit = i < firstSphereHit ? directAimHits[i] : targetHits[i - firstSphereHit];
@@ -526,7 +523,7 @@ namespace Interaction
                     {
                         continue;
                     }
-                    if (target is Physical.ItemSocket socketFocusPolicy && !socketFocusPolicy.OffersFocus(this))
+                    if (target is Physical.ItemSocket socket && !socket.OffersFocus(this))
                     {
                         continue;
                     }
@@ -580,13 +577,13 @@ namespace Interaction
                 // With empty hands, a pickup within 0.3 m of a body (or closer) hides that body.
                 // The player grabs the item instead of dragging the corpse.
                 HashSet<NetworkInteraction> suppressedBodies = new HashSet<NetworkInteraction>();
-                foreach (InteractionOption first in options)
+                foreach (InteractionOption body in options)
                 {
-                    foreach (InteractionOption second in options)
+                    foreach (InteractionOption pickup in options)
                     {
-                        if (PickupPreemptsBody(second, first))
+                        if (PickupPreemptsBody(pickup, body))
                         {
-                            suppressedBodies.Add(first.Target);
+                            suppressedBodies.Add(body.Target);
                         }
                     }
                 }
@@ -762,8 +759,7 @@ namespace Interaction
         [ServerRpc(requireOwnership: false)]
         private void RequestReloadServerRpc(RPCInfo info = default)
         {
-            PlayerID sender = info.sender;
-            if (sender != owner) return;
+            if (info.sender != owner) return;
             Physical.PhysicalItem held = HeldItem;
             if (!held) return;
 

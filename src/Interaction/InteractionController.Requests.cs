@@ -349,8 +349,8 @@ namespace Interaction
             float measured = Mathf.Max(0f, Time.time - serverReleasePressedAt);
             seconds = Mathf.Clamp(seconds, Mathf.Max(0f, measured - .15f), measured + .15f);
             if (!held.CanThrowNow || !held.Definition || seconds <= held.Definition.DropTapDuration) held.ServerDrop(this);
-            else if (ValidHandInputTick(inputTick) && TryValidateActionAim(origin, direction, out Vector3 point, out Vector3 aimed, ServerInputTick(inputTick)))
-                held.ServerThrow(this, Mathf.Min(seconds, held.Definition.FullChargeDuration), new Ray(point, aimed), actionId);
+            else if (ValidHandInputTick(inputTick) && TryValidateActionAim(origin, direction, out Vector3 aimOrigin, out Vector3 aimDirection, ServerInputTick(inputTick)))
+                held.ServerThrow(this, Mathf.Min(seconds, held.Definition.FullChargeDuration), new Ray(aimOrigin, aimDirection), actionId);
         }
 
         [ServerRpc(requireOwnership: false)]
