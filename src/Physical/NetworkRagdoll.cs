@@ -153,10 +153,10 @@ namespace Physical
                 break;
             }
             CharacterController capsule = GetComponent<CharacterController>();
-            bool held = capsule && capsule.enabled;
-            if (held) capsule.enabled = false;
+            bool wasEnabled = capsule && capsule.enabled;
+            if (wasEnabled) capsule.enabled = false;
             transform.position = at;
-            if (held) capsule.enabled = true;
+            if (wasEnabled) capsule.enabled = true;
             if (GetComponent<PlayerMotor>() is PlayerMotor motor && motor) motor.ResetMovingSurfaceTracking();
         }
 

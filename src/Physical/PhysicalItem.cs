@@ -35,7 +35,7 @@ namespace Physical
 
         public static IReadOnlyCollection<PhysicalItem> LiveItems => live;
         /// <summary>An item in flight passes through its thrower; collisions with it return when the throw ends.</summary>
-        InteractionController thrownBy
+        InteractionController ThrownBy
         {
             get => thrower;
             set
@@ -137,7 +137,7 @@ namespace Physical
             if (!controller.ServerTakeItem(this)) return false;
             holders.Add(controller);
             state.value = HolderCount > 1 ? PhysicalItemState.CoCarried : PhysicalItemState.Carried;
-            thrownBy = null;
+            ThrownBy = null;
             body.isKinematic = true;
             IgnoreHolder(controller, true);
             FollowHolders();
@@ -159,7 +159,7 @@ namespace Physical
             SetDragPoints(controller, point);
             holders.Add(controller);
             state.value = PhysicalItemState.Dragged;
-            thrownBy = null;
+            ThrownBy = null;
             body.isKinematic = false;
             if (GetComponent<IPhysicalDragAnchorPolicy>() is { IgnoreHandlerCollision: true }) IgnoreHolder(controller, true);
             controller.draggedItem.value = this;
@@ -197,7 +197,7 @@ namespace Physical
             ServerDrop(controller);
             if (State != PhysicalItemState.Free || body.isKinematic || !Definition) return;
             body.linearVelocity += aim.direction.normalized * Definition.ThrowSpeed(seconds);
-            thrownBy = controller;
+            ThrownBy = controller;
             InteractionLatencyTelemetry.Record(actionId, "throw.server", this);
         }
 
@@ -241,7 +241,7 @@ namespace Physical
             SetStowed(false);
             socket.value = into;
             state.value = PhysicalItemState.Socketed;
-            thrownBy = null;
+            ThrownBy = null;
             body.isKinematic = true;
             FollowHolders();
         }
@@ -302,7 +302,7 @@ namespace Physical
             if (!isServer) return;
             ServerLetGoOfAll();
             if (State != PhysicalItemState.Socketed) ServerSetFree();
-            thrownBy = null;
+            ThrownBy = null;
             Place(position, rotation);
             if (body.isKinematic) return;
             body.linearVelocity = Vector3.zero;
@@ -316,7 +316,7 @@ namespace Physical
             ServerLetGoOfAll();
             ServerUnsocket();
             ServerDetachAttachments();
-            thrownBy = null;
+            ThrownBy = null;
             if (State != PhysicalItemState.Free) ServerSetFree();
         }
 
@@ -487,8 +487,8 @@ namespace Physical
         /// <summary>The first thing a thrown item hits, other than its thrower, may be taken as its landing impact.</summary>
         void OnCollisionEnter(Collision collision)
         {
-            if (!isServer || !thrownBy || !collision.collider || collision.collider.transform.IsChildOf(thrownBy.transform)) return;
-            thrownBy = null;
+            if (!isServer || !ThrownBy || !collision.collider || collision.collider.transform.IsChildOf(ThrownBy.transform)) return;
+            ThrownBy = null;
             foreach (IPhysicalThrownImpactPolicy policy in GetComponents<IPhysicalThrownImpactPolicy>())
                 if (policy.ResolveThrownImpact(collision)) return;
         }

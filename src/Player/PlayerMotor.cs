@@ -350,10 +350,10 @@ namespace Player
         internal void ServerTeleport(Vector3 position, Quaternion rotation, bool keepVelocity)
         {
             // The controller is switched off while placed, so it does not keep its old position.
-            bool held = body && body.enabled;
-            if (held) body.enabled = false;
+            bool wasEnabled = body && body.enabled;
+            if (wasEnabled) body.enabled = false;
             transform.SetPositionAndRotation(position, rotation);
-            if (held) body.enabled = true;
+            if (wasEnabled) body.enabled = true;
             ForgetSurface();
             lastPosition = position;
             lastYaw = rotation.eulerAngles.y;
