@@ -79,7 +79,7 @@ namespace Pirateers
             var ship = PirateersShip.SurfaceAt(cannon.transform.position);
             var aim = cannon.AimRotation * Vector3.forward;
             var origin = cannon.MuzzlePosition + aim * .15f;
-            var start = cannon.ShotVelocity(ship);
+            var launch = cannon.ShotVelocity(ship);
             // The same bounds as the config's Range attribute are applied again, guarding values
             // set from code.
             int count = Mathf.Clamp(configured.trajectorySegments, 12, 64);
@@ -93,7 +93,7 @@ namespace Pirateers
                 // Time along the arc is capped at 8 seconds, which ends the ribbon even when
                 // nothing is hit.
                 float t = Mathf.Min(8, i * configured.trajectoryStep);
-                var point = Position(origin, start, Physics.gravity, t, Time.fixedDeltaTime);
+                var point = Position(origin, launch, Physics.gravity, t, Time.fixedDeltaTime);
                 var delta = point - previous;
                 float distance = delta.magnitude;
                 bool stop = false;
@@ -179,7 +179,7 @@ namespace Pirateers
                 main.playOnAwake = false; main.loop = true; main.maxParticles = 16;
                 main.startLifetime = .2f; main.startSpeed = .3f; main.startSize = .035f; main.startColor = new Color(1, .55f, .1f);
                 var emission = fuseSparks.emission; emission.rateOverTime = 18;
-                var rendererRef = child.GetComponent<ParticleSystemRenderer>(); rendererRef.sharedMaterial = smokeMaterial; rendererRef.shadowCastingMode = ShadowCastingMode.Off;
+                var renderer = child.GetComponent<ParticleSystemRenderer>(); renderer.sharedMaterial = smokeMaterial; renderer.shadowCastingMode = ShadowCastingMode.Off;
             }
             if (!fuseSparks) return;
             if (burning && !fuseSparks.isPlaying) fuseSparks.Play();
@@ -215,7 +215,7 @@ namespace Pirateers
                     new[] { new GradientAlphaKey(.65f, 0), new GradientAlphaKey(0, 1) });
                 colors.color = gradient;
                 var sizes = smoke.sizeOverLifetime; sizes.enabled = true; sizes.size = new ParticleSystem.MinMaxCurve(1, AnimationCurve.Linear(0, .4f, 1, 2));
-                var rendererRef = child.GetComponent<ParticleSystemRenderer>(); rendererRef.sharedMaterial = smokeMaterial; rendererRef.shadowCastingMode = ShadowCastingMode.Off;
+                var renderer = child.GetComponent<ParticleSystemRenderer>(); renderer.sharedMaterial = smokeMaterial; renderer.shadowCastingMode = ShadowCastingMode.Off;
             }
             // The emitter is moved to the shot origin before emitting, so the cone points along
             // the shot direction.

@@ -77,10 +77,10 @@ namespace Pirateers
         public bool ResolveHit(ushort id, Vector3 point, out Vector3 world, out Rigidbody body)
         {
             world = default; body = null;
-            var c = GetComponent<BoxCollider>();
+            var box = GetComponent<BoxCollider>();
             // Rejects non-finite points and any point outside the collider box grown by 0.1
             // overall, which is 0.05 per face.
-            if (id != 1 || !c || !float.IsFinite(point.x) || !float.IsFinite(point.y) || !float.IsFinite(point.z) || !new Bounds(c.center, c.size + Vector3.one * 0.1f).Contains(point)) return false;
+            if (id != 1 || !box || !float.IsFinite(point.x) || !float.IsFinite(point.y) || !float.IsFinite(point.z) || !new Bounds(box.center, box.size + Vector3.one * 0.1f).Contains(point)) return false;
             world = transform.TransformPoint(point); body = GetComponent<Rigidbody>(); return true;
         }
     }

@@ -66,14 +66,14 @@ namespace Pirateers
         public void ReleaseAnchor()
         {
             if (!isServer || !load.value || !Stowed) return;
-            PhysicalItem body = load.value.GetComponent<PhysicalItem>();
-            if (body.Socket) body.Socket.ServerRelease(body);
-            body.ServerUnsocket();
+            PhysicalItem item = load.value.GetComponent<PhysicalItem>();
+            if (item.Socket) item.Socket.ServerRelease(item);
+            item.ServerUnsocket();
             tied.value = false; grounded.value = false;
             // Seeds the distance so the first simulated step turns the drum only by real chain
             // movement.
-            previousAnchorDistance = Vector3.Distance(body.transform.position, Fairlead);
-            Rigidbody rb = body.GetComponent<Rigidbody>();
+            previousAnchorDistance = Vector3.Distance(item.transform.position, Fairlead);
+            Rigidbody rb = item.GetComponent<Rigidbody>();
             // The anchor starts at the ship's velocity at that point, so it does not jump backward
             // from a moving ship.
             if (rb && !rb.isKinematic) rb.linearVelocity = ship.PointVelocity(rb.position);
@@ -161,7 +161,7 @@ namespace Pirateers
                 anchor.AddForce(-along * pull, ForceMode.Acceleration);
             }
             // Latching needs a gripped bar, a fully recovered length, the anchor within 0.55 m of
-            // the berth and the anchor in the tether state.
+            // the berth and the anchor lying free.
             if (gripped && length.value <= config.recoveredLength + .001f && berth && Vector3.Distance(anchor.position, berth.position) < .55f && held.State == PhysicalItemState.Free) LockAtBerth(true);
         }
 
@@ -176,13 +176,13 @@ namespace Pirateers
         private void LockAtBerth(bool sound)
         {
             if (!load.value || !config) return;
-            PhysicalItem body = load.value.GetComponent<PhysicalItem>();
+            PhysicalItem item = load.value.GetComponent<PhysicalItem>();
             foreach (var mounted in ship.GetComponent<PirateersEquipmentRig>().sockets)
                 if (mounted.kind == PirateersItemKind.Anchor && mounted.socket && !mounted.socket.Occupant)
                 {
                     mounted.socket.SetLocked(false);
                     // If placing fails, the chain state is left as it is.
-                    if (!mounted.socket.ServerPlace(body)) return;
+                    if (!mounted.socket.ServerPlace(item)) return;
                     length.value = config.recoveredLength; tension.value = 0; grounded.value = false; tied.value = true; previousAnchorDistance = -1;
                     // A silent restore also releases the bars, while a latch by hauling keeps
                     // them.
@@ -232,9 +232,9 @@ namespace Pirateers
         public void RestoreToBerth()
         {
             if (!isServer || !load.value) return;
-            PhysicalItem body = load.value.GetComponent<PhysicalItem>();
+            PhysicalItem item = load.value.GetComponent<PhysicalItem>();
             // The anchor is dropped from any holder first so that it can be socketed.
-            if (body.PrimaryHolder) body.ServerDrop(body.PrimaryHolder);
+            if (item.PrimaryHolder) item.ServerDrop(item.PrimaryHolder);
             if (!Stowed) LockAtBerth(false);
             if (config) length.value = config.recoveredLength;
             tension.value = 0; grounded.value = false; tied.value = true;

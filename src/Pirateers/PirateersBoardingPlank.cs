@@ -11,19 +11,19 @@ namespace Pirateers
 
         public Vector3 CarryPosition(Transform actor, Vector3 look)
         {
-            var c = actor.GetComponent<CharacterController>();
-            var b = GetComponent<BoxCollider>();
+            var controller = actor.GetComponent<CharacterController>();
+            var box = GetComponent<BoxCollider>();
             // Half extents come from the box collider scaled by the world scale; without a
             // collider the fallback is a plank about 4.5 long and 0.12 thick.
-            float halfLength = b ? b.size.z * Mathf.Abs(transform.lossyScale.z) * 0.5f : 2.25f;
-            float halfHeight = b ? b.size.y * Mathf.Abs(transform.lossyScale.y) * 0.5f : 0.06f;
+            float halfLength = box ? box.size.z * Mathf.Abs(transform.lossyScale.z) * 0.5f : 2.25f;
+            float halfHeight = box ? box.size.y * Mathf.Abs(transform.lossyScale.y) * 0.5f : 0.06f;
             var forward = Vector3.ProjectOnPlane(look, Vector3.up).normalized;
             if (forward.sqrMagnitude < 1e-3f) forward = actor.forward;
             // The plank is raised so its lower end clears the feet and pushed forward past the
             // camera and the body, whichever needs more room.
             return actor.position
-                + Vector3.up * Mathf.Max(halfLength + 0.04f, c ? c.height * 0.6f : 1f)
-                + forward * Mathf.Max(cameraClearance + halfHeight, (c ? c.radius : 0.3f) + bodyClearance + halfHeight);
+                + Vector3.up * Mathf.Max(halfLength + 0.04f, controller ? controller.height * 0.6f : 1f)
+                + forward * Mathf.Max(cameraClearance + halfHeight, (controller ? controller.radius : 0.3f) + bodyClearance + halfHeight);
         }
 
         /// <summary>

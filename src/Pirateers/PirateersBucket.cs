@@ -69,14 +69,14 @@ namespace Pirateers
 
         public Quaternion CarryRotation(Quaternion requested)
         {
-            var f = Vector3.ProjectOnPlane(requested * Vector3.forward, Vector3.up);
-            if (f.sqrMagnitude < 1e-3f) f = Vector3.forward;
+            var forward = Vector3.ProjectOnPlane(requested * Vector3.forward, Vector3.up);
+            if (forward.sqrMagnitude < 1e-3f) forward = Vector3.forward;
             // The splash pitch follows time since pourStarted, so every peer that shares the
             // synced start time sees the same tilt.
             float angle = fluidConfig
                 ? PirateersFluidMath.SplashAngle((float)(PirateersWater.Seconds - pourStarted.value), fluidConfig.pourDuration, fluidConfig.splashWindup)
                 : 0f;
-            return Quaternion.LookRotation(f, Vector3.up) * Quaternion.Euler(angle, 0f, 0f);
+            return Quaternion.LookRotation(forward, Vector3.up) * Quaternion.Euler(angle, 0f, 0f);
         }
 
         public bool Pouring => fluidConfig && PirateersWater.Seconds - pourStarted.value >= 0.0 && PirateersWater.Seconds - pourStarted.value < fluidConfig.pourDuration;
@@ -120,25 +120,25 @@ namespace Pirateers
             }
             if (!found)
             {
-                int scene = gameObject.scene.GetPhysicsScene().Raycast(ray.origin, ray.direction, blockers, reach,
+                int hitCount = gameObject.scene.GetPhysicsScene().Raycast(ray.origin, ray.direction, blockers, reach,
                     ~0, QueryTriggerInteraction.Ignore);
-                for (int i = 0; i < scene; i++)
+                for (int i = 0; i < hitCount; i++)
                 {
                     var hit = blockers[i];
                     var h = hit.collider ? hit.collider.GetComponentInParent<PirateersHull>() : null;
                     // Hulls holding 0.005 litres or less are skipped, so a nearly dry hull cannot
                     // be scooped.
                     if (!h || hit.distance > distance || h.FluidLitres <= 0.005f) continue;
-                    int point = h.FluidCell(hit.point);
-                    if (point < 0) continue;
+                    int fluidCell = h.FluidCell(hit.point);
+                    if (fluidCell < 0) continue;
                     distance = hit.distance;
                     hull = h;
-                    cell = point;
+                    cell = fluidCell;
                     found = true;
                 }
             }
-            var from = PirateersWater.Current;
-            if (from && from.TrySurfaceHit(ray, distance, out var surface) && !PirateersHull.IsOceanShielded(surface))
+            var sea = PirateersWater.Current;
+            if (sea && sea.TrySurfaceHit(ray, distance, out var surface) && !PirateersHull.IsOceanShielded(surface))
             {
                 distance = Vector3.Distance(ray.origin, surface);
                 hull = null;
@@ -457,9 +457,9 @@ namespace Pirateers
                 }
                 else
                 {
-                    var from = PirateersWater.Current;
+                    var sea = PirateersWater.Current;
                     // Packets reaching the sea surface are lost as escaped.
-                    if (from && next.y <= from.Height(next))
+                    if (sea && next.y <= sea.Height(next))
                     {
                         EscapedLitres += packet.litres;
                         packet.litres = 0f;

@@ -135,7 +135,7 @@ namespace Pirateers
             PirateersIslandEncounter.Current != null || base.HasGameplayContext;
 
         /// <summary>
-        /// The gun can be worked only while it is equipped or socketed, and never while its socket
+        /// The gun can be worked only while it is free or socketed, and never while its socket
         /// is locked.
         /// </summary>
         protected override bool Available => equipment && workConfig && equipment.Physical &&
@@ -314,11 +314,11 @@ namespace Pirateers
         public static Vector3 RollingVelocity(Vector3 relative, Vector3 forward,
             bool driving, float speed, float brake, float dt)
         {
-            var lateral = Vector3.ProjectOnPlane(
+            var horizontal = Vector3.ProjectOnPlane(
                 ConstrainRolling(relative, forward), Vector3.up);
-            lateral = driving ? Vector3.ClampMagnitude(lateral, speed)
-                : Vector3.MoveTowards(lateral, Vector3.zero, brake * dt);
-            return lateral + Vector3.up * relative.y;
+            horizontal = driving ? Vector3.ClampMagnitude(horizontal, speed)
+                : Vector3.MoveTowards(horizontal, Vector3.zero, brake * dt);
+            return horizontal + Vector3.up * relative.y;
         }
 
         /// <summary>
