@@ -48,12 +48,12 @@ public sealed class PirateersCannonball : NetworkBehaviour
             Debug.Log($"PIRATEERS BALL spawn={body.position} velocity={body.linearVelocity}");
             // The ball must not collide with the ship that fired it or anything mounted in its
             // equipment sockets, or it would hit them at the muzzle.
-            if ((bool)sourceVessel)
+            if (sourceVessel)
             {
                 Collider own = GetComponent<Collider>();
                 foreach (Collider collider in sourceVessel.GetComponentsInChildren<Collider>())
                 {
-                    if ((bool)collider)
+                    if (collider)
                     {
                         Physics.IgnoreCollision(own, collider);
                     }
@@ -62,17 +62,17 @@ public sealed class PirateersCannonball : NetworkBehaviour
                 PirateersEquipmentRig rig = sourceVessel.GetComponent<PirateersEquipmentRig>();
                 if (rig != null && rig.sockets != null)
                 {
-                    foreach (PirateersEquipmentSocket item in rig.sockets)
+                    foreach (PirateersEquipmentSocket mounted in rig.sockets)
                     {
-                        if (!item.socket || !item.socket.Occupant)
+                        if (!mounted.socket || !mounted.socket.Occupant)
                         {
                             continue;
                         }
-                        foreach (Collider collider2 in item.socket.Occupant.GetComponentsInChildren<Collider>())
+                        foreach (Collider occupantCollider in mounted.socket.Occupant.GetComponentsInChildren<Collider>())
                         {
-                            if ((bool)collider2)
+                            if (occupantCollider)
                             {
-                                Physics.IgnoreCollision(own, collider2);
+                                Physics.IgnoreCollision(own, occupantCollider);
                             }
                         }
                     }
@@ -115,7 +115,7 @@ public sealed class PirateersCannonball : NetworkBehaviour
 
             // SWEPT collision: a sphere cast from last position to this tick catches any
             // collider along the flight path, whatever the frame rate is doing.
-            if (!resolved && PirateersBallistics.Sweep(position.value, body.position, sweepRadius, sweepHits, transform, sourceVessel != null ? (Transform)sourceVessel.transform : null, out RaycastHit hit))
+            if (!resolved && PirateersBallistics.Sweep(position.value, body.position, sweepRadius, sweepHits, transform, sourceVessel != null ? sourceVessel.transform : null, out RaycastHit hit))
             {
                 Resolve(hit.collider, hit.point);
                 return;

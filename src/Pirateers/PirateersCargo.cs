@@ -324,7 +324,7 @@ namespace Pirateers
             // A square stays a candidate only while it is free in the occupied mask and every
             // selected node is one of its corners. With nothing selected, every unoccupied square
             // qualifies.
-            int output=0; for(int corner=0;corner<4;corner++)if((occupied&(1<<corner))==0&&(selected&~Corners(corner))==0)output|=1<<corner; return output;
+            int output=0; for(int square=0;square<4;square++)if((occupied&(1<<square))==0&&(selected&~Corners(square))==0)output|=1<<square; return output;
         }
         public static bool CanChoose(int selected,int last,int node,int occupied){
             // A node must lie in 0..8 and must not already be in the selection.
@@ -339,7 +339,7 @@ namespace Pirateers
         public static int Complete(int selected){
             // This succeeds only when the selection is exactly the four corners of one square, and
             // returns that square. Partial or extra selections return -1.
-            for(int corner=0;corner<4;corner++)if(selected==Corners(corner))return corner; return -1;
+            for(int square=0;square<4;square++)if(selected==Corners(square))return square; return -1;
         }
     }
 }

@@ -39,8 +39,8 @@ namespace Pirateers
         public bool CanUse(InteractionController p, int node, out string reason)
         {
             reason = "Carry paid rope in your inventory · 4 m per load.";
-            var handoff = PirateersSessionState.Current;
-            if (!p || !ship || handoff && handoff.IsTransitioning || p.CurrentStation) return false;
+            var session = PirateersSessionState.Current;
+            if (!p || !ship || session && session.IsTransitioning || p.CurrentStation) return false;
             // Reserved metres belong to bundles the tying sailor must keep carrying; dropping one
             // blocks further hooks until the path resets.
             if (tyingUser.value == p.OwnerId && reservedMetres.Any(i => !i || !p.CarriesItem(i.Physical)))
@@ -194,11 +194,11 @@ namespace Pirateers
         {
             if (isServer && worker)
             {
-                bool activeCut = reservedMetres.Any(i => !i || !worker.CarriesItem(i.Physical));
+                bool lostRope = reservedMetres.Any(i => !i || !worker.CarriesItem(i.Physical));
                 // The path is abandoned when the worker loses a reserved bundle, takes a station,
                 // dies, a transition starts, 20 s pass since the last hook, or they move more than
                 // 7 m away (49 is 7 squared).
-                if (activeCut || worker.CurrentStation || worker.GetComponent<NetworkPlayer>().IsDead
+                if (lostRope || worker.CurrentStation || worker.GetComponent<NetworkPlayer>().IsDead
                     || (PirateersSessionState.Current && PirateersSessionState.Current.IsTransitioning)
                     || PirateersWater.Seconds - lastClick > 20
                     || (worker.transform.position - transform.position).sqrMagnitude > 49f) ResetPath();

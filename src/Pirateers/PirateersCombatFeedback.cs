@@ -45,7 +45,7 @@ namespace Pirateers
             Camera camera = Player.NetworkPlayer.LocalViewCamera;
             // The halo shows only for telegraph, clash or stun, within 35 m of the camera, and
             // never on the locally owned player.
-            bool show = combat.Active && health && !health.IsDead && camera && combat.config.showDirectionHalo && PirateersCombatMenu.DirectionHalo && (combat.Telegraphing || combat.Clashing || combat.IsStunned) && (camera.transform.position - transform.position).sqrMagnitude < 35f * 35f && (!player || !((NetworkIdentity)combat).isOwner);
+            bool show = combat.Active && health && !health.IsDead && camera && combat.config.showDirectionHalo && PirateersCombatMenu.DirectionHalo && (combat.Telegraphing || combat.Clashing || combat.IsStunned) && (camera.transform.position - transform.position).sqrMagnitude < 35f * 35f && (!player || !combat.isOwner);
             halo.enabled = show;
             if (!show) return;
             halo.transform.position = AttackPosition(transform.position, transform.forward, combat.VisualDirection, combat.config.defenseHaloSideOffset, combat.config.defenseHaloHeight, combat.config.defenseHaloForwardOffset);

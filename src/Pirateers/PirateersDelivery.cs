@@ -51,11 +51,11 @@ namespace Pirateers
             get
             {
                 var state=State;
-                var layout=(bool)state ?
+                var world=state ?
                     state.GetComponent<PirateersVoyageWorld>() : null;
-                var dock=(bool)layout && layout.Layout &&
-                    layout.Layout.deliveryDock ?
-                    layout.Layout.deliveryDock.Find("Dock") : null;
+                var dock=world && world.Layout &&
+                    world.Layout.deliveryDock ?
+                    world.Layout.deliveryDock.Find("Dock") : null;
                 var collider=dock?dock.GetComponent<Collider>():null;
                 // Without a dock collider the floor falls back to 1.4 below the delivery target.
                 return collider?collider.bounds.max.y:
@@ -161,8 +161,8 @@ namespace Pirateers
                 if(x.cargo)
                 {
                     x.cargo.inspectionReserved.value=false;
-                    var n=x.cargo.GetComponent<PurrNet.NetworkRigidbody>();
-                    if(n)n.isKinematic=x.kinematic;
+                    var body=x.cargo.GetComponent<PurrNet.NetworkRigidbody>();
+                    if(body)body.isKinematic=x.kinematic;
                 }
             inspected.Clear();
             quote=null;
@@ -172,9 +172,8 @@ namespace Pirateers
         {
             if(!receivingOutline)return;
             var s=State;
-            bool show=s && s.economy && (s.phase.value==
-                PirateersPhase.Delivering ||
-                s.phase.value==PirateersPhase.Delivering);
+            bool show=s && s.economy &&
+                s.phase.value==PirateersPhase.Delivering;
             receivingOutline.enabled=show;
             if(!show)return;
             var center=s.DeliveryTarget(false);

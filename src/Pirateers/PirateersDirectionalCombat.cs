@@ -303,8 +303,8 @@ namespace Pirateers
                     // Own colliders are skipped, as are pose-driven items and the striking weapon
                     // itself, so the blade cannot hit its wielder or his sword.
                     if (!hit.collider || hit.transform.IsChildOf(transform)) continue;
-                    var body = hit.transform.GetComponentInParent<PhysicalItem>();
-                    if (body && (body.IsPoseDriven || body == strike.weapon)) continue;
+                    var item = hit.transform.GetComponentInParent<PhysicalItem>();
+                    if (item && (item.IsPoseDriven || item == strike.weapon)) continue;
                     // Only the nearest valid hit is kept; a hit on something without NetworkHealth
                     // still blocks farther targets and leaves victim null.
                     if (hit.distance >= best) continue;

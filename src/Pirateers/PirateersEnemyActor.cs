@@ -194,7 +194,7 @@ namespace Pirateers
 
             // Any hit on a crew member provokes its enemy ship, even outside the server-only
             // block.
-            if (vessel.value && vessel.value.GetComponent<PirateersEnemyShip>() is PirateersEnemyShip victim) victim.Provoke();
+            if (vessel.value && vessel.value.GetComponent<PirateersEnemyShip>() is PirateersEnemyShip enemyShip) enemyShip.Provoke();
         }
 
         public void ServerInterruptForGuard()
@@ -244,7 +244,7 @@ namespace Pirateers
                 return;
             }
             // Any incapacitation, a session transition, or (without an island config) a phase
-            // other than Exploring or Combat clears every attack state and parks the agent.
+            // other than Sailing or Delivering clears every attack state and parks the agent.
             if (health.IsDead || (ragdoll && (ragdoll.IsRagdolled || ragdoll.IsRecovering)) || (state && state.IsTransitioning) || (!islandConfig && state.phase.value != PirateersPhase.Sailing
                 && state.phase.value != PirateersPhase.Delivering))
             {
@@ -390,7 +390,7 @@ namespace Pirateers
             {
                 if (attack.value == 4)
                 {
-                    if (RecoveryBlend >= 1f) attack.value = (byte)0;
+                    if (RecoveryBlend >= 1f) attack.value = 0;
                 }
                 else ResolveWindup();
                 return;
@@ -401,20 +401,20 @@ namespace Pirateers
 
             Vector3 look = target.transform.position - transform.position; look.y = 0;
             if (look.sqrMagnitude > .01f) transform.rotation = Quaternion.Slerp(transform.rotation, Quaternion.LookRotation(look, deck?deck.transform.up:Vector3.up), Time.deltaTime * 10);
-            float distance2 = Vector3.Distance(transform.position, target.transform.position);
+            float targetDistance = Vector3.Distance(transform.position, target.transform.position);
             float attackRange = directionalWindow ? directional.config.EnemyAttackRange : 1.8f;
             // In directional mode a combo starts only with line of sight within reach; otherwise
             // melee range just throttles decisions.
-            if (distance2 < attackRange && PirateersWater.Seconds >= nextAttack)
+            if (targetDistance < attackRange && PirateersWater.Seconds >= nextAttack)
             {
                 if (islandConfig) nextAttack = PirateersWater.Seconds + Mathf.Max(.1f, islandConfig.decisionInterval);
                 if (directionalWindow && Visible(target, directional.config.reach)) BeginCombo();
             }
-            else if (!directionalWindow || distance2 >= attackRange)
+            else if (!directionalWindow || targetDistance >= attackRange)
             {
                 // Pistol fire needs a target under 30 m and a visible ray up to 32 m, then a 5 s
                 // cooldown.
-                if (distance2 < 30f && PirateersWater.Seconds >= nextShot)
+                if (targetDistance < 30f && PirateersWater.Seconds >= nextShot)
                 {
                     if (islandConfig) nextShot = PirateersWater.Seconds + Mathf.Max(.1f, islandConfig.decisionInterval);
                     if (Visible(target, 32f))
@@ -530,8 +530,8 @@ namespace Pirateers
                     if (Vector3.Distance(point, aimedPoint) > 1.1f)
                         return;
                 }
-                NetworkHealth health = victim.GetComponent<NetworkHealth>(); if (!health) return;
-                health.ServerApplyDamage(new DamageHit(kind == 1 ? 8 : 12, victim.transform.position, (victim.transform.position - transform.position).normalized, DismembermentRegion.None));
+                NetworkHealth victimHealth = victim.GetComponent<NetworkHealth>(); if (!victimHealth) return;
+                victimHealth.ServerApplyDamage(new DamageHit(kind == 1 ? 8 : 12, victim.transform.position, (victim.transform.position - transform.position).normalized, DismembermentRegion.None));
                 ResolvedAttackCount++;
             }
         }

@@ -37,16 +37,16 @@ namespace Pirateers
         /// <summary>
         /// Clamped to int range; non-finite values pay 0.
         /// </summary>
-        public static int ClampMoney(double value) { return !double.IsFinite(value) ? 0 : (int)Math.Clamp(value,0d,2147483647d); }
+        public static int ClampMoney(double value) { return !double.IsFinite(value) ? 0 : (int)Math.Clamp(value,0d,int.MaxValue); }
         /// <summary>Condition-terms line used by UI, generated from the active editable bands.</summary>
         public string ConditionTerms()
         {
             var bands=(conditionBands??Array.Empty<PirateersConditionBand>()).Where(b=>float.IsFinite(b.minimumHealth)&&float.IsFinite(b.paymentMultiplier)).OrderByDescending(b=>b.minimumHealth).ToArray();
-            string text="Payment follows each load's condition:\n"; float upper=100;
+            string terms="Payment follows each load's condition:\n"; float upper=100;
             // Each band is stated as running up to the previous band's minimum, starting from 100;
             // defaults give "80 to 100%", then "60 to below 80%".
-            for(int i=0;i<bands.Length;i++){float lower=Mathf.Clamp(bands[i].minimumHealth,0,100);text+=$"{(lower<=0?"Above 0":lower.ToString("0.#"))} to {(i==0?"":"below ")}{upper:0.#}% health: {Mathf.Clamp01(bands[i].paymentMultiplier)*100:0.#}% value\n";upper=lower;}
-            return text+"0% health or missing: no payment.";
+            for(int i=0;i<bands.Length;i++){float lower=Mathf.Clamp(bands[i].minimumHealth,0,100);terms+=$"{(lower<=0?"Above 0":lower.ToString("0.#"))} to {(i==0?"":"below ")}{upper:0.#}% health: {Mathf.Clamp01(bands[i].paymentMultiplier)*100:0.#}% value\n";upper=lower;}
+            return terms+"0% health or missing: no payment.";
         }
     }
 
