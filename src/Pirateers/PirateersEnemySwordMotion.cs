@@ -157,13 +157,13 @@ namespace Pirateers
             }
             // Decisions run every 0.25 s of water time rather than every frame.
             if (PirateersWater.Seconds < nextDecision) return; nextDecision = PirateersWater.Seconds + .25;
-            // Despite its name, crewless is true when a player or claim controls the helm or any
+            // manned is true when a player or claim controls the helm or any
             // station is occupied. In that case the AI neither steers nor fires.
-            var crewless = crewControlled.value || stations.Any(s => s && s.IsOccupied);
+            var manned = crewControlled.value || stations.Any(s => s && s.IsOccupied);
             var armed = crew.Any(c => c && !c.GetComponent<Physical.NetworkHealth>().IsDead);
-            if (!armed && !crewless) { ship.sail.value = 0f; ship.Steering = 0f; return; }
+            if (!armed && !manned) { ship.sail.value = 0f; ship.Steering = 0f; return; }
             var target = state.ship.transform.position; var distance = Vector3.Distance(target, transform.position);
-            if (!crewless)
+            if (!manned)
             {
                 ship.anchor.value = false; ship.sail.value = Profile ? Profile.sailDeployment : .6f;
                 var desired = hostile.value && distance < 170f ? target :
@@ -177,12 +177,12 @@ namespace Pirateers
                 ship.Steering = Mathf.Clamp(Mathf.DeltaAngle(transform.eulerAngles.y, bearing) / 35f, -1f, 1f);
                 if (distance < 22f && hostile.value) ship.sail.value = .15f;
             }
-            if (!hostile.value || crewless || distance > 145f || distance < 12f || PirateersWater.Seconds < nextFire || !armed) return;
+            if (!hostile.value || manned || distance > 145f || distance < 12f || PirateersWater.Seconds < nextFire || !armed) return;
             var rig = GetComponent<PirateersEquipmentRig>(); PirateersItem gun = null;
             if (rig && rig.sockets != null)
-                foreach (var socket in rig.sockets)
-                    if (socket.kind == PirateersItemKind.Cannon && socket.socket && socket.socket.Occupant)
-                        if (socket.socket.Occupant.GetComponent<PirateersItem>() is { } item && item &&
+                foreach (var entry in rig.sockets)
+                    if (entry.kind == PirateersItemKind.Cannon && entry.socket && entry.socket.Occupant)
+                        if (entry.socket.Occupant.GetComponent<PirateersItem>() is { } item && item &&
                             Vector3.Dot(transform.right * (item.socket.value % 2 == 0 ? -1 : 1), (target - transform.position).normalized) > .25f) { gun = item; break; }
             if (!gun) return;
             var cannon = gun.GetComponent<PirateersCannon>();
@@ -256,9 +256,9 @@ namespace Pirateers
             if (anchor && anchor.load.value) anchor.load.value.GetComponent<PirateersItem>().DestroyItem();
             var rig = GetComponent<PirateersEquipmentRig>();
             if (rig && rig.sockets != null)
-                foreach (var socket in rig.sockets)
-                    if (socket.socket && socket.socket.Occupant)
-                        if (socket.socket.Occupant.GetComponent<PirateersItem>() is { } item)
+                foreach (var entry in rig.sockets)
+                    if (entry.socket && entry.socket.Occupant)
+                        if (entry.socket.Occupant.GetComponent<PirateersItem>() is { } item)
                             item.DestroyItem();
         }
         /// <summary>

@@ -42,7 +42,7 @@ namespace Pirateers {
  // Yaw is relative to the station, so the player keeps their facing if the ship turns.
  standYaw.value=(Quaternion.Inverse(transform.rotation)*player.transform.rotation).eulerAngles.y; occupant.value=player.OwnerId; player.ServerSetStation(this);
  // Lookout ladders never claim the helm, even when ClaimsVesselControl is true.
- Claimed(); if (ClaimsVesselControl && this is not PirateersLookoutLadder && ship && ship.TryGetComponent<PirateersEnemyShip>(out var c)) c.ClaimHelm(); }
+ Claimed(); if (ClaimsVesselControl && this is not PirateersLookoutLadder && ship && ship.TryGetComponent<PirateersEnemyShip>(out var enemyShip)) enemyShip.ClaimHelm(); }
  protected virtual void Claimed() { }
  internal override void ServerExit(Interaction.InteractionController player) { if (!isServer || !player || occupant.value != player.OwnerId) return;
  occupant.value=null; player.ServerSetStation(null); Released(); }

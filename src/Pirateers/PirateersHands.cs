@@ -121,11 +121,10 @@ namespace Pirateers
             // Running actions and charges are cancelled before the drop, so nothing keeps ticking
             // against an item that has left the hand.
             CancelAll();
-            // The locals swap the usual names: "right" is hand 0 and "left" is hand 1. The
-            // inequality check keeps one item from being dropped twice.
-            PhysicalItem right = OwnItem(0), left = OwnItem(1);
-            if (right) right.ServerDrop(controller);
-            if (left && left != right) left.ServerDrop(controller);
+            // The inequality check keeps one item from being dropped twice.
+            PhysicalItem left = OwnItem(0), right = OwnItem(1);
+            if (left) left.ServerDrop(controller);
+            if (right && right != left) right.ServerDrop(controller);
         }
 
         /// <summary>
@@ -232,14 +231,14 @@ namespace Pirateers
             MeleeInteraction localSword = FindHeld<MeleeInteraction>(controller);
             bool hasTargetForPrompt = TryGetAction(out InteractionOption option, out NetworkInteraction focus,
                 out NetworkInteraction target);
-            PirateersBucket instrument = item ? item.GetComponent<PirateersBucket>() : null;
+            PirateersBucket bucket = item ? item.GetComponent<PirateersBucket>() : null;
             string actionPrompt = hasTargetForPrompt && target is PirateersLashingCut
                 ? InteractionPromptView.BuildInstruction(target.Mode, "LMB/RMB", target.Prompt)
                 : item && item.GetComponent<PirateersRum>()
                     ? (hasTargetForPrompt && target is ItemSocket
                         ? InteractionPromptView.BuildInstruction(target.Mode, "LMB", target.Prompt)
                         : "LMB: drink rum")
-                : instrument ? instrument.Controls(controller)
+                : bucket ? bucket.Controls(controller)
                 : localSword ? "SWORD · LMB: left cut · RMB: right cut · LMB + RMB: thrust\nMatch your opponent's direction to parry" :
                 hasTargetForPrompt ? InteractionPromptView.BuildInstruction(target.Mode, "LMB/RMB",
                     target.Prompt) :
@@ -360,15 +359,15 @@ namespace Pirateers
                     // Either mouse button counts as a press on hand 1.
                     bool down = click.WasPressedThisFrame() || input.Click(0).WasPressedThisFrame();
                     bool up = click.WasReleasedThisFrame() || input.Click(0).WasReleasedThisFrame();
-                    bool drinkDown = drop.WasPressedThisFrame();
-                    bool drinkUp = drop.WasReleasedThisFrame();
+                    bool dropDown = drop.WasPressedThisFrame();
+                    bool dropUp = drop.WasReleasedThisFrame();
                     if (!directionalCombat && down && !charging[h]) { lastHand = h; Begin(h); }
                     if (up && localTargets[h] && localTargets[h].CancelsOnRelease)
                     { CancelServerRpc((byte)h, localIds[h]); localTargets[h] = null; }
                     PhysicalItem heldItem = ItemInHand(h);
                     // The Drop key starts a charge. Any running action on this hand is cancelled
                     // first so the server does not run both at once.
-                    if (drinkDown && heldItem && !charging[h] && charging[1 - h] != heldItem)
+                    if (dropDown && heldItem && !charging[h] && charging[1 - h] != heldItem)
                     {
                         lastHand = h; charging[h] = heldItem; chargeAt[h] = Time.unscaledTime;
                         chargeIds[h] = ++sequence;
@@ -378,7 +377,7 @@ namespace Pirateers
                     // The charge is discarded if the item left the hand before release.
                     if (charging[h] && charging[h] != heldItem)
                         charging[h] = null;
-                    if (drinkUp && charging[h])
+                    if (dropUp && charging[h])
                     {
                         var item = charging[h]; float seconds = ChargeAge(h); charging[h] = null;
                         Ray ray = controller.AimRay;
@@ -392,8 +391,8 @@ namespace Pirateers
                                 item.BeginOwnerThrow(ray, seconds, chargeIds[h], controller);
                             // The prediction goes on whichever hand actually owns the item, which
                             // matters for two-handed items.
-                            int predicted = OwnItem(h) == item ? h : 1 - h;
-                            Predict(predicted, null);
+                            int predictedHand = OwnItem(h) == item ? h : 1 - h;
+                            Predict(predictedHand, null);
                             item.PredictReleased(.75f);
                         }
                     }
@@ -535,8 +534,8 @@ namespace Pirateers
                 var worldTool = GetComponent<IPlayerWorldToolPolicy>();
                 foreach (var o in controller.CurrentOptions)
                 {
-                    string sizeBlock; if (o.Target && o.Target.IsActionable && o.Target.CanInteractAt(
-                        controller, o.HitPoint, out sizeBlock))
+                    string reason; if (o.Target && o.Target.IsActionable && o.Target.CanInteractAt(
+                        controller, o.HitPoint, out reason))
                     {
                         if ((worldTool == null || !worldTool.AllowsWorldTool(item, o.Target)) &&
                             (!(o.Target is ItemSocket socket) || socket.Occupant || !socket.Accepts(item))) continue;
@@ -564,8 +563,8 @@ namespace Pirateers
                 {
                     // With empty hands, focus-only targets are skipped because they can't be acted
                     // on directly.
-                    string sizeBlock; if (o.Target && !o.Target.FocusOnly && o.Target.IsActionable &&
-                        o.Target.CanInteractAt(controller, o.HitPoint, out sizeBlock)) { target = o.Target;
+                    string reason; if (o.Target && !o.Target.FocusOnly && o.Target.IsActionable &&
+                        o.Target.CanInteractAt(controller, o.HitPoint, out reason)) { target = o.Target;
                         option = o; break; }
                 }
             return target;
@@ -593,22 +592,17 @@ namespace Pirateers
                 // In directional combat, sword swings go through directional combat, not hand
                 // actions.
                 if (PirateersCombatMode.Directional && target is MeleeInteraction) held = false;
-                bool accepted = false, running = held &&
+                bool running = false, accepted = held &&
                     controller.ServerBeginHandAction(target, point, subTarget, localPoint, focus,
-                        new Ray(origin, direction), tick, id, out accepted);
-                if (running && accepted)
+                        new Ray(origin, direction), tick, id, out running);
+                if (accepted && running)
                 { serverTargets[hand] = target; serverIds[hand] = id; }
-                ResultTargetRpc(owner.Value, hand, id, running, accepted, target);
+                ResultTargetRpc(owner.Value, hand, id, accepted, running, target);
                 controller.NotifyHandsChanged();
             }
         }
 
-        /// <summary>
-        /// The sender passes its locals (running, accepted) in that order: its "running" holds
-        /// whether the server accepted the action and its "accepted" whether the action still
-        /// runs, so they arrive here as accepted and running. Every caller must keep that
-        /// positional order.
-        /// </summary>
+        /// <summary>Tells the owner whether the server accepted the action and whether it still runs.</summary>
         [TargetRpc]
         void ResultTargetRpc(PlayerID player, byte hand, uint id, bool accepted, bool running,
             NetworkInteraction target)
@@ -698,10 +692,10 @@ namespace Pirateers
             if (controller.CanStartInteraction && item && ItemInHand(hand) == item && serverCharging[hand] == item &&
                 serverChargeIds[hand] == id && float.IsFinite(seconds))
             {
-                float now = Mathf.Max(0f, Time.time - serverChargeAt[hand]);
+                float measured = Mathf.Max(0f, Time.time - serverChargeAt[hand]);
                 // Reported charge time is clamped to within 0.15 s of the server's own timing. For
                 // example, server 1.0 s with client 2.0 s gives 1.15 s.
-                seconds = Mathf.Clamp(seconds, Mathf.Max(0f, now - .15f), now + .15f);
+                seconds = Mathf.Clamp(seconds, Mathf.Max(0f, measured - .15f), measured + .15f);
                 serverCharging[hand] = null;
                 // Items that can't be thrown now, and short presses, are dropped without an aim
                 // check.
@@ -751,12 +745,12 @@ namespace Pirateers
                 {
                     // A free requested slot is used; otherwise the first free slot is. A result of
                     // -1 means storage is full, and the item stays in hand.
-                    int target = slot >= 0 && slot < controller.SlotCount && !controller.SlotItem(slot)
+                    int storeSlot = slot >= 0 && slot < controller.SlotCount && !controller.SlotItem(slot)
                         ? slot : controller.FirstFreeSlot();
-                    if (target >= 0)
+                    if (storeSlot >= 0)
                     {
                         Cancel(hand);
-                        controller.ServerStoreHandItem(item, target);
+                        controller.ServerStoreHandItem(item, storeSlot);
                     }
                 }
                 else if (slot >= 0 && slot < controller.SlotCount)

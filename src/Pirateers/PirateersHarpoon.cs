@@ -252,12 +252,12 @@ namespace Pirateers
                 hooked = swimmer; swimmer.harpoon.value = this;
                 return swimmer.transform;
             }
-            var hold = hit.GetComponentInParent<PirateersHarpoonCatch>();
-            var item = hold ? hold.GetComponent<PhysicalItem>() : null;
+            var harpoonCatch = hit.GetComponentInParent<PirateersHarpoonCatch>();
+            var item = harpoonCatch ? harpoonCatch.GetComponent<PhysicalItem>() : null;
             // An item already held by another gun's line stays with that gun.
-            if (item && item.State == PhysicalItemState.Free && (!hold.gun || hold.gun == this || hold.gun.target.value != item))
+            if (item && item.State == PhysicalItemState.Free && (!harpoonCatch.gun || harpoonCatch.gun == this || harpoonCatch.gun.target.value != item))
             {
-                hold.gun = this; target.value = item;
+                harpoonCatch.gun = this; target.value = item;
                 return item.transform;
             }
             return struck;

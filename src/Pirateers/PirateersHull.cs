@@ -71,13 +71,13 @@ namespace Pirateers {
             // A sinking hull only drops, capped at 12 units, and skips all flooding work.
             if (sinking) { if (fluidShip && fluidConfig) fluidShip.SinkDepth = Mathf.Min(12f, fluidShip.SinkDepth + fluidConfig.terminalSinkSpeed * Time.deltaTime);
                 return; }
-            var finite = session && session.phase.value is PirateersPhase.Sailing or PirateersPhase.Delivering;
+            var voyagePhase = session && session.phase.value is PirateersPhase.Sailing or PirateersPhase.Delivering;
             if (PrepareFluid()) TickFluid(Time.deltaTime, true);
             else flooding.value = FloodAfter(flooding.value, Leaks, Time.deltaTime);
             // With a grid, sinking needs the rim to stay under water long enough; without one, it
             // needs 100 percent flooding in a voyage or island phase.
-            if (grid != null ? TickFloodPose(Time.deltaTime) : finite && flooding.value >= 100f)
-            { sinking.value = true; if ((bool)session && session.ship && session.ship.GetComponent<PirateersHull>()==this) session.FailVoyage(false); else Sank?.Invoke(); }
+            if (grid != null ? TickFloodPose(Time.deltaTime) : voyagePhase && flooding.value >= 100f)
+            { sinking.value = true; if (session && session.ship && session.ship.GetComponent<PirateersHull>()==this) session.FailVoyage(false); else Sank?.Invoke(); }
         }
         void Blast(Vector3 point, float radius, float damage) { var local = transform.InverseTransformPoint(point);
             // Blasts outside the hull box (half-extents 2.5, 3, 5) grown by the radius are
