@@ -219,14 +219,14 @@ namespace Pirateers
             // Falling attackers start 7 m up and 2.6 m out from the tower centre, toward their
             // landing point, and are told where to land.
             var position = falling ? transform.position + radial * 2.6f + Vector3.up * 7 : hit.position;
-            var actor = UnityProxy.Instantiate(enemyPrefab, position, Quaternion.identity);
-            SceneManager.MoveGameObjectToScene(actor, gameObject.scene);
-            var enemy = actor.GetComponent<PirateersEnemyActor>();
+            var instance = UnityProxy.Instantiate(enemyPrefab, position, Quaternion.identity);
+            SceneManager.MoveGameObjectToScene(instance, gameObject.scene);
+            var enemy = instance.GetComponent<PirateersEnemyActor>();
             // A prefab without the actor component is destroyed before it is spawned, so nothing
             // is left on the network.
-            if(!enemy) { UnityProxy.Destroy(actor); Debug.LogError("Island enemy prefab has no PirateersEnemyActor", this); return; }
+            if(!enemy) { UnityProxy.Destroy(instance); Debug.LogError("Island enemy prefab has no PirateersEnemyActor", this); return; }
             enemy.islandConfig = config; enemy.fallingFromTower = falling; enemy.landingPoint = hit.position;
-            networkManager.Spawn(actor); enemies.Add(new EnemyEntry { actor = enemy, health = actor.GetComponent<NetworkHealth>() });
+            networkManager.Spawn(instance); enemies.Add(new EnemyEntry { actor = enemy, health = instance.GetComponent<NetworkHealth>() });
         }
         protected override void OnDespawned()
         {

@@ -41,7 +41,7 @@ namespace Pirateers
             get
             {
                 var anchor = GetComponent<PirateersAnchorLoad>(); if(anchor is { Bound: true }) return true;
-                var harpoon = GetComponent<PirateersHarpoonBolt>(); if(harpoon is { ProtectedLoaded: true }) return true;
+                var bolt = GetComponent<PirateersHarpoonBolt>(); if(bolt is { ProtectedLoaded: true }) return true;
                 // Otherwise the item must be paid for and sit in a rig socket whose kind matches
                 // its definition.
                 return !Unpaid && definition && Physical && Physical.State == PhysicalItemState.Socketed &&
@@ -179,8 +179,8 @@ namespace Pirateers
                 foreach(var player in NetworkPlayer.LivePlayers)
                 {
                     if(!player || player.IsDead) continue;
-                    var c = player.GetComponent<InteractionController>();
-                    if(c) for(int i = 0; i < c.SlotCount; i++) if(c.SlotItem(i)) carried.Add(c.SlotItem(i));
+                    var controller = player.GetComponent<InteractionController>();
+                    if(controller) for(int i = 0; i < controller.SlotCount; i++) if(controller.SlotItem(i)) carried.Add(controller.SlotItem(i));
                 }
             // The set is copied first because DestroyItem may remove items from Live during the
             // loop.

@@ -46,11 +46,11 @@ namespace Pirateers
         {
             if (!grid || square < 0 || square >= 4) return;
 
-            // Squares form a 2x2 layout centred on the grid. Square 3 gives A = D = +0.5 *
+            // Squares form a 2x2 layout centred on the grid. Square 3 gives x = z = +0.5 *
             // spacing, and square 0 gives -0.5 * spacing on both axes.
-            float A = (square % 2 - .5f) * grid.spacing;
-            float D = (square / 2 - .5f) * grid.spacing;
-            Vector3 local = new(A, .25f, D);
+            float x = (square % 2 - .5f) * grid.spacing;
+            float z = (square / 2 - .5f) * grid.spacing;
+            Vector3 local = new(x, .25f, z);
 
             // A temporary tower follows its head instead of pretending to sit on deck.
             PhysicalItem crate = grid.slots[square] ? grid.slots[square].Occupant : null;

@@ -21,18 +21,18 @@ namespace Pirateers
         /// </summary>
         public override bool IsActionable => grid;
 
-        protected override bool CanInteractWith(InteractionController p, out string reason)
+        protected override bool CanInteractWith(InteractionController player, out string reason)
         {
             reason = "Missing deck grid.";
             // The default reason is kept only when the grid is missing; CanUse overwrites it
             // otherwise.
-            return grid && grid.CanUse(p, index, out reason);
+            return grid && grid.CanUse(player, index, out reason);
         }
 
-        protected override void OnInteractionCompleted(InteractionController p)
+        protected override void OnInteractionCompleted(InteractionController player)
         {
             // Only the server applies the choice, so the grid state has one writer.
-            if (isServer && grid) grid.Choose(p, index);
+            if (isServer && grid) grid.Choose(player, index);
         }
     }
 }

@@ -44,11 +44,11 @@ namespace Pirateers
                 if (!seatAnchor) return transform;
                 InteractionController player = Controller;
                 // The locally controlled climber uses its predicted height; others follow the synced value.
-                float height = player && player.IsLocallyControlled ? localHeight : climbed.value;
+                float seatHeight = player && player.IsLocallyControlled ? localHeight : climbed.value;
                 // With no climber, the body height falls back to the seat height, so only y drives
                 // the bend.
-                float y = player ? transform.InverseTransformPoint(player.transform.position).y : height;
-                seatAnchor.localPosition = ClimbPose(height, y); seatAnchor.localRotation = Quaternion.Euler(0, 180, 0);
+                float y = player ? transform.InverseTransformPoint(player.transform.position).y : seatHeight;
+                seatAnchor.localPosition = ClimbPose(seatHeight, y); seatAnchor.localRotation = Quaternion.Euler(0, 180, 0);
                 return seatAnchor;
             }
         }
@@ -72,10 +72,10 @@ namespace Pirateers
             float axis = motor.GetAction("Move").ReadValue<Vector2>().y;
             // Forward climbs; Space detaches over the edge. Jump alone never seizes a hand.
             PirateersHandInput hands = motor.GetComponent<PirateersHandInput>();
-            bool take = hands && !hands.ClicksConsumed && hands.Click(1).WasPressedThisFrame();
-            if (take) hands.ConsumeClicks();
+            bool leave = hands && !hands.ClicksConsumed && hands.Click(1).WasPressedThisFrame();
+            if (leave) hands.ConsumeClicks();
             bool jump = motor.GetAction("Jump").WasPressedThisFrame();
-            if (jump || take) { DetachServerRpc(jump); return; }
+            if (jump || leave) { DetachServerRpc(jump); return; }
             // Input is sent at most every 0.05 s, about 20 per second.
             if (Time.unscaledTime >= nextSend) { ClimbServerRpc(axis); nextSend = Time.unscaledTime + .05f; }
             // A rung-length deceleration is common to both directions; raw speed caused an overshoot loop.

@@ -26,7 +26,7 @@ namespace Pirateers
             var bones=GetComponentsInChildren<Transform>(true);
             // Bones are matched by exact mixamorig names; a rig without them leaves that side
             // empty and it is skipped each frame.
-            for(int side=0;side<2;side++){string p=side==0?"Left":"Right";for(int i=0;i<bones.Length;i++){var b=bones[i];if(b.name=="mixamorig:"+p+"Arm")upper[side]=b;if(b.name=="mixamorig:"+p+"ForeArm")lower[side]=b;if(b.name=="mixamorig:"+p+"Hand")hand[side]=b;}}
+            for(int side=0;side<2;side++){string sideName=side==0?"Left":"Right";for(int i=0;i<bones.Length;i++){var bone=bones[i];if(bone.name=="mixamorig:"+sideName+"Arm")upper[side]=bone;if(bone.name=="mixamorig:"+sideName+"ForeArm")lower[side]=bone;if(bone.name=="mixamorig:"+sideName+"Hand")hand[side]=bone;}}
         }
         private void LateUpdate()
         {
@@ -45,14 +45,14 @@ namespace Pirateers
                     Vector3 target;
                     if(repair)
                         target=side==0&&repair.leftGrip?repair.leftGrip.position:repair.HammerGrip;
-                    else if(wheel is PirateersWheel win)
+                    else if(wheel is PirateersWheel steeringWheel)
                     {
                         // At the helm only the right arm is solved; the left arm keeps its
                         // animated pose.
-                        if(side==0||!win.HandGrip)continue;
-                        target=win.HandGrip.position;
+                        if(side==0||!steeringWheel.HandGrip)continue;
+                        target=steeringWheel.HandGrip.position;
                     }
-                    else if(wheel is PirateersCapstanHandle cap) target=cap.transform.TransformPoint(new Vector3(0.8f+side*0.16f,0.025f,0));
+                    else if(wheel is PirateersCapstanHandle capstan) target=capstan.transform.TransformPoint(new Vector3(0.8f+side*0.16f,0.025f,0));
                     else if(wheel is PirateersSwingRope swing) target=swing.transform.TransformPoint(swing.offset.value)+transform.right*(side==0?-0.08f:0.08f);
                     else if(wheel is PirateersRopeControl rope&&rope.leftHand&&rope.rightHand)target=side==0?rope.leftHand.position:rope.rightHand.position;
                     else if(wheel is PirateersCannon cannon&&cannon.leftHand&&cannon.rightHand)target=side==0?cannon.leftHand.position:cannon.rightHand.position;

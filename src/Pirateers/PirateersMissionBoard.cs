@@ -39,31 +39,31 @@ public sealed class PirateersMissionBoard:NetworkBehaviour
         // generation keeps cargo ids unique when offers are rebuilt more than once on the same
         // day.
         seed.value=DaySeed(runSeed.value,session.Run?session.Run.day.value:1);generation++;int period=session.Run?session.Run.period.value:0;
-        for(int f=0;f<3;f++)
+        for(int offer=0;offer<3;offer++)
         {
             // Each offer gets its own generator offset by 101, so rolls for one offer do not shift
             // another's.
-            var r=new System.Random(seed.value+f*101);var loads=new List<PirateersContractLoad>(definitions[f].loads);
+            var random=new System.Random(seed.value+offer*101);var loads=new List<PirateersContractLoad>(definitions[offer].loads);
             // Only offer 0 can turn heavy, from period 1 on, with two or more playable players, on
             // a coin flip.
-            bool heavy=f==0&&period>=1&&NetworkPlayer.LivePlayers.Count(p=>p&&p.IsPlayableRole)>=2&&r.Next(2)==0;
+            bool heavy=offer==0&&period>=1&&NetworkPlayer.LivePlayers.Count(p=>p&&p.IsPlayableRole)>=2&&random.Next(2)==0;
             if(heavy)
             {
                 if(!heavyWine||!heavySugar)throw new InvalidOperationException("Heavy cargo prefabs are missing.");loads.Clear();loads.Add(new PirateersContractLoad{prefab=heavyWine,count=1,value=45});loads.Add(new PirateersContractLoad{prefab=heavySugar,count=1,value=45});
             }
             // From period 2, 35% chance to append one unit of the next offer's first load; loads
             // is a new list so the definition array itself is not changed.
-            if(period>=2&&r.NextDouble()<.35){var extra=definitions[(f+1)%3].loads[0];extra.count=1;loads.Add(extra);}
+            if(period>=2&&random.NextDouble()<.35){var extra=definitions[(offer+1)%3].loads[0];extra.count=1;loads.Add(extra);}
             int lane=0;
             foreach(var spec in loads)
             {
-                if(!spec.prefab)throw new InvalidOperationException("Contract cargo prefab missing: "+definitions[f].name);
+                if(!spec.prefab)throw new InvalidOperationException("Contract cargo prefab missing: "+definitions[offer].name);
                 // Count is clamped to 1..8 after offer 1 may gain one extra unit from period 1 on.
-                for(int i=Mathf.Clamp(spec.count+(period>0&&!heavy&&f==1?r.Next(2):0),1,8),x=0;x<i;x++)
+                for(int count=Mathf.Clamp(spec.count+(period>0&&!heavy&&offer==1?random.Next(2):0),1,8),unit=0;unit<count;unit++)
                 {
                     // Cargo spawns kinematic on the shore in a lane per load, offers 8 m apart;
                     // value ignores period when the economy turns period scaling off.
-                    var o=UnityProxy.Instantiate(spec.prefab,new Vector3(7+f*8,1.1f,-3+lane*1.2f),Quaternion.identity);SceneManager.MoveGameObjectToScene(o,session.gameObject.scene);var c=o.GetComponent<PirateersCargo>();var b=o.GetComponent<Rigidbody>();if(!c||!b)throw new InvalidOperationException("Cargo requires PirateersCargo and Rigidbody: "+spec.prefab.name);c.cargoId.value=runSeed.value+":"+(session.Run?.day.value??1)+":"+generation+":"+f+":"+lane++;c.offerIndex.value=f;c.value.value=PirateersTributeRules.ContractValue(session.economy?session.economy.CargoValue(c.kind,spec.value):spec.value,session.economy&&!session.economy.scaleContractValuesWithPeriod?0:period);b.isKinematic=true;networkManager.Spawn(o);offers.Add(c);if(o.TryGetComponent(out PirateersTurkey t))t.ServerMoorAtShore(o.transform.position+Vector3.back*0.9f+Vector3.up*0.45f);
+                    var instance=UnityProxy.Instantiate(spec.prefab,new Vector3(7+offer*8,1.1f,-3+lane*1.2f),Quaternion.identity);SceneManager.MoveGameObjectToScene(instance,session.gameObject.scene);var c=instance.GetComponent<PirateersCargo>();var body=instance.GetComponent<Rigidbody>();if(!c||!body)throw new InvalidOperationException("Cargo requires PirateersCargo and Rigidbody: "+spec.prefab.name);c.cargoId.value=runSeed.value+":"+(session.Run?.day.value??1)+":"+generation+":"+offer+":"+lane++;c.offerIndex.value=offer;c.value.value=PirateersTributeRules.ContractValue(session.economy?session.economy.CargoValue(c.kind,spec.value):spec.value,session.economy&&!session.economy.scaleContractValuesWithPeriod?0:period);body.isKinematic=true;networkManager.Spawn(instance);offers.Add(c);if(instance.TryGetComponent(out PirateersTurkey turkey))turkey.ServerMoorAtShore(instance.transform.position+Vector3.back*0.9f+Vector3.up*0.45f);
                 }
             }
         }

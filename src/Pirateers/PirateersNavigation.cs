@@ -32,7 +32,7 @@ public sealed class PirateersNavigation:MonoBehaviour,IPlayerViewPolicy,IStation
             if(!cast){readout.text="RESCUE · No crew in distress";return;}target=cast.transform.position;label="RESCUE";
         }
         else if(tool.setting.value==1)
-        {target=new Vector3(PirateersNavigationRules.Detours[0].x,0,PirateersNavigationRules.Detours[0].y);foreach(var z in PirateersNavigationRules.Detours){var p=new Vector3(z.x,0,z.y);if((p-transform.position).sqrMagnitude<(target-transform.position).sqrMagnitude)target=p;}
+        {target=new Vector3(PirateersNavigationRules.Detours[0].x,0,PirateersNavigationRules.Detours[0].y);foreach(var detour in PirateersNavigationRules.Detours){var point=new Vector3(detour.x,0,detour.y);if((point-transform.position).sqrMagnitude<(target-transform.position).sqrMagnitude)target=point;}
             // A voyage world's nearest treasure overrides the nearest detour point.
             var voyage=session.GetComponent<PirateersVoyageWorld>();if(voyage)target=voyage.NearestTreasure(transform.position);label="TREASURE ISLAND";}
         else{readout.text="DELIVERY · Read the ship chart";return;}
@@ -50,7 +50,7 @@ public sealed class PirateersNavigation:MonoBehaviour,IPlayerViewPolicy,IStation
         scope=Panel(root.transform,"Spyglass sight",new Vector2(230,230),Color.clear);DrawLine(scope.transform,new Vector2(-35,0),new Vector2(35,0),Color.white);DrawLine(scope.transform,new Vector2(0,-35),new Vector2(0,35),Color.white);Text(scope.transform,"Zoom",new Vector2(0,-160),new Vector2(300,38),20).text="SPYGLASS · interact to lower";
         chart.SetActive(false);scope.SetActive(false);
     }
-    private static GameObject Panel(Transform parent,string name,Vector2 size,Color color){var g=new GameObject(name,typeof(RectTransform),typeof(Image));g.transform.SetParent(parent,false);g.GetComponent<RectTransform>().sizeDelta=size;var i=g.GetComponent<Image>();i.color=color;i.raycastTarget=false;return g;}
+    private static GameObject Panel(Transform parent,string name,Vector2 size,Color color){var g=new GameObject(name,typeof(RectTransform),typeof(Image));g.transform.SetParent(parent,false);g.GetComponent<RectTransform>().sizeDelta=size;var image=g.GetComponent<Image>();image.color=color;image.raycastTarget=false;return g;}
     private static TMP_Text Text(Transform parent,string name,Vector2 point,Vector2 size,int font){var g=new GameObject(name,typeof(RectTransform),typeof(TextMeshProUGUI));g.transform.SetParent(parent,false);var r=g.GetComponent<RectTransform>();r.sizeDelta=size;r.anchoredPosition=point;var t=g.GetComponent<TextMeshProUGUI>();var p=PirateersSessionState.Current?PirateersSessionState.Current.GetComponent<PirateersPresentation>():null;if(p&&p.fontAsset)t.font=p.fontAsset;t.fontSize=font;t.alignment=TextAlignmentOptions.Center;t.color=new Color(1,.94f,.79f);t.raycastTarget=false;return t;}
     private static void DrawLine(Transform parent,Vector2 a,Vector2 b,Color color){var line=Panel(parent,"Chart line",new Vector2(Vector2.Distance(a,b),2),color).GetComponent<RectTransform>();line.anchoredPosition=(a+b)/2;line.localRotation=Quaternion.Euler(0,0,Mathf.Atan2(b.y-a.y,b.x-a.x)*Mathf.Rad2Deg);}
 }

@@ -111,27 +111,25 @@ namespace Pirateers
             loaded.value = unlimitedAmmo;
             reloadStage.value = (unlimitedAmmo ? 3 : 0);
             readyAt = PirateersWater.Seconds + 0.4;
-            Vector3 val = (muzzle ? muzzle.position : player.ActionOrigin);
-            Vector3 normalized = player.ActionDirection.normalized;
-            PirateersTurkey.FrightenNearby(val, 25f, 0.35f);
-            GameObject val2 = global::PurrNet.UnityProxy.Instantiate(projectilePrefab, val, Quaternion.LookRotation(normalized));
+            Vector3 origin = (muzzle ? muzzle.position : player.ActionOrigin);
+            Vector3 direction = player.ActionDirection.normalized;
+            PirateersTurkey.FrightenNearby(origin, 25f, 0.35f);
+            GameObject instance = global::PurrNet.UnityProxy.Instantiate(projectilePrefab, origin, Quaternion.LookRotation(direction));
             // The bullet is moved into the pistol's scene so it belongs to the same scene as the
             // weapon that fired it.
-            SceneManager.MoveGameObjectToScene(val2, gameObject.scene);
-            PirateersPistolBullet component = val2.GetComponent<PirateersPistolBullet>();
-            component.shooter = ((Component)player).GetComponent<NetworkPlayer>();
-            component.sourceWeapon = transform;
-            component.damage = damage;
-            PirateersShip pirateersShip = PirateersShip.SurfaceAt(((Component)player).transform.position);
-            Vector3 val3 = normalized;
-            PirateersShip obj = pirateersShip;
+            SceneManager.MoveGameObjectToScene(instance, gameObject.scene);
+            PirateersPistolBullet bullet = instance.GetComponent<PirateersPistolBullet>();
+            bullet.shooter = player.GetComponent<NetworkPlayer>();
+            bullet.sourceWeapon = transform;
+            bullet.damage = damage;
+            PirateersShip ship = PirateersShip.SurfaceAt(player.transform.position);
             // Muzzle speed is 160 plus the ship's velocity at the muzzle, so shots fired from a
             // moving deck keep the deck's motion.
-            component.launchVelocity = val3 * 160f + (obj ? obj.PointVelocity(val) : Vector3.zero);
+            bullet.launchVelocity = direction * PirateersPistolBullet.Speed + (ship ? ship.PointVelocity(origin) : Vector3.zero);
             // All bullet fields must be assigned before Spawn, because the bullet's OnSpawned
             // reads launchVelocity, shooter and sourceWeapon.
-            networkManager.Spawn(val2);
-            ShotObserversRpc(val, normalized);
+            networkManager.Spawn(instance);
+            ShotObserversRpc(origin, direction);
         }
 
         [ObserversRpc(global::PurrNet.Transports.Channel.ReliableOrdered, runLocally: true)]

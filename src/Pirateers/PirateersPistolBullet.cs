@@ -49,23 +49,23 @@ namespace Pirateers
                 body.isKinematic = false;
                 body.linearVelocity = launchVelocity;
                 position.value = previous;
-                Collider component = GetComponent<Collider>();
-                if ((bool)shooter)
+                Collider ownCollider = GetComponent<Collider>();
+                if (shooter)
                 {
                     // Stops the bullet from hitting the shooter or the firing pistol on the first
                     // physics step after spawning.
-                    Collider[] componentsInChildren = ((Component)shooter).GetComponentsInChildren<Collider>();
-                    foreach (Collider other in componentsInChildren)
+                    Collider[] shooterColliders = shooter.GetComponentsInChildren<Collider>();
+                    foreach (Collider other in shooterColliders)
                     {
-                        Physics.IgnoreCollision(component, other);
+                        Physics.IgnoreCollision(ownCollider, other);
                     }
                 }
-                if ((bool)sourceWeapon)
+                if (sourceWeapon)
                 {
-                    Collider[] componentsInChildren = sourceWeapon.GetComponentsInChildren<Collider>();
-                    foreach (Collider other2 in componentsInChildren)
+                    Collider[] weaponColliders = sourceWeapon.GetComponentsInChildren<Collider>();
+                    foreach (Collider other in weaponColliders)
                     {
-                        Physics.IgnoreCollision(component, other2);
+                        Physics.IgnoreCollision(ownCollider, other);
                     }
                 }
             }
@@ -90,8 +90,8 @@ namespace Pirateers
                 body.MovePosition(Vector3.Lerp(body.position, position.value, 1f - Mathf.Exp(-35f * Time.fixedDeltaTime)));
                 return;
             }
-            PirateersSessionState current = PirateersSessionState.Current;
-            if (current != null && current.IsTransitioning)
+            PirateersSessionState session = PirateersSessionState.Current;
+            if (session != null && session.IsTransitioning)
             {
                 // In-flight bullets are removed during a session transition so they cannot apply
                 // hits across it.
@@ -99,30 +99,30 @@ namespace Pirateers
                 return;
             }
             Vector3 next = body.position;
-            float num = Vector3.Distance(previous, next);
+            float step = Vector3.Distance(previous, next);
             // The segment is clipped to the 80 m still remaining, so a step that overshoots ends
             // exactly at maximum travel.
-            if (num > 80f - travelled)
+            if (step > MaximumTravel - travelled)
             {
-                next = previous + (next - previous).normalized * (80f - travelled);
-                num = 80f - travelled;
+                next = previous + (next - previous).normalized * (MaximumTravel - travelled);
+                step = MaximumTravel - travelled;
             }
-            travelled += num;
+            travelled += step;
             // A swept cast covers the whole segment, which catches thin targets that a 160 m/s
             // body would skip over in a single step.
-            if (PirateersBallistics.Sweep(previous, next, 0.015f, hits, transform, (bool)shooter ? ((Component)shooter).transform : null, out var hit, sourceWeapon))
+            if (PirateersBallistics.Sweep(previous, next, 0.015f, hits, transform, shooter ? shooter.transform : null, out var hit, sourceWeapon))
             {
                 Resolve(hit.collider, hit.point, hit.normal);
                 return;
             }
-            if (num > 0f)
+            if (step > 0f)
             {
-                ((Component)PirateersSessionState.Current)?.GetComponent<PirateersFire>()?.IgniteRay(previous, (next - previous) / num, num);
+                PirateersSessionState.Current?.GetComponent<PirateersFire>()?.IgniteRay(previous, (next - previous) / step, step);
             }
-            PirateersWater current2 = PirateersWater.Current;
+            PirateersWater water = PirateersWater.Current;
             // A water hit is treated as an impact whenever the point is at or below the surface,
             // with no damage applied.
-            if ((bool)current2 && next.y <= current2.Height(next))
+            if (water && next.y <= water.Height(next))
             {
                 ImpactObserversRpc(next, Vector3.up, wet: true);
                 resolved = true;
@@ -131,7 +131,7 @@ namespace Pirateers
             }
             previous = next;
             position.value = next;
-            if (travelled >= 80f)
+            if (travelled >= MaximumTravel)
             {
                 resolved = true;
                 Despawn();
@@ -145,7 +145,7 @@ namespace Pirateers
                 ContactPoint contact = collision.GetContact(0);
                 // Contacts beyond the 80 m limit despawn the bullet without applying damage,
                 // matching the range cap used in FixedUpdate.
-                if (travelled + Vector3.Distance(previous, contact.point) > 80f)
+                if (travelled + Vector3.Distance(previous, contact.point) > MaximumTravel)
                 {
                     resolved = true;
                     Despawn();
@@ -164,34 +164,34 @@ namespace Pirateers
             if (!resolved)
             {
                 resolved = true;
-                Vector3 val = body.linearVelocity.normalized;
-                NetworkHealth componentInParent = ((Component)target).GetComponentInParent<NetworkHealth>();
+                Vector3 direction = body.linearVelocity.normalized;
+                NetworkHealth health = target.GetComponentInParent<NetworkHealth>();
                 // Player health is skipped, so pistol shots deal no damage to players.
-                if ((bool)componentInParent && !NetworkHealth.IsPlayerTarget(((Component)componentInParent).transform))
+                if (health && !NetworkHealth.IsPlayerTarget(health.transform))
                 {
-                    componentInParent.ServerApplyDamage(new DamageHit(damage, point, val, NetworkHealth.ResolveRegion(((Component)target).transform, target.attachedRigidbody, componentInParent)));
+                    health.ServerApplyDamage(new DamageHit(damage, point, direction, NetworkHealth.ResolveRegion(target.transform, target.attachedRigidbody, health)));
                 }
-                PirateersCargo componentInParent2 = ((Component)target).GetComponentInParent<PirateersCargo>();
-                if ((bool)componentInParent2)
+                PirateersCargo cargo = target.GetComponentInParent<PirateersCargo>();
+                if (cargo)
                 {
-                    componentInParent2.Damage(damage, fire: false);
+                    cargo.Damage(damage, fire: false);
                 }
-                PirateersLoot componentInParent3 = ((Component)target).GetComponentInParent<PirateersLoot>();
-                if ((bool)componentInParent3)
+                PirateersLoot loot = target.GetComponentInParent<PirateersLoot>();
+                if (loot)
                 {
-                    componentInParent3.Damage(damage);
+                    loot.Damage(damage);
                 }
-                PirateersRum componentInParent4 = ((Component)target).GetComponentInParent<PirateersRum>();
-                if ((bool)componentInParent4)
+                PirateersRum rum = target.GetComponentInParent<PirateersRum>();
+                if (rum)
                 {
-                    componentInParent4.Shot();
+                    rum.Shot();
                 }
-                PirateersFire component = ((Component)PirateersSessionState.Current)?.GetComponent<PirateersFire>();
-                if ((bool)component)
+                PirateersFire fire = PirateersSessionState.Current?.GetComponent<PirateersFire>();
+                if (fire)
                 {
                     // The extra 0.05 m extends the ignite ray just past the impact point, so it
                     // reaches the surface that was hit.
-                    component.IgniteRay(previous, (point - previous).normalized, Vector3.Distance(previous, point) + 0.05f);
+                    fire.IgniteRay(previous, (point - previous).normalized, Vector3.Distance(previous, point) + 0.05f);
                 }
                 ImpactObserversRpc(point, normal, wet: false);
                 Despawn();

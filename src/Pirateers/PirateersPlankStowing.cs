@@ -141,9 +141,9 @@ namespace Pirateers
             Pose target = preview.value.PlacementPose(item);
             // Frame-rate independent smoothing: about 1 - e^(-0.3) ≈ 0.26 of the remaining gap
             // closes in a 60 fps frame.
-            float owner = 1 - Mathf.Exp(-18 * Time.deltaTime);
-            Vector3 position = Vector3.Lerp(transform.position, target.position, owner);
-            Quaternion rotation = Quaternion.Slerp(transform.rotation, target.rotation, owner);
+            float blend = 1 - Mathf.Exp(-18 * Time.deltaTime);
+            Vector3 position = Vector3.Lerp(transform.position, target.position, blend);
+            Quaternion rotation = Quaternion.Slerp(transform.rotation, target.rotation, blend);
             // Body and transform are both set so physics and rendering agree on the previewed
             // pose.
             body.position = position;
@@ -178,9 +178,9 @@ namespace Pirateers
             // and carry space are clear; otherwise it stays where it is.
             if (lastBox && holder && item.IsHeldBy(holder))
             {
-                PirateersBoardingPlank states = GetComponent<PirateersBoardingPlank>();
-                Vector3 position = states.CarryPosition(holder.transform, holder.LookDirection);
-                Quaternion rotation = states.CarryRotation(holder.CarryRotation);
+                PirateersBoardingPlank plank = GetComponent<PirateersBoardingPlank>();
+                Vector3 position = plank.CarryPosition(holder.transform, holder.LookDirection);
+                Quaternion rotation = plank.CarryRotation(holder.CarryRotation);
                 if (lastBox.ClearRoute(transform.position, position, item, holder) &&
                     CarryCollision.Clear(transform, item.GetComponentsInChildren<Collider>(),
                         position, rotation, holder))

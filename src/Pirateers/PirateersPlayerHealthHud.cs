@@ -25,9 +25,9 @@ namespace Pirateers
 
         private void Awake()
         {
-            player = ((Component)this).GetComponent<Player.NetworkPlayer>();
-            health = ((Component)this).GetComponent<Physical.NetworkHealth>();
-            if ((bool)canvas)
+            player = GetComponent<Player.NetworkPlayer>();
+            health = GetComponent<Physical.NetworkHealth>();
+            if (canvas)
             {
                 canvas.enabled = false;
             }
@@ -39,19 +39,19 @@ namespace Pirateers
             {
                 return;
             }
-            bool flag = (bool)player && ((global::PurrNet.NetworkIdentity)player).isSpawned && ((global::PurrNet.NetworkIdentity)player).isOwner && player.IsPlayableRole && health;
-            canvas.enabled = flag;
-            if ((bool)panel)
+            bool visible = player && player.isSpawned && player.isOwner && player.IsPlayableRole && health;
+            canvas.enabled = visible;
+            if (panel)
             {
                 // The panel sits higher while an island encounter is active and lower otherwise;
                 // it is reassigned only when the position differs.
-                Vector2 val = new Vector2(0f, (PirateersIslandEncounter.Current ? (-24) : (-110)));
-                if (panel.anchoredPosition != val)
+                Vector2 position = new Vector2(0f, (PirateersIslandEncounter.Current ? (-24) : (-110)));
+                if (panel.anchoredPosition != position)
                 {
-                    panel.anchoredPosition = val;
+                    panel.anchoredPosition = position;
                 }
             }
-            if (flag && !(Time.unscaledTime < nextRefresh))
+            if (visible && !(Time.unscaledTime < nextRefresh))
             {
                 // Refreshes at most about 20 times a second on unscaled time, so the bar keeps
                 // updating while time is paused.
@@ -63,7 +63,7 @@ namespace Pirateers
                     // Values are rounded up, so 0.3 health left reads as 1 rather than 0.
                     label.text = $"HEALTH  {Mathf.CeilToInt(shown)} / {Mathf.CeilToInt(maximum)}";
                     fill.fillAmount = health.Fraction;
-                    ((Graphic)fill).color = Color.Lerp(new Color(0.9f, 0.2f, 0.15f), new Color(0.2f, 0.8f, 0.45f), health.Fraction);
+                    fill.color = Color.Lerp(new Color(0.9f, 0.2f, 0.15f), new Color(0.2f, 0.8f, 0.45f), health.Fraction);
                 }
             }
         }

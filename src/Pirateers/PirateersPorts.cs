@@ -26,7 +26,7 @@ namespace Pirateers
         public PirateersCargoKind kind;
         public int value;
         /// <summary>
-        /// Health seems to use the same 0-100 scale as the minimumHealth bands.
+        /// The load's integrity, on the same 0-100 scale as the minimumHealth bands.
         /// </summary>
         public float health;
     }

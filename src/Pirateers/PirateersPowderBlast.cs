@@ -30,7 +30,7 @@ namespace Pirateers
         public static PirateersPowderBlast Create(Vector3 position, float radius, Scene scene)
         {
             // Returns null once 16 blasts are live, so callers must handle a null result.
-            if (live >= 16)
+            if (live >= MaximumLive)
             {
                 return null;
             }
@@ -47,61 +47,61 @@ namespace Pirateers
             {
                 mesh = BuildMesh();
             }
-            GameObject val = new GameObject("Cartoon powder explosion");
-            SceneManager.MoveGameObjectToScene(val, scene);
-            val.transform.position = position;
-            val.AddComponent<MeshFilter>().sharedMesh = mesh;
-            MeshRenderer meshRenderer = val.AddComponent<MeshRenderer>();
+            GameObject holder = new GameObject("Cartoon powder explosion");
+            SceneManager.MoveGameObjectToScene(holder, scene);
+            holder.transform.position = position;
+            holder.AddComponent<MeshFilter>().sharedMesh = mesh;
+            MeshRenderer meshRenderer = holder.AddComponent<MeshRenderer>();
             meshRenderer.sharedMaterial = material;
             meshRenderer.shadowCastingMode = ShadowCastingMode.Off;
             meshRenderer.receiveShadows = false;
-            PirateersPowderBlast orAddComponent = val.AddComponent<PirateersPowderBlast>();
-            orAddComponent.surface = meshRenderer;
+            PirateersPowderBlast blast = holder.AddComponent<PirateersPowderBlast>();
+            blast.surface = meshRenderer;
             // The radius is clamped to 0.1..10, which keeps the scale from reaching zero or
             // becoming huge.
-            orAddComponent.radius = Mathf.Clamp(radius, 0.1f, 10f);
+            blast.radius = Mathf.Clamp(radius, 0.1f, 10f);
             // The count goes up only after every early return, so each increment is paired with
             // the OnDestroy decrement.
             live++;
-            orAddComponent.Present(0f);
-            return orAddComponent;
+            blast.Present(0f);
+            return blast;
         }
 
         public static Mesh BuildMesh()
         {
             // A 17x25 grid is 425 vertices; the seam column is repeated so that j = 24 wraps
             // around. 16*24 quads * 6 = 2304 indices.
-            Vector3[] array = new Vector3[425];
-            int[] array2 = new int[2304];
-            int num = 0;
+            Vector3[] vertices = new Vector3[425];
+            int[] triangles = new int[2304];
+            int index = 0;
             for (int i = 0; i <= 16; i++)
             {
                 for (int j = 0; j <= 24; j++)
                 {
-                    float num2 = Mathf.PI * 2f * (float)j / 24f;
-                    Vector3 val = new Vector3(Mathf.Sin(Mathf.PI * (float)i / 16f) * Mathf.Cos(num2), Mathf.Cos(Mathf.PI * (float)i / 16f), Mathf.Sin(Mathf.PI * (float)i / 16f) * Mathf.Sin(num2));
+                    float longitude = Mathf.PI * 2f * j / 24f;
+                    Vector3 direction = new Vector3(Mathf.Sin(Mathf.PI * i / 16f) * Mathf.Cos(longitude), Mathf.Cos(Mathf.PI * i / 16f), Mathf.Sin(Mathf.PI * i / 16f) * Mathf.Sin(longitude));
                     // The radius is wobbled between 0.76 and 1.0 to give six lobes around and five
                     // bands from pole to pole.
-                    float num3 = 0.88f + 0.12f * Mathf.Cos(num2 * 6f) * Mathf.Sin(Mathf.PI * (float)i / 16f * 5f);
-                    array[i * 25 + j] = val * num3;
+                    float wobble = 0.88f + 0.12f * Mathf.Cos(longitude * 6f) * Mathf.Sin(Mathf.PI * i / 16f * 5f);
+                    vertices[i * 25 + j] = direction * wobble;
                     if (i != 16 && j != 24)
                     {
-                        int num4 = i * 25 + j;
-                        int num5 = num4 + 25;
-                        array2[num++] = num4;
-                        array2[num++] = num4 + 1;
-                        array2[num++] = num5;
-                        array2[num++] = num4 + 1;
-                        array2[num++] = num5 + 1;
-                        array2[num++] = num5;
+                        int vertex = i * 25 + j;
+                        int below = vertex + 25;
+                        triangles[index++] = vertex;
+                        triangles[index++] = vertex + 1;
+                        triangles[index++] = below;
+                        triangles[index++] = vertex + 1;
+                        triangles[index++] = below + 1;
+                        triangles[index++] = below;
                     }
                 }
             }
             Mesh built = new Mesh
             {
                 name = "Cartoon billowing blast",
-                vertices = array,
-                triangles = array2
+                vertices = vertices,
+                triangles = triangles
             };
             built.RecalculateNormals();
             built.RecalculateBounds();
@@ -110,12 +110,12 @@ namespace Pirateers
 
         public void Present(float progress)
         {
-            float num = Mathf.Clamp01(progress);
+            float clamped = Mathf.Clamp01(progress);
             // The blast shrinks from full radius to 85% along a quadratic curve; at progress 0.5
             // the scale is radius*0.9625.
-            base.transform.localScale = Vector3.one * (radius * Mathf.Lerp(1f, 0.85f, num * num));
-            properties.SetFloat(Progress, num);
-            if ((bool)(UnityEngine.Object)surface)
+            base.transform.localScale = Vector3.one * (radius * Mathf.Lerp(1f, 0.85f, clamped * clamped));
+            properties.SetFloat(Progress, clamped);
+            if (surface)
             {
                 surface.SetPropertyBlock(properties);
             }
@@ -124,12 +124,12 @@ namespace Pirateers
         private void Update()
         {
             age += Time.deltaTime;
-            if (age >= 0.55f)
+            if (age >= Duration)
             {
                 global::PurrNet.UnityProxy.Destroy(gameObject);
                 return;
             }
-            Present(age / 0.55f);
+            Present(age / Duration);
         }
 
         private void OnDestroy()

@@ -95,10 +95,10 @@ namespace Pirateers
         bool HasTools(InteractionController p) => p && PirateersSupplies.Valid(p.HeldItem ? p.HeldItem.GetComponent<PirateersItem>() : null, PirateersItemKind.Hammer) && PirateersSupplies.Find(p, PirateersItemKind.Wood);
         protected override bool CanInteractWith(InteractionController player, out string reason)
         {
-            var game = PirateersSessionState.Current;
+            var session = PirateersSessionState.Current;
             reason = !IsActionable ? "No open leak, or repair in use."
             : !player || player.CurrentStation || player.DraggedItem || !HasTools(player) ? "Hold a paid hammer and stow a repair plank."
-            : game && game.IsTransitioning ? "Travelling."
+            : session && session.IsTransitioning ? "Travelling."
             : "";
             return reason.Length == 0;
         }

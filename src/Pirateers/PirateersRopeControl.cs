@@ -70,7 +70,7 @@ namespace Pirateers
                 else
                 {
                     // Tying takes 0.75 s of held key; e.g. 0.3 s in gives progress 0.4.
-                    tieProgress.value = Mathf.Clamp01((float)(now - tieStarted) / .75f);
+                    tieProgress.value = Mathf.Clamp01((float)(now - tieStarted) / PirateersMechanismRules.TieSeconds);
                     if (tieProgress.value >= 1)
                     {
                         // Ties the rope, then ejects the controller, so a finished knot always
@@ -133,9 +133,9 @@ namespace Pirateers
             if (!label || !item) return;
             label.text = item.ItemLabel;
             // Shown only while nobody holds the item and it lies dropped or in a socket.
-            bool afloat = item.Physical && item.Physical.HolderCount == 0 && item.Physical.State is
+            bool visible = item.Physical && item.Physical.HolderCount == 0 && item.Physical.State is
                 Physical.PhysicalItemState.Free or Physical.PhysicalItemState.Socketed;
-            label.enabled = afloat;
+            label.enabled = visible;
             Camera cam = Camera.main;
             if (cam) label.transform.rotation = cam.transform.rotation;
         }
@@ -223,9 +223,9 @@ namespace Pirateers
             }
 
             if (!isServer || !drinker) return;
-            var held = GetComponent<Physical.PhysicalItem>();
+            var physical = GetComponent<Physical.PhysicalItem>();
             // Putting the bottle down or passing it on cancels the drink without using a unit.
-            if (!held || !held.IsHeldBy(drinker)) { drinker = null; drinkStarted.value = -1000; return; }
+            if (!physical || !physical.IsHeldBy(drinker)) { drinker = null; drinkStarted.value = -1000; return; }
             if (age < drinkDuration) return;
             var item = GetComponent<PirateersItem>();
             // Heals 25 and stains only if a unit was really consumed; the empty bottle is
