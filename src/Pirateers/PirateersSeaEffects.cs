@@ -13,7 +13,7 @@ namespace Pirateers
     private PirateersWater water;
     private ParticleSystem spray;
     private readonly Dictionary<PirateersCargo, bool> wetCargo = new Dictionary<PirateersCargo, bool>();
-    private readonly List<PirateersCargo> removed = new List<PirateersCargo>();
+    private readonly List<PirateersCargo> removedCargo = new List<PirateersCargo>();
     private readonly Foam[] wakes = new Foam[48];
     private readonly Dictionary<PirateersShip, ShipWake> shipWakes = new Dictionary<PirateersShip, ShipWake>();
     private readonly List<PirateersShip> removedShips = new List<PirateersShip>();
@@ -198,9 +198,9 @@ namespace Pirateers
               Mathf.Clamp(cargo.GetComponent<Rigidbody>().linearVelocity.magnitude * .4f, .5f, 2f), true);
           wetCargo[cargo] = submerged;
         }
-        removed.Clear();
-        foreach (var cargo in wetCargo.Keys) if (!cargo) removed.Add(cargo);
-        foreach (var cargo in removed) wetCargo.Remove(cargo);
+        removedCargo.Clear();
+        foreach (var cargo in wetCargo.Keys) if (!cargo) removedCargo.Add(cargo);
+        foreach (var cargo in removedCargo) wetCargo.Remove(cargo);
       }
       else foreach (var wake in shipWakes.Values) wake.tracked = false;
 

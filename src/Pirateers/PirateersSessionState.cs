@@ -153,13 +153,13 @@ namespace Pirateers
                                         if (item.State == Physical.PhysicalItemState.Free && item.HolderCount == 0 && box.cleat.value < 0 && !ship.Contains(box.transform.position) && box.integrity.value > 0 && InDeliveryArea(box.transform.position)) Deliver(box);
                                 }
                         }
-                        var living = 0; var alive = 0;
+                        var crew = 0; var alive = 0;
                         var players = Player.NetworkPlayer.LivePlayers;
                         for (var i = 0; i < players.Count; i++)
                         {
                                 var player = players[i];
                                 if (!player || !player.IsPlayableRole) continue;
-                                living++;
+                                crew++;
                                 // RecordDeath is called every frame for a dead player; deadPlayers
                                 // makes each player count only once per voyage.
                                 if (player.IsDead) RecordDeath(player.owner);
@@ -168,7 +168,7 @@ namespace Pirateers
                         // Recovery path: loose ship items and ropes are lost and deaths are
                         // cleared before going back to Nassau. Deaths are not charged against a
                         // later payout.
-                        if (PirateersRules.NeedsHubCrewRecovery(phase.value, living, alive))
+                        if (PirateersRules.NeedsHubCrewRecovery(phase.value, crew, alive))
                         {
                                 ropes.value = 0;
                                 PirateersItemLifecycle.LoseLooseShipItems(this, true);
@@ -178,7 +178,7 @@ namespace Pirateers
                         }
                         // A full crew wipe at sea settles with zero pay. Settle sets phase to
                         // Settled, so this branch does not run again on the next frame.
-                        if (phase.value is PirateersPhase.Sailing or PirateersPhase.Delivering && living > 0 && alive == 0)
+                        if (phase.value is PirateersPhase.Sailing or PirateersPhase.Delivering && crew > 0 && alive == 0)
                         {
                                 Settle(true);
                                 ReturnAsync(true).Forget();
@@ -573,7 +573,7 @@ namespace Pirateers
                         // Instantiate calls land there and not in the environment scene.
                         if (!frozen) SceneManager.SetActiveScene(gameObject.scene);
                 }
-                /// <summary>Procedural voyage target after its island is built; harbor/unit scenes keep the historical layout.</summary>
+                /// <summary>Procedural voyage target after its island is built; harbour and test scenes use the fixed layout.</summary>
                 public Vector3 DeliveryTarget(bool aboard)
                 {
                         var world = GetComponent<PirateersVoyageWorld>();

@@ -84,26 +84,26 @@ public sealed class PirateersShip : NetworkBehaviour, Player.IMovingSurface, Pla
       { var state=PirateersSessionState.Current; bool sailing=state&&(state.physicsTest||CanNavigate(state.phase.value))||islandApproach&&islandApproach.CanSail;
         var rig=GetComponent<PirateersEquipmentRig>(); float maxSpeed=rig?rig.SailSpeed:config.shipSpeed,acceleration=rig?rig.SailAcceleration:config.acceleration,deceleration=rig?rig.AnchorDeceleration:4f;
         if(islandApproach&&islandApproach.CanSail)maxSpeed=Mathf.Min(maxSpeed,islandApproach.SpeedLimit);
-        var shouldGrounded=anchor.value&&(!rig||rig.HasAnchor); var reef=GetComponentInChildren<PirateersAnchorRope>();
-        float reefBrake=0,draft=0;Vector3 reefTension=Vector3.zero;
-        if(reef)
+        var anchored=anchor.value&&(!rig||rig.HasAnchor); var anchorRope=GetComponentInChildren<PirateersAnchorRope>();
+        float anchorBrake=0,anchorYawRate=0;Vector3 anchorTension=Vector3.zero;
+        if(anchorRope)
         {
-            shouldGrounded=reef.grounded.value;
-            reef.Resistance(speed,out reefBrake,out draft,out reefTension);
+            anchored=anchorRope.grounded.value;
+            anchorRope.Resistance(speed,out anchorBrake,out anchorYawRate,out anchorTension);
         }
-        speed=Mathf.MoveTowards(speed,shouldGrounded||!sailing?0:maxSpeed*sail.value,Time.fixedDeltaTime*(shouldGrounded||!sailing?deceleration:acceleration));
-        if(sailing&&reefBrake>0)speed=Mathf.MoveTowards(speed,0f,reefBrake*Time.fixedDeltaTime);
+        speed=Mathf.MoveTowards(speed,anchored||!sailing?0:maxSpeed*sail.value,Time.fixedDeltaTime*(anchored||!sailing?deceleration:acceleration));
+        if(sailing&&anchorBrake>0)speed=Mathf.MoveTowards(speed,0f,anchorBrake*Time.fixedDeltaTime);
         float steering=SteeringTurn(speed,maxSpeed,Steering,config.turnSpeed,Time.fixedDeltaTime,false);
         float before=yaw; yaw+=steering;
-        if(sailing)yaw+=draft*Time.fixedDeltaTime;
+        if(sailing)yaw+=anchorYawRate*Time.fixedDeltaTime;
         var forward=Quaternion.Euler(0,yaw,0)*Vector3.forward;
         var water=PirateersWater.Current;
-        var passive=PassiveDrift(shouldGrounded,water?water.Amplitude(position):0,config.calmAmplitude,config.passiveDriftSpeed);
+        var passive=PassiveDrift(anchored,water?water.Amplitude(position):0,config.calmAmplitude,config.passiveDriftSpeed);
         // Drift eases toward its target, faster when anchored (0.5 per second) than when free
         // (0.1), so a dropped anchor settles the ship sooner.
-        drift=Vector3.MoveTowards(drift,passive,Time.fixedDeltaTime*(shouldGrounded?.5f:.1f));
+        drift=Vector3.MoveTowards(drift,passive,Time.fixedDeltaTime*(anchored?.5f:.1f));
         var weather=PirateersWeather.Current;
-        var requestedWorld=(forward*speed+drift+tow+(sailing?reefTension:Vector3.zero)+((weather&&!shouldGrounded&&sailing)?weather.WindAt(position)*.035f:Vector3.zero))*Time.fixedDeltaTime;
+        var requestedWorld=(forward*speed+drift+tow+(sailing?anchorTension:Vector3.zero)+((weather&&!anchored&&sailing)?weather.WindAt(position)*.035f:Vector3.zero))*Time.fixedDeltaTime;
         var accepted=ConstrainTravel(position,Quaternion.Euler(0,yaw,0),requestedWorld);
         float acceptedForward=Mathf.Max(0,Vector3.Dot(accepted,forward)/Time.fixedDeltaTime);
         float sailPower=speed>.0001f?Mathf.Clamp01(acceptedForward/speed):0;
@@ -111,14 +111,14 @@ public sealed class PirateersShip : NetworkBehaviour, Player.IMovingSurface, Pla
         // wall keeps most of the speed, while a head-on stop drops speed to zero.
         speed=SpeedAfterContact(speed,requestedWorld,accepted,forward,Time.fixedDeltaTime);
         // The turn is recomputed and scaled by how much forward travel got through. A ship pinned
-        // against land or another ship therefore can't spin in place, but draft still turns it.
-        yaw=before+steering*sailPower+(sailing?draft*Time.fixedDeltaTime:0);
+        // against land or another ship therefore can't spin in place, but the anchor's pull still turns it.
+        yaw=before+steering*sailPower+(sailing?anchorYawRate*Time.fixedDeltaTime:0);
         position+=accepted;
         // Tow is cleared every step, so AddTow must be called again each physics step to keep
         // pulling.
-        tow=Vector3.zero; var water2=WaterPose(ref position);
-        snapshot.value=new ShipSnapshot{position=position,rotation=water2,speed=speed,seconds=PirateersWater.Seconds,placementSequence=placementSequence};
-        Apply(position,water2); return; }
+        tow=Vector3.zero; var rotation=WaterPose(ref position);
+        snapshot.value=new ShipSnapshot{position=position,rotation=rotation,speed=speed,seconds=PirateersWater.Seconds,placementSequence=placementSequence};
+        Apply(position,rotation); return; }
       var s=snapshot.value;
       // A snapshot from before the last placement is ignored, so a client never pulls back toward
       // a pose the server has already replaced. An unset snapshot has seconds of zero and is also

@@ -159,8 +159,8 @@ namespace Pirateers
             {
                 BoxCollider own = item.GetComponent<BoxCollider>(); PirateersRumCarrier carrier = item.GetComponent<PirateersRumCarrier>();
                 if (!own && !carrier) return false;
-                Bounds local0 = carrier ? carrier.packingBounds : new Bounds(own.center, own.size);
-                Vector3 extents = Vector3.Scale(local0.extents, item.transform.lossyScale); bool placed = false;
+                Bounds localBounds = carrier ? carrier.packingBounds : new Bounds(own.center, own.size);
+                Vector3 extents = Vector3.Scale(localBounds.extents, item.transform.lossyScale); bool placed = false;
                 // Tries a 6 by 12 grid of one-unit steps in ship space, x from -2.5 to 2.5 and z
                 // from -6 to 5; the first free slot wins, and one unplaceable item fails the whole
                 // pack.
@@ -170,8 +170,8 @@ namespace Pirateers
                     if (!state.ship.TryDeckHeight(local, out float deck)) continue;
                     // Rests the box 0.09 above the deck: the centre offset is removed so the
                     // collider's bottom, not the pivot, sits at deck + 0.09 + extents.y.
-                    local.y = deck + 0.09f + extents.y - Vector3.Scale(local0.center, item.transform.lossyScale).y;
-                    Vector3 footprint = local + Vector3.Scale(local0.center, item.transform.lossyScale);
+                    local.y = deck + 0.09f + extents.y - Vector3.Scale(localBounds.center, item.transform.lossyScale).y;
+                    Vector3 footprint = local + Vector3.Scale(localBounds.center, item.transform.lossyScale);
                     // Boxes are grown by 0.03 so two placements that only touch still count as
                     // intersecting and keep a small gap.
                     Bounds box = new(footprint, extents * 2f + Vector3.one * 0.03f);

@@ -99,11 +99,11 @@ namespace Pirateers
                     : equipment.definition.kind is
                         PirateersItemKind.PowderCharge or PirateersItemKind.Cannonball;
             }
-            if (target is PirateersAnchorDrop removal)
+            if (target is PirateersAnchorDrop drop)
             {
                 var load = equipment.GetComponent<PirateersAnchorLoad>();
                 // Only the load bound to this exact rope can be used on the drop.
-                return load != null && load.Bound && load.Rope == removal.rope;
+                return load != null && load.Bound && load.Rope == drop.rope;
             }
             if (target is PirateersCannon &&
                 equipment.definition.kind is PirateersItemKind.PowderCharge or PirateersItemKind.Cannonball ||
@@ -255,34 +255,34 @@ namespace Pirateers
             // Under a ship parent the transforms are synced first, so the water and grounded
             // checks below read the ship's current pose.
             if (transform.parent && transform.parent.GetComponent<PirateersShip>()) Physics.SyncTransforms();
-            var ladder = interactions.CurrentStation;
+            var station = interactions.CurrentStation;
             // When the player leaves a lookout ladder, they take on the ship's point velocity so
             // they do not stop dead on a moving deck. For 0.35 s LateUpdate will not reparent them
             // to the ship.
-            if (lastLadder && ladder != lastLadder)
+            if (lastLadder && station != lastLadder)
             {
                 motor.InheritSurfaceVelocity(lastLadder.ship.PointVelocity(transform.position));
                 detachedUntil = Time.time + 0.35f;
                 lastLadder = null;
             }
-            if (ladder)
+            if (station)
             {
-                if (ladder is PirateersHandControl)
+                if (station is PirateersHandControl)
                 {
-                    if (ladder is PirateersLookoutLadder currentLadder) lastLadder = currentLadder;
+                    if (station is PirateersLookoutLadder currentLadder) lastLadder = currentLadder;
                     // Hand controls pull the body toward the seat anchor at a capped speed: 4 per
                     // second, or the swing rope's maximum speed plus 5. Other stations snap
                     // straight onto the anchor.
                     controller.Move(Vector3.ClampMagnitude(
-                        ladder.SeatAnchor.position - transform.position,
-                        dt * (ladder is PirateersSwingRope rope && rope.config ?
+                        station.SeatAnchor.position - transform.position,
+                        dt * (station is PirateersSwingRope rope && rope.config ?
                             rope.config.maximumSpeed + 5f : 4f)));
                     // A capstan bar's seat orbits the drum: the body faces along it, so a forward
                     // push walks the bar round.
-                    if (ladder is PirateersCapstanHandle) transform.rotation = ladder.SeatAnchor.rotation;
+                    if (station is PirateersCapstanHandle) transform.rotation = station.SeatAnchor.rotation;
                 }
-                else MoveExact(controller, ladder.SeatAnchor.position,
-                    ladder.SeatAnchor.rotation);
+                else MoveExact(controller, station.SeatAnchor.position,
+                    station.SeatAnchor.rotation);
                 return true;
             }
             if (boardStarted.value > 0d)
@@ -310,10 +310,10 @@ namespace Pirateers
                 MoveExact(controller, position, transform.rotation);
                 return true;
             }
-            var depth = water.Height(transform.position);
+            var surfaceHeight = water.Height(transform.position);
             // An exhausted player on deck (not swimming) is pushed down at 1 unit per second until
             // they are within 0.4 of the surface.
-            if (exhausted.value && !swimming.value && transform.position.y > depth + 0.4f)
+            if (exhausted.value && !swimming.value && transform.position.y > surfaceHeight + 0.4f)
             {
                 controller.Move(Vector3.down * dt);
                 return true;
@@ -321,8 +321,8 @@ namespace Pirateers
             // The player counts as wet only when 0.1 below the surface and airborne, or when more
             // than 0.55 below. Standing on a shallow deck or seabed therefore does not start
             // swimming.
-            var wet = transform.position.y < depth - 0.1f && (!controller.isGrounded ||
-                transform.position.y < depth - 0.55f);
+            var wet = transform.position.y < surfaceHeight - 0.1f && (!controller.isGrounded ||
+                transform.position.y < surfaceHeight - 0.55f);
             if (!wet && !swimming.value && !exhausted.value) return false;
             // Grounded and dry ends the swim: the velocity is cleared and the server is told the
             // player is out of the water.
@@ -336,8 +336,7 @@ namespace Pirateers
                 Quaternion.Euler(0, transform.eulerAngles.y, 0), 1f - Mathf.Exp(-12f * dt));
             sprinting = sprint && !exhausted.value;
             diving = !exhausted.value && motor.GetAction("Crouch").IsPressed();
-            var cargo = CarryingCargo;
-            var speed = (sprinting ? config.fastSwimSpeed : config.swimSpeed) * (cargo ? 0.55f : 1f);
+            var speed = (sprinting ? config.fastSwimSpeed : config.swimSpeed) * (CarryingCargo ? 0.55f : 1f);
             var target = locked || exhausted.value ? Vector3.zero :
                 Vector3.ProjectOnPlane(transform.right * input.x + transform.forward * input.y,
                     Vector3.up) * speed;
@@ -346,7 +345,7 @@ namespace Pirateers
             velocity = Vector3.MoveTowards(velocity, target, dt * 5f);
             // A spring toward a float depth of 1.15 below the surface (0.8 when exhausted), gain
             // 4, clamped to ±3. Being 0.5 too deep gives +2 upward.
-            var vertical = Mathf.Clamp((depth - (exhausted.value ? 0.8f : 1.15f) -
+            var vertical = Mathf.Clamp((surfaceHeight - (exhausted.value ? 0.8f : 1.15f) -
                 transform.position.y) * 4f, -3f, 3f);
             if (diving) vertical -= 1.8f;
             if (jump && !exhausted.value) vertical += 1.2f;
@@ -384,8 +383,8 @@ namespace Pirateers
             // The server does not trust the client's wet flag alone. Swimming also needs the body
             // to be no more than 0.4 above the surface, and a body 0.6 under the surface counts as
             // swimming even when the report says dry.
-            var surface = transform.position.y < water.Height(transform.position) + 0.4f;
-            swimming.value = surface && (wet || transform.position.y < water.Height(transform.position) - 0.6f);
+            var nearSurface = transform.position.y < water.Height(transform.position) + 0.4f;
+            swimming.value = nearSurface && (wet || transform.position.y < water.Height(transform.position) - 0.6f);
             sprinting = fast && swimming.value;
             // Diving is decided by server-side depth (1.5 below the surface), and that depth
             // drives breath loss.
@@ -477,10 +476,10 @@ namespace Pirateers
             var item = hit.collider.GetComponentInParent<PhysicalItem>();
             if (!item) return;
             var soft = item.GetComponent<NetworkRigidbody>()?.softParent;
-            Debug.Log($"PIRATEERS CONTACT time={Time.time:0.000} item={item.name} state={item.State} heldBySelf={interactions.CarriesItem(item)} frame={(soft ? soft.name : "")} normal={hit.normal:F3} move={hit.moveDirection:F3} itemLocal={statePosition(item.transform.position):F3}");
+            Debug.Log($"PIRATEERS CONTACT time={Time.time:0.000} item={item.name} state={item.State} heldBySelf={interactions.CarriesItem(item)} frame={(soft ? soft.name : "")} normal={hit.normal:F3} move={hit.moveDirection:F3} itemLocal={ShipLocalPosition(item.transform.position):F3}");
         }
 
-        Vector3 statePosition(Vector3 world)
+        Vector3 ShipLocalPosition(Vector3 world)
         {
             var session = PirateersSessionState.Current;
             return session && session.ship ? session.ship.transform.InverseTransformPoint(world) : world;
@@ -496,20 +495,20 @@ namespace Pirateers
             if (!authoritativeShip) return;
             if (motor.JumpedThisFrame) detachedUntil = Time.time + 0.35f;
             var alive = !player.IsDead && !GetComponent<NetworkRagdoll>().IsRagdolled;
-            var failedStation = interactions.CurrentStation
+            var stationItem = interactions.CurrentStation
                 ? interactions.CurrentStation.GetComponent<PhysicalItem>() : null;
-            var failedShip = interactions.CurrentStation
+            var stationShip = interactions.CurrentStation
                 ? interactions.CurrentStation.GetComponentInParent<PirateersShip>() : null;
-            if (!failedShip && failedStation && failedStation.Socket)
-                failedShip = failedStation.Socket.GetComponentInParent<PirateersShip>();
+            if (!stationShip && stationItem && stationItem.Socket)
+                stationShip = stationItem.Socket.GetComponentInParent<PirateersShip>();
             var footingShip = motor.MovingSurface
                 ? motor.MovingSurface.GetComponent<PirateersShip>() : null;
             var parentShip = transform.parent ? transform.parent.GetComponent<PirateersShip>() : null;
             // The reference frame is chosen in priority order: the station's ship, then the
             // surface underfoot, then the current parent, then the session or encounter ship.
-            var frame = failedShip ? failedShip : footingShip ? footingShip :
+            var frame = stationShip ? stationShip : footingShip ? footingShip :
                 parentShip ? parentShip : authoritativeShip;
-            var heldAtStation = alive && interactions.CurrentStation && failedShip;
+            var heldAtStation = alive && interactions.CurrentStation && stationShip;
             var shipHeight = frame.transform.InverseTransformPoint(transform.position).y;
             // A height of 0.5 to 1.3 in ship space, while already parented, counts as footing even
             // when the motor does not report ground.
@@ -517,12 +516,12 @@ namespace Pirateers
                 shipHeight > 0.5f && shipHeight < 1.3f;
             // The player is parented only while alive, dry, not boarding, past the detach window,
             // on footing, and inside the hull or lookout.
-            var safeExit = alive && !swimming.value && boardStarted.value <= 0 &&
+            var standingAboard = alive && !swimming.value && boardStarted.value <= 0 &&
                 Time.time >= detachedUntil &&
                 (motor.IsGrounded || motor.MovingSurface == frame.transform || surfaceFooting) &&
                 (frame.Contains(transform.position) ||
                     frame.OnLookout(transform.position));
-            var reparent = heldAtStation || safeExit ? frame.transform : null;
+            var reparent = heldAtStation || standingAboard ? frame.transform : null;
             // A parent is cleared only when it is a ship, so unrelated parents are left as they
             // are.
             if (transform.parent != reparent &&
@@ -649,7 +648,6 @@ namespace Pirateers
             var hits = Physics.CapsuleCastAll(from + Vector3.up * (collider.radius + 0.04f),
                 from + Vector3.up * (collider.height - collider.radius), collider.radius * 0.85f,
                 delta.normalized, delta.magnitude, ~0, QueryTriggerInteraction.Ignore);
-            var carried = interactions.HeldItem;
             foreach (var hit in hits)
             {
                 if (hit.collider.transform.IsChildOf(transform) ||
