@@ -3,7 +3,7 @@ namespace Pirateers {
 public sealed class PirateersObjectives : MonoBehaviour {
     public RectTransform markerPrototype;
     public static readonly Color Blue = new Color(.35f,.78f,1,1);
-    ObjectiveMarkerPresenter view; PirateersAction[] actions = System.Array.Empty<PirateersAction>(); float refresh;
+    ObjectiveMarkerPresenter view; PirateersAction[] actions = System.Array.Empty<PirateersAction>(); float nextRefresh;
     /// <summary>
     /// The presenter gets the prototype before it is hidden, so only its clones ever show.
     /// </summary>
@@ -39,7 +39,7 @@ public sealed class PirateersObjectives : MonoBehaviour {
         // Scene searches are costly, so the action list refreshes every 0.5 unscaled seconds. New
         // actions can show up to half a second late, and destroyed entries are skipped by the null
         // check.
-        if (Time.unscaledTime >= refresh) { actions = FindObjectsByType<PirateersAction>(FindObjectsSortMode.None); refresh = Time.unscaledTime + .5f; }
+        if (Time.unscaledTime >= nextRefresh) { actions = FindObjectsByType<PirateersAction>(FindObjectsSortMode.None); nextRefresh = Time.unscaledTime + .5f; }
         // Return is labelled only once Settled, and rope resupply only in Harbor with zero ropes.
         // Any other action gets no marker.
         foreach (var action in actions) if (action) { string label = action.action == PirateersActionKind.Return && session.phase.value == PirateersPhase.Settled ? session.CanDepart(true, out string reason) ? "RETURN · HOLD" : DepartureLabel(reason) : action.action == PirateersActionKind.BuyRope && session.phase.value == PirateersPhase.AtNassau && session.ropes.value == 0 ? "RESUPPLY · ROPE" : null; if (label != null) view.Place(camera, action.transform.position + Vector3.up, label, .06f, Blue, "$"); }

@@ -334,7 +334,7 @@ namespace Pirateers
             Vector3 hand = transform.TransformPoint(local) - Vector3.up * config.handHeight;
             // This is how much rope was already climbed before the step; it is restored if an
             // obstacle stops the swing.
-            float remainingClimb = Mathf.Max(
+            float climbedBefore = Mathf.Max(
                 0, ropeLength - local.magnitude
             );
             // Descending and pumping only count while input arrived in the last quarter second, so
@@ -378,7 +378,7 @@ namespace Pirateers
                     // On a hit the whole step is discarded and the speed is cut to a fifth along
                     // the surface, so the rider stops at walls instead of passing through.
                     local = offset.value;
-                    climbed.value = remainingClimb;
+                    climbed.value = climbedBefore;
                     speed = Vector3.ProjectOnPlane(
                         speed, transform.InverseTransformDirection(hit.normal)
                     ) * .2f;

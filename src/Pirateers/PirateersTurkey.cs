@@ -223,11 +223,8 @@ namespace Pirateers
             ship = null;
             float best = Mathf.Infinity;
             float extent = shape ? shape.bounds.extents.y : 0.4f;
-            int count;
-            {
-            count = gameObject.scene.GetPhysicsScene().Raycast(point + Vector3.up * 0.15f, Vector3.down,
+            int count = gameObject.scene.GetPhysicsScene().Raycast(point + Vector3.up * 0.15f, Vector3.down,
                     groundHits, extent + 0.4f, ~0, QueryTriggerInteraction.Ignore);
-            }
             for (int i = 0; i < count; i++)
                 {
                 // A floor must be outside this animal's own hierarchy and face upward.
@@ -247,11 +244,8 @@ namespace Pirateers
             // hop.
             if (!ship || !body) return false;
             float extent = shape ? shape.bounds.extents.y : 0.4f;
-            int count;
-            {
-            count = gameObject.scene.GetPhysicsScene().Raycast(body.worldCenterOfMass + Vector3.up * 0.15f, Vector3.down,
+            int count = gameObject.scene.GetPhysicsScene().Raycast(body.worldCenterOfMass + Vector3.up * 0.15f, Vector3.down,
                     groundHits, extent + 0.5f, ~0, QueryTriggerInteraction.Ignore);
-            }
             for (int i = 0; i < count; i++)
                 {
                 if (groundHits[i].collider && groundHits[i].collider.GetComponentInParent<PirateersShip>() == ship &&
@@ -331,10 +325,10 @@ namespace Pirateers
             // The leash is still updated during transitions; only movement is paused.
             UpdateLeash(TryAnchor(out var anchor), anchor);
             if (state.IsTransitioning) return;
-            float normalWake = PirateersWater.Current ? PirateersWater.Current.Amplitude(body.position) : 0f;
+            float waveAmplitude = PirateersWater.Current ? PirateersWater.Current.Amplitude(body.position) : 0f;
             // Agitation relaxes toward a base of 0.15 plus local wave height at 0.04 per second;
             // from 1 down to 0.15 takes about 21 seconds.
-            agitation.value = Mathf.MoveTowards(agitation.value, Mathf.Clamp01(0.15f + normalWake), Time.fixedDeltaTime * 0.04f);
+            agitation.value = Mathf.MoveTowards(agitation.value, Mathf.Clamp01(0.15f + waveAmplitude), Time.fixedDeltaTime * 0.04f);
             MoveOnGround(PirateersWater.Seconds, Time.fixedDeltaTime);
         }
         void MoveOnGround(double now, float dt)

@@ -125,7 +125,7 @@ namespace Pirateers
         {
             // With a prepared layout, treasure values come from the same seed as the layout.
             // Otherwise the transition id seeds them.
-            var r = new System.Random(layoutPrepared.value ? layoutSeed.value : state.transitionId.value);
+            var random = new System.Random(layoutPrepared.value ? layoutSeed.value : state.transitionId.value);
             if (layoutPrepared.value && Layout)
             {
                 foreach (var placement in Layout.Placements)
@@ -136,8 +136,8 @@ namespace Pirateers
                     UnityEngine.SceneManagement.SceneManager.MoveGameObjectToScene(o, gameObject.scene);
                     networkManager.Spawn(o);
                     // Max keeps the upper bound at or above the minimum, and the +1 makes the
-                    // maximum inclusive, e.g. 20..20 gives r.Next(20, 21) and always 20.
-                    if (content.kind == PirateersVoyageContentKind.Treasure) { o.GetComponent<PirateersLoot>().value.value = r.Next(content.minimumValue, Mathf.Max(content.minimumValue, content.maximumValue) + 1); o.GetComponent<PirateersItem>().purchased.value = true; }
+                    // maximum inclusive, e.g. 20..20 gives random.Next(20, 21) and always 20.
+                    if (content.kind == PirateersVoyageContentKind.Treasure) { o.GetComponent<PirateersLoot>().value.value = random.Next(content.minimumValue, Mathf.Max(content.minimumValue, content.maximumValue) + 1); o.GetComponent<PirateersItem>().purchased.value = true; }
                     if (o.TryGetComponent(out PirateersIslandEncounter encounter)) cafes.Add(encounter);
                     if (enemyActorPrefab)
                         for (var i = 0; i < content.guards; i++) guards.Add(Actor(placement.Position + placement.Rotation * new Vector3((i % 2 == 0 ? -1 : 1) * (3 + i / 2), 0, 2), null));
@@ -152,7 +152,7 @@ namespace Pirateers
                     UnityEngine.SceneManagement.SceneManager.MoveGameObjectToScene(t, gameObject.scene);
                     // Fallback treasure is worth 15 to 30, because the upper bound of Next is
                     // exclusive.
-                    networkManager.Spawn(t); t.GetComponent<PirateersLoot>().value.value = r.Next(15, 31); t.GetComponent<PirateersItem>().purchased.value = true;
+                    networkManager.Spawn(t); t.GetComponent<PirateersLoot>().value.value = random.Next(15, 31); t.GetComponent<PirateersItem>().purchased.value = true;
                 }
                 if (enemyActorPrefab)
                     for (var i = 0; i < 2; i++)
@@ -178,10 +178,10 @@ namespace Pirateers
                 var enemy = o.GetComponent<PirateersEnemyShip>(); enemy.SetFaction(finalHarbourPressure ? PirateersEnemyFaction.Harbourguard : (PirateersEnemyFaction)random.Next(4));
                 networkManager.Spawn(o); enemies.Add(enemy);
                 var ship = o.GetComponent<PirateersShip>();
-                // Three crew go to fixed cabin points in the ship's local frame: x = 0 and x = 1
-                // at z -2, and x = 2 at z 2.8. Each crew member is bound to its ship through
+                // Three crew go to fixed cabin points in the ship's local frame: seats 0 and 1
+                // at z -2, and seat 2 at z 2.8. Each crew member is bound to its ship through
                 // SpawnVessel.
-                for (var x = 0; x < 3; x++) { var cabin = ship.transform.TransformPoint(new(x == 1 ? .8f : x == 0 ? -.8f : 0, .9f, x == 2 ? 2.8f : -2)); var crew = Actor(cabin, ship); enemy.crew.Add(crew); }
+                for (var seat = 0; seat < 3; seat++) { var cabin = ship.transform.TransformPoint(new(seat == 1 ? .8f : seat == 0 ? -.8f : 0, .9f, seat == 2 ? 2.8f : -2)); var crew = Actor(cabin, ship); enemy.crew.Add(crew); }
                 var profile = enemy.profiles?.FirstOrDefault(p => p && p.faction == enemy.faction.value);
                 // If no profile matches the faction, each supply gets 3 units and the ship's
                 // treasure is worth 35.

@@ -50,16 +50,16 @@ namespace Pirateers
                 float phaseB = Vector2.Dot(position, directionB) - time * WaveB.z;
                 float sineA = Mathf.Sin(phaseA) * excursion.x;
                 float sineB = Mathf.Sin(phaseB) * excursion.y;
-                // Forward is the displaced position minus the sample point; Newton drives it to
+                // The residual is the displaced position minus the sample point; Newton drives it to
                 // zero so the returned height belongs to the surface point above p.
-                var forward = position + normalA * (Mathf.Cos(phaseA) * excursion.x) + normalB * (Mathf.Cos(phaseB) * excursion.y) - start;
+                var residual = position + normalA * (Mathf.Cos(phaseA) * excursion.x) + normalB * (Mathf.Cos(phaseB) * excursion.y) - start;
                 float dxx = 1 - normalA.x * directionA.x * sineA - normalB.x * directionB.x * sineB;
                 float dxz = -normalA.x * directionA.y * sineA - normalB.x * directionB.y * sineB;
                 float dzx = -normalA.y * directionA.x * sineA - normalB.y * directionB.x * sineB;
                 float dzz = 1 - normalA.y * directionA.y * sineA - normalB.y * directionB.y * sineB;
                 // Applies the inverse of the 2x2 Jacobian; the excursion caps keep the determinant
                 // away from zero.
-                float determinant = dxx * dzz - dxz * dzx; position -= new Vector2(dzz * forward.x - dxz * forward.y, -dzx * forward.x + dxx * forward.y) / determinant;
+                float determinant = dxx * dzz - dxz * dzx; position -= new Vector2(dzz * residual.x - dxz * residual.y, -dzx * residual.x + dxx * residual.y) / determinant;
             }
             float phase0 = Vector2.Dot(position, directionA) - time * WaveA.z, phase1 = Vector2.Dot(position, directionB) - time * WaveB.z;
             // Height is evaluated at the inverted source position, matching the GPU vertex that

@@ -117,16 +117,16 @@ namespace Pirateers
             Shelter(point) <= 0 ? 0 : Mathf.Clamp01(1-Vector2.Distance(new Vector2(point.x,point.z),new Vector2(HurricaneArea.x,HurricaneArea.y))/HurricaneArea.z)*Shelter(point);
         public Vector3 WindAt(Vector3 point)
         {
-            float allowed=Shelter(point); float vortex = HurricaneWeight(point);
-            var dockPull = new Vector3(point.x-HurricaneArea.x,0,point.z-HurricaneArea.y);
-            dockPull.y=0;
+            float shelter=Shelter(point); float vortex = HurricaneWeight(point);
+            var fromCentre = new Vector3(point.x-HurricaneArea.x,0,point.z-HurricaneArea.y);
+            fromCentre.y=0;
             // Wind turns tangentially around the hurricane centre; at the centre it falls back to
             // a fixed axis to avoid normalising zero.
-            var rotation=dockPull.sqrMagnitude>.01f?Vector3.Cross(Vector3.up,dockPull.normalized):Vector3.right;
+            var swirl=fromCentre.sqrMagnitude>.01f?Vector3.Cross(Vector3.up,fromCentre.normalized):Vector3.right;
             var direction = new Vector3(.65f,0,.35f).normalized;
             // Base wind gusts by plus or minus 20 percent; the vortex adds up to 10 units near the
             // hurricane.
-            return direction*State.wind*allowed*(1+.2f*Mathf.Sin((float)PirateersWater.Seconds*.7f)) + rotation*vortex*10;
+            return direction*State.wind*shelter*(1+.2f*Mathf.Sin((float)PirateersWater.Seconds*.7f)) + swirl*vortex*10;
         }
         protected override void OnDestroy() { if (Current==this) Current=null; base.OnDestroy(); }
     }

@@ -109,8 +109,8 @@ namespace Pirateers
             }
 
             // The grab radius is twice the hub-to-handle distance, with a minimum of 0.1.
-            float shaft = Mathf.Max(.1f, Vector3.Distance(HandGrip.position, wheel.position) * 2f);
-            if (TryAimRadial(wheel, new Ray(view.transform.position, view.transform.forward), shaft, out Vector3 radial))
+            float grabRadius = Mathf.Max(.1f, Vector3.Distance(HandGrip.position, wheel.position) * 2f);
+            if (TryAimRadial(wheel, new Ray(view.transform.position, view.transform.forward), grabRadius, out Vector3 radial))
             {
                 var axis = wheel.parent ? wheel.parent.InverseTransformDirection(wheel.forward) : wheel.forward;
                 // The first sample after losing aim only sets previousAim, so a jump in aim never
@@ -136,9 +136,9 @@ namespace Pirateers
             if (!Authorized(info) || !float.IsFinite(requestedAngle) || PirateersWater.Seconds - lastTurn < .045) return;
             // The allowed step is limited to turn speed times elapsed time, with elapsed time held
             // to 0.045..0.15 s; at 360°/s that is 16.2° to 54° per accepted request.
-            float rate = maximumTurnSpeed * Mathf.Clamp((float)(PirateersWater.Seconds - lastTurn), .045f, .15f);
+            float maximumStep = maximumTurnSpeed * Mathf.Clamp((float)(PirateersWater.Seconds - lastTurn), .045f, .15f);
             lastTurn = PirateersWater.Seconds;
-            angle.value = PirateersMechanismRules.Wheel(angle.value, Mathf.Clamp(requestedAngle - angle.value, -rate, rate));
+            angle.value = PirateersMechanismRules.Wheel(angle.value, Mathf.Clamp(requestedAngle - angle.value, -maximumStep, maximumStep));
             // Steering is the angle over 540, so ±540° of wheel maps to full steering.
             ship.Steering = angle.value / 540f;
         }

@@ -10,21 +10,21 @@ namespace Pirateers
         public PirateersWorldChartData data;
         public RectTransform deliveryMarker;
         public TMP_Text destination;
-        float refresh;
+        float nextRefresh;
         PirateersVoyageLayout.Placement shown;
         /// <summary>
         /// Clearing shown forces Update to push the current delivery again the next time it runs.
         /// </summary>
-        void OnEnable() { refresh = 0; shown = null; SetDelivery(null); }
+        void OnEnable() { nextRefresh = 0; shown = null; SetDelivery(null); }
         void Update()
         {
             // Polls session state four times a second instead of every frame.
-            if (Time.unscaledTime < refresh) return;
-            refresh = Time.unscaledTime + .25f;
+            if (Time.unscaledTime < nextRefresh) return;
+            nextRefresh = Time.unscaledTime + .25f;
             var session = PirateersSessionState.Current;
             var world = session ? session.GetComponent<PirateersVoyageWorld>() : null;
             // A delivery is shown only when the layout is prepared, no transition is running, and
-            // the phase is Underway or SafeShallows.
+            // the phase is Sailing or Delivering.
             var place = world && world.layoutPrepared.value && !session.IsTransitioning
                 && session.phase.value is PirateersPhase.Sailing or PirateersPhase.Delivering
                 ? world.Layout?.Delivery : null;
